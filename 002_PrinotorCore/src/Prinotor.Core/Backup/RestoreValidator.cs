@@ -1,0 +1,9 @@
+using System.Security.Cryptography;
+using Prinotor.Core.Data;
+
+namespace Prinotor.Core.Backup;
+
+/// <summary>One restored file spot-checked during validation.</summary>
+public sealed record RestoreSample(string RootFolder, string RelPath, bool Ok, string Detail);
+
+public sealed record RestoreReport(bool Passed, System.Collections.Generic.IReadOnlyList<RestoreSample> Samples, string Summary);

@@ -1,0 +1,9 @@
+namespace Prinotor.Premium
+{
+    public class _Imports
+    {
+        protected void Execute()
+        {
+        }
+    }
+}
