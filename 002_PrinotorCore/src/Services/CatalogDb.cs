@@ -288,7 +288,7 @@ public sealed partial class CatalogDb : IDisposable
         lock (_gate)
         {
             using var cmd = Cmd("SELECT m.id, m.root_id, m.rel_path, m.file_name, m.ext, m.kind, m.size, m.mtime_ticks, CASE WHEN m.hash_size = m.size AND m.hash_mtime = m.mtime_ticks THEN m.sha256 END, m.missing, m.hidden FROM media m WHERE m.hidden = 1 ORDER BY m.rel_path, m.id");
-            return ReadMedia(cmd, withHidden: true);
+            return ReadMedia(cmd, includeHidden: true);
         }
     }
 
@@ -466,7 +466,7 @@ public sealed partial class CatalogDb : IDisposable
                 $"WHERE r.kind IN {InfoKinds} AND m.kind IN ('Audio', 'Video') AND m.missing = 0 AND i.media_id IS NULL\r\n" +
                 "ORDER BY m.id LIMIT $max",
                 ("$max", max));
-            return ReadMedia(cmd, withHidden: false);
+            return ReadMedia(cmd, includeHidden: false);
         }
     }
 

@@ -1,5 +1,4 @@
 using System.Security.Cryptography;
-using Prinotor.Core.Data;
 
 namespace Prinotor.Core.Backup;
 

@@ -28,14 +28,12 @@ public sealed partial class CatalogDb : IDisposable
         return cmd;
     }
 
-    private int Exec(string sql, SqliteTransaction? tx, params (string Name, object? Value)[] args)
+    private int Exec(string sql, SqliteTransaction? tx = null, params (string Name, object? Value)[] param)
     {
-        using var cmd = Cmd(sql, args);
+        using var cmd = Cmd(sql, param);
         cmd.Transaction = tx;
         return cmd.ExecuteNonQuery();
     }
-
-    private void Exec(string sql) => Exec(sql, null);
 
     private T? Scalar<T>(string sql, SqliteTransaction? tx = null, params (string Name, object? Value)[] args)
     {

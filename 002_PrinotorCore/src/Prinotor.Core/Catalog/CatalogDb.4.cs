@@ -1,4 +1,3 @@
-using Prinotor.Core.Capabilities;
 using Prinotor.Core.Model;
 using Microsoft.Data.Sqlite;
 

@@ -25,7 +25,6 @@ public sealed partial class CatalogDb
         }
     }
 
-    public sealed partial record SafetyRow(long Id, long RootId, string RelPath, MediaKind Kind, long Size, long MtimeTicks, string? Sha256);
 
     /// <summary>
     /// Adds a scene (Id 0) or updates one. The start and end are rounded to the hundredth of a second.
@@ -354,7 +353,7 @@ public sealed partial class CatalogDb
                   AND (t.media_id IS NULL OR (t.found = 0 AND t.checked_utc < $retry))
                 ORDER BY m.rel_path
                 """, ("$retry", DateTime.UtcNow.AddDays(-30).ToString("O")));
-            return ReadMedia(cmd, withHash: true);
+            return ReadMedia(cmd);
         }
     }
 

@@ -1,10 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Security.Cryptography;
-using MetadataExtractor;
-using DirectoryTags = MetadataExtractor.Directory;
-using Tags = MetadataExtractor.Formats.FileSystem.FileSystemDirectory;
 
 namespace Prinotor.Core.Catalog;
 

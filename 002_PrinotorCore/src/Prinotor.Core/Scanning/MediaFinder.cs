@@ -26,7 +26,7 @@ public static class MediaFinder
     private const double Purity = 0.75;
 
 
-    private const FileAttributes NotLocal = FileAttributes.Offline | FileAttributes.RecallOnDataAccess | FileAttributes.RecallOnOpen;
+    private const FileAttributes NotLocal = FileAttributes.Offline | (FileAttributes)0x400000 | (FileAttributes)0x40000; // RecallOnDataAccess, RecallOnOpen
 
     // Folder names that are never descended into.
     private static readonly HashSet<string> SkipNames = new(StringComparer.OrdinalIgnoreCase)

@@ -363,7 +363,7 @@ ORDER BY c.name COLLATE NOCASE"))
             bool isDocs = kindText == "DocFolder";
             int added = 0;
             long pos = (Scalar<long?>("SELECT MAX(position) FROM collection_items WHERE collection_id=$c", tx, ("$c", collectionId)) ?? -1) + 1;
-            foreach (MediaFile f in files.Where(f => isDocs ? f.Kind == MediaKind.Document : isAlbum ? f.Kind is MediaKind.Image or MediaKind.Video : f.Kind == MediaKind.Video))
+            foreach (MediaFile f in files.Where(f => isDocs ? f.Kind == MediaKind.Document : isAlbum ? f.Kind is MediaKind.Photo or MediaKind.Video : f.Kind == MediaKind.Video))
             {
                 if (Scalar<long?>("SELECT 1 FROM collection_items WHERE collection_id=$c AND media_id=$m", tx, ("$c", collectionId), ("$m", f.Id)) is not null) continue;
                 Exec("INSERT INTO collection_items(collection_id, media_id, position, label) VALUES($c, $m, $p, $l)", tx,

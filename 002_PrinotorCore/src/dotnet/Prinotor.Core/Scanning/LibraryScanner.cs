@@ -44,7 +44,7 @@ public sealed partial class LibraryScanner(CatalogDb catalog)
         { throw new InvalidOperationException("This library is inside a reserved folder and is never scanned."); }
         var top = new DirectoryInfo(rootPath);
         if (!top.Exists)
-        { return new ScanResult(root, RootFound: false, Completed: false, Indexed: 0, 0, 0, 0); }
+        { return new ScanResult(root, RootOnline: false, Completed: false, FilesIndexed: 0, 0, 0, 0); }
         if (top.Attributes.HasFlag(FileAttributes.ReparsePoint))
         {
             // The root was recorded as ours and has become a redirection since. Scanning through
@@ -190,8 +190,8 @@ public sealed partial class LibraryScanner(CatalogDb catalog)
         if (!Directory.Exists(rootPath))
         {
             // Disconnected mid-scan: report the partial pass, flag nothing.
-            return new ScanResult(root, RootFound: true, Completed: false, Indexed: indexed,
-                MissingFlagged: 0, ReparseSkipped: reparse, InaccessibleFolders: inaccessible);
+            return new ScanResult(root, RootOnline: true, Completed: false, FilesIndexed: indexed,
+                MarkedMissing: 0, SkippedReparsePoints: reparse, InaccessibleFolders: inaccessible);
         }
         // Even on a completed scan, don't flag what never had evidence — an unreadable folder
         // under a live root is ABSENCE OF EVIDENCE, so every one of them stays out of the unseen set.
@@ -208,8 +208,8 @@ public sealed partial class LibraryScanner(CatalogDb catalog)
             catalog.SetSetting(confirmKey, massMisses.ToString(System.Globalization.CultureInfo.InvariantCulture));
             catalog.MarkRootScanned(root.Id, DateTime.UtcNow);
             progress?.Report(new ScanProgress(root.Label, indexed, folders, null, sinceReport, 0, default, false, 0));
-            return new ScanResult(root, RootFound: true, Completed: true, Indexed: indexed, MissingFlagged: 0,
-                ReparseSkipped: reparse, InaccessibleFolders: inaccessible)
+            return new ScanResult(root, RootOnline: true, Completed: true, FilesIndexed: indexed, MarkedMissing: 0,
+                SkippedReparsePoints: reparse, InaccessibleFolders: inaccessible)
             { MassMissingHeld = massMisses, Resumed = checkpoint is not null };
         }
         catalog.SetSetting(confirmKey, null);              // small miss, or someone confirmed
@@ -217,8 +217,8 @@ public sealed partial class LibraryScanner(CatalogDb catalog)
         catalog.MarkRootScanned(root.Id, DateTime.UtcNow);
         progress?.Report(new ScanProgress(root.Label, indexed, folders, null,
             sinceReport, estimate, clock.Elapsed, false, resumedFolders));
-        return new ScanResult(root, RootFound: true, Completed: true, Indexed: indexed,
-            MissingFlagged: missing, ReparseSkipped: reparse,
+        return new ScanResult(root, RootOnline: true, Completed: true, FilesIndexed: indexed,
+            MarkedMissing: missing, SkippedReparsePoints: reparse,
             InaccessibleFolders: inaccessible) { Resumed = checkpoint is not null };
 
         string Rel(DirectoryInfo d)

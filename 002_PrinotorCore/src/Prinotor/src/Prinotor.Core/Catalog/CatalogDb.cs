@@ -194,7 +194,7 @@ public sealed partial class CatalogDb
     {
         lock (_gate)
         {
-            var maxSort = Scalar<long?>("SELECT MAX(sort) FROM backup_disks WHERE set_id=$s", ("$s", (object)setId)) ?? 0;
+            var maxSort = Scalar<long?>("SELECT MAX(sort) FROM backup_disks WHERE set_id=$s", null, ("$s", (object)setId)) ?? 0;
             using var cmd = Cmd(
                 "INSERT INTO backup_disks(set_id, key, label, path, sort, physical_id, added_utc) " +
                 "VALUES($s, $k, $l, $p, $o, $ph, $c) RETURNING id",
@@ -385,7 +385,7 @@ public sealed partial class CatalogDb
     public string? GetChatTurns(long id)
     {
         lock (_gate)
-            return Scalar<string?>("SELECT turns FROM chats WHERE id=$i", ("$i", id));
+            return Scalar<string?>("SELECT turns FROM chats WHERE id=$i", null, ("$i", id));
     }
 
     /// <summary>Creates the chat when <paramref name="id"/> is null, otherwise rewrites it. Returns
