@@ -10,12 +10,14 @@ using Prinotor.Web.Services;
 using Microsoft.AspNetCore.Http.Features;
 using Prinotor.Web.Setup;
 
+#if WINDOWS
 if (args.Any(a => a.Equals("--install", StringComparison.OrdinalIgnoreCase)
               || a.Equals("--uninstall", StringComparison.OrdinalIgnoreCase)))
 {
     SetupWindow.Run(args);
     return;
 }
+#endif
 
 if (args.Length == 2 && args[0] == "--export-help")
 {
