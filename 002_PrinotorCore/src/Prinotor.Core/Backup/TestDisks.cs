@@ -24,10 +24,10 @@ public static class TestDisks
             if (i <= 0) continue;
             if (Size(s[(i + 1)..]) is not { } size) continue;
             string root = Path.GetFullPath(s[..i].Trim());
-            if (!root.EndsWith('\\')) root += "\\";
+            if (!root.EndsWith(Path.DirectorySeparatorChar)) root += Path.DirectorySeparatorChar;
             string name = Path.GetPathRoot(root)!.Equals(root, StringComparison.OrdinalIgnoreCase)
-                ? "Disk " + root.TrimEnd('\\')
-                : Path.GetFileName(root.TrimEnd('\\'));
+                ? "Disk " + root.TrimEnd(Path.DirectorySeparatorChar)
+                : Path.GetFileName(root.TrimEnd(Path.DirectorySeparatorChar));
             disks.Add(new(root, name, size));
         }
         return disks;
@@ -43,7 +43,7 @@ public static class TestDisks
         try
         {
             full = Path.GetFullPath(path);
-            if (!full.EndsWith('\\')) full += "\\";
+            if (!full.EndsWith(Path.DirectorySeparatorChar)) full += Path.DirectorySeparatorChar;
         }
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or PathTooLongException) { return null; }
         return _disks.Where(d => full.StartsWith(d.Root, StringComparison.OrdinalIgnoreCase)).MaxBy(d => d.Root.Length);

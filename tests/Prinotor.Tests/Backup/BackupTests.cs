@@ -1,0 +1,119 @@
+using Prinotor.Core.Backup;
+using Prinotor.Core.Catalog;
+using Prinotor.Core.Model;
+using Prinotor.Core.Scanning;
+
+namespace Prinotor.Tests.Backup;
+
+/// <summary>Backing a library up onto pretend disks (TestDisks), as the Backup page and its wizard do.
+/// TestDisks is process-wide, so these run one after another in this class.</summary>
+public sealed class BackupTests : IDisposable
+{
+    private readonly TempFolder _dir = new();
+
+    private sealed class PretendIdentity : IDiskIdentity
+    {
+        public string? PhysicalDiskId(string path) => TestDisks.PhysicalId(path);
+    }
+
+    /// <summary>A catalog with one scanned photo library on pretend disk "home", and a backup set with
+    /// its one disk on pretend disk "usb" of the given size.</summary>
+    private (CatalogDb Db, MultiDiskBackup Sets, LibraryRoot Root, BackupSet Set, string Disk) Setup(string usbSize, params (string Rel, string Text)[] files)
+    {
+        foreach (var (rel, text) in files) _dir.File(Path.Combine("home", "lib", rel), text);
+        var disk = Directory.CreateDirectory(Path.Combine(_dir.Path, "usb", "Backup")).FullName;
+        TestDisks.Configure(TestDisks.Parse($"{Path.Combine(_dir.Path, "home")}=1GB;{Path.Combine(_dir.Path, "usb")}={usbSize}"));
+        var db = new CatalogDb(Path.Combine(_dir.Path, "data", "catalog.db"));
+        var root = db.AddRoot(LibraryKind.PersonalMedia, Path.Combine(_dir.Path, "home", "lib"), "Photos");
+        new LibraryScanner(db).Scan(root);
+        var sets = new MultiDiskBackup(db, new PretendIdentity(), new BackupEngine(db));
+        var set = db.GetBackupSet(db.AddBackupSet("Backup 1"))!;
+        sets.AddDisk(set, disk, MultiDiskBackup.SuggestLabel(disk));
+        return (db, sets, root, db.GetBackupSet(set.Id)!, disk);
+    }
+
+    [Fact]
+    public void SecondRunCopiesOnlyWhatChanged()
+    {
+        var (db, sets, root, set, disk) = Setup("1GB", ("a.jpg", "first"), ("trip/b.jpg", "second"), ("c.jpg", "third"));
+        using var _ = db;
+        List<BackupSource> sources = [MultiDiskBackup.FromRoot(root, true)];
+        Assert.Equal(3, sets.Drift(set, [root]).Changed);
+
+        var first = sets.Run(set.Id, sources, null, default, []);
+        Assert.Equal((3, RunState.Succeeded), (first.Copied, first.State));
+        set = db.GetBackupSet(set.Id)!;
+        Assert.False(sets.Drift(set, [root]).OutOfDate);
+        Assert.True(sets.Status(set).Single().Online);
+
+        var b = Path.Combine(root.Path, "trip", "b.jpg");
+        File.WriteAllText(b, "second, edited");
+        File.SetLastWriteTimeUtc(b, DateTime.UtcNow.AddMinutes(1));
+        File.Delete(Path.Combine(root.Path, "c.jpg"));
+        new LibraryScanner(db).Scan(root);
+        Assert.Equal((1, 1), (sets.Drift(set, [root]).Changed, sets.Drift(set, [root]).Deleted));
+
+        var second = sets.Run(set.Id, sources, null, default, []);
+        Assert.Equal((0, 1, 1, 1), (second.Copied, second.Updated, second.Archived, second.Unchanged));
+        Assert.Equal("second, edited", File.ReadAllText(Path.Combine(disk, "Photos", "trip", "b.jpg")));
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(disk, BackupEngine.VersionsFolder), "*", SearchOption.AllDirectories).Length);
+        Assert.False(sets.Drift(set, [root]).OutOfDate);
+        Assert.Null(db.GetSetting(MultiDiskBackup.IncompleteKey(set.Id)));
+    }
+
+    [Fact]
+    public void ValidateDiskRefusesALibraryAndTheDataFolder()
+    {
+        var (db, sets, root, set, disk) = Setup("1GB", ("a.jpg", "photo"));
+        using var _ = db;
+        var data = Path.GetDirectoryName(db.DatabasePath)!;
+        var inLibrary = Directory.CreateDirectory(Path.Combine(root.Path, "backup")).FullName;
+        var other = Directory.CreateDirectory(Path.Combine(_dir.Path, "usb", "Other")).FullName;
+        string? Refused(string path) => sets.ValidateDisk(path, set, [root], data, false).FirstOrDefault(c => c.Blocking && !c.Ok)?.Name;
+
+        Assert.Equal("Not a library", Refused(inLibrary));
+        Assert.Equal("Not Prinotor's data", Refused(data));
+        Assert.Equal("Not used yet", Refused(disk));
+        Assert.Equal("Folder", Refused(Path.Combine(_dir.Path, "usb", "missing")));
+        Assert.Null(Refused(other));
+        Assert.Equal("Separate disk", Refused(Directory.CreateDirectory(Path.Combine(_dir.Path, "elsewhere")).FullName));
+    }
+
+    [Fact]
+    public void AFullDiskStopsWithNoRoom()
+    {
+        var (db, sets, root, set, _) = Setup("1KB", ("a.jpg", new string('a', 600)), ("b.jpg", new string('b', 600)));
+        using var _db = db;
+
+        var report = sets.Run(set.Id, [MultiDiskBackup.FromRoot(root, true)], null, default, []);
+
+        Assert.Equal((1, 1, RunState.CompletedWithErrors), (report.Copied, report.NoRoom, report.State));
+        Assert.Contains("didn't fit", db.GetSetting(MultiDiskBackup.IncompleteKey(set.Id)));
+    }
+
+    [Fact]
+    public void ACorruptedCopyFailsTheChecks()
+    {
+        var (db, sets, root, set, disk) = Setup("1GB", ("a.jpg", "photo one"), ("b.jpg", "photo two"));
+        using var _ = db;
+        List<BackupSource> sources = [MultiDiskBackup.FromRoot(root, true)];
+        sets.Run(set.Id, sources, null, default, []);
+        var data = Path.GetDirectoryName(db.DatabasePath)!;
+        Assert.True(sets.RestoreCheck(set.Id, sources, data, 10, default, null, []).Passed);
+
+        File.WriteAllText(Path.Combine(disk, "Photos", "b.jpg"), "photo 2wo");
+
+        Assert.False(sets.RestoreCheck(set.Id, sources, data, 10, default, null, []).Passed);
+        var check = sets.CheckEveryFile(set.Id, sources, null, default, []);
+        Assert.False(check.Passed);
+        Assert.StartsWith("Damaged", Assert.Single(check.Samples).Detail);
+        Assert.Equal(1, sets.Run(set.Id, sources, null, default, []).Copied);
+        Assert.True(sets.CheckEveryFile(set.Id, sources, null, default, []).Passed);
+    }
+
+    public void Dispose()
+    {
+        TestDisks.Configure([]);
+        _dir.Dispose();
+    }
+}
