@@ -48,15 +48,3 @@ public sealed class ZipPayload : IPayload
     public void CopyTo(string relative, string destination) { lock (_zip) using (var stream = _entries[relative].Open()) using (var output = File.Create(destination)) stream.CopyTo(output); }
     public string Version => typeof(Program).Assembly.GetCustomAttribute<System.Reflection.AssemblyInformationalVersionAttribute>()?.InformationalVersion.Split('+')[0] ?? "";
 }
-
-/// <summary>The choices made in the setup window: desktop shortcut, run at login, open Prinotor when setup is done.</summary>
-public sealed record InstallChoices(bool Desktop, bool AtLogin, bool OpenAfter);
-
-/// <summary>A payload that is a <b>folder</b>: the app's files are copied from it.</summary>
-public sealed class FolderPayload(string folder) : IPayload
-{
-    private System.Collections.Generic.IReadOnlyList<string>? _files;
-    public System.Collections.Generic.IReadOnlyList<string> Files => _files ??= Directory.GetFiles(folder, "*", SearchOption.AllDirectories).Select(f => f.Substring(folder.TrimEnd('\\').Length + 1)).ToList();
-    public void CopyTo(string relative, string destination) => File.Copy(Path.Combine(folder, relative), destination, overwrite: true);
-    public string Version => Installer.VersionOf(Path.Combine(folder, "Prinotor.exe")) ?? "";
-}

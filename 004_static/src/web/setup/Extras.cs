@@ -288,7 +288,7 @@ public static class Extras
     internal static string? OnPath(string exe)
     {
         foreach (var dir in (Environment.GetEnvironmentVariable("PATH") ?? "")
-                     .Split(new[] { ';' }, StringSplitOptions.RemoveEmptyEntries))
+                     .Split(Path.PathSeparator, StringSplitOptions.RemoveEmptyEntries))
         {
             try
             {

@@ -41,6 +41,7 @@ internal static partial class Hardware
     public static IReadOnlyList<Gpu> Gpus()
     {
         var gpus = new List<Gpu>();
+        if (!OperatingSystem.IsWindows()) return gpus;   // the registry is Windows'
         try
         {
             using var adapters = Registry.LocalMachine.OpenSubKey(DisplayClass);
@@ -88,6 +89,7 @@ internal static partial class Hardware
 
     public static double MemoryGb()
     {
+        if (!OperatingSystem.IsWindows()) return 0;   // kernel32 is Windows'; 0 reads as "not known"
         var status = new MemoryStatus { Length = (uint)Marshal.SizeOf(typeof(MemoryStatus)) };
         return GlobalMemoryStatusEx(ref status) ? Math.Round(status.TotalPhys / (1024.0 * 1024 * 1024)) : 0;
     }

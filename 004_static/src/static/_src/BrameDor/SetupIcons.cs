@@ -6,6 +6,7 @@ using System.Windows.Controls;
 using System.Windows.Documents;
 using System.Windows.Media;
 using System.Windows.Shapes;
+using Path = System.Windows.Shapes.Path;
 
 namespace Prinotor.Web.Setup;
 
@@ -59,7 +60,7 @@ public static class SetupIcons
 
     public static bool Has(string name) => Paths.ContainsKey(name);
 
-    public static FrameworkElement Make(string name, double size, Brush brush, double stroke = 2)
+    public static FrameworkElement Make(string name, double size, Brush brush, double strokeWidth = 2)
     {
         // Drawn on a 24×24 canvas, scaled to `size` at the end.
         if (!Cache.TryGetValue(name, out var geometry))
@@ -72,7 +73,7 @@ public static class SetupIcons
         {
             Data = geometry,
             Stroke = brush,
-            StrokeThickness = stroke,
+            StrokeThickness = strokeWidth,
             StrokeLineJoin = PenLineJoin.Round,
             StrokeStartLineCap = PenLineCap.Round,
             StrokeEndLineCap = PenLineCap.Round
