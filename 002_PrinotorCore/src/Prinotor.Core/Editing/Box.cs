@@ -1,4 +1,4 @@
 namespace Prinotor.Core.Editing;
 
 /// <summary>A rectangle in image pixel space.</summary>
-public readonly record struct Box(int X, int Y, int W, int H);
+public record struct Box(int X, int Y, int W, int H);
