@@ -15,7 +15,7 @@ public sealed record MovedFile(
 public sealed record MoveOutcome(
     IReadOnlyList<MovedFile> Moved,
     IReadOnlyList<string> Problems,
-    int AlreadyThere,
+    int AlreadyThere = 0,
     IReadOnlyList<string>? Created = null)
 {
     /// <summary>One short sentence for the batch log.</summary>
