@@ -119,9 +119,9 @@ public static partial class FileMover
                 if (File.Exists(back)) { problems.Add($"{name}: another file has taken its old place."); continue; }
                 Directory.CreateDirectory(Path.GetDirectoryName(back)!);
                 File.Move(now, back);
+                catalog.MoveMedia(m.MediaId, m.FromRel, name, m.FromRootId);
                 foreach (var (from, to) in m.Sidecars)
                     TryMove(PathGuard.Resolve(root.Path, to), PathGuard.ResolveDestination(origin.Path, from));
-                catalog.MoveMedia(m.MediaId, m.FromRel, name, m.FromRootId);
             }
             catch (Exception e) when (e is IOException or UnauthorizedAccessException)
             {
