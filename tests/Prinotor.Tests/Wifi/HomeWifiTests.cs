@@ -1,0 +1,116 @@
+using System.Net;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.DataProtection;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
+using Microsoft.Extensions.DependencyInjection;
+using Prinotor.Core.Catalog;
+using Prinotor.Core.Profiles;
+using Prinotor.Web.Services;
+
+namespace Prinotor.Tests.Wifi;
+
+public sealed class HomeWifiTests
+{
+    /// <summary>A host with the guard, the pair link and a page behind them, listening on every address.</summary>
+    static async Task<WebApplication> StartAsync(string folder)
+    {
+        var builder = WebApplication.CreateBuilder(new WebApplicationOptions { EnvironmentName = "Testing" });
+        builder.WebHost.UseUrls("http://0.0.0.0:0");
+        builder.Services.AddSingleton(_ => new CatalogDb(Path.Combine(folder, "catalog.db")));
+        builder.Services.AddSingleton(new FileLog(Path.Combine(folder, "logs")));
+        builder.Services.AddSingleton(new PrinotorOptions());
+        builder.Services.AddSingleton<UiPrefs>();
+        builder.Services.AddSingleton<LicenseService>();
+        builder.Services.AddSingleton<IDataProtectionProvider>(new EphemeralDataProtectionProvider());
+        builder.Services.AddSingleton<HomeWifiService>();
+        var app = builder.Build();
+        app.UseHomeWifiGuard();
+        app.MapHomeWifiEndpoints();
+        app.MapGet("/", () => "Prinotor");
+        await app.StartAsync();
+        return app;
+    }
+
+    /// <summary>One request through the guard alone, from <paramref name="ip"/>.</summary>
+    static async Task<int> GuardAsync(IServiceProvider services, string ip, string path = "/", string? cookie = null)
+    {
+        var pipeline = new ApplicationBuilder(services);
+        pipeline.UseHomeWifiGuard();
+        pipeline.Run(ctx => { ctx.Response.StatusCode = 200; return Task.CompletedTask; });
+        var ctx = new DefaultHttpContext { RequestServices = services };
+        ctx.Connection.RemoteIpAddress = IPAddress.Parse(ip);
+        ctx.Request.Path = path;
+        if (cookie is not null) ctx.Request.Headers.Cookie = HomeWifiService.DeviceCookie + "=" + cookie;
+        await pipeline.Build()(ctx);
+        return ctx.Response.StatusCode;
+    }
+
+    [Fact]
+    public async Task GuardLetsInThisPcAlwaysAndOtherDevicesOnlyWhenPairedAndOn()
+    {
+        using var dir = new TempFolder();
+        await using var app = await StartAsync(dir.Path);
+        var wifi = app.Services.GetRequiredService<HomeWifiService>();
+
+        Assert.Equal(200, await GuardAsync(app.Services, "127.0.0.1"));
+        Assert.Equal(200, await GuardAsync(app.Services, "::ffff:127.0.0.1"));
+        Assert.Equal(403, await GuardAsync(app.Services, "192.168.1.20"));
+        Assert.Equal(200, await GuardAsync(app.Services, "192.168.1.20", "/pair"));
+
+        wifi.SetEnabled(true);
+        var (cookie, _) = wifi.Pair(wifi.NewPairCode(), "Sam's phone");
+        Assert.Equal(200, await GuardAsync(app.Services, "192.168.1.20", cookie: cookie));
+        Assert.Equal(403, await GuardAsync(app.Services, "192.168.1.21", cookie: "forged"));
+        Assert.NotNull(wifi.Devices().Single().LastSeenUtc);
+
+        wifi.SetEnabled(false);
+        Assert.Equal(403, await GuardAsync(app.Services, "192.168.1.20", cookie: cookie));
+        wifi.SetEnabled(true);
+        wifi.Remove(wifi.Devices().Single().Id);
+        Assert.Equal(403, await GuardAsync(app.Services, "192.168.1.20", cookie: cookie));
+    }
+
+    [Fact]
+    public async Task APhonePairsFromAnotherAddressWithItsCodeOnceAndWithinTheLimit()
+    {
+        using var dir = new TempFolder();
+        await using var app = await StartAsync(dir.Path);
+        var wifi = app.Services.GetRequiredService<HomeWifiService>();
+        wifi.SetEnabled(true);
+        Assert.True(wifi.RestartNeeded); // the switch counts from the next start
+
+        // This machine's own network address is not loopback: the request arrives as another device's.
+        var address = wifi.Addresses().First().Return;
+        var port = new Uri(app.Urls.First()).Port;
+        using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
+            { BaseAddress = new Uri($"http://{address}:{port}/") };
+        Assert.Equal(HttpStatusCode.Forbidden, (await http.GetAsync("/")).StatusCode);
+
+        var code = wifi.NewPairCode();
+        app.Services.GetRequiredService<PrinotorOptions>().Port = port;
+        var url = wifi.PairUrl(address, code);
+        Assert.StartsWith("<svg", HomeWifiService.QrSvg(url).TrimStart());
+        var paired = await http.GetAsync(url);
+        Assert.Equal(HttpStatusCode.Redirect, paired.StatusCode);
+        var cookie = paired.Headers.GetValues("Set-Cookie").Single(c => c.StartsWith(HomeWifiService.DeviceCookie + "="));
+        using var home = new HttpRequestMessage(HttpMethod.Get, "/");
+        home.Headers.Add("Cookie", cookie.Split(';')[0]);
+        Assert.Equal("Prinotor", await (await http.SendAsync(home)).Content.ReadAsStringAsync());
+
+        // A used code, and Free's one device, refuse the next pairing; removing the phone frees its place.
+        Assert.Equal(HttpStatusCode.Forbidden, (await http.GetAsync(url)).StatusCode);
+        Assert.Equal(1, wifi.DeviceLimit);
+        Assert.False(wifi.CanPairMore);
+        Assert.NotNull(wifi.Pair(wifi.NewPairCode(), "Second phone").Error);
+
+        // Free: View only is Premium, so the phone may make changes; a locked device still can't switch on edits.
+        var id = wifi.Devices().Single().Id;
+        Assert.False(wifi.ViewOnlyAvailable);
+        Assert.False(wifi.IsViewOnly(id));
+        wifi.SetLocked(id, true);
+        Assert.Throws<KidsProfileException>(() => wifi.SetEditing(id, true));
+        wifi.Remove(id);
+        Assert.True(wifi.CanPairMore);
+    }
+}
