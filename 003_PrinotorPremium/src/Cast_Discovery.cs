@@ -386,7 +386,7 @@ public sealed class CastDiscovery(PrinotorOptions options, FileLog log) : ICastD
             devices.Add(new CastDevice(
                 "cast:" + device,
                 name,
-                CastKind.GoogleCast,
+                CastKind.Chromecast,
                 (address ?? sender).ToString(), srv?.Port is {} p and > 0 ? p : 8009,
                 Txt("md")));
         }
