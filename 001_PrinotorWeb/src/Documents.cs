@@ -188,7 +188,7 @@ public partial class Documents : RootAwarePage
         builder.AddContent(13, _summary);
         builder.AddContent(14, " ");
         builder.OpenComponent<RefreshButton>(15);
-        builder.AddComponentParameter(16, "Kind", (MediaKind?)MediaKind.Document);
+        builder.AddComponentParameter(16, "Library", (LibraryKind?)LibraryKind.Documents);
         builder.CloseComponent();
         builder.CloseElement();
         builder.CloseElement();
