@@ -610,7 +610,7 @@ public partial class Documents : RootAwarePage
             var f = row.File;
             var isSelected = _selected.Contains(f.Id);
             var availability = Roots.AvailabilityOf(f);
-            var unavailable = availability != Availability.Ok;
+            var unavailable = availability != Availability.Online;
 
             builder.OpenElement(345, "div");
             builder.SetKey(f.Id);
@@ -754,7 +754,7 @@ public partial class Documents : RootAwarePage
         var f = d.File;
         var isSelected = _selected.Contains(f.Id);
         var availability = Roots.AvailabilityOf(f);
-        var unavailable = availability != Availability.Ok;
+        var unavailable = availability != Availability.Online;
 
         b.OpenElement(464, "tr");
         b.SetKey(f.Id);
@@ -1311,7 +1311,7 @@ public partial class Documents : RootAwarePage
     /// app it belongs to.</summary>
     private async Task OpenAsync(MediaFile f)
     {
-        if (Roots.AvailabilityOf(f) != Availability.Ok) return;
+        if (Roots.AvailabilityOf(f) != Availability.Online) return;
         var useSite = f.Extension.ToLowerInvariant() is ".pdf" or ".txt" or ".log" or ".csv"
             or ".xml" or ".htm" or ".md" or ".json" or ".html";
         if (useSite)

@@ -371,7 +371,7 @@ public sealed class PlayerState(RootRegistry roots, Ffmpeg ffmpeg, ProgressServi
     {
         for (var i = _index + step; i >= 0 && i < Queue.Count; i += step)
         {
-            if (roots.AvailabilityOf(Queue[i]) == Availability.Available)
+            if (roots.AvailabilityOf(Queue[i]) == Availability.Online)
             {
                 PlayAt(i);
                 return;
@@ -381,7 +381,7 @@ public sealed class PlayerState(RootRegistry roots, Ffmpeg ffmpeg, ProgressServi
         {
             for (var i = 0; i <= _index && i < Queue.Count; i++)
             {
-                if (roots.AvailabilityOf(Queue[i]) == Availability.Available)
+                if (roots.AvailabilityOf(Queue[i]) == Availability.Online)
                 {
                     PlayAt(i);
                     return;

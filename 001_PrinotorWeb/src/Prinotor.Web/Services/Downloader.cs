@@ -24,7 +24,7 @@ public sealed class Downloader
 
     public async Task<string> FileAsync(MediaFile f)
     {
-        if (_roots.AvailabilityOf(f) != Availability.Connected)
+        if (_roots.AvailabilityOf(f) != Availability.Online)
         {
             return $"“{f.FileName}” isn't available right now (its drive may be disconnected).";
         }
@@ -36,7 +36,7 @@ public sealed class Downloader
     public async Task<string> ManyAsync(IEnumerable<MediaFile> files, string what)
     {
         List<MediaFile> all = files.DistinctBy(f => f.Id).ToList();
-        List<MediaFile> ok = all.Where(f => _roots.AvailabilityOf(f) == Availability.Connected).ToList();
+        List<MediaFile> ok = all.Where(f => _roots.AvailabilityOf(f) == Availability.Online).ToList();
         int skipped = all.Count - ok.Count;
         string note = skipped > 0 ? $" ({skipped:N0} skipped: not available right now)" : "";
         if (ok.Count == 0)

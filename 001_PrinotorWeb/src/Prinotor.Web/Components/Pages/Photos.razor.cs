@@ -234,7 +234,7 @@ public partial class Photos : RootAwarePage
                 builder.CloseElement();
             }
 
-            if (availability == Availability.Available)
+            if (availability == Availability.Online)
             {
                 builder.OpenElement(498, "img");
                 builder.AddAttribute(499, "loading", "lazy");
@@ -282,7 +282,7 @@ public partial class Photos : RootAwarePage
                 builder.CloseElement();
             }
 
-            if (availability != Availability.Available)
+            if (availability != Availability.Online)
             {
                 builder.OpenElement(522, "span");
                 builder.AddAttribute(523, "class", "badge warn corner");

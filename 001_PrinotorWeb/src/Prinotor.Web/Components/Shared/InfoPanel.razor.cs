@@ -107,7 +107,7 @@ public class InfoPanel : ComponentBase, IDisposable
             builder.AddComponentParameter(29, "Size", 40);
             builder.AddComponentParameter(30, "Class", "placeholder");
             builder.CloseComponent();
-            if (availability == Availability.Available && f.Kind is MediaKind.Picture or MediaKind.Video)
+            if (availability == Availability.Online && f.Kind is MediaKind.Picture or MediaKind.Video)
             {
                 builder.OpenElement(31, "img");
                 builder.AddAttribute(32, "src", "/media/" + f.Id.ToString() + "/thumb?v=" + f.ModifiedUtc.Ticks.ToString());
@@ -115,7 +115,7 @@ public class InfoPanel : ComponentBase, IDisposable
                 builder.AddAttribute(34, "onerror", "this.remove()");
                 builder.CloseElement();
             }
-            if (f.Kind is MediaKind.Video or MediaKind.Music && availability == Availability.Available)
+            if (f.Kind is MediaKind.Video or MediaKind.Music && availability == Availability.Online)
             {
                 builder.OpenElement(35, "button");
                 builder.AddAttribute(36, "class", "info-play");
@@ -166,7 +166,7 @@ public class InfoPanel : ComponentBase, IDisposable
                 builder.OpenElement(63, "button");
                 builder.AddAttribute(64, "class", "icon-btn pc-only");
                 builder.AddAttribute(65, "title", "Open in system player");
-                builder.AddAttribute(66, "disabled", availability != Availability.Available);
+                builder.AddAttribute(66, "disabled", availability != Availability.Online);
                 builder.AddAttribute(67, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenExternally(f)));
                 builder.OpenComponent<Icon>(68);
                 builder.AddComponentParameter(69, "Name", "external");
@@ -176,7 +176,7 @@ public class InfoPanel : ComponentBase, IDisposable
                 builder.OpenElement(71, "button");
                 builder.AddAttribute(72, "class", "icon-btn");
                 builder.AddAttribute(73, "title", "Download: save a copy to your Downloads folder");
-                builder.AddAttribute(74, "disabled", availability != Availability.Available);
+                builder.AddAttribute(74, "disabled", availability != Availability.Online);
                 builder.AddAttribute(75, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Dl.FileAsync(f)));
                 builder.OpenComponent<Icon>(76);
                 builder.AddComponentParameter(77, "Name", "download");
@@ -186,7 +186,7 @@ public class InfoPanel : ComponentBase, IDisposable
                 builder.OpenElement(79, "button");
                 builder.AddAttribute(80, "class", "icon-btn pc-only");
                 builder.AddAttribute(81, "title", "Show in Explorer");
-                builder.AddAttribute(82, "disabled", availability != Availability.Available);
+                builder.AddAttribute(82, "disabled", availability != Availability.Online);
                 builder.AddAttribute(83, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => Reveal(f)));
                 builder.OpenComponent<Icon>(84);
                 builder.AddComponentParameter(85, "Name", "folder");
@@ -512,7 +512,7 @@ public class InfoPanel : ComponentBase, IDisposable
                     builder.CloseElement();
                     builder.CloseElement();
                 }
-                if (availability != Availability.Available)
+                if (availability != Availability.Online)
                 {
                     builder.AddMarkupContent(247, "<dt>Status</dt>");
                     builder.OpenElement(248, "dd");

@@ -530,7 +530,7 @@ public class PlayerDock : ComponentBase, IDisposable
                 var item = queue[i];
                 var availability = Roots.AvailabilityOf(item);
                 var isCurrent = index == Player.CurrentIndex;
-                var missing = availability != Availability.Available;
+                var missing = availability != Availability.Online;
 
                 builder.OpenElement(272, "div");
                 builder.AddAttribute(273, "class", $"queue-row {(isCurrent ? "current" : "")} {(missing ? "unavailable" : "")}");

@@ -179,10 +179,10 @@ public class PhotoViewer : ComponentBase, IDisposable
       __builder.AddComponentParameter(103, "Size", 30);
       __builder.CloseComponent();
       __builder.CloseElement();
-      if (Roots.AvailabilityOf(photo) == Availability.Available && _noPreview == photo.Id) {
+      if (Roots.AvailabilityOf(photo) == Availability.Online && _noPreview == photo.Id) {
         __builder.AddMarkupContent(104, "<div class=\"viewer-msg\">No preview for this format on this PC (a Windows codec may be missing).</div>");
       }
-      else if (Roots.AvailabilityOf(photo) == Availability.Available) {
+      else if (Roots.AvailabilityOf(photo) == Availability.Online) {
         __builder.OpenElement(105, "img");
         __builder.AddAttribute(106, "src", "/media/" + photo.Id + "/preview?v=" + photo.ModifiedUtc.Ticks);
         __builder.AddAttribute(107, "alt", photo.FileName);

@@ -491,7 +491,7 @@ public class Playlists : RootAwarePage
             var e = _entries[i];
             var availability = Roots.AvailabilityOf(e.Media);
             var playing = Player.Current?.Id == e.Media.Id;
-            var unavailable = availability != Availability.Available;
+            var unavailable = availability != Availability.Online;
 
             builder.OpenElement(312, "li");
             builder.AddAttribute(313, "class", "pl-track " + (playing ? "playing" : "") + " "
