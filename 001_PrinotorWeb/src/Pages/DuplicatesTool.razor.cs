@@ -719,7 +719,7 @@ public partial class DuplicatesTool : RootAwarePage
                 // The handoff reports it; finish with the PDF done.
             }
 
-            Jobs.Report($"Saved “{name}”.", Complete: true);
+            Jobs.Report($"Saved “{name}”.", done: true);
         });
     }
 
@@ -831,7 +831,7 @@ public partial class DuplicatesTool : RootAwarePage
                 + (outcome.Deleted <= 0 ? "Nothing was deleted." : $"Deleted {outcome.Deleted:N0} file(s) ({Format.Size(outcome.Freed)}). They're in Settings › Recently deleted if you need them back; empty it there to get the space back now.")
                 + (outcome.Problems.Count <= 0 ? "" : $" {outcome.Problems.Count:N0} not deleted: {string.Join("; ", outcome.Problems.Take(3))}{(outcome.Problems.Count > 3 ? "…" : "")}");
             _ = InvokeAsync(() => { _flash = message; _flashBad = outcome.Problems.Count > 0 || outcome.Deleted == 0; StateHasChanged(); });
-            Jobs.Report(message, Complete: true);
+            Jobs.Report(message, done: true);
             return Task.CompletedTask;
         }))
         {
@@ -924,7 +924,7 @@ public partial class DuplicatesTool : RootAwarePage
                 Log.Info($"Duplicate check could not read media #{file.Id}: {reason}");
             }
 
-            Jobs.Report("Duplicate check finished.", Complete: true);
+            Jobs.Report("Duplicate check finished.", done: true);
             return Task.CompletedTask;
         });
     }
@@ -967,7 +967,7 @@ public partial class DuplicatesTool : RootAwarePage
                 : $"{groups.Count:N0} group(s) · {copies:N0} of {photos.Count:N0} photos")
                 + (pending > 0 ? $" · {pending:N0} not analysed yet (Analyse in Settings › AI models)" : "");
 
-            Jobs.Report("Similar photos found.", Complete: true);
+            Jobs.Report("Similar photos found.", done: true);
             return Task.CompletedTask;
         });
     }

@@ -12,7 +12,7 @@ public sealed class UiPrefs(CatalogDb catalog, FileLog log)
 {
     private static readonly JsonSerializerOptions Json = new() { WriteIndented = false };
 
-    public T Load<T>(string key, T fallback)
+    public T Load<T>(string key, T fallback = default!)
     {
         try
         {

@@ -1,15 +1,9 @@
 using System.Collections.Concurrent;
 using Prinotor.Core.Ai;
 using Prinotor.Core.Catalog;
-using Prinotor.Core.LibraryOps;
 using Prinotor.Core.Model;
-using Prinotor.Core.People;
-using Prinotor.Core.Processing;
 using Prinotor.Core.Profiles;
-using Prinotor.Core.Providers;
 using Prinotor.Core.Scanning;
-using Prinotor.Web.Api;
-using Prinotor.Web.Composition;
 using Prinotor.Web.Components.Shared;
 using Prinotor.Web.Components.Shared.Slideshow;
 using Prinotor.Web.Services;

@@ -4,7 +4,6 @@ using Prinotor.Core.Catalog;
 using Prinotor.Core.Licensing;
 using Prinotor.Core.Model;
 using Prinotor.Core.Profiles;
-using Prinotor.Web.Authentication;
 using Prinotor.Web.Components.Shared;
 
 namespace Prinotor.Web.Services;

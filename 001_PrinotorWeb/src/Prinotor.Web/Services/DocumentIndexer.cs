@@ -1,6 +1,5 @@
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Documents;
-using Prinotor.Core.Media;
 using Prinotor.Core.Model;
 using Microsoft.Extensions.Hosting;
 

@@ -3,7 +3,6 @@ using Prinotor.Core.Model;
 using Prinotor.Core.Organize;
 using Prinotor.Core.Policy;
 using Prinotor.Core.Profiles;
-using Prinotor.Library;
 
 namespace Prinotor.Web.Services;
 

@@ -98,12 +98,12 @@ public sealed class JobService(FileLog log)
         t.TotalMinutes >= 1 ? $"{(int)t.TotalMinutes}m {t.Seconds}s" :
         $"{t.TotalSeconds:0.0}s";
 
-    /// <summary>Report progress from inside the job. Rate-limited; <paramref name="force"/> bypasses.</summary>
-    public void Report(string status, double? fraction = null, bool force = false)
+    /// <summary>Report progress from inside the job. Rate-limited; <paramref name="done"/> (the last word) bypasses.</summary>
+    public void Report(string status, double? fraction = null, bool done = false)
     {
         Status = status;
         Progress = fraction is null ? null : Math.Clamp(fraction.Value, 0, 1);
-        Notify(force);
+        Notify(done);
     }
 
     public void Cancel()

@@ -39,7 +39,7 @@ public static class LibraryScanJob
                             + (result.InaccessibleFolders > 0 ? $", {result.InaccessibleFolders:N0} folders not readable (their files are kept)" : "")
                             + (result.MassMissingHeld > 0 ? $", {result.MassMissingHeld:N0} not seen this time (the next check makes sure before they count as gone)" : ""));
                 }
-                jobs.Report("Done: " + string.Join("; ", results), force: true);
+                jobs.Report("Done: " + string.Join("; ", results), done: true);
                 done?.Invoke();
             }
             finally

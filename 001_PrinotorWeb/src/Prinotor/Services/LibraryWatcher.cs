@@ -1,7 +1,6 @@
 using System.Collections.Concurrent;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Model;
-using Prinotor.Core.Housekeeping;
 using Prinotor.Core.Scanning;
 
 namespace Prinotor.Web.Services;
@@ -202,7 +201,7 @@ public sealed partial class LibraryWatcher(RootRegistry roots, CatalogDb catalog
                     results.Add($"{root.Label}: {Change(newFiles - oldFiles, newMissing - oldMissing)}");
                 }
             }
-            _jobs.Report(results.Count == 0 ? "Libraries are up to date." : "Updated " + string.Join("; ", results), force: true);
+            _jobs.Report(results.Count == 0 ? "Libraries are up to date." : "Updated " + string.Join("; ", results), done: true);
         }
         finally
         {

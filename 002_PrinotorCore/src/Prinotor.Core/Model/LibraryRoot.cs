@@ -1,4 +1,4 @@
 namespace Prinotor.Core.Model;
 
 
-public sealed record LibraryRoot(long Id, LibraryKind Kind, string Path, string? Label, DateTime CreatedUtc, DateTime? LastScanUtc, long? LibraryId = null);
+public sealed record LibraryRoot(long Id, LibraryKind Kind, string Path, string? Label, DateTime CreatedUtc, DateTime? LastScanUtc = null, long? LibraryId = null);

@@ -1,4 +1,3 @@
-using Prinotor.Core.Models;
 using Prinotor.Web.Services;
 
 namespace Prinotor.Premium.Tools;

@@ -1,10 +1,5 @@
-using Prinotor.Core.Images;
-using Prinotor.Core.Jobs;
 using Prinotor.Core.Licensing;
-using Prinotor.Core.Media;
 using Prinotor.Core.Model;
-using Prinotor.Core.Shrink;
-using Prinotor.Core.Storage;
 using Prinotor.Web.Services;
 using Prinotor.Web.Components.Shared;
 using Microsoft.AspNetCore.Components;

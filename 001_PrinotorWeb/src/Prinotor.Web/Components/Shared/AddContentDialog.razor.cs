@@ -795,7 +795,7 @@ public class AddContentDialog : ComponentBase, IDisposable
                 }
 
                 _report = report;
-                Jobs.Report($"{Title}: {report.Summary}", null, finished: true);
+                Jobs.Report($"{Title}: {report.Summary}", null, done: true);
             }
             finally
             {

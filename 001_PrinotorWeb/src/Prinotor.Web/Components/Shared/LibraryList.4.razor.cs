@@ -1,4 +1,3 @@
-using Prinotor.Core.Interfaces;
 using Prinotor.Core.Model;
 using Prinotor.Web.Components.Layout;
 using Microsoft.AspNetCore.Components;

@@ -1,6 +1,5 @@
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Model;
-using Prinotor.Web.Models;
 using Prinotor.Web.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;

@@ -1,4 +1,3 @@
-using Prinotor.Core.Media;
 using Prinotor.Core.Model;
 using Prinotor.Core.Policy;
 using Prinotor.Web.Components.Shared;

@@ -1,7 +1,6 @@
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;
-using Prinotor.Core.Data;
 using Prinotor.Web.Components.Shared;
 using Prinotor.Web.Components.Shared.Slideshow;
 

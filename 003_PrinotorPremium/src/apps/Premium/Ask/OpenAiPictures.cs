@@ -3,8 +3,6 @@ using System.IO;
 using Prinotor.Core.Editing;
 using Prinotor.Core.Profiles;
 using Prinotor.Web.Services;
-using Prinotor.Ask;
-using Prinotor.Ask.Claude;
 using OpenAI;
 using OpenAI.Images;
 namespace Prinotor.Premium.Ask;

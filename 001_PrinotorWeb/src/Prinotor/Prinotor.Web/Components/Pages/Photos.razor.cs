@@ -1,5 +1,4 @@
 using System.IO;
-using Prinotor.Core.Api;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Model;
 using Prinotor.Core.Profiles;

@@ -1,10 +1,8 @@
 using System.IO;
 using Prinotor.Core.Catalog;
-using Prinotor.Core.Media;
 using Prinotor.Core.Model;
 using Prinotor.Web.Components.Shared;
 using Prinotor.Web.Services;
-using Prinotor.Web.Services.Background;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web;
 using Microsoft.JSInterop;

@@ -1,8 +1,5 @@
 using System.Collections.Generic;
-using Prinotor.Core.Data;
-using Prinotor.Core.Enum;
 using Prinotor.Core.Model;
-using Prinotor.Core.Scan;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Web.Virtualization;
 using Microsoft.JSInterop;

@@ -450,7 +450,7 @@ public class BackupWizard : ComponentBase, IDisposable
                                : $"{p.Phase}: {p.Done:N0} of {p.Total:N0} ({Format.Size(p.BytesDone)} of {Format.Size(p.BytesTotal)})",
                 p.BytesTotal > 0 ? (double)p.BytesDone / p.BytesTotal : null)), ct, Roots.ReservedPaths());
             var extra = report.Warnings.Count + vaultGaps.Count > 0 ? " · " + string.Join(" ", report.Warnings.Concat(vaultGaps)) : "";
-            Jobs.Report($"Backup finished: {report.Summary}{extra}", Completed: true);
+            Jobs.Report($"Backup finished: {report.Summary}{extra}", done: true);
             return Task.CompletedTask;
         });
     }
@@ -469,7 +469,7 @@ public class BackupWizard : ComponentBase, IDisposable
                 $"Checking every file: {p.Done:N0} of {p.Total:N0} ({Format.Size(p.BytesDone)} of {Format.Size(p.BytesTotal)})",
                 p.BytesTotal > 0 ? (double)p.BytesDone / p.BytesTotal : null));
             _restore = Sets.CheckEveryFile(set.Id, sources, report, ct, Roots.ReservedPaths());
-            Jobs.Report(_restore.Summary, Completed: true);
+            Jobs.Report(_restore.Summary, done: true);
             return Task.CompletedTask;
         });
     }
@@ -488,7 +488,7 @@ public class BackupWizard : ComponentBase, IDisposable
         {
             Jobs.Report("Restoring a random sample and comparing…", null);
             _restore = Sets.RestoreCheck(set.Id, sources, Paths.DataFolder, 10, ct, null, Roots.ReservedPaths());
-            Jobs.Report(_restore.Summary, Completed: true);
+            Jobs.Report(_restore.Summary, done: true);
             return Task.CompletedTask;
         });
     }
