@@ -284,7 +284,7 @@ public sealed partial class LogScrubber
     private static partial Regex LibraryTail();
 
     // A path under the user's profile, once the profile itself has been replaced.
-    [GeneratedRegex(@"%USERPROFILE%(?<rest>\\[^\r\n]*)")]
+    [GeneratedRegex(@"%USERPROFILE%(?<rest>[\\/][^\r\n]*)")]
     private static partial Regex ProfileTail();
 
     private static readonly HashSet<string> Plain = new(StringComparer.OrdinalIgnoreCase)

@@ -180,7 +180,7 @@ public sealed class LicenseService : BackgroundService
                 .OpenSubKey(@"SOFTWARE\Microsoft\Cryptography");
             raw = key?.GetValue("MachineGuid") as string;
         }
-        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException) { /* fall back below */ }
+        catch (Exception ex) when (ex is System.Security.SecurityException or UnauthorizedAccessException or IOException or PlatformNotSupportedException) { /* fall back below */ }
         if (string.IsNullOrWhiteSpace(raw))
         {
             raw = _db.GetSetting(MachineSetting);

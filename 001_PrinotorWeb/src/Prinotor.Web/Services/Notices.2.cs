@@ -187,7 +187,7 @@ public sealed class Notices
         {
             var n = await _music.LookUpPendingAsync((i, n, title) =>
                 _jobs.Report($"Looking up {i + 1:N0} of {n:N0}: {title}", n == 0 ? null : (double)i / n), ct);
-            _jobs.Report($"Found details for {n:N0} song(s).", done: true);
+            _jobs.Report($"Found details for {n:N0} song(s).", force: true);
         })) _helper.Poke();
     }
 
@@ -199,7 +199,7 @@ public sealed class Notices
         {
             var n = await _movies.LookUpPendingAsync((i, n, title) =>
                 _jobs.Report($"Looking up {i + 1:N0} of {n:N0}: {title}", n == 0 ? null : (double)i / n), ct);
-            _jobs.Report($"Found details for {n:N0} movie(s).", done: true);
+            _jobs.Report($"Found details for {n:N0} movie(s).", force: true);
         })) _helper.Poke();
     }
 
