@@ -46,7 +46,7 @@ namespace Prinotor.Premium
             // file system watch
             services.AddSingleton<Watch.FolderWatchService>();
             if (!context.IsTesting) services.AddHostedService(sp => sp.GetRequiredService<Watch.FolderWatchService>());
-            slots.Add(Feature.FileWatch, typeof(Watch.WatchedFoldersCard));
+            slots.Add(Feature.WatchedFolders, typeof(Watch.WatchedFoldersCard));
             slots.Add("layout.banner", typeof(Watch.WatchBanner));
             slots.Add("finder.watch", typeof(Watch.WatchFolderButton));
 
@@ -55,7 +55,7 @@ namespace Prinotor.Premium
             services.AddSingleton<Ai.AiService>();
             services.AddSingleton<ISmartSearch>(sp => sp.GetRequiredService<Ai.AiService>());
             slots.Add("ai.finder", typeof(Ai.AiTagFinder));
-            slots.Add(Feature.AiModels, typeof(Ai.AiModelsView));
+            slots.Add(Feature.SmartSearch, typeof(Ai.AiModelsView));
 
             // cloud AI
             services.AddSingleton<Ask.CloudAiService>();
@@ -103,7 +103,7 @@ namespace Prinotor.Premium
             // history / watch-later / custom libraries
             slots.Add(Feature.History, typeof(History.HistoryView));
             slots.Add(Feature.WatchLater, typeof(WatchLater.WatchLaterView));
-            slots.Add(Feature.CustomLibraries, typeof(Libraries.CustomLibraryView));
+            slots.Add(Feature.OwnLibraries, typeof(Libraries.CustomLibraryView));
             slots.Add("libraries.form", typeof(Libraries.CustomLibraryForm));
 
             slots.Add("layout.scripts", typeof(PremiumScripts));

@@ -86,11 +86,11 @@ public static partial class AppGuide
     /// <summary>Words that name a Premium feature in a question about editions.</summary>
     private static readonly (Feature Feature, string Keywords)[] PremiumWords =
     {
-        (Feature.RemoteControl, "view[- ]only|play[- ]only|read[- ]only|play (&|and) edit"),
-        (Feature.DeviceImport, "iphone import|phone import|import from (my |an |the )?(iphone|android|phone)|cable|plug(ged)? in"),
+        (Feature.ViewOnly, "view[- ]only|play[- ]only|read[- ]only|play (&|and) edit"),
+        (Feature.PhoneImport, "iphone import|phone import|import from (my |an |the )?(iphone|android|phone)|cable|plug(ged)? in"),
         (Feature.AiEditing, "ai edit|edit(ing)? with ai|background|describe a change|generate|create (a |new )?pictures?|make (a |new )?pictures?|add with ai"),
-        (Feature.ImageTools, "similar|blurry|look-?alike|near[- ]duplicate"),
-        (Feature.MultipleBackups, "(more|second|another|several|multiple|extra) backups?|backup sets"),
+        (Feature.SimilarPhotos, "similar|blurry|look-?alike|near[- ]duplicate"),
+        (Feature.MoreBackups, "(more|second|another|several|multiple|extra) backups?|backup sets"),
         (Feature.SmartSearch, "smart search|ai tags?|find with ai|search by (describing|description)|describe (a|the) photo|ai search"),
         (Feature.People, "\\bpeople\\b|\\bfaces?\\b|face recognition|who'?s who|recogni[sz]e"),
         (Feature.AlbumIdeas, "album ideas?|suggested albums?|best shots?"),
@@ -103,10 +103,10 @@ public static partial class AppGuide
         (Feature.WatchLater, "watch later"),
         (Feature.History, "\\bhistory\\b"),
         (Feature.Places, "\\bplaces\\b|\\bmap\\b|locations?|\\bgps\\b"),
-        (Feature.CustomLibraries, "(own|custom|new|my) librar(y|ies)"),
+        (Feature.OwnLibraries, "(own|custom|new|my) librar(y|ies)"),
         (Feature.WatchedFolders, "watched folders?|watch (a )?folder|auto(matic)?(ally)? import"),
         (Feature.NotesAndFields, "\\bnotes?\\b|\\bfields?\\b"),
-        (Feature.OnlineLookup, "movie details|song details|genres?|wikipedia|musicbrainz"),
+        (Feature.OnlineDetails, "movie details|song details|genres?|wikipedia|musicbrainz"),
     };
 
     private static readonly (string Keywords, int Index)[] FreeWords =
@@ -560,7 +560,7 @@ public static partial class AppGuide
         if (Regex.IsMatch(q, @"ask prinotor|assistant|\bchat(bot)?\b"))
         {
             return "**Ask Prinotor** helps with the app in **Prinotor Free**: ask how to do anything. Finding, tagging and editing your files through the chat is **Premium**: "
-                + $"{Edition.Pitch(Feature.Assistant)}\n\n{where}";
+                + $"{Edition.Pitch(Feature.AskPrinotor)}\n\n{where}";
         }
 
         // The first Premium feature named decides the answer; where Free has something
@@ -571,10 +571,10 @@ public static partial class AppGuide
             {
                 string free = feature switch
                 {
-                    Feature.MultipleBackups => " Prinotor Free has 1 backup, to as many drives as you like.",
-                    Feature.ImageTools => " Finding exact copies is free.",
+                    Feature.MoreBackups => " Prinotor Free has 1 backup, to as many drives as you like.",
+                    Feature.SimilarPhotos => " Finding exact copies is free.",
                     Feature.AiEditing => " The photo editor's looks, text and frames are free.",
-                    Feature.DeviceImport => " Sending photos from the phone over Home Wi-Fi is free (1 phone).",
+                    Feature.PhoneImport => " Sending photos from the phone over Home Wi-Fi is free (1 phone).",
                     _ => "",
                 };
                 return $"**{Edition.Name(feature)}** is part of **Prinotor Premium**: {Edition.Pitch(feature)}{free}\n\n{where}";

@@ -239,8 +239,8 @@ public sealed partial class AskFacts
     /// <summary>Why a TV doesn't show up, from what this PC knows.</summary>
     public string TvHelp()
     {
-        if (!_license.Has(Feature.Tv))
-            return $"Casting to a TV is part of **Prinotor Premium**. {Edition.Pitch(Feature.Tv)}\n\n" +
+        if (!_license.Has(Feature.Cast))
+            return $"Casting to a TV is part of **Prinotor Premium**. {Edition.Pitch(Feature.Cast)}\n\n" +
                    "To get Premium: **About** (bottom of the sidebar) › **See Premium**.";
 
         List<string> fixes = new();
@@ -299,7 +299,7 @@ public sealed partial class AskFacts
     private string AiHelp(string q)
     {
         bool faces = System.Text.RegularExpressions.Regex.IsMatch(q, "face|people|who'?s who|recogni");
-        Feature needs = faces ? Feature.Faces : Feature.AiSearch;
+        Feature needs = faces ? Feature.People : Feature.SmartSearch;
         if (!_license.Has(needs))
             return $"**{Edition.Name(needs)}** is part of **Prinotor Premium**: {Edition.Pitch(needs)}\n\n" +
                    "To get Premium: **About** (bottom of the sidebar) › **See Premium**.";
@@ -436,14 +436,14 @@ public sealed partial class AskFacts
         }
         foreach (LibraryRoot root in libraries.Where(r => !_roots.IsOnline(r.Id)))
             todo.Add($"**Plug in {root.Label}**: its drive isn't connected.");
-        if (_license.Has(Feature.AiSearch))
+        if (_license.Has(Feature.SmartSearch))
         {
             if (!_search.IsInstalledCurrent)
                 todo.Add("**Turn on smart search**: download the AI model in **Settings** › **AI models**.");
             else if (_search.PendingAnalysisCount() is > 0 and { } waiting)
                 todo.Add($"**Analyse {waiting:N0} new photo(s)** for smart search and tags (**Settings** › **AI models**).");
         }
-        if (_license.Has(Feature.Faces) && _people.IsDownloaded && _people.UnknownFaceCount() is > 0 and { } unnamed)
+        if (_license.Has(Feature.People) && _people.IsDownloaded && _people.UnknownFaceCount() is > 0 and { } unnamed)
             todo.Add($"**Name people**: {unnamed:N0} face(s) have no name yet (**People** › **Who is this?**).");
         IReadOnlyList<DuplicateGroup>? groups = _duplicates.Groups;
         if (groups is { Count: > 0 })

@@ -72,7 +72,7 @@ public class Tools : RootAwarePage
             __builder.CloseComponent();
             __builder.AddContent(18, " ");
             __builder.AddContent(19, tab.Label);
-            if (tab.Id is "videos" or "photos" or "collage" && !License.Has(Feature.PlatformCompress))
+            if (tab.Id is "videos" or "photos" or "collage" && !License.Has(Feature.Tools))
             {
                 __builder.OpenComponent<Icon>(20);
                 __builder.AddComponentParameter(21, "Name", "lock");
@@ -90,10 +90,10 @@ public class Tools : RootAwarePage
         }
         __builder.CloseElement();
 
-        if (S.Tab is "videos" or "photos" or "collage" && !License.Has(Feature.PlatformCompress))
+        if (S.Tab is "videos" or "photos" or "collage" && !License.Has(Feature.Tools))
         {
             __builder.OpenComponent<PremiumGate>(26);
-            __builder.AddComponentParameter(27, "Feature", Feature.PlatformCompress);
+            __builder.AddComponentParameter(27, "Feature", Feature.Tools);
             __builder.CloseComponent();
             return;
         }

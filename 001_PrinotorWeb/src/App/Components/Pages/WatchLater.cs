@@ -33,7 +33,7 @@ public class WatchLater : ComponentBase
         __builder.CloseComponent();
         __builder.AddMarkupContent(3, "\n\n");
         __builder.OpenComponent<PremiumGate>(4);
-        __builder.AddComponentParameter(5, "Feature", Feature.PrinotorMedia);
+        __builder.AddComponentParameter(5, "Feature", Feature.WatchLater);
         __builder.CloseComponent();
     }
 }

@@ -68,10 +68,10 @@ public class AiSettings : ComponentBase, IDisposable
         builder.AddMarkupContent(33, "<span>Let Prinotor work in the background</span>");
         builder.CloseElement();
 
-        if (!License.Has(Feature.OnlineLookup))
+        if (!License.Has(Feature.OnlineDetails))
         {
             builder.OpenComponent<PremiumGate>(34);
-            builder.AddComponentParameter(35, "Feature", Feature.OnlineLookup);
+            builder.AddComponentParameter(35, "Feature", Feature.OnlineDetails);
             builder.AddComponentParameter(36, "Inline", true);
             builder.CloseComponent();
         }
@@ -114,7 +114,7 @@ public class AiSettings : ComponentBase, IDisposable
         builder.AddMarkupContent(58, "\r\n\r\n");
 
         builder.OpenComponent<PremiumGate>(59);
-        builder.AddComponentParameter(60, "Feature", Feature.LocalAi);
+        builder.AddComponentParameter(60, "Feature", Feature.SmartSearch);
         builder.AddComponentParameter(61, "Label", "AI on this PC");
         builder.AddComponentParameter(62, "Teaser", "Smart search and AI tags, face recognition, Ask Prinotor, AI photo editing and cloud AI: all with Premium, all running on this PC.");
         builder.CloseComponent();

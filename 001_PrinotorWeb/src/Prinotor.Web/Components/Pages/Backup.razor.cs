@@ -1308,9 +1308,9 @@ public class Backup : RootAwarePage
     private void NewBackup()
     {
         // Tied to the backup set tier: a free install has one.
-        if (_sets.Count >= 1 && !License.Has(Feature.BackupSets))
+        if (_sets.Count >= 1 && !License.Has(Feature.MoreBackups))
         {
-            PremiumUi.Open(Feature.BackupSets);
+            PremiumUi.Open(Feature.MoreBackups);
             return;
         }
 

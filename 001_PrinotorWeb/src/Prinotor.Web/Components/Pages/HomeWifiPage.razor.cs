@@ -214,7 +214,7 @@ public class HomeWifiPage : ComponentBase, IDisposable
             else if (!License.IsPremium)
             {
                 builder.OpenComponent<PremiumGate>(132);
-                builder.AddComponentParameter(133, "Feature", Feature.HomeWifi);
+                builder.AddComponentParameter(133, "Feature", Feature.ViewOnly);
                 builder.AddComponentParameter(134, "Compact", true);
                 builder.AddComponentParameter(135, "Label", "More phones and tablets");
                 builder.AddComponentParameter(136, "Teaser", "Prinotor Free works with 1 phone or tablet. Premium connects up to 10: everyone in the family. Or remove the paired one below to pair another.");

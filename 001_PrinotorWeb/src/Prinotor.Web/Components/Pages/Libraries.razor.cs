@@ -114,7 +114,7 @@ public partial class Libraries : RootAwarePage
             builder.AddComponentParameter(33, "AutoStart", Find == "1");
             builder.CloseComponent();
             builder.OpenComponent<PremiumGate>(35);
-            builder.AddComponentParameter(36, "Feature", Feature.MediaFinder);
+            builder.AddComponentParameter(36, "Feature", Feature.WatchedFolders);
             builder.AddComponentParameter(37, "Compact", true);
             builder.CloseComponent();
         }
@@ -625,7 +625,7 @@ public partial class Libraries : RootAwarePage
 
     private void StartNew()
     {
-        if (!License.Has(Feature.CustomLibraries)) { PremiumUi.Open(Feature.CustomLibraries); return; }
+        if (!License.Has(Feature.OwnLibraries)) { PremiumUi.Open(Feature.OwnLibraries); return; }
         _libForm = true;
         _editingLib = null;
     }

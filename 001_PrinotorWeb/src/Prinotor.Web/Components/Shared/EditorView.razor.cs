@@ -229,7 +229,7 @@ public class EditorView : ComponentBase, IDisposable
                 __builder.CloseElement();
             }
             var idle = _s is not null && _busy is null;
-            if (License.Has(Feature.BackgroundRemoval))
+            if (License.Has(Feature.AiEditing))
             {
                 __builder.OpenComponent<ModuleSlot>(111);
                 __builder.AddComponentParameter(112, "Name", "editor.ai");
@@ -249,7 +249,7 @@ public class EditorView : ComponentBase, IDisposable
             else
             {
                 __builder.OpenComponent<PremiumGate>(114);
-                __builder.AddComponentParameter(115, "Feature", Feature.BackgroundRemoval);
+                __builder.AddComponentParameter(115, "Feature", Feature.AiEditing);
                 __builder.AddComponentParameter(116, "Compact", true);
                 __builder.CloseComponent();
             }

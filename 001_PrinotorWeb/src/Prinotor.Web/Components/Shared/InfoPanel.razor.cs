@@ -219,7 +219,7 @@ public class InfoPanel : ComponentBase, IDisposable
 
             if (editing)
             {
-                if (License.Has(Feature.Notes))
+                if (License.Has(Feature.NotesAndFields))
                 {
                     builder.OpenComponent<ModuleSlot>(101);
                     builder.AddComponentParameter(102, "Name", "info.notes");
@@ -257,7 +257,7 @@ public class InfoPanel : ComponentBase, IDisposable
                     builder.AddComponentParameter(115, "Parameters", new Dictionary<string, object> { ["File"] = f });
                     builder.CloseComponent();
                 }
-                if (License.Has(Feature.Faces))
+                if (License.Has(Feature.People))
                 {
                     builder.OpenComponent<ModuleSlot>(116);
                     builder.AddComponentParameter(117, "Name", "info.faces");
@@ -284,7 +284,7 @@ public class InfoPanel : ComponentBase, IDisposable
                 {
                     builder.AddMarkupContent(125, "<p class=\"muted small\">No notes yet.</p>");
                 }
-                else if (License.Has(Feature.Notes))
+                else if (License.Has(Feature.NotesAndFields))
                 {
                     builder.OpenElement(126, "p");
                     builder.AddAttribute(127, "class", "muted small");
@@ -299,7 +299,7 @@ public class InfoPanel : ComponentBase, IDisposable
                 else
                 {
                     builder.OpenComponent<PremiumGate>(133);
-                    builder.AddComponentParameter(134, "Feature", Feature.Notes);
+                    builder.AddComponentParameter(134, "Feature", Feature.NotesAndFields);
                     builder.AddComponentParameter(135, "Inline", true);
                     builder.AddComponentParameter(136, "Label", "Notes and your own fields");
                     builder.CloseComponent();

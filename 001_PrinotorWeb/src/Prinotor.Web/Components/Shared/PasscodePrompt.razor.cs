@@ -28,7 +28,7 @@ public class PasscodePrompt : ComponentBase, IDisposable
 
     protected override void BuildRenderTree(Microsoft.AspNetCore.Components.Rendering.RenderTreeBuilder __builder)
     {
-        if (!LicenseGate.Has(Feature.PrivateHidden))
+        if (!LicenseGate.Has(Feature.PrivateVault))
         {
             return;
         }

@@ -144,7 +144,7 @@ public partial class LibraryList : RootAwarePage
 
     private async Task LookUpMusicAsync()
     {
-        if (!License.Has(Prinotor.Core.Licensing.Feature.MetadataLookup)) { PremiumUi.Open(Prinotor.Core.Licensing.Feature.MetadataLookup); return; }
+        if (!License.Has(Prinotor.Core.Licensing.Feature.OnlineDetails)) { PremiumUi.Open(Prinotor.Core.Licensing.Feature.OnlineDetails); return; }
 
         if (!Songs.Enabled) { Notices.Bring("music.lookup"); NoticesPanel.Open("music.lookup"); return; }
         _toLookUp = (DateTime.MinValue, 0);
@@ -158,7 +158,7 @@ public partial class LibraryList : RootAwarePage
 
     private async Task LookUpMoviesAsync()
     {
-        if (!License.Has(Prinotor.Core.Licensing.Feature.MetadataLookup)) { PremiumUi.Open(Prinotor.Core.Licensing.Feature.MetadataLookup); return; }
+        if (!License.Has(Prinotor.Core.Licensing.Feature.OnlineDetails)) { PremiumUi.Open(Prinotor.Core.Licensing.Feature.OnlineDetails); return; }
 
         if (!Movies.Enabled) { Notices.Bring("movies.lookup"); NoticesPanel.Open("movies.lookup"); return; }
         Jobs.TryStart("Looking up movie details", async ct =>

@@ -20,7 +20,7 @@ public class CustomLibraryPage : ComponentBase
         builder.CloseComponent();
 
         builder.OpenComponent<PremiumGate>(3);
-        builder.AddComponentParameter(4, "Feature", Feature.CustomLibraries);
+        builder.AddComponentParameter(4, "Feature", Feature.OwnLibraries);
         builder.AddComponentParameter(5, "Parameters",
             (IDictionary<string, object>)new Dictionary<string, object> { ["Id"] = Id });
         builder.CloseComponent();

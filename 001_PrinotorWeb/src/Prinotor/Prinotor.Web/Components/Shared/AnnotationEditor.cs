@@ -38,7 +38,7 @@ public class AnnotationEditor : ComponentBase
 
         builder.OpenElement(7, "p");
         builder.OpenComponent<PremiumGate>(8);
-        builder.AddComponentParameter(9, "Feature", Feature.Annotations);
+        builder.AddComponentParameter(9, "Feature", Feature.NotesAndFields);
         builder.AddComponentParameter(10, "Inline", true);
         builder.AddComponentParameter(11, "Label", "Notes and your own fields");
         builder.CloseComponent();

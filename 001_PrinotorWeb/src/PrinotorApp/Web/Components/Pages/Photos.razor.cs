@@ -120,8 +120,8 @@ public partial class Photos : RootAwarePage
 
     private void OpenFinder()
     {
-        if (License.Has(Feature.Finder)) { _finderOpen = true; return; }
-        PremiumUi.Open(Feature.Finder);
+        if (License.Has(Feature.SmartSearch)) { _finderOpen = true; return; }
+        PremiumUi.Open(Feature.SmartSearch);
     }
 
     private bool PassesFilters(MediaFile f)
