@@ -122,7 +122,11 @@ public sealed partial class BackgroundHelper(IServiceProvider services, CatalogD
             Busy = true;
             Say(step.Doing + "…");
             // A big pile stops the moment someone is back.
-            using var watch = big ? new Timer(_ => { if (!NobodyAround()) run.Cancel(); }, null, 5000, 5000) : null;
+            using var watch = big ? new Timer(_ =>
+            {
+                try { if (!NobodyAround()) run.Cancel(); }
+                catch (ObjectDisposedException) { } // the work ended meanwhile
+            }, null, 5000, 5000) : null;
             try
             {
                 var what = await step.Run((i, n, name) => Say($"{step.Doing}: {i + 1:N0} of {n:N0}"), run.Token);
