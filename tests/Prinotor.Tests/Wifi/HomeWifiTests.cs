@@ -12,11 +12,12 @@ namespace Prinotor.Tests.Wifi;
 
 public sealed class HomeWifiTests
 {
-    /// <summary>A host with the guard, the pair link and a page behind them, listening on every address.</summary>
+    /// <summary>A host with the guard, the pair link and a page behind them, on loopback; a request's
+    /// X-Test-Remote header stands for the address of the device it comes from.</summary>
     static async Task<WebApplication> StartAsync(string folder)
     {
         var builder = WebApplication.CreateBuilder(new WebApplicationOptions { EnvironmentName = "Testing" });
-        builder.WebHost.UseUrls("http://0.0.0.0:0");
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
         builder.Services.AddSingleton(_ => new CatalogDb(Path.Combine(folder, "catalog.db")));
         builder.Services.AddSingleton(new FileLog(Path.Combine(folder, "logs")));
         builder.Services.AddSingleton(new PrinotorOptions());
@@ -25,6 +26,11 @@ public sealed class HomeWifiTests
         builder.Services.AddSingleton<IDataProtectionProvider>(new EphemeralDataProtectionProvider());
         builder.Services.AddSingleton<HomeWifiService>();
         var app = builder.Build();
+        app.Use((ctx, next) =>
+        {
+            if (ctx.Request.Headers["X-Test-Remote"] is [{ } remote]) ctx.Connection.RemoteIpAddress = IPAddress.Parse(remote);
+            return next();
+        });
         app.UseHomeWifiGuard();
         app.MapHomeWifiEndpoints();
         app.MapGet("/", () => "Prinotor");
@@ -80,17 +86,19 @@ public sealed class HomeWifiTests
         wifi.SetEnabled(true);
         Assert.True(wifi.RestartNeeded); // the switch counts from the next start
 
-        // This machine's own network address is not loopback: the request arrives as another device's.
-        var address = wifi.Addresses().First().Return;
+        // The requests arrive as another device's on the home network.
+        var address = wifi.Addresses().FirstOrDefault().Return ?? "192.168.1.20";
         var port = new Uri(app.Urls.First()).Port;
         using var http = new HttpClient(new HttpClientHandler { AllowAutoRedirect = false, UseCookies = false })
-            { BaseAddress = new Uri($"http://{address}:{port}/") };
+            { BaseAddress = new Uri($"http://127.0.0.1:{port}/") };
+        http.DefaultRequestHeaders.Add("X-Test-Remote", "192.168.1.20");
         Assert.Equal(HttpStatusCode.Forbidden, (await http.GetAsync("/")).StatusCode);
 
         var code = wifi.NewPairCode();
         app.Services.GetRequiredService<PrinotorOptions>().Port = port;
         var url = wifi.PairUrl(address, code);
         Assert.StartsWith("<svg", HomeWifiService.QrSvg(url).TrimStart());
+        url = new Uri(url).PathAndQuery;
         var paired = await http.GetAsync(url);
         Assert.Equal(HttpStatusCode.Redirect, paired.StatusCode);
         var cookie = paired.Headers.GetValues("Set-Cookie").Single(c => c.StartsWith(HomeWifiService.DeviceCookie + "="));
