@@ -83,7 +83,7 @@ public static class MediaEndpoints
             ImageService images) =>
         {
             var hit = Lookup(id, catalog, roots);
-            if (hit is null || hit.File.Kind != MediaKind.Image)
+            if (hit is null || hit.File.Kind != MediaKind.Photo)
             {
                 return Results.NotFound();
             }
