@@ -1,0 +1,62 @@
+using Prinotor.Core.Catalog;
+using Prinotor.Core.Editing;
+using Prinotor.Core.Model;
+using Prinotor.Web.Services;
+
+namespace Prinotor.Tests.Editing;
+
+public sealed class EditorTests
+{
+    [Fact]
+    public async Task EditAPhotoAndSaveItAsACopy()
+    {
+        using var dir = new TempFolder();
+        var lib = Directory.CreateDirectory(Path.Combine(dir.Path, "lib", "Trip")).Parent!.FullName;
+        var log = new FileLog(Path.Combine(dir.Path, "logs"));
+        var images = new ImageService(new Ffmpeg(log), log, Path.Combine(dir.Path, "thumbs"));
+        File.WriteAllBytes(Path.Combine(lib, "Trip", "beach.png"),
+            await images.EncodeAsync(RgbaImage.Solid(40, 30, new Rgb(200, 100, 50)), true, 100));
+        using var catalog = new CatalogDb(Path.Combine(dir.Path, "catalog.db"));
+        var root = catalog.AddRoot(LibraryKind.PersonalMedia, lib, "Photos");
+        var info = new FileInfo(Path.Combine(lib, "Trip", "beach.png"));
+        var photo = catalog.AddMedia(root.Id, Path.Combine("Trip", "beach.png"), MediaKind.Photo, info.Length, info.LastWriteTimeUtc);
+        var roots = new RootRegistry(catalog, log, new NoPrivatePolicy(),
+            new PrivateMode(new PrinotorOptions(), new AppDataPaths { DataFolder = dir.Path, SharedFolder = dir.Path }));
+        roots.Reload();
+        var editor = new PhotoEditor(images, roots, catalog, log);
+        MediaFile? announced = null;
+        editor.Saved += f => announced = f;
+
+        var s = await editor.OpenAsync(photo);
+        Assert.False(s.CanUndo);
+        await editor.AdjustAsync(s, 0.1f, 0);                               // brighter by a tenth of white
+        Assert.Equal([226, 126, 76, 255], s.Current.Px[..4]);
+        await editor.ApplyFilterAsync(s, PhotoFilter.Bw);
+        Assert.True(s.Current.Px[0] == s.Current.Px[1] && s.Current.Px[1] == s.Current.Px[2]);
+        await editor.FrameAsync(s, FrameStyle.Thin);
+        Assert.Equal((42, 32), (s.Current.Width, s.Current.Height));
+        Assert.Equal(["Brightness +10", "Look: B&W", "Thin frame"], s.Steps);
+
+        editor.Undo(s);                                                     // the newest change goes first
+        Assert.Equal(["Brightness +10", "Look: B&W"], s.Steps);
+        Assert.Equal((40, 30), (s.Current.Width, s.Current.Height));
+        var preview = await editor.PreviewAsync(s.Id);
+        Assert.Equal("image/jpeg", preview!.Value.ContentType);
+
+        var saved = await editor.SaveAsync(s);
+        Assert.Equal(Path.Combine("Trip", "beach (edited).jpg"), saved.RelativePath);
+        Assert.Same(saved, announced);
+        Assert.Equal(saved.Id, catalog.GetMedia(saved.Id)!.Id);
+        var back = await images.DecodeRgbaAsync(() => File.OpenRead(Path.Combine(lib, saved.RelativePath)), 100);
+        Assert.Equal((40, 30), (back!.Width, back.Height));
+        Assert.InRange(back.Px[0], s.Current.Px[0] - 4, s.Current.Px[0] + 4); // grey, as edited (a JPEG)
+        Assert.True(Math.Abs(back.Px[0] - back.Px[2]) <= 4);
+
+        editor.Reset(s);
+        Assert.False(s.Changed);
+        Assert.Equal([200, 100, 50, 255], s.Current.Px[..4]);
+        Assert.Equal("beach (edited 2).jpg", (await editor.SaveAsync(s)).FileName); // never over another copy
+        editor.Close(s);
+        Assert.Null(await editor.PreviewAsync(s.Id));
+    }
+}
