@@ -50,7 +50,7 @@ public static class VaultBackup {
             Directory.Delete(dir, true);
         }
         Directory.CreateDirectory(dir);
-        if (!CreateHardLink(Path.Combine(dir, Path.GetFileName(container)), container, IntPtr.Zero)) {
+        if (!OperatingSystem.IsWindows() || !CreateHardLink(Path.Combine(dir, Path.GetFileName(container)), container, IntPtr.Zero)) {
             // Different drives: if the file is alone in its own folder, the whole folder can be
             // the source instead.
             var folder = Path.GetDirectoryName(Path.GetFullPath(container))!;

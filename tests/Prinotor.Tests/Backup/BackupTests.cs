@@ -2,6 +2,7 @@ using Prinotor.Core.Backup;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Model;
 using Prinotor.Core.Scanning;
+using Prinotor.Web.Services;
 
 namespace Prinotor.Tests.Backup;
 
@@ -109,6 +110,79 @@ public sealed class BackupTests : IDisposable
         Assert.StartsWith("Damaged", Assert.Single(check.Samples).Detail);
         Assert.Equal(1, sets.Run(set.Id, sources, null, default, []).Copied);
         Assert.True(sets.CheckEveryFile(set.Id, sources, null, default, []).Passed);
+    }
+
+    [Fact]
+    public void ALibraryWhoseFolderIsGoneIsShownFromItsBackupAndSwitchedBack()
+    {
+        var (db, sets, root, set, disk) = Setup("1GB", ("a.jpg", "one"), ("trip/b.jpg", "two"));
+        using var _ = db;
+        sets.Run(set.Id, [MultiDiskBackup.FromRoot(root, true)], null, default, []);
+        var data = new AppDataPaths { DataFolder = Path.GetDirectoryName(db.DatabasePath)!, SharedFolder = Path.GetDirectoryName(db.DatabasePath)! };
+        var roots = new RootRegistry(db, new FileLog(data.LogFolder), new NoPrivatePolicy(), new PrivateMode(new PrinotorOptions(), data));
+        var standIn = new BackupStandIn(db, sets, roots);
+        Directory.Move(root.Path, root.Path + "-away");
+        Directory.Move(disk, disk + "-unplugged");
+        roots.Reload();
+
+        Assert.False(Assert.Single(standIn.CopiesOf(root)).Connected);
+        Directory.Move(disk + "-unplugged", disk);
+        var copy = Assert.Single(standIn.CopiesOf(root));
+        Assert.Equal((true, true, 2), (copy.Connected, copy.Complete, copy.Files));
+
+        standIn.Use(root, copy);
+        Assert.Equal((copy.Path, true, true, false), (roots.Get(root.Id)!.Path, roots.IsOnline(root.Id), standIn.IsOnBackup(root.Id), standIn.HomeIsBack(root.Id)));
+
+        Directory.Move(root.Path + "-away", root.Path);
+        Assert.True(standIn.HomeIsBack(root.Id));
+        standIn.SwitchBack(roots.Get(root.Id)!);
+        Assert.Equal((root.Path, false), (roots.Get(root.Id)!.Path, standIn.IsOnBackup(root.Id)));
+    }
+
+    [Fact]
+    public void MemorySafetyTellsOnlyCopyOutdatedSameDiskAndSafe()
+    {
+        var (db, sets, root, set, _) = Setup("1GB", ("a.jpg", "one"), ("b.jpg", "two"));
+        using var _db = db;
+        var safety = new MemorySafety(db, new PretendIdentity());
+        string Levels()
+        {
+            var report = safety.Check([root]);
+            return string.Join(" ", db.GetSafetyRows().OrderBy(r => r.RelPath).Select(r => report.AtRisk.GetValueOrDefault(r.Id, SafetyLevel.Safe)));
+        }
+        Assert.Equal("OnlyCopy OnlyCopy", Levels());
+
+        sets.Run(set.Id, [MultiDiskBackup.FromRoot(root, true)], null, default, []);
+        Assert.Equal("Safe Safe", Levels());
+
+        var b = Path.Combine(root.Path, "b.jpg");
+        File.WriteAllText(b, "two, edited");
+        File.SetLastWriteTimeUtc(b, DateTime.UtcNow.AddMinutes(1));
+        _dir.File(Path.Combine("home", "lib", "c.jpg"), "three");
+        new LibraryScanner(db).Scan(root);
+        Assert.Equal("Safe BackupOutdated OnlyCopy", Levels());
+
+        // A second backup on the library's own (pretend) disk is a copy, but not a safe one.
+        var near = db.GetBackupSet(db.AddBackupSet("Backup 2"))!;
+        sets.AddDisk(near, Directory.CreateDirectory(Path.Combine(_dir.Path, "home", "Backup")).FullName, "Same disk");
+        sets.Run(near.Id, [MultiDiskBackup.FromRoot(root, true)], null, default, []);
+        Assert.Equal("Safe BackupOutdated SameDisk", Levels());
+    }
+
+    [Fact]
+    public void TheVaultContainerIsBackedUpFromItsOwnFolder()
+    {
+        var (db, sets, _, set, disk) = Setup("1GB", ("a.jpg", "photo"));
+        using var _db = db;
+        var container = _dir.File(Path.Combine("home", "vault", "private.hc"), "encrypted");
+        var data = Path.GetDirectoryName(db.DatabasePath)!;
+
+        var source = VaultBackup.Snapshot(container, data);
+        Assert.Equal(1, sets.Run(set.Id, [source], null, default, []).Copied);
+        Assert.Equal("encrypted", File.ReadAllText(Path.Combine(disk, db.GetBackupSet(set.Id)!.Roots[VaultBackup.SourceKey], "private.hc")));
+
+        _dir.File(Path.Combine("home", "vault", "notes.txt"), "not alone any more");
+        Assert.Throws<IOException>(() => VaultBackup.Snapshot(container, data));
     }
 
     public void Dispose()

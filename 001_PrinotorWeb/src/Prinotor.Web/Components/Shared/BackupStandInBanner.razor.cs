@@ -76,7 +76,7 @@ namespace Prinotor.Web.Components.Shared
             try
             {
                 var offline = Roots.Roots.Values
-                    .Where(r => r.Kind != LibraryKind.System && !Roots.IsOnline(r.Id) && !StandIn.IsOnBackup(r.Id)).ToList();
+                    .Where(r => r.Kind != LibraryKind.Reserved && !Roots.IsOnline(r.Id) && !StandIn.IsOnBackup(r.Id)).ToList();
                 var names = offline.Count == 0
                     ? new List<string>()
                     : await Task.Run(() => offline.Where(r => StandIn.CopiesOf(r).Any(c => c.Connected))

@@ -25,8 +25,8 @@ public class MemorySafetyCard : ComponentBase
     private static readonly (SafetyLevel Level, string Cls, string Title, string Tip)[] Levels =
     {
         (SafetyLevel.Safe, "safe", "Safe", "Up-to-date copies on two or more drives"),
-        (SafetyLevel.Outdated, "outdated", "Backup out of date", "Changed since the last backup: the backup has an older version"),
-        (SafetyLevel.SameDrive, "same", "Copies on one drive only", "More than one copy, but all on the same drive: lost together if it fails"),
+        (SafetyLevel.BackupOutdated, "outdated", "Backup out of date", "Changed since the last backup: the backup has an older version"),
+        (SafetyLevel.SameDisk, "same", "Copies on one drive only", "More than one copy, but all on the same drive: lost together if it fails"),
         (SafetyLevel.OnlyCopy, "only", "Only copy", "No copy anywhere else that Prinotor knows of"),
     };
 
@@ -225,7 +225,7 @@ public class MemorySafetyCard : ComponentBase
             }
             builder.CloseElement();
 
-            if (photos && report.Libraries.Any(l => l.Root.Kind != LibraryKind.Photos && l.AtRisk > 0))
+            if (photos && report.Libraries.Any(l => l.Root.Kind != LibraryKind.PersonalMedia && l.AtRisk > 0))
             {
                 builder.OpenElement(73, "div");
                 builder.AddAttribute(74, "class", "muted small");
@@ -416,7 +416,7 @@ public class MemorySafetyCard : ComponentBase
             builder.AddMarkupContent(180, "\n            Checked ");
             builder.AddContent(181, Format.Date(report.CheckedUtc));
             builder.AddMarkupContent(182, " from what Prinotor knows: libraries as of their last check, backups as of their last run.\n");
-            if (!report.HashesKnown && Roots.Roots.Values.Count(x => x.Kind == LibraryKind.Photos) > 1)
+            if (!report.HashesKnown && Roots.Roots.Values.Count(x => x.Kind == LibraryKind.PersonalMedia) > 1)
             {
                 builder.AddMarkupContent(183, "<span>Run <a href=\"duplicates\">Duplicates</a> once so exact copies kept in your other libraries count too.</span>");
             }
@@ -434,7 +434,7 @@ public class MemorySafetyCard : ComponentBase
     // Files at risk in the libraries that aren't photo libraries, which the photos view
     // would otherwise leave out.
     private string OtherAtRisk() =>
-        _report!.Libraries.Where(l => l.Root.Kind != LibraryKind.Photos).Sum(l => l.AtRisk).ToString("N0");
+        _report!.Libraries.Where(l => l.Root.Kind != LibraryKind.PersonalMedia).Sum(l => l.AtRisk).ToString("N0");
 
     protected override async Task OnParametersSetAsync()
     {
@@ -570,9 +570,9 @@ public class MemorySafetyCard : ComponentBase
             }
         }
 
-        if (r.Of(SafetyLevel.SameDrive).Files > 0)
+        if (r.Of(SafetyLevel.SameDisk).Files > 0)
         {
-            steps.Add(new Step("alert", $"{r.Of(SafetyLevel.SameDrive).Files:N0} files have copies only on the same drive as the original. A backup on a different drive protects them."));
+            steps.Add(new Step("alert", $"{r.Of(SafetyLevel.SameDisk).Files:N0} files have copies only on the same drive as the original. A backup on a different drive protects them."));
         }
         if (r.BackupSets == 1 && r.Of(SafetyLevel.Safe).Files > 0)
         {
