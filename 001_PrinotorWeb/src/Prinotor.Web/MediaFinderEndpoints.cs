@@ -11,7 +11,7 @@ public static class MediaFinderEndpoints
         app.MapGet("/find-media/sample/{folder:int}/{sample:int}",
             async (int folder, int sample, HttpContext ctx, MediaFinderService finder, ImageService images) =>
             {
-                if (ViewerScope.Role != ProfileRole.Admin) return Results.StatusCode(StatusCodes.Status403Forbidden);
+                if (ViewerScope.Role != ProfileRole.Owner) return Results.StatusCode(StatusCodes.Status403Forbidden);
 
                 var path = finder.Sample(folder, sample);
                 if (path is null || !File.Exists(path)) return Results.NotFound();

@@ -44,7 +44,7 @@ public sealed class MediaFinderService(JobService jobs, RootRegistry roots, Cata
 
         // The system drive holds Windows itself, so its root is not offered; the profile folders above cover the user's
         //    part of it.
-        var system = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) ?? @"C:\";
+        var system = Path.GetPathRoot(Environment.GetFolderPath(Environment.SpecialFolder.Windows)) ?? (OperatingSystem.IsWindows() ? @"C:\" : "/");
         foreach (var d in SafeDrives())
         {
             if (string.Equals(d.Name, system, StringComparison.OrdinalIgnoreCase)) continue;

@@ -25,7 +25,7 @@ public static class KnownFolders
 
             if (!OperatingSystem.IsWindows())
             {
-                return null;
+                return Fallback();
             }
 
             try

@@ -48,18 +48,18 @@ public partial class Libraries : RootAwarePage
 
     internal static readonly (LibraryContent Value, string Label, string Icon, string Hint)[] ContentChoices =
     [
-        (LibraryContent.Combined, "Photos & videos", "image", "photos and home videos together"),
-        (LibraryContent.Photos, "Photos only", "image", "just pictures"),
-        (LibraryContent.Video, "Movies & videos", "film", "films, shows, clips"),
-        (LibraryContent.Audio, "Music", "music", "songs, audiobooks, music videos"),
+        (LibraryContent.Photos, "Photos & videos", "image", "photos and home videos together"),
+        (LibraryContent.PhotosOnly, "Photos only", "image", "just pictures"),
+        (LibraryContent.Videos, "Movies & videos", "film", "films, shows, clips"),
+        (LibraryContent.Music, "Music", "music", "songs, audiobooks, music videos"),
         (LibraryContent.Documents, "Documents", "file", "PDFs, Word, scans"),
-        (LibraryContent.Any, "Anything", "folder", "a mix of everything"),
+        (LibraryContent.Everything, "Anything", "folder", "a mix of everything"),
     ];
 
     // Each one links to the page that browses it, and says what it's for.
     private static readonly LibraryInfo[] Kinds =
     [
-        new(LibraryKind.Media, "Photos & videos", "image", "#ec4899",
+        new(LibraryKind.PersonalMedia, "Photos & videos", "image", "#ec4899",
             "Your photos, home videos and scanned documents",
             "e.g. D:\\Photos or your phone's camera backup", "files", ""),
         new(LibraryKind.Movies, "Movies", "film", "#f97316",
@@ -69,7 +69,7 @@ public partial class Libraries : RootAwarePage
         new(LibraryKind.Documents, "Documents", "file", "#3b82f6",
             "PDFs, Word, Excel, PowerPoint and text, searchable by what they say",
             "e.g. D:\\Documents or C:\\Users\\you\\Documents", "documents", "documents"),
-        new(LibraryKind.Inbox, "Downloads", "download", "#14b8a6",
+        new(LibraryKind.Downloads, "Downloads", "download", "#14b8a6",
             "Where the Downloads page saves files", "e.g. C:\\Users\\you\\Downloads\\Prinotor", "files", "downloads?view=files"),
     ];
 
@@ -595,11 +595,11 @@ public partial class Libraries : RootAwarePage
     /// </summary>
     private IEnumerable<LibraryInfo> AllLibraries() =>
         Kinds.Concat(_custom.Select(c =>
-            new LibraryInfo(LibraryKind.Source, c.Name, ContentIcon(c.Content),
+            new LibraryInfo(LibraryKind.Custom, c.Name, ContentIcon(c.Content),
                 PaletteColor(c.Id), "Your library · " + ContentChoices.First(x => x.Value == c.Content).Label.ToLowerInvariant(),
-                "any folder, e.g. D:\\Kids", c.Content == LibraryContent.Audio ? "tracks"
-                : c.Content == LibraryContent.Video ? "videos"
-                : c.Content == LibraryContent.Photos ? "photos" : "files",
+                "any folder, e.g. D:\\Kids", c.Content == LibraryContent.Music ? "tracks"
+                : c.Content == LibraryContent.Videos ? "videos"
+                : c.Content == LibraryContent.PhotosOnly ? "photos" : "files",
                 $"library/{c.Id}", c.Id)));
 
     /// <summary>One colour per library, picked from a fixed palette by its id.</summary>
@@ -611,9 +611,15 @@ public partial class Libraries : RootAwarePage
 
     private static string ContentIcon(LibraryContent c) => c switch
     {
-        LibraryContent.Audio => "music", LibraryContent.Video => "film", LibraryContent.Documents => "file",
-        LibraryContent.Photos or LibraryContent.Combined => "image", _ => "folder",
+        LibraryContent.Music => "music", LibraryContent.Videos => "film", LibraryContent.Documents => "file",
+        LibraryContent.PhotosOnly or LibraryContent.Photos => "image", _ => "folder",
     };
+
+    /// <summary>What a folder holds, kind by kind ("120 photos · 4 videos"), or its file count in the library's own word.</summary>
+    private string Breakdown(long rootId, int files, string unit) =>
+        _kinds.GetValueOrDefault(rootId) is { Count: > 0 } kinds
+            ? string.Join(" · ", kinds.Where(k => k.Value > 0).OrderByDescending(k => k.Value).Select(k => $"{k.Value:N0} {KindNoun(k.Key, k.Value)}"))
+            : $"{files:N0} {unit}";
 
     internal static string KindNoun(MediaKind kind, int n) => kind switch
     {
@@ -882,14 +888,14 @@ public partial class Libraries : RootAwarePage
         var libs = AllLibraries().ToList();
         var ready = scanned
             .Select(r => (Lib: libs.FirstOrDefault(l => l.Kind == r.Kind && (l.CustomId == null || l.CustomId == r.LibraryId)), Root: r))
-            .Where(x => x.Lib is not null && x.Lib.Kind is not (LibraryKind.Reserved or LibraryKind.Inbox))
+            .Where(x => x.Lib is not null && x.Lib.Kind is not (LibraryKind.Reserved or LibraryKind.Downloads))
             .GroupBy(x => x.Lib!.Key)
             .Select(g =>
             {
                 var lib = g.First().Lib!;
                 var files = Roots.Roots.Values
                     .Where(r => r.Kind == lib.Kind && (lib.CustomId == null || r.LibraryId == lib.CustomId))
-                    .Sum(r => stats.GetValueOrDefault(r.Id).Files);
+                    .Sum(r => stats.GetValueOrDefault(r.Id).Count);
                 return new Ready(lib.Name, lib.Page, lib.Icon, lib.Color, lib.Unit, files);
             })
             // A library without files gets no line; with no lines there is no banner.

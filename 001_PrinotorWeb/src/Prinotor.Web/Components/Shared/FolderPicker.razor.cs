@@ -170,6 +170,8 @@ public class FolderPicker : ComponentBase
     }
 
     private void LoadDrives() => _drives = DriveInfo.GetDrives()
+        // Off Windows every mount is a "drive": keep the disks a person would pick, not /proc, /sys and the like.
+        .Where(d => OperatingSystem.IsWindows() || d.DriveType is DriveType.Fixed or DriveType.Removable or DriveType.Network or DriveType.CDRom)
         .Select(d =>
         {
             try

@@ -187,8 +187,8 @@ public partial class MediaFinderCard : ComponentBase, IDisposable
                 FoundKind.Movies => LibraryKind.Movies,
                 FoundKind.Music => LibraryKind.Music,
                 FoundKind.Documents => LibraryKind.Documents,
-                FoundKind.Downloads => LibraryKind.Watch,
-                _ => LibraryKind.Photos,
+                FoundKind.Downloads => LibraryKind.Downloads,
+                _ => LibraryKind.PersonalMedia,
             };
             ok.Add(Db.Catalog.AddRoot(kind, StoredPath(folder.Path), Name(folder.Path)));
         }

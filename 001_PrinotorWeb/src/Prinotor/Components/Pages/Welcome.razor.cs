@@ -28,8 +28,8 @@ public class Welcome : RootAwarePage
 
     private static readonly KindChoice[] Kinds =
     [
-        new(LibraryKind.Photos, "Photos & videos", "image", "#ec4899", "photos and videos", ""),
-        new(LibraryKind.Videos, "Movies", "film", "#f59e0b", "movies", "movies"),
+        new(LibraryKind.PersonalMedia, "Photos & videos", "image", "#ec4899", "photos and videos", ""),
+        new(LibraryKind.Movies, "Movies", "film", "#f59e0b", "movies", "movies"),
         new(LibraryKind.Music, "Music", "music", "#10b981", "songs", "music"),
         new(LibraryKind.Documents, "Documents", "file", "#3b82f6", "documents", "documents"),
     ];
@@ -38,7 +38,7 @@ public class Welcome : RootAwarePage
 
     private Step _step;
     private string? _folder;
-    private LibraryKind _kind = LibraryKind.Photos;
+    private LibraryKind _kind = LibraryKind.PersonalMedia;
     private bool _picking;
     private bool _pickingPhone;
     private string? _error;
@@ -77,7 +77,7 @@ public class Welcome : RootAwarePage
 
     /// <summary>Where the phone's photos are expected to land: the first managed photo folder.</summary>
     private LibraryRoot? PhotoFolder => Roots.Roots.Values
-        .Where(r => r.Kind == LibraryKind.Photos)
+        .Where(r => r.Kind == LibraryKind.PersonalMedia)
         .OrderByDescending(r => r.Path.Contains("phone", StringComparison.OrdinalIgnoreCase)
             || r.Path.Contains("Pictures", StringComparison.OrdinalIgnoreCase)
             || r.Path.Contains("DCIM", StringComparison.OrdinalIgnoreCase))
@@ -508,9 +508,9 @@ public class Welcome : RootAwarePage
         if (name.Contains("music") || name.Contains("songs") || name.Contains("itunes"))
             return LibraryKind.Music;
         if (name.Contains("movie") || name.Contains("films"))
-            return LibraryKind.Videos;
+            return LibraryKind.Movies;
         if (name.Contains("document")) return LibraryKind.Documents;
-        return LibraryKind.Photos;
+        return LibraryKind.PersonalMedia;
     }
 
     private void AddFolder()
@@ -534,7 +534,7 @@ public class Welcome : RootAwarePage
             _error = $"Couldn't make that folder: {ex.Message}";
             return;
         }
-        if (Add(LibraryKind.Photos, _phoneFolder, requireExists: true) is not null) Roots.Reload();
+        if (Add(LibraryKind.PersonalMedia, _phoneFolder, requireExists: true) is not null) Roots.Reload();
     }
 
     /// <summary>
@@ -578,7 +578,7 @@ public class Welcome : RootAwarePage
             _ready = Kinds
                 .Select(k => new Ready(k.Name, k.Icon, k.Color, k.Unit, k.Page,
                     Roots.Roots.Values.Where(r => r.Kind == k.Kind)
-                        .Sum(r => stats.GetValueOrDefault(r.Id).Files)))
+                        .Sum(r => stats.GetValueOrDefault(r.Id).Count)))
                 .Where(r => r.Files > 0)
                 .ToList();
             _step = Step.Done;
@@ -601,10 +601,10 @@ public class Welcome : RootAwarePage
         var roots = Roots.Guarded();
         var target = Db.Catalog.GetSetting("backup.target");
         if (!string.IsNullOrEmpty(target))
-            roots.Add(new LibraryRoot(-1, LibraryKind.Backup, target, "Backup folder", DateTime.UtcNow));
+            roots.Add(new LibraryRoot(-1, LibraryKind.Reserved, target, "Backup folder", DateTime.UtcNow));
         foreach (var set in Db.Catalog.GetBackupSets())
             foreach (var disk in set.Disks)
-                roots.Add(new LibraryRoot(-1, LibraryKind.Backup, disk.Path, $"{set.Name} · {disk.Label}", DateTime.UtcNow));
+                roots.Add(new LibraryRoot(-1, LibraryKind.Reserved, disk.Path, $"{set.Name} · {disk.Label}", DateTime.UtcNow));
         return roots;
     }
 
