@@ -10,4 +10,6 @@ public interface IAskPrinotor
     Task<(bool Ready, string? Why)> LocalModelAsync();
     /// <summary>One answer, as JSON, to a prompt under the given instructions; null when there is none.</summary>
     Task<string?> CompleteJsonAsync(string system, string prompt, CancellationToken ct);
+    /// <summary>Prinotor's turn in a chat: the answer to its last question, asked on the page the context describes.</summary>
+    Task<ChatTurn> AnswerAsync(IReadOnlyList<ChatTurn> turns, AskContext context, CancellationToken ct);
 }
