@@ -630,20 +630,20 @@ public class AddContentDialog : ComponentBase, IDisposable
     /// <summary>The word for what this library holds, for the prompt.</summary>
     private string Things => Library switch
     {
-        LibraryKind.MediaLibrary => "photos and videos",
-        LibraryKind.VideoOnly => "videos",
-        LibraryKind.MusicOnly => "music",
-        LibraryKind.DocumentLibrary => "documents",
+        LibraryKind.PersonalMedia => "photos and videos",
+        LibraryKind.Movies => "videos",
+        LibraryKind.Music => "music",
+        LibraryKind.Documents => "documents",
         _ => "files",
     };
 
     /// <summary>The kinds a library takes, in words rather than in the value.</summary>
     private string KindsText => Library switch
     {
-        LibraryKind.MediaLibrary => "Photos, videos and documents",
-        LibraryKind.VideoOnly => "Video files",
-        LibraryKind.MusicOnly => "Music files",
-        LibraryKind.DocumentLibrary => "PDFs, Word, Excel, PowerPoint and text",
+        LibraryKind.PersonalMedia => "Photos, videos and documents",
+        LibraryKind.Movies => "Video files",
+        LibraryKind.Music => "Music files",
+        LibraryKind.Documents => "PDFs, Word, Excel, PowerPoint and text",
         _ => "Photos, videos, music and documents",
     };
 
@@ -672,7 +672,7 @@ public class AddContentDialog : ComponentBase, IDisposable
 
         // Every library's folder, so files already in a library aren't
         // picked up again
-        var guarded = Roots.Roots.Values.Where(r => r.Kind != LibraryKind.Inbox).ToList();
+        var guarded = Roots.Roots.Values.Where(r => r.Kind != LibraryKind.Downloads).ToList();
         var reserved = Roots.ReservedPaths();
 
         try

@@ -1,0 +1,61 @@
+using Prinotor.Core.Catalog;
+using Prinotor.Core.Model;
+using Prinotor.Core.Policy;
+
+namespace Prinotor.Web.Services;
+
+/// <summary>
+/// The download links <see cref="Downloader"/> hands the browser: one file as itself, or a ticket's files as one zip
+/// (or the bytes it carries). A file that is missing, offline or in a reserved folder answers 404, as on the
+/// media endpoints.
+/// </summary>
+public static class DownloadEndpoints
+{
+    public static void MapDownloadEndpoints(this WebApplication app)
+    {
+        app.MapGet("/media/{id:long}/download", (long id, CatalogDb catalog, RootRegistry roots) =>
+        {
+            if (Lookup(id, catalog, roots) is not var (file, root)) return Results.NotFound();
+            try
+            {
+                return Results.File(PathGuard.OpenRead(root.Path, file.RelativePath, 64 * 1024),
+                    WebMedia.ContentType(file.Extension), file.FileName, file.ModifiedUtc, enableRangeProcessing: true);
+            }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
+            {
+                return Results.NotFound();
+            }
+        });
+
+        app.MapGet("/media/download/{token}", async (string token, HttpContext ctx, DownloadTickets tickets,
+            CatalogDb catalog, RootRegistry roots) =>
+        {
+            if (tickets.Get(token) is not { } ticket)
+            {
+                ctx.Response.StatusCode = StatusCodes.Status404NotFound;
+                return;
+            }
+            if (ticket.Bytes is { } bytes)
+            {
+                await Results.File(bytes, ticket.ContentType, ticket.Name).ExecuteAsync(ctx);
+                return;
+            }
+            var files = ticket.MediaIds!.Select(id => Lookup(id, catalog, roots)).OfType<(MediaFile File, LibraryRoot Root)>()
+                .Select(h => (h.File.FileName, (Func<Stream>)(() => PathGuard.OpenRead(h.Root.Path, h.File.RelativePath, 64 * 1024))));
+            ctx.Response.ContentType = "application/zip";
+            var disposition = new Microsoft.Net.Http.Headers.ContentDispositionHeaderValue("attachment");
+            disposition.SetHttpFileName(ticket.Name);
+            ctx.Response.Headers.ContentDisposition = disposition.ToString();
+            await DownloadTickets.WriteZipAsync(ctx.Response.Body, files, ctx.RequestAborted);
+        });
+    }
+
+    private static (MediaFile File, LibraryRoot Root)? Lookup(long id, CatalogDb catalog, RootRegistry roots)
+    {
+        var file = catalog.GetMedia(id);
+        if (file is null || file.IsMissing) return null;
+        var root = roots.Get(file.RootId);
+        if (root is null || root.Kind == LibraryKind.Reserved || !roots.IsOnline(root.Id)) return null;
+        return (file, root);
+    }
+}
