@@ -83,7 +83,7 @@ public static class MediaEndpoints
             ImageService images) =>
         {
             var hit = Lookup(id, catalog, roots);
-            if (hit is null || hit.File.Kind != MediaKind.Image)
+            if (hit is null || hit.File.Kind != MediaKind.Photo)
             {
                 return Results.NotFound();
             }
@@ -182,7 +182,7 @@ public static class MediaEndpoints
             return null;
         }
         var root = roots.Get(file.RootId);
-        if (root is null || root.Kind == LibraryKind.Private || !roots.IsOnline(root.Id))
+        if (root is null || root.Kind == LibraryKind.Reserved || !roots.IsOnline(root.Id))
         {
             return null;
         }

@@ -5,14 +5,13 @@ using Prinotor.Core.Model;
 using Prinotor.Core.Profiles;
 using Prinotor.Core.Scanning;
 using Prinotor.Web.Components.Shared;
-using Prinotor.Web.Components.Shared.Slideshow;
+using static Prinotor.Web.Components.Shared.Slideshow;
 using Prinotor.Web.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.JSInterop;
 
 namespace Prinotor.Web.Components.Pages;
 
-[Route("/")]
 public partial class Photos : RootAwarePage
 {
     #region Slideshow
@@ -74,7 +73,7 @@ public partial class Photos : RootAwarePage
 
     private void FolderView(List<MediaFile> list)
     {
-        _fRoot ??= Roots.OfKind(LibraryKind.Media).FirstOrDefault()?.Id;
+        _fRoot ??= Roots.OfKind(LibraryKind.PersonalMedia).FirstOrDefault()?.Id;
         if (_fRoot is null)
         {
             _folders = list.GroupBy(f => f.RootId).Select(g => new Folder($"r{g.Key}",
@@ -85,11 +84,11 @@ public partial class Photos : RootAwarePage
 
         var root = _fRoot.Value;
         var path = _fPath ?? "";
-        var prefix = path.Length == 0 ? "" : path + "\\";
+        var prefix = path.Length == 0 ? "" : path + Path.DirectorySeparatorChar;
         var here = list.Where(f => f.RootId == root).ToList();
         _folders = here.Where(f => f.RelativeFolder.Length > prefix.Length &&
                                    f.RelativeFolder.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
-            .GroupBy(f => f.RelativeFolder[prefix.Length..].Split('\\')[0], StringComparer.OrdinalIgnoreCase)
+            .GroupBy(f => f.RelativeFolder[prefix.Length..].Split(Path.DirectorySeparatorChar)[0], StringComparer.OrdinalIgnoreCase)
             .OrderBy(g => g.Key, StringComparer.CurrentCultureIgnoreCase)
             .Select(g => new Folder($"f{root}:{prefix}{g.Key}", g.Key, g.Count(),
                 g.FirstOrDefault(x => x.Kind == MediaKind.Photo) ?? g.First(), null, root, prefix + g.Key, null))
@@ -100,9 +99,9 @@ public partial class Photos : RootAwarePage
     private IEnumerable<(string Label, string Path)> FolderCrumbs()
     {
         if (string.IsNullOrEmpty(_fPath)) yield break;
-        var parts = _fPath.Split('\\');
+        var parts = _fPath.Split(Path.DirectorySeparatorChar);
         for (var i = 0; i < parts.Length; i++)
-            yield return (parts[i], string.Join('\\', parts[..(i + 1)]));
+            yield return (parts[i], string.Join(Path.DirectorySeparatorChar, parts[..(i + 1)]));
     }
 
     private void Chunk()
@@ -116,10 +115,10 @@ public partial class Photos : RootAwarePage
     private (string[] Headings, object[][] Marks) Scrubber()
         => ScrubberFeed.For(_rows, r => _sort switch
         {
-            SortOrder.A_Z or SortOrder.Z_A => r[0].FileName,
+            SortOrder.NameAsc or SortOrder.NameDesc => r[0].FileName,
             SortOrder.Largest => r[0].Size,
             _ => DateOf(r[0]),
-        }, _sort is not (SortOrder.Largest or SortOrder.Smallest));
+        }, _sort is not SortOrder.Largest);
 
     // ── Documents (PDF / TXT / …) ──────────────────────────────────────────────
 
@@ -142,7 +141,7 @@ public partial class Photos : RootAwarePage
     // ── Tags ────────────────────────────────────────────────────────────────────
 
     private IReadOnlyList<MultiSelect.Option> RootOptions
-        => Roots.OfKind(LibraryKind.Media).Select(r => new MultiSelect.Option(r.Id, r.Label, Roots.IsOnline(r.Id) ? null : "offline")).ToList();
+        => Roots.OfKind(LibraryKind.PersonalMedia).Select(r => new MultiSelect.Option(r.Id, r.Label, Roots.IsOnline(r.Id) ? null : "offline")).ToList();
 
     private IReadOnlyList<MultiSelect.Option> PeopleOptions
         => _people.Select(p => new MultiSelect.Option(p.Id, p.Name, _personMedia.GetValueOrDefault(p.Id)?.Count.ToString() ?? "0")).ToList();

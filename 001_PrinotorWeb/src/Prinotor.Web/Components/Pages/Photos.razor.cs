@@ -1,8 +1,8 @@
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Model;
 using Prinotor.Web.Components.Shared;
-using Prinotor.Web.Components.Shared.MultiSelect;
-using Prinotor.Web.Components.Shared.Slideshow;
+using static Prinotor.Web.Components.Shared.MultiSelect;
+using static Prinotor.Web.Components.Shared.Slideshow;
 using Prinotor.Web.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -12,16 +12,7 @@ namespace Prinotor.Web.Components.Pages;
 
 public partial class Photos : RootAwarePage
 {
-    bool _adding;
-    void OnClickRoot() { _album = null; _placeCountry = _placeCity = null; Navigate(); }
-    const int Gap = 12;
-    string? _placeCountry, _placeCity;    // a geographic place (distinct from an album)
-    long? _album;
-    private ElementReference _grid;
-    bool _watching;
-    bool _laterOnly;               // show only the current profile's watch-later list
-    bool _favOnly;                 // show only the current profile's favorites
-    bool _selecting;
+    void OnClickRoot() { _album = null; _placeCountry = _placeCity = null; Navigate(null, null); }
 
     // the photo/video slideshow's fullscreen cycle
     bool _slideSetup;
@@ -368,7 +359,7 @@ public partial class Photos : RootAwarePage
     internal static MediaFile CoverOf(IEnumerable<MediaFile> group) =>
         group.FirstOrDefault(x => x.Kind == MediaKind.Photo) ?? group.First();
 
-    string DateAndFolder(MediaFile f) =>
+    string bnd(MediaFile f) =>
         DateOf(f).ToString("d MMM yyyy") + (f.RelativeFolder.Length > 0 ? " · " + System.IO.Path.GetFileName(f.RelativeFolder) : "");
 
     private sealed partial record Folder(

@@ -107,7 +107,7 @@ public class InfoPanel : ComponentBase, IDisposable
             builder.AddComponentParameter(29, "Size", 40);
             builder.AddComponentParameter(30, "Class", "placeholder");
             builder.CloseComponent();
-            if (availability == Availability.Online && f.Kind is MediaKind.Picture or MediaKind.Video)
+            if (availability == Availability.Online && f.Kind is MediaKind.Photo or MediaKind.Video)
             {
                 builder.OpenElement(31, "img");
                 builder.AddAttribute(32, "src", "/media/" + f.Id.ToString() + "/thumb?v=" + f.ModifiedUtc.Ticks.ToString());
@@ -878,7 +878,7 @@ public class InfoPanel : ComponentBase, IDisposable
         {
             var (tags, people, cloud) = await ViewerScope.Run(() => (
                 Tags.Of(f.Id),
-                f.Kind is MediaKind.Picture or MediaKind.Video && Faces.IsInstalled
+                f.Kind is MediaKind.Photo or MediaKind.Video && Faces.IsInstalled
                     ? Faces.NamesByMedia().GetValueOrDefault(f.Id) ?? Array.Empty<string>()
                     : Array.Empty<string>(),
                 Cloud.Of(f.Id)));

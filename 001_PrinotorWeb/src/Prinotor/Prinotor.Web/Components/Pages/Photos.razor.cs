@@ -10,12 +10,11 @@ using Microsoft.AspNetCore.Components.Web;
 namespace Prinotor.Web.Components.Pages;
 
 /// <summary>Browse: a flat photo grid, browsed folder by folder, or grouped by album.</summary>
-[Route("/")]
 public partial class Photos : RootAwarePage
 {
     private async Task ReloadAsync()
     {
-        var q = new Prinotor.Core.Catalog.CatalogDb.MediaQuery { Library = LibraryKind.Photos, IncludeMissing = false };
+        var q = new Prinotor.Core.Catalog.CatalogDb.MediaQuery { Library = LibraryKind.PersonalMedia, IncludeMissing = false };
         try
         {
             // One scope for everything — the photos and the (personal) taken-dates of them.
@@ -34,8 +33,8 @@ public partial class Photos : RootAwarePage
                 ? await ViewerScope.Run(Faces.SureMatches)
                 : Array.Empty<(long media, long person)>();
             var nameOf = _people.ToDictionary(p => p.Id, p => p.Name);
-            _personMedia = pairs.GroupBy(m => m.person).ToDictionary(g => g.Key, g => g.Select(m => m.media).ToHashSet());
-            _names = pairs.Where(m => nameOf.ContainsKey(m.person)).GroupBy(m => m.media).ToDictionary(g => g.Key, g => (IReadOnlyList<string>)g.Select(m => nameOf[m.person]).Distinct().ToList());
+            _personMedia = pairs.GroupBy(m => m.PersonId).ToDictionary(g => g.Key, g => g.Select(m => m.MediaId).ToHashSet());
+            _names = pairs.Where(m => nameOf.ContainsKey(m.PersonId)).GroupBy(m => m.MediaId).ToDictionary(g => g.Key, g => (IReadOnlyList<string>)g.Select(m => nameOf[m.PersonId]).Distinct().ToList());
             _peopleSel.RemoveWhere(id => _people.All(p => p.Id != id));
         }
         catch (Exception ex) { Log.Error(ex, "Loading photos"); _all = await ViewerScope.Run(() => Db.Catalog.QueryMedia(q).Where(f => f.Kind != MediaKind.Document).ToList()); }
@@ -89,7 +88,7 @@ public partial class Photos : RootAwarePage
         _tagSel.Clear(); _tagSel.UnionWith(d.Tags ?? []);
         _favOnly = d.FavOnly;
         _watching = d.Watching;
-        _sort = d.SortChosen || d.Sort != SortOrder.Random ? d.Sort : SortOrder.Newest;
+        _sort = d.Sort;
         _restoring = false;
     }
 
@@ -138,7 +137,7 @@ public partial class Photos : RootAwarePage
                     var byId = bag.ToDictionary(f => f.Id);
                     _folders = _albums.Select(a => new Folder($"a{a.Id}", a.Name, a.ItemCount,
                             a.CoverMediaId is { } c ? byId.GetValueOrDefault(c) ?? _all.FirstOrDefault(f => f.Id == c) : null,
-                            "Album", AlbumId: a.Id))
+                            "Album", Album: a.Id))
                         .ToList();
                 }
                 else
@@ -174,13 +173,13 @@ public partial class Photos : RootAwarePage
     private static string Counted(int n, string noun) => $"{n:N0} {noun}{(n == 1 ? "" : "s")}";
 
     /// <summary>Library roots beyond the first — where a "which library" filter is worth showing.</summary>
-    private bool ManyRoots => Roots.OfKind(LibraryKind.Photos).Skip(1).Any();
+    private bool ManyRoots => Roots.OfKind(LibraryKind.PersonalMedia).Skip(1).Any();
 
     /// <summary>What's on screen now, put in words for whatever is opened with it.</summary>
     private void ShareWithPrinotor()
     {
         List<string> words = [];
-        if (_view == ViewMode.Folders && !string.IsNullOrEmpty(_fPath)) words.Add("the folder " + _fPath.Replace("\\", " › "));
+        if (_view == ViewMode.Folders && !string.IsNullOrEmpty(_fPath)) words.Add("the folder " + _fPath.Replace(Path.DirectorySeparatorChar.ToString(), " › "));
         if (_view == ViewMode.Albums && _album is { } a) words.Add("the album " + AlbumName(a));
         if (_view == ViewMode.Places && _placeCountry is { } c)
             words.Add("photos taken in " + (string.IsNullOrEmpty(_placeCity) ? "" : _placeCity + ", ") + PlaceText.CountryName(c));
@@ -208,11 +207,11 @@ public partial class Photos : RootAwarePage
     private List<MediaFile> SlidePool() => _view switch
     {
         ViewMode.Folders when _fRoot is { } root =>
-            _filtered.Where(f => ProfileStore.BelongsTo(f.LibraryRootId, root, _fRoot) && f.RelativePath.StartsWith(string.IsNullOrEmpty(_fPath) ? "" : _fPath + "\\", StringComparison.OrdinalIgnoreCase)).ToList(),
+            _filtered.Where(f => f.RootId == root && f.RelativePath.StartsWith(string.IsNullOrEmpty(_fPath) ? "" : _fPath + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)).ToList(),
         ViewMode.Albums when _album is null =>
             _filtered.Where(f => _albums.SelectMany(a => Collections.Items(a.Id).Select(i => i.Media.Id)).ToHashSet().Contains(f.Id)).ToList(),
         ViewMode.Albums => [.. _shown],
-        ViewMode.Places => _filtered.Where(f => Places.All().GetValueOrDefault(f.Id) is { } g && g.HasPlace
+        ViewMode.Places => _filtered.Where(f => Places.All().GetValueOrDefault(f.Id) is { } g
             && (_placeCountry is null || (g.Country == _placeCountry && (_placeCity is null || string.Equals(g.City ?? "(no city)", _placeCity, StringComparison.OrdinalIgnoreCase))))).ToList(),
         _ => _filtered.ToList(),
     };

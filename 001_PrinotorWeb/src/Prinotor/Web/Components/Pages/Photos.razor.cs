@@ -13,19 +13,6 @@ public partial class Photos : RootAwarePage
 {
     private const int Gap = 12;
 
-    private string? _placeCountry;
-    private string? _placeCity;
-    private long? _album;
-    private ElementReference _grid;
-    private DotNetObjectReference<Photos>? _ref;
-    private string? _flash;
-    private bool _finderOpen;
-    private bool _watching;
-    private bool _laterOnly;
-    private bool _favOnly;
-    private ViewMode _view;
-    private long? _fRoot;
-    private string? _fPath;
 
     private static string ViewLabel(ViewMode v) => Views.First(x => x.Item1 == v).Item2;
 
@@ -136,6 +123,9 @@ public partial class Photos : RootAwarePage
         else
             _shown = inCountry.Where(f => (placed[f.Id].City ?? "") == _placeCity).ToList();
     }
+
+    /// <summary>The most recent photo or video of a group, for its cover.</summary>
+    private MediaFile Latest(IEnumerable<MediaFile> files) => files.MaxBy(DateOf)!;
     // ---- Albums ------------------------------------------------------------------------
 
     private string AlbumName(long id) => _albums.FirstOrDefault(a => a.Id == id)?.Name ?? "Album";

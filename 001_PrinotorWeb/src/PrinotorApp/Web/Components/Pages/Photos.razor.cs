@@ -46,7 +46,6 @@ public partial class Photos : RootAwarePage
     private List<MediaFile> _shown = new();
     private List<MediaFile> _filtered = new();
     private List<MediaFile[]> _rows = new();
-    private Grid.VirtualGrid.State? _vg;
 
     private Dictionary<long, int> _indexOf = new();
     private int _rowHeight = 262;
@@ -159,7 +158,7 @@ public partial class Photos : RootAwarePage
         if (_view == ViewMode.Folders) chips.Add((string.IsNullOrEmpty(_fPath) ? "View: Folders" : "Folder: " + _fPath, () => { _view = ViewMode.All; _fRoot = null; _fPath = null; }));
         if (_view == ViewMode.Albums) chips.Add((_album is long a ? "Album: " + AlbumName(a) : "View: Albums", () => { _view = ViewMode.All; _album = null; }));
         if (!string.IsNullOrWhiteSpace(_search)) chips.Add(("Search: “" + _search.Trim() + "”", () => _search = ""));
-        foreach (var t in _fieldTerms.ToList()) chips.Add(("Field · " + t.Describe(), () => _fieldTerms.Remove(t)));
+        foreach (var t in _fieldTerms.ToList()) chips.Add(("Field · " + AnnotationSearch.Format(t), () => _fieldTerms.Remove(t)));
         foreach (var k in _kinds.ToList()) chips.Add(("Type: " + KindOptions.First(o => o.Id == k).Text, () => _kinds.Remove(k)));
         foreach (var r in _roots.ToList()) chips.Add(("Library: " + (Roots.Get(r)?.Label ?? "?"), () => _roots.Remove(r)));
         foreach (var p in _peopleSel.ToList()) chips.Add(("Person: " + (_people.FirstOrDefault(x => x.Id == p)?.Name ?? "?"), () => _peopleSel.Remove(p)));
@@ -275,6 +274,7 @@ public partial class Photos : RootAwarePage
                 "The files stay where they are on disk, and backups still include them."))
             return;
         var n = this.Hidden.Hide(files);
+        _all = _all.Except(files).ToList(); Regroup();
         _selected.Clear(); _flash = $"Hid {n} file(s). They're in Settings › Hidden.";
     }
 
@@ -298,9 +298,9 @@ public partial class Photos : RootAwarePage
     private void OnDeleted(IReadOnlyCollection<long> ids)
         => InvokeAsync(() =>
         {
-            if (!IndexAll(ids).Any(i => i >= 0)) return;   // nothing shown here → no paint
+            _all = _all.Where(f => !ids.Contains(f.Id)).ToList();
+            if (!ids.Any(_indexOf.ContainsKey)) return;   // nothing shown here → no paint
             Regroup();
-            _vg?.CommitRemoval(IndexAll(ids), CollectXStash());
             StateHasChanged();
         });
 
