@@ -3,6 +3,12 @@ using Microsoft.Win32;
 
 namespace Prinotor.Web.Services;
 
+/// <summary>Where the machine's private-vault policy comes from; read each time it is needed, so a change counts at once.</summary>
+public interface IPrivatePolicySource
+{
+    PrivatePolicy Read();
+}
+
 /// <summary>The machine-wide policy an enterprise puts under
 /// HKLM\SOFTWARE\Prinotor\PrivateVault (a GPO or an MDM can write there directly).</summary>
 /// <remarks>The previous key (WindowsMediaManager) is read as well, so an
@@ -41,4 +47,25 @@ public sealed class RegistryPrivatePolicySource : IPrivatePolicySource
 public sealed class NoPrivatePolicy : IPrivatePolicySource
 {
     public PrivatePolicy Read() => PrivatePolicy.Disabled;
+}
+
+/// <summary>The policy from the <c>Prinotor:PrivatePolicy</c> settings, where there is no registry (off Windows):
+/// the same values the registry key holds, with any folder as the mounted vault.</summary>
+public sealed class ConfigPrivatePolicySource(IConfiguration configuration) : IPrivatePolicySource
+{
+    public const string Section = "Prinotor:PrivatePolicy";
+
+    public PrivatePolicy Read()
+    {
+        var section = configuration.GetSection(Section);
+        if (!section.Exists()) return PrivatePolicy.Disabled;
+        return new PrivatePolicy(
+            Enabled: section.GetValue<bool>("Enabled"),
+            VaultPath: section["VaultPath"],
+            PassphraseHash: section["PassphraseHash"],
+            PassphraseSalt: section["PassphraseSalt"],
+            Iterations: section.GetValue<int>("Iterations"),
+            AllowedUserSids: section.GetSection("AllowedUserSids").Get<string[]>() ?? [],
+            ExtraVaultPaths: section.GetSection("ExtraVaultPaths").Get<string[]>() ?? []);
+    }
 }

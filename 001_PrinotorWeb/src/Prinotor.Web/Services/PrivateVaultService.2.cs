@@ -223,7 +223,7 @@ public sealed class PrivateVaultService : Microsoft.Extensions.Hosting.Backgroun
         {
             var normalized = RootPolicy.Normalize(vaultPath);
             return _roots.Roots.Values.Any(r =>
-                r.Kind != LibraryKind.Vault && RootPolicy.Overlaps(r.Path, normalized));
+                r.Kind != LibraryKind.Reserved && RootPolicy.Overlaps(r.Path, normalized));
         }
         catch (Exception e) when (e is ArgumentException or NotSupportedException or IOException)
         {

@@ -68,7 +68,7 @@ public static class PrinotorMove
                 Exec(c, "DELETE FROM paired_devices"); // a Prinotor pairing travels by pairing again, not by file
                 // Items held in this PC's data folder stay behind with it.
                 Exec(c, "DELETE FROM deleted_items WHERE substr(held_path, 1, length($p)) = $p",
-                    ("$p", Path.GetFullPath(dataFolder).TrimEnd('\\') + "\\"));
+                    ("$p", Path.GetFullPath(dataFolder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar));
 
                 using (var cmd = Cmd(c, "SELECT id, kind, path, label FROM roots ORDER BY id"))
                 using (var r = cmd.ExecuteReader())
@@ -184,13 +184,13 @@ public static class PrinotorMove
         IReadOnlyList<string> drives)
     {
         var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-        var old = oldPath.TrimEnd('\\');
+        var old = oldPath.TrimEnd(Path.DirectorySeparatorChar);
         if (seen.Add(old)) yield return old;
-        var profile = oldProfile.TrimEnd('\\');
+        var profile = oldProfile.TrimEnd(Path.DirectorySeparatorChar);
         if (profile.Length > 0 && (old.Equals(profile, StringComparison.OrdinalIgnoreCase)
-                                   || old.StartsWith(profile + "\\", StringComparison.OrdinalIgnoreCase)))
+                                   || old.StartsWith(profile + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
         {
-            var p = newProfile.TrimEnd('\\');
+            var p = newProfile.TrimEnd(Path.DirectorySeparatorChar);
             var mapped = p + old[profile.Length..];
             if (seen.Add(mapped)) yield return mapped;
         }
@@ -263,7 +263,7 @@ public static class PrinotorMove
                     var lib = staged.Manifest.Libraries.FirstOrDefault(l => l.Id == id);
                     if (lib is null) continue;
                     Exec(c, "UPDATE roots SET path=$p WHERE id=$id", ("$p", newPath), ("$id", id));
-                    RemapPrefix(c, lib.Path.TrimEnd('\\'), newPath.TrimEnd('\\'));
+                    RemapPrefix(c, lib.Path.TrimEnd(Path.DirectorySeparatorChar), newPath.TrimEnd(Path.DirectorySeparatorChar));
                     if (lib.Path.Length >= 2 && newPath.Length >= 2
                         && lib.Path[1] == ':' && newPath[1] == ':'
                         && !lib.Path[..2].Equals(newPath[..2], StringComparison.OrdinalIgnoreCase)
@@ -273,8 +273,8 @@ public static class PrinotorMove
                 var deviceJson = JsonSerializer.Serialize(new
                 {
                     at = DateTime.UtcNow, from = staged.Manifest.CreatedUtc, libraries = staged.Manifest.Libraries.Count,
-                    matched = staged.Paths.Count, files = staged.Manifest.Counts.Files,
-                    keptOld = Path.GetFileName(keep),
+                    found = staged.Paths.Count, files = staged.Manifest.Counts.Files,
+                    keptAs = Path.GetFileName(keep),
                 });
                 Exec(c, "INSERT INTO settings(key, value) VALUES($k, $v) ON CONFLICT(key) DO UPDATE SET value=$v",
                     ("$k", ArrivedSetting), ("$v", deviceJson));
@@ -306,7 +306,7 @@ public static class PrinotorMove
     {
         foreach (var col in new[] { "original_path", "held_path" })
             Exec(c, $"UPDATE deleted_items SET {col} = $to || substr({col}, length($from) + 1) " +
-                    $"WHERE {col} = $from OR substr({col}, 1, length($from) + 1) = $from || '\\'",
+                    $"WHERE {col} = $from OR substr({col}, 1, length($from) + 1) = $from || '{Path.DirectorySeparatorChar}'",
                 ("$to", to), ("$from", from));
     }
 
