@@ -50,7 +50,7 @@ public sealed class NoPrivatePolicy : IPrivatePolicySource
 }
 
 /// <summary>The policy from the <c>Prinotor:PrivatePolicy</c> settings, where there is no registry (off Windows):
-/// the same values the registry key holds, with any folder as the mounted vault.</summary>
+/// the same values the registry key holds, with any folder as the mounted vault and user names for the SIDs.</summary>
 public sealed class ConfigPrivatePolicySource(IConfiguration configuration) : IPrivatePolicySource
 {
     public const string Section = "Prinotor:PrivatePolicy";

@@ -21,7 +21,7 @@ public sealed class PrivateVaultService : Microsoft.Extensions.Hosting.Backgroun
 
     public PrivateVaultService(IPrivatePolicySource policySource, RootRegistry roots, FileLog log)
         : this(policySource, roots, log, () =>
-            System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value ?? "")
+            OperatingSystem.IsWindows() ? System.Security.Principal.WindowsIdentity.GetCurrent().User?.Value ?? "" : Environment.UserName)
     {
     }
 
