@@ -118,7 +118,7 @@ public sealed class ProfileService
 	{
 		var ctx = ProfileContextOf(viewer);
 		if (!viewer.ViewOnly || ctx == ViewerContext.Nothing) return ctx;
-		return ctx is not null ? ctx.Value with { ViewOnly = true } : new ViewerContext(0, ProfileRole.Owner, null, ViewOnly: true);
+		return ctx is not null ? ctx with { ViewOnly = true } : new ViewerContext(0, ProfileRole.Owner, null, ViewOnly: true);
 	}
 
 	ViewerContext? ProfileContextOf(Viewer viewer) => viewer.Role switch
