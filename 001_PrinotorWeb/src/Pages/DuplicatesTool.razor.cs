@@ -849,7 +849,7 @@ public partial class DuplicatesTool : RootAwarePage
         }
         else
         {
-            Viewer.Open(g.Where(x => x.Kind == MediaKind.Image).ToList(), f);
+            Viewer.Open(g.Where(x => x.Kind == MediaKind.Photo).ToList(), f);
         }
     }
 
@@ -859,7 +859,7 @@ public partial class DuplicatesTool : RootAwarePage
     private Dictionary<long, LibraryRoot>? PersonalRoots()
     {
         Dictionary<long, LibraryRoot> rootMap = Roots.Roots.Values
-            .Where(r => r.Kind == LibraryKind.Personal).ToDictionary(r => r.Id);
+            .Where(r => r.Kind == LibraryKind.PersonalMedia).ToDictionary(r => r.Id);
         if (rootMap.Count == 0)
         {
             _flash = "Add a personal photos & videos library in Libraries first.";
@@ -897,7 +897,7 @@ public partial class DuplicatesTool : RootAwarePage
                     p.Quick && p.ToHash > 0 ? (double)p.Hashed / p.ToHash : p.BytesToHash > 0 ? (double)p.BytesHashed / p.BytesToHash : null));
 
             DuplicateReport report = new DuplicateFinder(Db.Catalog)
-                .Find(rootMap, r => online[r.Id], progress, ct, LibraryKind.Personal);
+                .Find(rootMap, r => online[r.Id], progress, ct, LibraryKind.PersonalMedia);
 
             var built = new List<string>
             {
@@ -949,7 +949,7 @@ public partial class DuplicatesTool : RootAwarePage
             Jobs.Report("Reading photo analyses…");
             var photos = Db.Catalog
                 .GetMediaByIds(Ai.AnalysedIds().ToList())
-                .Where(f => !f.IsMissing && f.Kind == MediaKind.Image && rootMap.ContainsKey(f.RootId))
+                .Where(f => !f.IsMissing && f.Kind == MediaKind.Photo && rootMap.ContainsKey(f.RootId))
                 .ToDictionary(f => f.Id);
 
             Jobs.Report($"Comparing {photos.Count:N0} photos…", 0);

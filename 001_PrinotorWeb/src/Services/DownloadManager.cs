@@ -23,3 +23,6 @@ public sealed class DownloadItem
     public int Part { get; internal set; } = 1;
     public bool IsActive => State is DownloadState.Queued or DownloadState.Downloading;
 }
+
+/// <summary>Where a download is: waiting its turn, coming in, saved, failed or stopped.</summary>
+public enum DownloadState { Queued, Downloading, Done, Failed, Cancelled }

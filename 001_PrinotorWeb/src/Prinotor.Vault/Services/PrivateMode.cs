@@ -124,7 +124,7 @@ public sealed class PrivateMode {
             return;
         }
         foreach (var (kind, folder, name) in (ReadOnlySpan<(LibraryKind, string, string)>) [
-            (LibraryKind.Media, "Photos and videos", "Private photos & videos"),
+            (LibraryKind.PersonalMedia, "Photos and videos", "Private photos & videos"),
             (LibraryKind.Documents, "Documents", "Private documents"),
         ]) {
             var path = Path.Combine(VaultPath, folder);

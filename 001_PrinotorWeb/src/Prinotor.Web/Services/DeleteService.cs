@@ -80,7 +80,7 @@ public sealed class DeleteService(RootRegistry roots, CatalogDb catalog, FileLog
             progress?.Invoke(i, list.Count, f.FileName);
 
             var root = roots.Get(f.RootId);
-            if (root is null || root.Kind == LibraryKind.DiagnosticsReport)
+            if (root is null || root.Kind == LibraryKind.Reserved)
             {
                 problems.Add(f.FileName + ": not in a library");
                 continue;
@@ -135,7 +135,7 @@ public sealed class DeleteService(RootRegistry roots, CatalogDb catalog, FileLog
         ViewerScope.OwnerOnly("delete folders");
         if (string.IsNullOrEmpty(relFolder)) throw new ArgumentException("The library's own folder can't be deleted here.");
         var root = roots.Get(rootId) ?? throw new ArgumentException("That library is gone.");
-        if (root.Kind == LibraryKind.DiagnosticsReport) throw new ArgumentException("That library is gone.");
+        if (root.Kind == LibraryKind.Reserved) throw new ArgumentException("That library is gone.");
         if (!roots.IsOnline(rootId)) throw new ArgumentException("Its drive is offline.");
 
         string path;

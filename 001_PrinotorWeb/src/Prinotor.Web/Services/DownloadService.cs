@@ -74,7 +74,7 @@ public sealed class DownloadService : IDisposable
     /// aren't listed: there's no way to unlock them from this page, and "Automatic" already
     /// keeps downloaded videos out of a private library.</summary>
     public IReadOnlyList<LibraryRoot> Destinations() => _roots.Roots.Values
-        .Where(r => r.Kind != LibraryKind.Adult && !_roots.IsReservedPath(r.Path))
+        .Where(r => r.Kind != LibraryKind.Reserved && !_roots.IsReservedPath(r.Path))
         .OrderBy(r => r.Kind).ThenBy(r => r.Label).ToList();
 
     public IReadOnlyList<DownloadItem> Add(IEnumerable<Uri> links, long? rootId, string folder)
@@ -390,7 +390,7 @@ public sealed class DownloadService : IDisposable
 
         item.Method = "Stream";
         await EnsureNotThisPcAsync(url, ct);
-        var root = PickRoot(item.RootId, MediaKind.Videos);
+        var root = PickRoot(item.RootId, MediaKind.Video);
         var name = StreamRules.FileName(url, DateTime.Now);
         item.FileName = name;
         Notify(force: true);
@@ -427,7 +427,7 @@ public sealed class DownloadService : IDisposable
     {
         item.Method = "Video page";
         await EnsureNotThisPcAsync(item.Url, ct);
-        var root = PickRoot(item.RootId, MediaKind.Videos);
+        var root = PickRoot(item.RootId, MediaKind.Video);
         Notify(force: true);
 
         var work = WorkFolder();
@@ -456,7 +456,7 @@ public sealed class DownloadService : IDisposable
         var name = DownloadRules.FileName(
             new Uri("https://x/" + Uri.EscapeDataString(Path.GetFileName(temp))), null, null);
         var kind = MediaTypes.Classify(Path.GetExtension(name));
-        if (kind is not (MediaKind.Videos or MediaKind.Music))
+        if (kind is not (MediaKind.Video or MediaKind.Audio))
             throw new DownloadProblem("What the page offered wasn't a video.");
         if (!MediaTypes.LibraryAccepts(root.Kind, kind.Value))
             root = PickRoot(null, kind.Value);
@@ -557,7 +557,7 @@ public sealed class DownloadService : IDisposable
                             {
                                 ct.ThrowIfCancellationRequested();
                                 _jobs.Report($"Adding downloads to {root.Label}…");
-                                scanner.Scan(root, ct: ct, reservedPaths: _roots.ReservedPaths());
+                                scanner.Scan(root, ct: ct, excludedPaths: _roots.ReservedPaths());
                             }
                             _jobs.Report($"Downloads added to {string.Join(", ", targets.Select(t => t.Label))}", done: true);
                         }

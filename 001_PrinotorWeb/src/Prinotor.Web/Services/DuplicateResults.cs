@@ -26,7 +26,7 @@ public sealed class DuplicateResults
     /// <summary>Photos that look alike but aren't identical, one list per group.</summary>
     public List<List<MediaFile>>? Similar { get; set; }
     public string? SimilarSummary { get; set; }
-    public SimilarLevel SimilarLevel { get; set; } = SimilarLevel.Standard;
+    public SimilarLevel SimilarLevel { get; set; } = SimilarLevel.Similar;
 
     /// <summary>When each similar photo was taken, keyed by id.</summary>
     public Dictionary<long, DateTime> Taken { get; set; } = [];

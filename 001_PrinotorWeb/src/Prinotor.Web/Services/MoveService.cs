@@ -19,7 +19,7 @@ public sealed class MoveService(RootRegistry roots, CatalogDb catalog, FileLog l
     private (long RootId, IReadOnlyList<MovedFile> Moved, IReadOnlyList<string> Created)? _last;
     private readonly object _gate = new();
 
-    public IEnumerable<LibraryRoot> Libraries => roots.Roots.Values.Where(r => r.Kind != LibraryKind.InPlace);
+    public IEnumerable<LibraryRoot> Libraries => roots.Roots.Values.Where(r => r.Kind != LibraryKind.Reserved);
 
     public bool CanUndo { get { lock (_gate) return _last?.Moved.Count > 0; } }
     public int UndoCount { get { lock (_gate) return _last?.Moved.Count ?? 0; } }
@@ -199,7 +199,7 @@ public sealed class MoveService(RootRegistry roots, CatalogDb catalog, FileLog l
     private LibraryRoot? Root(long id)
     {
         var root = roots.Get(id);
-        return root is null || root.Kind == LibraryKind.InPlace || !roots.IsOnline(id) ? null : root;
+        return root is null || root.Kind == LibraryKind.Reserved || !roots.IsOnline(id) ? null : root;
     }
 
     /// <summary>When Windows says no (disk full, read-only, in use), Prinotor says why instead of that taking the screen down.</summary>

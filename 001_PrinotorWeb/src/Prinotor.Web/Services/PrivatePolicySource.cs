@@ -3,6 +3,12 @@ using Microsoft.Win32;
 
 namespace Prinotor.Web.Services;
 
+/// <summary>Where the private vault's machine policy is read from.</summary>
+public interface IPrivatePolicySource
+{
+    PrivatePolicy Read();
+}
+
 /// <summary>The machine-wide policy an enterprise puts under
 /// HKLM\SOFTWARE\Prinotor\PrivateVault (a GPO or an MDM can write there directly).</summary>
 /// <remarks>The previous key (WindowsMediaManager) is read as well, so an

@@ -33,7 +33,7 @@ public sealed class ViewerState
     public void Open(IReadOnlyList<MediaFile> items, MediaFile start, Action<MediaFile>? playVideo)
     {
         _playVideo = playVideo;
-        Items = items.Where(i => i.Kind == MediaKind.Picture
+        Items = items.Where(i => i.Kind == MediaKind.Photo
                               || (playVideo is not null && i.Kind == MediaKind.Video)).ToList();
         Index = Math.Max(0, Items.ToList().FindIndex(p => p.Id == start.Id));
         IsOpen = true;
@@ -70,9 +70,9 @@ public sealed class ViewerState
         Items = fewer;
 
         // The one now on screen isn't a picture, so pick the nearest picture.
-        if (Items[Index].Kind != MediaKind.Picture)
+        if (Items[Index].Kind != MediaKind.Photo)
         {
-            var nearby = Items.Select((f, i) => (f, i)).Where(x => x.f.Kind == MediaKind.Picture)
+            var nearby = Items.Select((f, i) => (f, i)).Where(x => x.f.Kind == MediaKind.Photo)
                               .OrderBy(x => Math.Abs(x.i - Index)).FirstOrDefault();
             if (nearby.f is null)
             {

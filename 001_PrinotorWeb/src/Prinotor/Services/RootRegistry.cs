@@ -24,7 +24,7 @@ public sealed class RootRegistry(CatalogDb catalog, FileLog log, IPrivatePolicyS
     /// the live snapshots each time.
     public IReadOnlyList<string> ReservedPaths()
     {
-        var paths = _roots.Values.Where(r => r.Kind == LibraryKind.ReservedFolder).Select(r => r.Path).ToList();
+        var paths = _roots.Values.Where(r => r.Kind == LibraryKind.Reserved).Select(r => r.Path).ToList();
         paths.AddRange(VaultPaths);
         if (privateMode.IsOn) paths.Add(privateMode.DataFolder);
         return paths;
@@ -55,7 +55,7 @@ public sealed class RootRegistry(CatalogDb catalog, FileLog log, IPrivatePolicyS
 
         foreach (var p in VaultPaths)
         {
-            all.Add(new LibraryRoot(vid--, LibraryKind.ReservedFolder, p, "Private vault", DateTime.UtcNow));
+            all.Add(new LibraryRoot(vid--, LibraryKind.Reserved, p, "Private vault", DateTime.UtcNow));
         }
 
         return all;

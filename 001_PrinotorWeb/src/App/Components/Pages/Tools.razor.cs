@@ -209,7 +209,7 @@ public class Tools : RootAwarePage
                         __builder.SetKey(f.Id);
                         __builder.OpenElement(87, "div");
                         __builder.AddAttribute(88, "class", "tool-thumb-img");
-                        if (f.Kind is MediaKind.Image or MediaKind.Video)
+                        if (f.Kind is MediaKind.Photo or MediaKind.Video)
                         {
                             __builder.OpenElement(89, "img");
                             __builder.AddAttribute(90, "loading", "lazy");
@@ -266,7 +266,7 @@ public class Tools : RootAwarePage
                         __builder.AddAttribute(117, "class", "lib-folder");
                         __builder.OpenComponent<Icon>(118);
                         __builder.AddComponentParameter(119, "Name",
-                            f.Kind == MediaKind.Video ? "film" : f.Kind == MediaKind.Audio ? "music" : f.Kind == MediaKind.File ? "file" : "image");
+                            f.Kind == MediaKind.Video ? "film" : f.Kind == MediaKind.Audio ? "music" : f.Kind == MediaKind.Document ? "file" : "image");
                         __builder.AddComponentParameter(120, "Size", 15);
                         __builder.CloseComponent();
                         __builder.AddMarkupContent(121, "\n                        ");
@@ -379,8 +379,8 @@ public class Tools : RootAwarePage
     void OpenFile(MediaFile f)
     {
         if (f.Kind is MediaKind.Video or MediaKind.Audio) Player.Play(f);
-        else if (f.Kind == MediaKind.Image)
-            Viewer.Open(BiggestShown.Where(x => x.Kind == MediaKind.Image).ToList(), f);
+        else if (f.Kind == MediaKind.Photo)
+            Viewer.Open(BiggestShown.Where(x => x.Kind == MediaKind.Photo).ToList(), f);
         else RevealInExplorer(f);
     }
 

@@ -285,7 +285,7 @@ public class TagsPage : ComponentBase, IDisposable
                 else
                 {
                     b.OpenElement(158, "a");
-                    b.AddAttribute(159, "href", Link(LibraryKind.Auto, a.Name));
+                    b.AddAttribute(159, "href", Link(LibraryKind.PersonalMedia, a.Name));
                     b.AddContent(160, a.Name);
                     b.CloseElement();
                 }

@@ -101,7 +101,7 @@ public partial class CleanupTool : RootAwarePage
     /// other images of its group to step through.</summary>
     private void Look(CleanupItem item, List<CleanupItem> group)
     {
-        var images = group.Select(g => g.File).OfType<MediaFile>().Where(f => f.Kind == MediaKind.Image).ToList();
+        var images = group.Select(g => g.File).OfType<MediaFile>().Where(f => f.Kind == MediaKind.Photo).ToList();
         if (item.File is { } file) Viewer.Open(images, file);
     }
 

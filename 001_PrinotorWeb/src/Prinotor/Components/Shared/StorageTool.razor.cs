@@ -1,7 +1,6 @@
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Model;
 using Prinotor.Core.Profiles;
-using Prinotor.Web.Components.Layout;
 using Prinotor.Web.Services;
 using Microsoft.AspNetCore.Components;
 using Microsoft.AspNetCore.Components.Rendering;
@@ -306,7 +305,7 @@ public class StorageTool : RootAwarePage
 
     private Report Build()
     {
-        var roots = Roots.Roots.Values.Where(r => r.Kind != LibraryKind.AiModels).ToList();
+        var roots = Roots.Roots.Values.Where(r => r.Kind != LibraryKind.Reserved).ToList();
         var files = Catalog.QueryMedia(new() { IncludeMissing = false }).ToList();
         var byRoot = files.GroupBy(f => f.RootId).ToDictionary(g => g.Key, g => g.ToList());
         var now = DateTime.UtcNow;
@@ -370,7 +369,7 @@ public class StorageTool : RootAwarePage
 
     private static readonly KindInfo[] Kinds =
     [
-        new(MediaKind.Image, "Photos", "#ec4899"),
+        new(MediaKind.Photo, "Photos", "#ec4899"),
         new(MediaKind.Video, "Videos", "#f97316"),
         new(MediaKind.Audio, "Music", "#10b981"),
         new(MediaKind.Document, "Documents", "#3b82f6"),

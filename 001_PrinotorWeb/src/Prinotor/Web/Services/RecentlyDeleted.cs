@@ -204,7 +204,7 @@ public sealed class RecentlyDeleted : BackgroundService
                 else
                 {
                     new LibraryScanner(catalog).Scan(root, null, CancellationToken.None,
-                        roots.ReservedPaths(), ScanMode.Partial);
+                        roots.ReservedPaths(), ScanMode.Quick);
                 }
                 Reapply(item, root, rel);
                 roots.Reload();

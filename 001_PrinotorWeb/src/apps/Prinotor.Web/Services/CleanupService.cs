@@ -42,7 +42,7 @@ public sealed partial class CleanupService(
     /// <summary>Gathers everything for the cleanup page: empty files, leftovers and orphan sidecars, screenshots and blurry photos.</summary>
     public List<CleanupItem> Find(Action<string>? progress = null, CancellationToken ct = default)
     {
-        var roots_ = roots.Roots.Values.Where(r => r.Kind != LibraryKind.Ingest && roots.IsOnline(r.Id)).ToList();
+        var roots_ = roots.Roots.Values.Where(r => r.Kind != LibraryKind.Reserved && roots.IsOnline(r.Id)).ToList();
         var onlineIds = roots_.Select(r => r.Id).ToHashSet();
         var media = catalog.QueryMedia(new CatalogDb.MediaQuery { IncludeMissing = false })
             .Where(f => onlineIds.Contains(f.RootId)).ToList();
@@ -84,7 +84,7 @@ public sealed partial class CleanupService(
             var root = roots.Get(f.RootId);
             return root == null ? null : Path.Combine(root.Path, f.RelativePath);
         }, roots.Location));
-        fileEntries.AddRange(Blurry(media.Where(f => f.Kind == MediaKind.Image && f.Size > 0).ToList(), f =>
+        fileEntries.AddRange(Blurry(media.Where(f => f.Kind == MediaKind.Photo && f.Size > 0).ToList(), f =>
         {
             var root = roots.Get(f.RootId);
             return root == null ? null : Path.Combine(root.Path, f.RelativePath);
@@ -174,7 +174,7 @@ public sealed partial class CleanupService(
         {
             if (ct.IsCancellationRequested) break;
             progress?.Invoke(at++, items.Count, item.Name);
-            var root = roots.Roots.Values.FirstOrDefault(r => r.Kind != LibraryKind.Ingest && IsInside(r.Path, item.Path));
+            var root = roots.Roots.Values.FirstOrDefault(r => r.Kind != LibraryKind.Reserved && IsInside(r.Path, item.Path));
             if (root == null || roots.IsReservedPath(item.Path)) { problems.Add($"{item.Name}: not in a library"); continue; }
             if (!File.Exists(item.Path)) { done++; continue; } // already gone - same outcome
             if (!deleter.CanDiscard(item.Path)) { problems.Add($"{item.Name}: this drive can't keep deleted files"); continue; }
@@ -196,7 +196,7 @@ public sealed partial class CleanupService(
     /// <summary>A photo is a screen capture when its name says so, or when it sits in a folder called Screenshots or Screen Shots (phones name their captures "IMG_0123.PNG" inside it).</summary>
     public static bool IsScreenshot(MediaFile f)
     {
-        if (f.Kind != MediaKind.Image) return false;
+        if (f.Kind != MediaKind.Photo) return false;
         return ScreenshotName().IsMatch(f.FileName)
             || f.RelativeFolder.Split('\\').Any(p => p.Equals("Screenshots", StringComparison.OrdinalIgnoreCase)
                                                    || p.Equals("Screen Shots", StringComparison.OrdinalIgnoreCase));
@@ -302,3 +302,10 @@ public sealed partial class CleanupService(
         catch (Exception ex) when (ex is ArgumentException or NotSupportedException or IOException) { return false; }
     }
 }
+
+/// <summary>The groups the clean-up shows, in the order it shows them.</summary>
+public enum CleanupKind { Empty, Leftover, Screenshot, Blurry }
+
+/// <summary>One file the clean-up found: what kind, where it is, how big and why it's listed.
+/// <paramref name="File"/> is its catalog entry, or null for a file the catalog doesn't hold.</summary>
+public sealed record CleanupItem(CleanupKind Kind, string Path, string Name, string? Location, long Size, string Why, MediaFile? File = null);

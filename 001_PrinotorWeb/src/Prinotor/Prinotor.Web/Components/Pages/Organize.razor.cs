@@ -101,13 +101,13 @@ public class Organize : RootAwarePage
     [SupplyParameterFromQuery(Name = "folder")] public string? FolderParam { get; set; }
     [SupplyParameterFromQuery(Name = "section")] public string? SectionParam { get; set; }
 
-    private bool ShowsPhotos => _section?.Shows(MediaKind.Image) ?? true;
+    private bool ShowsPhotos => _section?.Shows(MediaKind.Photo) ?? true;
 
     private static string KindIcon(MediaKind k) => k switch
     {
         MediaKind.Video => "film",
         MediaKind.Audio => "music",
-        MediaKind.Pdf => "file",
+        MediaKind.Document => "file",
         _ => "image",
     };
 
@@ -666,7 +666,7 @@ public class Organize : RootAwarePage
                     builder.AddAttribute(350, "ondragend", on.Create<DragEventArgs>(this, DragEnd));
                     builder.SetKey(f.Id);
                     AddIcon(351, KindIcon(f.Kind), 24, "placeholder");
-                    if (f.Kind is MediaKind.Image or MediaKind.Video)
+                    if (f.Kind is MediaKind.Photo or MediaKind.Video)
                     {
                         builder.OpenElement(355, "img");
                         builder.AddAttribute(356, "loading", "lazy");
@@ -981,14 +981,14 @@ public class Organize : RootAwarePage
 
         void add(Section s) { if (all.Any(s.Holds)) list.Add(s); }
 
-        add(new("photos", "Photos & videos", "image", "photos", r => r.Kind == LibraryKind.Photos,
-            k => k is MediaKind.Image or MediaKind.Video));
+        add(new("photos", "Photos & videos", "image", "photos", r => r.Kind == LibraryKind.PersonalMedia,
+            k => k is MediaKind.Photo or MediaKind.Video));
         add(new("movies", "Movies", "film", "movies", r => r.Kind == LibraryKind.Movies,
             k => k == MediaKind.Video));
         add(new("music", "Music", "music", "songs", r => r.Kind == LibraryKind.Music,
             k => k is MediaKind.Video or MediaKind.Audio));
         add(new("documents", "Documents", "file", "documents", r => r.Kind == LibraryKind.Documents,
-            k => k == MediaKind.Pdf));
+            k => k == MediaKind.Document));
         // User libraries: mixed at whatever their setup is.
         foreach (var lib in Db.Catalog.GetCustomLibraries())
         {
@@ -1446,7 +1446,7 @@ public class Organize : RootAwarePage
     private void OpenFile(MediaFile f, List<MediaFile> list)
     {
         if (f.Kind is MediaKind.Video or MediaKind.Audio) Player.Play(f);
-        else if (f.Kind == MediaKind.Pdf) OpenExternally(f);
+        else if (f.Kind == MediaKind.Document) OpenExternally(f);
         else Viewer.Open(list, f, Player.Play);
     }
 

@@ -11,7 +11,7 @@ public static class Storage
     {
         // A file whose root is gone is nothing to act on, and one in a watched folder is an input.
         var all = catalog.QueryMedia(new CatalogDb.MediaQuery { IncludeMissing = false })
-            .Where(f => roots.Get(f.RootId) is { } r && r.Kind != LibraryKind.Watch);
+            .Where(f => roots.Get(f.RootId) is { } r && r.Kind != LibraryKind.Reserved);
         return all.OrderByDescending(f => f.Size).Take(count).ToList();
     }
 }

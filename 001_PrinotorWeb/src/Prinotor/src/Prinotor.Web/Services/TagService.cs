@@ -55,7 +55,7 @@ public sealed class TagService
     /// <summary>The machine said this, the person deleted it, and showing it back on the photo would
     /// undo that.</summary>
     public IReadOnlyCollection<string> RemovedFrom(long mediaId) =>
-        _catalog.GetAllTagRejects().GetValueOrDefault(mediaId) ?? System.Array.Empty<string>();
+        _catalog.GetAllTagRejects().GetValueOrDefault(mediaId) ?? [];
 
     /// <summary>Every word the machine chooses between that it has used or that is hidden, and how many
     /// times it has chosen it this far.</summary>

@@ -57,7 +57,7 @@ public sealed record ToolsOutput(long? RootId = null, string Location = "")
     public static IReadOnlyList<LibraryRoot> Destinations(RootRegistry roots, CatalogDb catalog)
     {
         var custom = catalog.GetCustomLibraries().Where(l => l.Shows(MediaKind.Video) && l.Shows(MediaKind.Photo)).Select(l => l.Id).ToHashSet();
-        return roots.Roots.Values.Where(r => roots.IsOnline(r.Id) && (r.Kind == LibraryKind.Local || (r.Kind == LibraryKind.Custom && r.LibraryId is { } l && custom.Contains(l)))).OrderBy(r => r.Kind != LibraryKind.Local).ThenBy(r => r.Id).ToList();
+        return roots.Roots.Values.Where(r => roots.IsOnline(r.Id) && (r.Kind == LibraryKind.PersonalMedia || (r.Kind == LibraryKind.Custom && r.LibraryId is { } l && custom.Contains(l)))).OrderBy(r => r.Kind != LibraryKind.PersonalMedia).ThenBy(r => r.Id).ToList();
     }
 
     public LibraryRoot? Root(RootRegistry roots, CatalogDb catalog)

@@ -16,11 +16,11 @@ public static class BackupUi
     /// name the app uses for each.</summary>
     public static readonly (LibraryKind Kind, string Label)[] Kinds =
     [
-        (LibraryKind.Photos, "Photos & videos"),
+        (LibraryKind.PersonalMedia, "Photos & videos"),
         (LibraryKind.Movies, "Movies"),
         (LibraryKind.Music, "Music"),
         (LibraryKind.Documents, "Documents"),
-        (LibraryKind.Libraries, "Your libraries"),
+        (LibraryKind.Custom, "Your libraries"),
         (LibraryKind.Downloads, "Downloads"),
     ];
 
@@ -29,7 +29,7 @@ public static class BackupUi
     /// <summary>A library row's main accent colour: the per-kind colour Settings folders use.</summary>
     public static string KindColor(LibraryKind k) => k switch
     {
-        LibraryKind.Photos => "#ec4899",
+        LibraryKind.PersonalMedia => "#ec4899",
         LibraryKind.Movies => "#f59e0b",
         LibraryKind.Music => "#10b981",
         LibraryKind.Documents => "#38bdf8",
@@ -43,7 +43,7 @@ public static class BackupUi
     /// <summary>The main libraries from a registry's listing: every root except Test disks, in the
     /// same kind order Settings uses.</summary>
     public static List<LibraryRoot> Libraries(IEnumerable<LibraryRoot> roots) =>
-        roots.Where(r => r.Kind != LibraryKind.TestDisks)
+        roots.Where(r => r.Kind != LibraryKind.Reserved)
              .OrderBy(r => Array.FindIndex(Kinds, k => k.Kind == r.Kind))
              .ThenBy(r => r.Label)
              .ToList();
