@@ -368,7 +368,8 @@ public sealed partial class CatalogDb : IDisposable
     /// <summary>Renames a folder: point the file (and subfolder) rows under it, and the scan bookmarks.</summary>
     public int MoveFolder(long rootId, string oldFolder, string newFolder)
     {
-        string oldPrefix = oldFolder.TrimEnd('\\') + "\\", newPrefix = newFolder.TrimEnd('\\') + "\\";
+        char sep = Path.DirectorySeparatorChar;
+        string oldPrefix = oldFolder.TrimEnd(sep) + sep, newPrefix = newFolder.TrimEnd(sep) + sep;
         lock (_gate)
         {
             using var tx = _conn.BeginTransaction();
