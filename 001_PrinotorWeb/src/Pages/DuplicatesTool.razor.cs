@@ -606,6 +606,14 @@ public partial class DuplicatesTool : RootAwarePage
     private void OnDeleted(System.Collections.Generic.IReadOnlyCollection<long> ids) =>
         _ = InvokeAsync(() => { RemoveMoved(ids, null); StateHasChanged(); });
 
+    /// <summary>Files that are no longer where the results saw them leave the results and the selection.
+    /// <paramref name="movedTo"/> is where they went; null when they were deleted.</summary>
+    private void RemoveMoved(IReadOnlyCollection<long> ids, string? movedTo)
+    {
+        Results.Forget(ids);
+        _selected.ExceptWith(ids);
+    }
+
     /// <summary>
     /// Switching tab keeps the last results of both kinds, so flipping back is
     /// instant. The selection belongs to the tab it was made on.

@@ -998,14 +998,14 @@ public class Organize : RootAwarePage
                 LibraryContent.Videos => "film",
                 LibraryContent.Music => "music",
                 LibraryContent.Documents => "file",
-                LibraryContent.Photos or LibraryContent.PhotosAndVideos => "image",
+                LibraryContent.Photos or LibraryContent.PhotosOnly => "image",
                 _ => "folder",
             };
             var noun = lib.Content switch
             {
                 LibraryContent.Videos => "videos",
                 LibraryContent.Music => "songs",
-                LibraryContent.Photos or LibraryContent.PhotosAndVideos => "photos",
+                LibraryContent.Photos or LibraryContent.PhotosOnly => "photos",
                 LibraryContent.Documents => "documents",
                 _ => "files",
             };
