@@ -1169,7 +1169,7 @@ public partial class Documents : RootAwarePage
     {
         var name = await JS.InvokeAsync<string?>("prompt", "Folder name (e.g. Taxes 2024, House, Insurance, Recipes):", "");
         if (string.IsNullOrWhiteSpace(name)) return null;
-        try { return Collections.Create(name, CollectionKind.DocumentFolder); }
+        try { return Collections.Create(name, CollectionKind.DocFolder); }
         catch (ArgumentException e) { await JS.InvokeVoidAsync("alert", e.Message); return null; }
     }
 
@@ -1205,7 +1205,7 @@ public partial class Documents : RootAwarePage
         if (_folder is not { } id) return;
         var name = await JS.InvokeAsync<string?>("prompt", "Folder name:", FolderName(id));
         if (string.IsNullOrWhiteSpace(name)) return;
-        try { Collections.Update(id, name, CollectionKind.DocumentFolder); }
+        try { Collections.Update(id, name, CollectionKind.DocFolder); }
         catch (ArgumentException e) { await JS.InvokeVoidAsync("alert", e.Message); }
     }
 

@@ -15,9 +15,9 @@ public sealed class CollectionService(CatalogDb catalog)
     public event Action? Changed;
 
     public IReadOnlyList<MediaCollection> All() => db.GetCollections();
-    public IReadOnlyList<MediaCollection> Movies() => All().Where(c => c.Kind is CollectionKind.Movies or CollectionKind.MovieCollection).ToList();
+    public IReadOnlyList<MediaCollection> Movies() => All().Where(c => c.Kind is CollectionKind.Season or CollectionKind.Playlist).ToList();
     public IReadOnlyList<MediaCollection> Albums() => All().Where(c => c.Kind == CollectionKind.Album).ToList();
-    public IReadOnlyList<MediaCollection> DocFolders() => All().Where(c => c.Kind == CollectionKind.Documents).ToList();
+    public IReadOnlyList<MediaCollection> DocFolders() => All().Where(c => c.Kind == CollectionKind.DocFolder).ToList();
 
     public IReadOnlyList<CollectionItem> Items(long id) => db.GetCollectionItems(id);
 
@@ -30,7 +30,7 @@ public sealed class CollectionService(CatalogDb catalog)
     public static CollectionKind Guess(IEnumerable<MediaFile> files)
     {
         return files.Any(f => CollectionRules.Label(f.FileName).StartsWith('S') || CollectionRules.Label(f.FileName).StartsWith('E'))
-            ? CollectionKind.Movies : CollectionKind.MovieCollection;
+            ? CollectionKind.Season : CollectionKind.Playlist;
     }
 
     public long Create(string name, CollectionKind kind)

@@ -54,7 +54,7 @@ public sealed class DocumentIndexer : BackgroundService
     private async Task ReadPendingAsync(CancellationToken ct)
     {
         var todo = _catalog.GetDocumentsNeedingText().Where(f => _roots.IsOnline(f.RootId) &&
-            (_roots.Get(f.RootId) is not { } r || r.Kind != LibraryKind.Photos)).ToList();
+            (_roots.Get(f.RootId) is not { } r || r.Kind != LibraryKind.PersonalMedia)).ToList();
         DateTime lastNotify = DateTime.MinValue;
         foreach (MediaFile d in todo)
         {

@@ -45,7 +45,7 @@ public sealed partial class MediaInfoService(CatalogDb catalog, RootRegistry roo
     ///    a whole selection at once. The user's word then overrides what Prinotor read out of the file or guessed.</summary>
     public int SetGenre(IEnumerable<long> ids, string? genre)
     {
-        var n = _catalog.SetGenre(ids, genre, GenreSource.User);
+        var n = _catalog.SetGenre(ids, genre, GenreSource.You);
         Bump();
         Poke();                                  // so whatever's left still unnamed gets looked at soon, not at the next slow pass
         return n;
@@ -127,7 +127,7 @@ public sealed partial class MediaInfoService(CatalogDb catalog, RootRegistry roo
             var prompt = $"For each film or video below, give its genres: 1 to 3 from this list only: {string.Join(", ", MovieGenres)}.\nUse what you know about the film; if you don't know it, judge from the title. Reply with JSON only: {{\"items\":[{{\"n\":1,\"genres\":[\"Comedy\"]}}]}}\n\n{string.Join("\n", names)}";
             var json = await _assistant.CompleteJsonAsync("You label films with genres. You answer with JSON only.", prompt, ct);
             foreach (var (n, genres) in ParseGuesses(json))
-                if (n >= 1 && n <= batch.Length && genres.Count > 0) named += _catalog.SetGenre([batch[n - 1].Id], string.Join("; ", genres), GenreSource.Guessed);
+                if (n >= 1 && n <= batch.Length && genres.Count > 0) named += _catalog.SetGenre([batch[n - 1].Id], string.Join("; ", genres), GenreSource.Ai);
             done += batch.Length;
             Bump();                    // a batch's worth comes off the list — let the browser see how much is left
         }

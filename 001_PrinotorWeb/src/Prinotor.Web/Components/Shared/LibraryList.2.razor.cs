@@ -199,8 +199,8 @@ public partial class LibraryList : RootAwarePage
     // reading in order - so the buttons simply don't exist there.
     private bool CanShuffle => Library switch
     {
-        LibraryKind.Music or LibraryKind.MusicVideos => true,
-        _ => Custom?.Content is LibraryContent.Music or LibraryContent.MusicVideo or LibraryContent.Mixed,
+        LibraryKind.Music => true,
+        _ => Custom?.Content is LibraryContent.Music or LibraryContent.Everything,
     };
 
     private void ShuffleAll() => Player.Play(AllToPlay().OrderBy(_ => Random.Shared.Next()).ToList(), 0);
@@ -333,6 +333,13 @@ public partial class LibraryList : RootAwarePage
         catch (Exception e) when (e is JSException or JSDisconnectedException
             or TaskCanceledException or InvalidOperationException) { _cardsSent = null; }
     }
+
+    /// <summary>What prinotor.photoGrid is told about the card grid: the card widths to choose from, the one in use,
+    /// where a pick is remembered, what a drag starts on, its tip, and the card's shape.</summary>
+    private sealed record DragZoomOptions(int[] Widths, int At, string Key, string Handle, string Hint, CardShape Shape);
+
+    /// <summary>A card's picture as width over height, and the caption under it in pixels.</summary>
+    private sealed record CardShape(double Aspect, int Caption);
 
     private async Task DetachCardsAsync()
     {

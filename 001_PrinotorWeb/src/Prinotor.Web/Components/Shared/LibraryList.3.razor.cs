@@ -84,7 +84,7 @@ public partial class LibraryList : RootAwarePage
 
     // client-side sorting, files and in-library folders alike; clicking a column header ranks by it
     private readonly TableSort _cols = new("size", "date");
-    private (DateTime At, int Limit) _toLookUp;
+    private (DateTime At, int Number) _toLookUp;
 
     private HashSet<long> _later = new();
 
@@ -101,7 +101,7 @@ public partial class LibraryList : RootAwarePage
     private bool GenreIsInferred(MediaFile f)
     {
         MediaInfo? d = DetailsOf(f);
-        return d is not null && d.GenreFrom == GenreSource.Inferred;
+        return d is not null && d.GenreFrom == GenreSource.Ai;
     }
     private IReadOnlyList<long> _dialogIds = Array.Empty<long>();          // ids the open Delete/Hide dialog covers
     private string _dialogSubject = "";                                    // what the open Hide dialog is about

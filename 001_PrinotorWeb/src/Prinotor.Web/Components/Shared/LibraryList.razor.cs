@@ -11,7 +11,7 @@ namespace Prinotor.Web.Components.Shared;
 /// <summary>Library view that can browse by <b>Folders</b>, <b>Albums</b>, <b>Artists</b>, <b>Genres</b> or as a plain <b>List</b>. The folder tree is just one of a few ways to get around.</summary>
 public partial class LibraryList : RootAwarePage
 {
-    bool CanAdd => Library != LibraryKind.Downloaded;
+    bool CanAdd => Library != LibraryKind.Downloads;
     [Parameter, EditorRequired] public LibraryKind Library { get; set; }
     [Parameter] public RenderFragment? Above { get; set; }
     bool IsMusic => Library == LibraryKind.Music;
@@ -112,15 +112,15 @@ public partial class LibraryList : RootAwarePage
     [Parameter] public CustomLibrary? Custom { get; set; }
     IEnumerable<LibraryRoot> MyFolders => Roots.OfKind(Library).Where(r => Custom is null || r.LibraryId == Custom.Id);
 
-    string Title => Custom?.Name ?? (Library == LibraryKind.Music ? "Music" : Library == LibraryKind.Downloaded ? "Downloaded" : "Movies");
+    string Title => Custom?.Name ?? (Library == LibraryKind.Music ? "Music" : Library == LibraryKind.Downloads ? "Downloaded" : "Movies");
     string ItemWord => Custom?.Content switch
     {
-        LibraryContent.TvShows => "videos",
+        LibraryContent.Videos => "videos",
         LibraryContent.Music => "tracks",
-        LibraryContent.Home => "photos & videos",
-        LibraryContent.Photos => "photos",
-        LibraryContent.Other => "documents",
-        null => Library == LibraryKind.Music ? "tracks" : Library == LibraryKind.Downloaded ? "files" : "videos",
+        LibraryContent.Photos => "photos & videos",
+        LibraryContent.PhotosOnly => "photos",
+        LibraryContent.Documents => "documents",
+        null => Library == LibraryKind.Music ? "tracks" : Library == LibraryKind.Downloads ? "files" : "videos",
         _ => "files",
     };
 
@@ -142,7 +142,7 @@ public partial class LibraryList : RootAwarePage
         }
     }
 
-    static MediaFile? CoverOf(IEnumerable<MediaFile> files) => files.FirstOrDefault(f => f.Kind is MediaKind.Video or MediaKind.Music);
+    static MediaFile? CoverOf(IEnumerable<MediaFile> files) => files.FirstOrDefault(f => f.Kind is MediaKind.Video or MediaKind.Audio);
 
     void Browse()
     {
@@ -254,7 +254,6 @@ public partial class LibraryList : RootAwarePage
         .OrderBy(g => g.Key == "a|?" ? 1 : 0)
         .ThenBy(g => g.Title, StringComparer.CurrentCultureIgnoreCase)];
 
-    private bool _sortPicked;
     long? _fRoot;
     string? _open;                                  // the group that's open
     List<MediaFile> Shown => View == "all" ? _items! : _shown!;
@@ -278,13 +277,4 @@ public partial class LibraryList : RootAwarePage
         "genres" => "tag",
         _ => "folder",
     };
-    enum ListSort { Name, Added }
-
-    class Group(string key, string title, string? hint, List<MediaFile> files)
-    {
-        public string Key { get; } = key;
-        public string Title { get; } = title;
-        public string? Hint { get; } = hint;
-        public List<MediaFile> Files { get; } = files;
-    }
 }

@@ -28,7 +28,7 @@ public partial class LibraryList : RootAwarePage
         {
             var files = kv.Value.Files.OrderBy(f => DetailsOf(f)?.Artist ?? "\uffff", StringComparer.CurrentCultureIgnoreCase)
                 .ThenBy(f => f.FileName, StringComparer.CurrentCultureIgnoreCase).ToList();
-            var guessed = kv.Key != "?" && files.All(GenreWasGuessed);
+            var guessed = kv.Key != "?" && files.All(GenreIsInferred);
             return new Group("g|" + kv.Key.ToLowerInvariant(), kv.Value.Label, guessed ? "guessed by AI" : null, files);
         }).OrderBy(g => g.Key == "g|?" ? 1 : 0).ThenBy(g => g.Title, StringComparer.CurrentCultureIgnoreCase).ToList();
     }
@@ -47,7 +47,7 @@ public partial class LibraryList : RootAwarePage
         return d is not null && new[] { d.Title, d.Artist, d.Album, d.Genre }
             .Any(p => p?.Contains(text, StringComparison.OrdinalIgnoreCase) == true);
     }
-    private bool CanSetGenre => Library is LibraryKind.Movies or LibraryKind.TvShows or LibraryKind.Custom;
+    private bool CanSetGenre => Library is LibraryKind.Movies or LibraryKind.Custom;
     private bool MusicLike => IsMusic || Custom?.Content == LibraryContent.Music;
 
     private Task SetGenreAsync()
@@ -88,6 +88,9 @@ public partial class LibraryList : RootAwarePage
     /// <summary>The files behind "here": the folder (or album/artist/genre), shown.</summary>
     private List<MediaFile> HereFiles() => Grouped ? Shown.ToList() : PlayableHere().ToList();
     private string HereName => Grouped ? _openTitle : _fPath.Length > 0 ? Path.GetFileName(_fPath) : (_fRoot is long root ? Roots.Get(root)?.Label : null) ?? Title;
+
+    /// <summary>Whether a folder (or album, artist or genre) is open, so "here" means something.</summary>
+    private bool HereOpen => Grouped ? _open is not null : _fRoot is not null;
 
     private string HereNoun => View switch { "albums" => "album", "artists" => "artist", "genres" => "genre", _ => "folder" };
 
@@ -259,7 +262,7 @@ public partial class LibraryList : RootAwarePage
         if (!HideMissing) chips.Add(("Showing missing files", () => HideMissing = true));
         if (_watching) chips.Add(("Watching: in progress", () => _watching = false));
         if (_laterOnly) chips.Add(("Watch later", () => _laterOnly = false));
-        if (_sort != ListSort.Added) chips.Add(("Sort: " + SortLabels.First(x => x.Id == _sort).Label, () => { _sort = ListSort.Added; _sortPicked = false; }));
+        if (_sort != ListSort.Added) chips.Add(("Sort: " + SortLabels.First(x => x.Sort == _sort).Label, () => { _sort = ListSort.Added; _sortPicked = false; }));
         return chips;
     }
 
@@ -339,13 +342,13 @@ public partial class LibraryList : RootAwarePage
         _rootSel.UnionWith((saved?.Folders ?? (long.TryParse(saved?.Folder, out var one) ? [one] : new List<long>()))
             .Where(id => Roots.Get(id) is not null));
         HideMissing = saved?.HideMissing ?? true;
-        _grid = saved?.Grid ?? (Library == LibraryKind.Movies || Custom?.Content is LibraryContent.Photos or LibraryContent.TvShows or LibraryContent.Custom);
+        _grid = saved?.Grid ?? (Library == LibraryKind.Movies || Custom?.Content is LibraryContent.PhotosOnly or LibraryContent.Videos or LibraryContent.Everything);
         _tagSel.Clear();
         _tagSel.UnionWith(saved?.Tags ?? []);
         _watching = saved?.Watching ?? false;
         // "I picked a sort" survives a reload, and clearing "Sort: <name>" removes it.
         _sortPicked = saved?.SortChosen ?? false;
-        _sort = _sortPicked && Enum.IsDefined(typeof(ListSort), saved!.Sort) ? (ListSort)saved.Sort : ListSort.Best;
+        _sort = _sortPicked && Enum.IsDefined(typeof(ListSort), saved!.Sort) ? (ListSort)saved.Sort : ListSort.Added;
         _filtersReady = true;
     }
 

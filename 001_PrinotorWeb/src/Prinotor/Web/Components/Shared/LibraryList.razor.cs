@@ -9,12 +9,8 @@ namespace Prinotor.Web.Components.Shared;
 public partial class LibraryList : RootAwarePage
 {
     private bool _adding;
-    private string _flash;
     private System.Threading.CancellationTokenSource? _debounce;
-    private string? _flashLink;
     private long? _shownLibrary;
-    private long? _fRoot;
-    private string _open = "files";
     private long? _anchor;
     private bool _dialogOpen;
     private ElementReference _tableEl, _thumbEl;

@@ -1,0 +1,82 @@
+using Prinotor.Core.Catalog;
+using Prinotor.Core.Model;
+using Prinotor.Core.Privacy;
+using Prinotor.Web.Services;
+
+namespace Prinotor.Tests.Play;
+
+/// <summary>The player's queue and the document index, through the program's own services over a real catalog and
+/// library folder.</summary>
+public sealed class PlayerAndIndexerTests
+{
+    private static CatalogDb Open(TempFolder dir, LibraryKind kind, out LibraryRoot root, out RootRegistry roots)
+    {
+        Directory.CreateDirectory(Path.Combine(dir.Path, "lib"));
+        var db = new CatalogDb(Path.Combine(dir.Path, "catalog.db"));
+        root = db.AddRoot(kind, Path.Combine(dir.Path, "lib"), "Lib");
+        var paths = new AppDataPaths { DataFolder = dir.Path, SharedFolder = dir.Path };
+        roots = new RootRegistry(db, new FileLog(dir.Path), new NoPrivatePolicy(), new PrivateMode(new PrinotorOptions(), paths));
+        roots.Reload();
+        return db;
+    }
+
+    [Fact]
+    public void TheQueuePlaysInOrderTakesNextAndQueuedSongsAndSkipsMissingOnes()
+    {
+        using var dir = new TempFolder();
+        using var db = Open(dir, LibraryKind.Music, out var root, out var roots);
+        var log = new FileLog(dir.Path);
+        var player = new PlayerState(roots, new Ffmpeg(log), new ProgressService(db), new UiPrefs(db, log), db,
+            new WatchLaterService(db), new HistoryService(db));
+        MediaFile Song(string name) => db.AddMedia(root.Id, name, MediaKind.Audio, 1, DateTime.UtcNow);
+        var (a, b, c, d, e) = (Song("a.mp3"), Song("b.mp3"), Song("c.mp3"), Song("d.mp3"), Song("e.mp3"));
+        string Queue() => string.Join("", player.Queue.Select(q => q.FileName[0]));
+
+        player.Play([a, b, c], 1);
+        Assert.Equal(b.Id, player.Current!.Id);
+        Assert.StartsWith($"/media/{b.Id}/file?v=", player.Source);
+        player.PlayNext([d, a]);
+        player.AddToQueue([e with { IsMissing = true }]);
+        Assert.Equal("abdace", Queue());
+        player.Next();
+        Assert.Equal(d.Id, player.Current!.Id);
+        player.Next(); player.Next();
+        Assert.Equal(c.Id, player.Current!.Id);
+        player.Ended();                                  // the missing last one is skipped: the queue just ends
+        Assert.Equal(c.Id, player.Current!.Id);
+
+        // Shuffle (Music's button) hands the player the same songs in a random order.
+        var shuffled = new[] { a, b, c, d }.OrderBy(_ => Random.Shared.Next()).ToList();
+        player.Play(shuffled, 0);
+        Assert.Equal(shuffled.Select(s => s.Id), player.Queue.Select(q => q.Id));
+        Assert.Equal(shuffled[0].Id, player.Current!.Id);
+        player.Move(0, 1);
+        Assert.Equal((shuffled[0].Id, 1), (player.Current!.Id, player.CurrentIndex));
+    }
+
+    [Fact]
+    public async Task DocumentsAreFoundByAWordInside()
+    {
+        using var dir = new TempFolder();
+        using var db = Open(dir, LibraryKind.Documents, out var root, out var roots);
+        var pdf = new UglyToad.PdfPig.Writer.PdfDocumentBuilder();
+        var font = pdf.AddStandard14Font(UglyToad.PdfPig.Fonts.Standard14Fonts.Standard14Font.Helvetica);
+        pdf.AddPage(UglyToad.PdfPig.Content.PageSize.A4).AddText("Insurance policy for the boathouse", 12, new(50, 700), font);
+        await File.WriteAllBytesAsync(Path.Combine(dir.Path, "lib", "policy.pdf"), pdf.Build());
+        dir.File("lib/notes.txt", "Remember the boathouse key.");
+        dir.File("lib/plan.docx", "not read");
+        foreach (var name in new[] { "policy.pdf", "notes.txt", "plan.docx" })
+            db.AddMedia(root.Id, name, MediaKind.Document, new FileInfo(Path.Combine(dir.Path, "lib", name)).Length, DateTime.UtcNow);
+
+        var indexer = new DocumentIndexer(db, roots, new FileLog(dir.Path));
+        var done = new TaskCompletionSource();
+        indexer.Changed += () => { if (indexer.Status() is { Read: 2, Failed: 1 }) done.TrySetResult(); };
+        await indexer.StartAsync(CancellationToken.None);
+        await done.Task.WaitAsync(TimeSpan.FromSeconds(60));
+        await indexer.StopAsync(CancellationToken.None);
+
+        Assert.Equal(["notes.txt", "policy.pdf"],
+            db.SearchDocumentText("boathouse").Select(h => db.GetMediaByIds([h.MediaId])[0].FileName).Order());
+        Assert.Equal((3, 2, 1), (indexer.Status().Total, indexer.Status().Read, indexer.Status().Failed));
+    }
+}
