@@ -11,9 +11,6 @@ using UglyToad.PdfPig;
 
 namespace Prinotor.Web.Services;
 
-/// <summary>One fact read from inside a file, under the group the info panel shows it in.</summary>
-public sealed record MetaLine(string Group, string Label, string Value);
-
 /// <summary>What a song's or video's own tags say it is.</summary>
 public sealed record MediaTags(string? Title, string? Artist, string? Album, string? Genre, int? Year, int? Track);
 
