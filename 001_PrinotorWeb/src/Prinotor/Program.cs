@@ -93,7 +93,8 @@ builder.Services.AddHostedService<PrivateModeWatchdog>();
 
 // A private copy has no policy of its own; the regular one reads it from the registry.
 if (isPrivate) builder.Services.AddSingleton<IPrivatePolicySource, NoPrivatePolicy>();
-else builder.Services.AddSingleton<IPrivatePolicySource, RegistryPrivatePolicySource>();
+else if (OperatingSystem.IsWindows()) builder.Services.AddSingleton<IPrivatePolicySource, RegistryPrivatePolicySource>();
+else builder.Services.AddSingleton<IPrivatePolicySource, ConfigPrivatePolicySource>(); // no registry: the Prinotor:PrivatePolicy settings
 builder.Services.AddSingleton<RootRegistry>();
 builder.Services.AddHostedService(sp => sp.GetRequiredService<RootRegistry>());
 

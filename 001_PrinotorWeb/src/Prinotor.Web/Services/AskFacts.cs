@@ -189,7 +189,7 @@ public sealed partial class AskFacts
                 entry.Uses.Add(use);
         }
 
-        foreach (LibraryRoot root in _roots.Roots.Values.Where(r => r.Kind != LibraryKind.Removable && _roots.IsOnline(r.Id)))
+        foreach (LibraryRoot root in _roots.Roots.Values.Where(r => r.Kind != LibraryKind.Reserved && _roots.IsOnline(r.Id)))
             Note(root.Path, root.Label);
         foreach (BackupSet set in _catalog.GetBackupSets())
             foreach (BackupDiskStatus disk in _backups.Status(set).Where(d => d.Online))
@@ -201,7 +201,7 @@ public sealed partial class AskFacts
     {
         IReadOnlyDictionary<long, (int Files, long Bytes, int Missing)> stats = _catalog.GetRootStats();
         List<LibraryRoot> offline = _roots.Roots.Values
-            .Where(r => r.Kind != LibraryKind.Removable && !_roots.IsOnline(r.Id)).ToList();
+            .Where(r => r.Kind != LibraryKind.Reserved && !_roots.IsOnline(r.Id)).ToList();
         List<string> offlineDisks = _catalog.GetBackupSets()
             .SelectMany(s => _backups.Status(s).Where(d => !d.Online).Select(d => d.Disk.Label + " (" + s.Name + ")"))
             .ToList();
@@ -340,7 +340,7 @@ public sealed partial class AskFacts
     {
         List<string> reasons = new();
         IReadOnlyDictionary<long, (int Files, long Bytes, int Missing)> stats = _catalog.GetRootStats();
-        foreach (LibraryRoot root in _roots.Roots.Values.Where(r => r.Kind != LibraryKind.Removable && !_roots.IsOnline(r.Id)))
+        foreach (LibraryRoot root in _roots.Roots.Values.Where(r => r.Kind != LibraryKind.Reserved && !_roots.IsOnline(r.Id)))
             reasons.Add($"**{root.Label}** isn't connected (`{root.Path}`), so its {stats.GetValueOrDefault(root.Id).Files:N0} " +
                         "file(s) show as offline. Plug the drive back in and they return.");
         (int inBin, long binBytes) = _deleted.Totals();
@@ -413,7 +413,7 @@ public sealed partial class AskFacts
         if (ViewerScope.Current is not null)
             return "Things to set up are for the owner. Meanwhile: **Favorites** (the heart) and **Watch later** are yours to fill.";
         List<string> todo = new();
-        List<LibraryRoot> libraries = _roots.Roots.Values.Where(r => r.Kind != LibraryKind.Removable).ToList();
+        List<LibraryRoot> libraries = _roots.Roots.Values.Where(r => r.Kind != LibraryKind.Reserved).ToList();
         if (libraries.Count == 0)
             return "First, bring your photos in: press **Bring in my photos** on Photos & videos (or **Libraries** › " +
                    "**Find my media**). Prinotor reads them where they are.";

@@ -1,8 +1,8 @@
 namespace Prinotor.Web.Services;
 
 /// <summary>Ask Prinotor without Premium: no AI model, so every answer is read straight from what Prinotor
-/// knows: the fixed answers and the help (AppGuide), Free or Premium, and this PC's libraries (DirectAnswers).</summary>
-public sealed class GuideHelp(LicenseService license, DirectAnswers direct) : IAskPrinotor
+/// knows: the fixed answers and the help (AppGuide), Free or Premium, and this PC's libraries (DirectAnswers, AskFacts).</summary>
+public sealed class GuideHelp(LicenseService license, DirectAnswers direct, AskFacts? facts = null) : IAskPrinotor
 {
     public string? CloudModelName => null;
 
@@ -20,6 +20,7 @@ public sealed class GuideHelp(LicenseService license, DirectAnswers direct) : IA
         var answer = AppGuide.FactAnswer(question, AppGuide.Version)
             ?? AppGuide.EditionAnswer(question, license.IsPremium)
             ?? direct.Answer(question)
+            ?? facts?.Answer(question)
             ?? AppGuide.For(question, context.Section);
         return Task.FromResult(new ChatTurn("assistant", answer));
     }

@@ -66,7 +66,7 @@ public sealed class Notices
     /// a minute for everyone; anyone but the owner only sees the album ideas meant for them.</summary>
     public IReadOnlyList<Notice> For(Prinotor.Core.Profiles.ProfileRole role)
     {
-        if (role is Prinotor.Core.Profiles.ProfileRole.Guest or Prinotor.Core.Profiles.ProfileRole.Child)
+        if (role is Prinotor.Core.Profiles.ProfileRole.Nobody or Prinotor.Core.Profiles.ProfileRole.Kids)
             return [];
         List<Notice> all;
         lock (_gate)
@@ -228,7 +228,7 @@ public sealed class Notices
 
     public IReadOnlyList<DoneNotice> Done(Prinotor.Core.Profiles.ProfileRole role, long profileId)
     {
-        if (role is Prinotor.Core.Profiles.ProfileRole.Guest or Prinotor.Core.Profiles.ProfileRole.Child) return [];
+        if (role is Prinotor.Core.Profiles.ProfileRole.Nobody or Prinotor.Core.Profiles.ProfileRole.Kids) return [];
         lock (_gate)
             return _done.Where(d => DateTime.UtcNow - d.WhenUtc < KeepDone && (role == Prinotor.Core.Profiles.ProfileRole.Owner || d.ProfileId == profileId)).OrderByDescending(d => d.WhenUtc).ToList();
     }

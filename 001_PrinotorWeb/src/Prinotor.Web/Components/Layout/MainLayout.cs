@@ -143,7 +143,7 @@ public class MainLayout : LayoutComponentBase, IDisposable
             AddLink(builder, 42, "n-history", "history", "history", " History ", extra: Lock(Feature.History));
 
             builder.AddMarkupContent(43, "<div class=\"nav-section\">Sort &amp; find</div>");
-            AddLink(builder, 44, "n-people", "people", "user", " People ", extra: Lock(Feature.FacesAndPeople));
+            AddLink(builder, 44, "n-people", "people", "user", " People ", extra: Lock(Feature.People));
             AddLink(builder, 45, "n-tags", "tags", "tag", " Tags");
             if (Who.MayOpen("organize"))
                 AddLink(builder, 46, "n-organize", "organize", "folder", " Organize", match: NavLinkMatch.Prefix);

@@ -115,7 +115,7 @@ public class InfoPanel : ComponentBase, IDisposable
                 builder.AddAttribute(34, "onerror", "this.remove()");
                 builder.CloseElement();
             }
-            if (f.Kind is MediaKind.Video or MediaKind.Music && availability == Availability.Online)
+            if (f.Kind is MediaKind.Video or MediaKind.Audio && availability == Availability.Online)
             {
                 builder.OpenElement(35, "button");
                 builder.AddAttribute(36, "class", "info-play");
@@ -334,7 +334,7 @@ public class InfoPanel : ComponentBase, IDisposable
                 builder.AddContent(152, f.Extension.TrimStart('.').ToUpperInvariant());
                 builder.CloseElement();
 
-                if (f.Kind is MediaKind.Video or MediaKind.Music)
+                if (f.Kind is MediaKind.Video or MediaKind.Audio)
                 {
                     var info = Details.All().GetValueOrDefault(f.Id);
                     if (info?.Artist is { Length: > 0 } artist)
@@ -356,7 +356,7 @@ public class InfoPanel : ComponentBase, IDisposable
                     builder.AddContent(161, info?.Genres is { Count: > 0 } genres ? string.Join(", ", genres) : "None");
                     if (info is not null && info.GenreFrom == GenreSource.Ai)
                         builder.AddMarkupContent(162, "<span class=\"muted small\" title=\"Guessed by the AI\"> (guessed)</span>");
-                    if (info is not null && info.GenreFrom == GenreSource.Wikipedia)
+                    if (info is not null && info.GenreFrom == GenreSource.Web)
                         builder.AddMarkupContent(163, "<span class=\"muted small\" title=\"From Wikipedia\"> (from Wikipedia)</span>");
                     if (Who.CanChange)
                     {
@@ -738,7 +738,7 @@ public class InfoPanel : ComponentBase, IDisposable
             IReadOnlyList<MediaFile> files = [genreFor];
             builder.OpenComponent<GenreDialog>(359);
             builder.AddComponentParameter(360, "Files", files);
-            builder.AddComponentParameter(361, "IsMusic", genreFor.Kind == MediaKind.Music);
+            builder.AddComponentParameter(361, "IsMusic", genreFor.Kind == MediaKind.Audio);
             builder.AddComponentParameter(362, "OnClose", EventCallback.Factory.Create<string>(this, _ => { _genreFor = null; }));
             builder.CloseComponent();
         }
@@ -793,10 +793,10 @@ public class InfoPanel : ComponentBase, IDisposable
             MediaKind.Document => "documents",
             _ => Roots.Get(f.RootId)?.Kind switch
             {
-                LibraryKind.Movie  => "movies",
+                LibraryKind.Movies => "movies",
                 LibraryKind.Music  => "music",
-                LibraryKind.Routed => "downloads?view=files",
-                LibraryKind.Personal => $"library/{Roots.Get(f.RootId)?.LibraryId}",
+                LibraryKind.Downloads => "downloads?view=files",
+                LibraryKind.Custom => $"library/{Roots.Get(f.RootId)?.LibraryId}",
 
                 _ => ""
             }
@@ -949,7 +949,7 @@ public class InfoPanel : ComponentBase, IDisposable
     private static string KindIcon(MediaKind k) => k switch
     {
         MediaKind.Video    => "film",
-        MediaKind.Music    => "music",
+        MediaKind.Audio    => "music",
         MediaKind.Document => "file",
         _                  => "image"
     };
