@@ -262,21 +262,7 @@ public sealed class HomeWifiService
     /// waits for the port, and this one stops. The browser reconnects by itself.</summary>
     public void Restart(string reason)
     {
-        var exe = Environment.ProcessPath
-            ?? throw new InvalidOperationException("Can't tell how Prinotor was started.");
-        var psi = new ProcessStartInfo(exe)
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            WorkingDirectory = AppContext.BaseDirectory,
-        };
-        // `dotnet Prinotor.dll` arrives here as ProcessPath = dotnet and the DLL as the first argument.
-        if (Path.GetFileNameWithoutExtension(exe).Equals("dotnet", StringComparison.OrdinalIgnoreCase))
-            psi.ArgumentList.Add(typeof(HomeWifiService).Assembly.Location);
-        foreach (var arg in Environment.GetCommandLineArgs().Skip(1)) psi.ArgumentList.Add(arg);
-        psi.Environment["Prinotor__WaitForPort"] = "true";
-        psi.Environment["Prinotor__OpenBrowser"] = "false";
-        _ = Process.Start(psi) ?? throw new InvalidOperationException("Prinotor didn't start again.");
+        AppRestart.StartAgain();
         _log.Info("Restarting: " + reason + ".");
         _lifetime.StopApplication();
     }

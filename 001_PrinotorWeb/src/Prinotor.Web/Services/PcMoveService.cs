@@ -69,21 +69,7 @@ public sealed class PcMoveService(CatalogDb catalog, AppDataPaths paths, FileLog
     /// this one frees, and stops this one. The page comes back by itself.</summary>
     private void Restart()
     {
-        var exe = Environment.ProcessPath
-            ?? throw new InvalidOperationException("Can't tell how Prinotor was started.");
-        var psi = new ProcessStartInfo(exe)
-        {
-            UseShellExecute = false,
-            CreateNoWindow = true,
-            WorkingDirectory = AppContext.BaseDirectory,
-        };
-        // `dotnet Prinotor.dll` arrives here as ProcessPath = dotnet and the DLL as the first argument.
-        if (Path.GetFileNameWithoutExtension(exe).Equals("dotnet", StringComparison.OrdinalIgnoreCase))
-            psi.ArgumentList.Add(typeof(PcMoveService).Assembly.Location);
-        foreach (var arg in Environment.GetCommandLineArgs().Skip(1)) psi.ArgumentList.Add(arg);
-        psi.Environment["Prinotor__WaitForPort"] = "true";
-        psi.Environment["Prinotor__OpenBrowser"] = "false";
-        _ = Process.Start(psi) ?? throw new InvalidOperationException("Prinotor didn't start again.");
+        AppRestart.StartAgain();
         log.Info("Move to a new PC: restarting to bring the move in.");
         lifetime.StopApplication();
     }
