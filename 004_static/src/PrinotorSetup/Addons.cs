@@ -82,7 +82,8 @@ namespace Prinotor.Web.Setup
         // ---------------------------------------------------------- downloading model files
 
         /// <summary>Fetch any files not already on disk, streaming them so the PC never
-        /// holds a whole model in memory.</summary>
+        /// holds a whole model in memory. PRINOTOR_SETUP_MODELS_URL, when set, stands in for
+        /// https://huggingface.co as the base address (tests serve the files themselves).</summary>
         private static async Task DownloadAllAsync(string what, string folder,
             (string File, string Url)[] files, IProgress<(double? Fraction, string Detail)> progress,
             CancellationToken ct)
@@ -94,6 +95,8 @@ namespace Prinotor.Web.Setup
             for (int i = 0; i < files.Length; i++)
             {
                 var (file, url) = files[i];
+                var mirror = Environment.GetEnvironmentVariable("PRINOTOR_SETUP_MODELS_URL");
+                if (!string.IsNullOrEmpty(mirror)) url = mirror.TrimEnd('/') + new Uri(url).AbsolutePath;
                 var target = Path.Combine(folder, file);
                 if (File.Exists(target)) continue;
                 var part = target + ".part";

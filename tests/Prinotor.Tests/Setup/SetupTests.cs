@@ -1,3 +1,6 @@
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Prinotor.Web.Setup;
 
 namespace Prinotor.Tests.Setup;
@@ -108,6 +111,36 @@ public sealed class SetupTests
         Assert.Equal(Verdict.Optional, Addons.Faces.Advise(old).Verdict);
     }
 
+    [Fact]
+    public async Task Model_addons_download_from_the_address_in_PRINOTOR_SETUP_MODELS_URL()
+    {
+        using var temp = new TempFolder();
+        using var _ = new Sandbox(temp);
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        await using var server = builder.Build();
+        server.MapGet("/{**path}", (string path) => path.EndsWith("merges.txt") ? Results.NotFound() : Results.Text(path));
+        await server.StartAsync();
+        Environment.SetEnvironmentVariable("PRINOTOR_SETUP_MODELS_URL", server.Urls.First() + "/");
+
+        var steps = new List<(double? Fraction, string Text)>();
+        await Addons.Faces.InstallAsync(new Steps<(double?, string)>(steps), CancellationToken.None);
+        var faces = Path.Combine(Installer.DataFolder, "models", "faces");
+        Assert.Equal("opencv/face_recognition_sface/resolve/main/face_recognition_sface_2021dec.onnx",
+            File.ReadAllText(Path.Combine(faces, "face_recognition_sface_2021dec.onnx")));
+        Assert.True(Addons.Faces.IsInstalled());
+        Assert.Equal(((double?)1, "Face recognition is ready."), steps[^1]);
+
+        var error = await Assert.ThrowsAsync<InvalidOperationException>(() =>
+            Addons.Search.InstallAsync(new Steps<(double?, string)>(steps), CancellationToken.None));
+        Assert.StartsWith("Couldn't download smart search: ", error.Message);
+        Assert.Contains("404", error.Message);
+        var clip = Path.Combine(Installer.DataFolder, "models", "clip-vit-l14");
+        Assert.Equal(new[] { "text_model_quantized.onnx", "vision_model_quantized.onnx", "vocab.json" },
+            Directory.GetFiles(clip).Select(Path.GetFileName).Order());
+        Assert.False(Addons.Search.IsInstalled());
+    }
+
     private static string RepoRoot()
     {
         var dir = AppContext.BaseDirectory;
@@ -119,7 +152,7 @@ public sealed class SetupTests
     /// data folder here), with a payload of a real .NET file as Prinotor.exe so it has a version; puts it all back after.</summary>
     private sealed class Sandbox : IDisposable
     {
-        private static readonly string[] Names = ["XDG_DATA_HOME", "PRINOTOR_DATA", "PATH", "BRAMEDOR_PC"];
+        private static readonly string[] Names = ["XDG_DATA_HOME", "PRINOTOR_DATA", "PATH", "BRAMEDOR_PC", "PRINOTOR_SETUP_MODELS_URL"];
         private readonly Dictionary<string, string?> _saved = Names.ToDictionary(n => n, Environment.GetEnvironmentVariable);
 
         public Sandbox(TempFolder temp)
