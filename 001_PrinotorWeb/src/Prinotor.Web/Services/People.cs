@@ -15,6 +15,8 @@ public interface IPeople
     IReadOnlyDictionary<long, IReadOnlyList<string>> NamesByMedia();
     /// <summary>How many photos still wait to be looked at for faces.</summary>
     int PendingScanCount();
+    /// <summary>Looks for faces in the photos still waiting, reporting (done, in all, file name).</summary>
+    Task ScanAsync(Action<int, int, string?> progress, CancellationToken ct);
     /// <summary>How many faces found have no name yet.</summary>
     int UnknownFaceCount();
     /// <summary>Photos and the people sure to be in them.</summary>
@@ -30,6 +32,7 @@ public sealed class NoPeople : IPeople
     public Task DownloadAsync(Action<long, long> progress, CancellationToken ct) => Task.CompletedTask;
     public IReadOnlyDictionary<long, IReadOnlyList<string>> NamesByMedia() => new Dictionary<long, IReadOnlyList<string>>();
     public int PendingScanCount() => 0;
+    public Task ScanAsync(Action<int, int, string?> progress, CancellationToken ct) => Task.CompletedTask;
     public int UnknownFaceCount() => 0;
     public IReadOnlyList<(long MediaId, long PersonId)> SureMatches() => [];
 }

@@ -468,7 +468,7 @@ public class ProfilesPage : ComponentBase
     }
 
     private IEnumerable<LibraryRoot> VisibleRoots => Roots.Roots.Values
-        .Where(r => r.Kind != LibraryKind.Private)
+        .Where(r => r.Kind != LibraryKind.Reserved)
         .OrderBy(r => r.Kind).ThenBy(r => r.Label);
 
     protected override void OnInitialized()
@@ -495,7 +495,7 @@ public class ProfilesPage : ComponentBase
 
     private static string RootLabel(LibraryRoot r) => r.Kind switch
     {
-        LibraryKind.Photos => "Photos & videos · " + r.Label,
+        LibraryKind.PersonalMedia => "Photos & videos · " + r.Label,
         LibraryKind.Movies => "Movies · " + r.Label,
         LibraryKind.Music => "Music · " + r.Label,
         LibraryKind.Documents => "Documents · " + r.Label,
@@ -506,7 +506,7 @@ public class ProfilesPage : ComponentBase
     private IEnumerable<long> DefaultRoots(ProfileRole role) =>
         // A new Kids profile starts on the family things (photos, videos, movies, music).
         VisibleRoots.Where(r => role == ProfileRole.Family
-            || r.Kind is LibraryKind.Photos or LibraryKind.Movies or LibraryKind.Music or LibraryKind.Videos).Select(r => r.Id);
+            || r.Kind is LibraryKind.PersonalMedia or LibraryKind.Movies or LibraryKind.Music).Select(r => r.Id);
 
     /// <summary>Folders that hold files in a library, for the "lock a folder" list.</summary>
     private List<string> FoldersOf(long rootId)

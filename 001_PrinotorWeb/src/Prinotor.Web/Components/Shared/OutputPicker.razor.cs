@@ -139,7 +139,7 @@ public class OutputPicker : ComponentBase
         }
     }
 
-    private void OnLocation(ChangeEventArgs e) => Save(S.Output with { Location = ToolsOutput.Clean(e.Value?.ToString()) });
+    private void OnLocation(ChangeEventArgs e) => Save(S.Output with { Location = ToolsOutput.Clean(e.Value?.ToString(), "") });
 
     private void OnPicked(string? path)
     {
