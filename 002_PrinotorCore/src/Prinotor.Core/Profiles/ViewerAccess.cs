@@ -31,7 +31,7 @@ public sealed class ViewerFilter
         if (!_roots.Contains(f.RootId) || _blockedMedia.Contains(f.Id)) return false;
         foreach (var (rootId, prefix) in _folders)
             if (rootId == f.RootId
-                && f.RelativePath.StartsWith(prefix + "\\", StringComparison.OrdinalIgnoreCase))
+                && f.RelativePath.Replace('/', '\\').StartsWith(prefix + "\\", StringComparison.OrdinalIgnoreCase))
                 return false;
         return true;
     }
