@@ -36,8 +36,8 @@ public sealed class CollageService(CatalogDb catalog, RootRegistry roots, Web.Se
     {
         var taken = ai.TakenDates();
         // a photo on a drive that isn't connected stays out
-        return catalog.QueryMedia(new CatalogDb.MediaQuery { Kind = MediaKind.Image, IncludeMissing = false })
-            .Where(f => !f.IsHidden && roots.Get(f.RootId) is { Kind: not LibraryKind.Transfer } && roots.IsOnline(f.RootId))
+        return catalog.QueryMedia(new CatalogDb.MediaQuery { Kind = MediaKind.Photo, IncludeMissing = false })
+            .Where(f => !f.IsHidden && roots.Get(f.RootId) is { Kind: not LibraryKind.Downloads } && roots.IsOnline(f.RootId))
             .OrderByDescending(f => taken.TryGetValue(f.Id, out var d) ? d : f.ModifiedUtc.ToLocalTime())
             .ToList();
     }
@@ -181,7 +181,7 @@ public sealed class CollageService(CatalogDb catalog, RootRegistry roots, Web.Se
         await File.WriteAllBytesAsync(tmp, jpg, ct);
         File.Move(tmp, full);
         var info = new FileInfo(full);
-        var story = catalog.AddMedia(root.Id, rel, MediaKind.Image, info.Length, info.LastWriteTimeUtc);
+        var story = catalog.AddMedia(root.Id, rel, MediaKind.Photo, info.Length, info.LastWriteTimeUtc);
         log.Info($"Saved a collage of {s.Items.Count} photo(s) as media #{story.Id}.");
         editor.NotifySaved(story);
         return story;

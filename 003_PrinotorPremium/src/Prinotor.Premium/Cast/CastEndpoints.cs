@@ -61,7 +61,7 @@ public static class CastEndpoints
             root = file is null ? null : roots.Get(file.RootId);
         }
 
-        if (file is null || file.IsMissing || root is null || root.Kind == LibraryKind.Adult || !roots.IsOnline(root.Id))
+        if (file is null || file.IsMissing || root is null || root.Kind == LibraryKind.Reserved || !roots.IsOnline(root.Id))
         {
             ctx.Response.StatusCode = StatusCodes.Status404NotFound;
             return;
@@ -70,10 +70,10 @@ public static class CastEndpoints
         var headers = ctx.Response.Headers;
         headers.CacheControl = "no-store";
         headers.AccessControlAllowOrigin = "*";  // the Chromecast's receiver pages are not ours to configure
-        headers["transferMode.dlna.org"] = file.Kind == MediaKind.Image ? "Interactive" : "Streaming";
-        headers["contentFeatures.dlna.org"] = DlnaXml.ContentFeatures(link.ContentType, link.Convert && file.Kind != MediaKind.Image);
+        headers["transferMode.dlna.org"] = file.Kind == MediaKind.Photo ? "Interactive" : "Streaming";
+        headers["contentFeatures.dlna.org"] = DlnaXml.ContentFeatures(link.ContentType, link.Convert && file.Kind != MediaKind.Photo);
 
-        if (file.Kind == MediaKind.Image && link.Convert)
+        if (file.Kind == MediaKind.Photo && link.Convert)
         {
             // An image the device can't decode goes out as the same JPEG preview the app shows.
             var bytes = await services.GetRequiredService<ImageService>().PreviewAsync(file, root);

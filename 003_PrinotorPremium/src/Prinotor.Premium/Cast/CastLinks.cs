@@ -60,13 +60,13 @@ public sealed class CastLinks
         }
 
         // Only playable media and images can be cast.
-        if (!WebMedia.IsPlayable(file) && file.Kind != MediaKind.Image)
+        if (!WebMedia.IsPlayable(file) && file.Kind != MediaKind.Photo)
         {
             return null;
         }
 
         var convert = forceConvert || !CastFormats.Plays(target, file.Extension);
-        if (file.Kind != MediaKind.Image && !ffmpeg.IsAvailable)
+        if (file.Kind != MediaKind.Photo && !ffmpeg.IsAvailable)
         {
             convert = false;  // we can at least hand over what it can read itself
         }
@@ -78,7 +78,7 @@ public sealed class CastLinks
             contentType = WebMedia.ContentType(file.Extension);
             extension = file.Extension.ToLowerInvariant();
         }
-        else if (file.Kind == MediaKind.Image)
+        else if (file.Kind == MediaKind.Photo)
         {
             contentType = "image/jpeg";
             extension = ".jpg";

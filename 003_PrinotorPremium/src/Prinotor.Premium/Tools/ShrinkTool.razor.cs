@@ -348,7 +348,7 @@ public class ShrinkTool : ComponentBase, IDisposable
             void Note(int n, int total, string name, double? _) =>
                 Jobs.Report(total == 0 ? "…" : $"{n + 1:N0} of {total:N0}: {name}", total <= 0 ? null : (double)n / total);
 
-            var report = await Shrink.ShrinkAsync(items, gpu: false, Note, ct, keep, output);
+            var report = await Shrink.ShrinkAsync(items, useGpu: false, Note, ct, keep, output);
             Z.RawReport = report;
             Z.Raws = null;
             Jobs.Report(keep
