@@ -694,7 +694,7 @@ public class CollageTool : ComponentBase, IDisposable
         Jobs.TryStart(PickJob, async ct =>
         {
             Jobs.Report($"Choosing {count} varied photos from {from.Count:N0}…");
-            var picked = await ViewerScope.Run(() => Collages.PickForMe(from, count), ct);
+            var picked = await ViewerScope.Run(() => Collages.PickForMe(from, count));
             var items = await Collages.PrepareAsync(picked, ct);
             await InvokeAsync(() =>
             {
