@@ -16,6 +16,7 @@ namespace Prinotor.Premium
 
         public void ConfigureServices(IServiceCollection services, ModuleContext context, ModuleSlots slots)
         {
+#if PREMIUM_PENDING // [premium]
             // phone import
             services.AddSingleton<Phones.PhoneImportService>();
             if (!context.IsTesting) services.AddHostedService(sp => sp.GetRequiredService<Phones.PhoneImportService>());
@@ -23,10 +24,14 @@ namespace Prinotor.Premium
             slots.Add("nav.phone", typeof(Phones.PhoneNavDot));
             slots.Add("layout.banner", typeof(Phones.PhoneBanner));
 
+#endif
             // subtitles
             services.AddSingleton<Subtitles.SubtitleService>();
+#if PREMIUM_PENDING // [premium]
             slots.Add("player.buttons", typeof(Subtitles.SubtitleMenu));
+#endif
 
+#if PREMIUM_CAST_TOOLS // [premium-cast+tools]
             // Chromecast
             services.AddSingleton<Cast.CastDiscovery>();
             services.AddSingleton<ICastDevicesSeen>(sp => sp.GetRequiredService<Cast.CastDiscovery>());
@@ -35,6 +40,8 @@ namespace Prinotor.Premium
             services.AddScoped<Cast.CastState>();
             services.AddScoped<ICastSession>(sp => sp.GetRequiredService<Cast.CastState>());
 
+#endif
+#if PREMIUM_CAST_TOOLS // [premium-cast+tools]
             // folder shrink/collage
             services.AddSingleton<Tools.ShrinkService>();
             services.AddSingleton<Tools.ShrinkState>();
@@ -43,6 +50,8 @@ namespace Prinotor.Premium
             slots.Add("tools.shrink", typeof(Tools.ShrinkTool));
             slots.Add("tools.collage", typeof(Tools.CollageTool));
 
+#endif
+#if PREMIUM_PENDING // [premium]
             // file system watch
             services.AddSingleton<Watch.FolderWatchService>();
             if (!context.IsTesting) services.AddHostedService(sp => sp.GetRequiredService<Watch.FolderWatchService>());
@@ -50,6 +59,8 @@ namespace Prinotor.Premium
             slots.Add("layout.banner", typeof(Watch.WatchBanner));
             slots.Add("finder.watch", typeof(Watch.WatchFolderButton));
 
+#endif
+#if PREMIUM_AI // [premium-ai]
             // AI tags
             AiTagWords.Tags = Ai.ContentTagger.Vocabulary.Select(v => v.Tag).ToList();
             services.AddSingleton<Ai.AiService>();
@@ -61,6 +72,8 @@ namespace Prinotor.Premium
             services.AddSingleton<Ask.CloudAiService>();
             services.AddSingleton<ICloudCaptions>(sp => sp.GetRequiredService<Ask.CloudAiService>());
 
+#endif
+#if PREMIUM_ASSISTANT // [premium-assistant]
             // photos: AI assistant + Edit with AI
             services.AddSingleton<Ask.PhotoAi>();
             services.AddSingleton<Ask.OpenAiPictures>();
@@ -73,24 +86,30 @@ namespace Prinotor.Premium
             slots.Add("editor.models", typeof(Ask.ModelPicker));
             slots.Add(Feature.AiEditing, typeof(Ask.AiEditTools));
 
+#endif
             // notes + similar moments
             services.AddScoped<Notes.SimilarOfferState>();
+#if PREMIUM_PENDING // [premium]
             services.AddSingleton<Notes.SimilarMomentsService>();
             slots.Add("info.notes", typeof(Notes.NotesEditor));
             slots.Add("info.similar", typeof(Notes.SimilarOfferCard));
 
+#endif
+#if PREMIUM_AI // [premium-ai]
             // people + faces
             services.AddSingleton<People.FaceService>();
             services.AddSingleton<IPeople>(sp => sp.GetRequiredService<People.FaceService>());
             slots.Add(Feature.People, typeof(People.PeopleView));
             slots.Add("info.faces", typeof(People.FacesInPhoto));
 
+#endif
             // places
             services.AddSingleton<Places.PlaceNames>();
             services.AddSingleton<Places.PlaceService>();
             services.AddSingleton<IPlaces>(sp => sp.GetRequiredService<Places.PlaceService>());
             if (!context.IsTesting) services.AddHostedService(sp => sp.GetRequiredService<Places.PlaceService>());
 
+#if PREMIUM_PENDING // [premium]
             // album ideas
             services.AddSingleton<Ideas.AlbumIdeasService>();
             services.AddSingleton<IAlbumIdeas, Ideas.AlbumIdeasHook>();
@@ -106,17 +125,25 @@ namespace Prinotor.Premium
             slots.Add(Feature.OwnLibraries, typeof(Libraries.CustomLibraryView));
             slots.Add("libraries.form", typeof(Libraries.CustomLibraryForm));
 
+#endif
             slots.Add("layout.scripts", typeof(PremiumScripts));
         }
 
         public void Configure(WebApplication app, ModuleContext context)
         {
             Subtitles.SubtitleEndpoints.MapSubtitleEndpoints(app);
+#if PREMIUM_CAST_TOOLS // [premium-cast+tools]
             Cast.CastEndpoints.MapCastEndpoints(app);
+#endif
             app.MapPremiumAssets();
+#if PREMIUM_AI // [premium-ai]
             People.FaceEndpoints.MapFaceEndpoints(app);
+#endif
+#if PREMIUM_PENDING // [premium]
             Watch.FolderWatchEndpoints.MapFolderWatchEndpoints(app);
+#endif
 
+#if PREMIUM_PENDING // [premium]
             // Test hook: inject a fake iPhone folder.
             var testPhone = context.Configuration["Prinotor:TestPhoneFolder"];
             if (!string.IsNullOrEmpty(testPhone))
@@ -126,6 +153,7 @@ namespace Prinotor.Premium
                 var phone = app.Services.GetRequiredService<Phones.PhoneImportService>();
                 phone.FindDevices = () => new[] { new Phones.PhoneDevice(name, testPhone, "test-phone", name.Contains("iPhone", StringComparison.OrdinalIgnoreCase)) };
             }
+#endif
         }
     }
 }
