@@ -81,9 +81,9 @@ public sealed class PhoneImportService(
             .Select(l => l.Id)
             .ToHashSet();
         return roots.Roots.Values
-            .Where(r => roots.IsOnline(r.Id) && (r.Kind == LibraryKind.Photos
+            .Where(r => roots.IsOnline(r.Id) && (r.Kind == LibraryKind.PersonalMedia
                 || (r.Kind == LibraryKind.Custom && r.LibraryId is { } id && custom.Contains(id))))
-            .OrderBy(r => r.Kind != LibraryKind.Photos)
+            .OrderBy(r => r.Kind != LibraryKind.PersonalMedia)
             .ThenBy(r => r.Label, StringComparer.CurrentCultureIgnoreCase)
             .ToList();
     }
@@ -269,7 +269,7 @@ public sealed class PhoneImportService(
         // The new files are picked up by a folder scan of the library.
         if (imported > 0)
         {
-            new LibraryScanner(catalog).Scan(root, null, CancellationToken.None, roots.ReservedPaths(), ScanMode.Folders);
+            new LibraryScanner(catalog).Scan(root, null, CancellationToken.None, roots.ReservedPaths(), ScanMode.Quick);
             roots.Reload();
         }
 

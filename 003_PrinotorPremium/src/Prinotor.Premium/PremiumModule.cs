@@ -16,7 +16,6 @@ namespace Prinotor.Premium
 
         public void ConfigureServices(IServiceCollection services, ModuleContext context, ModuleSlots slots)
         {
-#if PREMIUM_PENDING // [premium]
             // phone import
             services.AddSingleton<Phones.PhoneImportService>();
             if (!context.IsTesting) services.AddHostedService(sp => sp.GetRequiredService<Phones.PhoneImportService>());
@@ -24,12 +23,9 @@ namespace Prinotor.Premium
             slots.Add("nav.phone", typeof(Phones.PhoneNavDot));
             slots.Add("layout.banner", typeof(Phones.PhoneBanner));
 
-#endif
             // subtitles
             services.AddSingleton<Subtitles.SubtitleService>();
-#if PREMIUM_PENDING // [premium]
             slots.Add("player.buttons", typeof(Subtitles.SubtitleMenu));
-#endif
 
 #if PREMIUM_CAST_TOOLS // [premium-cast+tools]
             // Chromecast
@@ -51,7 +47,6 @@ namespace Prinotor.Premium
             slots.Add("tools.collage", typeof(Tools.CollageTool));
 
 #endif
-#if PREMIUM_PENDING // [premium]
             // file system watch
             services.AddSingleton<Watch.FolderWatchService>();
             if (!context.IsTesting) services.AddHostedService(sp => sp.GetRequiredService<Watch.FolderWatchService>());
@@ -59,7 +54,6 @@ namespace Prinotor.Premium
             slots.Add("layout.banner", typeof(Watch.WatchBanner));
             slots.Add("finder.watch", typeof(Watch.WatchFolderButton));
 
-#endif
 #if PREMIUM_AI // [premium-ai]
             // AI tags
             AiTagWords.Tags = Ai.ContentTagger.Vocabulary.Select(v => v.Tag).ToList();
@@ -89,12 +83,10 @@ namespace Prinotor.Premium
 #endif
             // notes + similar moments
             services.AddScoped<Notes.SimilarOfferState>();
-#if PREMIUM_PENDING // [premium]
             services.AddSingleton<Notes.SimilarMomentsService>();
             slots.Add("info.notes", typeof(Notes.NotesEditor));
             slots.Add("info.similar", typeof(Notes.SimilarOfferCard));
 
-#endif
 #if PREMIUM_AI // [premium-ai]
             // people + faces
             services.AddSingleton<People.FaceService>();
@@ -109,23 +101,25 @@ namespace Prinotor.Premium
             services.AddSingleton<IPlaces>(sp => sp.GetRequiredService<Places.PlaceService>());
             if (!context.IsTesting) services.AddHostedService(sp => sp.GetRequiredService<Places.PlaceService>());
 
-#if PREMIUM_PENDING // [premium]
+#if PREMIUM_AI // [premium-ai]
             // album ideas
             services.AddSingleton<Ideas.AlbumIdeasService>();
             services.AddSingleton<IAlbumIdeas, Ideas.AlbumIdeasHook>();
             slots.Add("photos.albumideas", typeof(Ideas.AlbumIdeasStrip));
 
+#endif
+#if PREMIUM_PENDING // [premium]
             // movie/song detail finders
             services.AddSingleton<IMovieFinder, Details.MovieFinder>();
             services.AddSingleton<ISongFinder, Details.SongFinder>();
 
+#endif
             // history / watch-later / custom libraries
             slots.Add(Feature.History, typeof(History.HistoryView));
             slots.Add(Feature.WatchLater, typeof(WatchLater.WatchLaterView));
             slots.Add(Feature.OwnLibraries, typeof(Libraries.CustomLibraryView));
             slots.Add("libraries.form", typeof(Libraries.CustomLibraryForm));
 
-#endif
             slots.Add("layout.scripts", typeof(PremiumScripts));
         }
 
@@ -139,11 +133,8 @@ namespace Prinotor.Premium
 #if PREMIUM_AI // [premium-ai]
             People.FaceEndpoints.MapFaceEndpoints(app);
 #endif
-#if PREMIUM_PENDING // [premium]
             Watch.FolderWatchEndpoints.MapFolderWatchEndpoints(app);
-#endif
 
-#if PREMIUM_PENDING // [premium]
             // Test hook: inject a fake iPhone folder.
             var testPhone = context.Configuration["Prinotor:TestPhoneFolder"];
             if (!string.IsNullOrEmpty(testPhone))
@@ -153,7 +144,6 @@ namespace Prinotor.Premium
                 var phone = app.Services.GetRequiredService<Phones.PhoneImportService>();
                 phone.FindDevices = () => new[] { new Phones.PhoneDevice(name, testPhone, "test-phone", name.Contains("iPhone", StringComparison.OrdinalIgnoreCase)) };
             }
-#endif
         }
     }
 }

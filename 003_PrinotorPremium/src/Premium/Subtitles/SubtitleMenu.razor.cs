@@ -27,6 +27,7 @@ public class SubtitleMenu : ComponentBase, IDisposable
     [Inject] private UiPrefs Prefs { get; set; } = default!;
     [Inject] private SubtitleService Subs { get; set; } = default!;
     [Inject] private PlayerState Player { get; set; } = default!;
+    [Inject] private ICastSession Cast { get; set; } = default!;
 
     /// <summary>The shared player's &lt;video&gt;, for showing and clearing.</summary>
     [Parameter] public ElementReference Video { get; set; }
@@ -157,13 +158,13 @@ public class SubtitleMenu : ComponentBase, IDisposable
         _shift = 0;
         _shownFor = null;
         if (!LicenseGate.Has(Feature.Subtitles) || Player.Current is not { } file
-            || Player.Mode != PlayerMode.Local)
+            || Cast.IsCastingPlayer)
         {
             StateHasChanged();
             return;
         }
 
-        _tracks = await Subs.ListAsync(file);
+        _tracks = await Subs.TracksAsync(file);
         var pref = Prefs.Load<SubsPref?>(PrefKey, null);
         _current = pref is { On: true } p
             ? _tracks.FirstOrDefault(t => SameLanguage(t.Language, p.Language)) ?? _tracks.FirstOrDefault()

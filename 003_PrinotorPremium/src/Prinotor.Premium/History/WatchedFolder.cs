@@ -15,9 +15,10 @@ namespace Prinotor.Premium.Watch;
 /// into the library. Off by default.</param>
 /// <param name="Subfolders">Watch the folder's subfolders as well.
 /// On by default: a download folder is rarely flat.</param>
+/// <param name="SkipExistingNames">Leave out a file whose name the library folder already holds.</param>
 public sealed record WatchedFolder(
     string Id, string Path, DateTime SinceUtc, string Subfolder = "",
-    bool MoveOriginals = false, bool Subfolders = true)
+    bool MoveOriginals = false, bool Subfolders = true, bool SkipExistingNames = false)
 {
     /// <summary>What to call it by: its name rather than its whole way.</summary>
     public string Name => System.IO.Path.GetFileName(Path.TrimEnd('\\')) is { Length: > 0 } name ? name : Path;

@@ -17,7 +17,7 @@ public partial class CustomLibraryForm
     [Parameter] public EventCallback Cancel { get; set; }
     [Inject] CatalogDb Catalog { get; set; } = default!;
     string _libName = "";
-    LibraryContent _libContent = LibraryContent.All;
+    LibraryContent _libContent = LibraryContent.Everything;
     string? _libError;
     ElementReference _libNameBox;
     bool _focus = true;
@@ -28,7 +28,7 @@ public partial class CustomLibraryForm
         _loadedFor = EditingId;
         var c = EditingId is { } id ? Catalog.GetCustomLibraries().FirstOrDefault(x => x.Id == id) : null;
         _libName = c?.Name ?? "";
-        _libContent = c?.Content ?? LibraryContent.All;
+        _libContent = c?.Content ?? LibraryContent.Everything;
         _libError = null;
         _focus = true;
     }

@@ -3,10 +3,6 @@ using System.Runtime.InteropServices.ComTypes;
 
 namespace Prinotor.Premium.Phones;
 
-/// <summary>An iPhone or Android phone on this machine, found among the children of the Shell's
-/// "This PC" folder by its USB device parsing name.</summary>
-public sealed record PhoneDevice(string Name, string ParsingName, string StableId, bool IsIPhone);
-
 /// <summary>Talks to phones through the Shell — no Apple or Android SDK, no driver, no account.
 /// The Shell's IShellItem is the interface a portable device's contents are browsed through,
 /// so listing and copying are both things Explorer can already do to the same phone.</summary>

@@ -23,7 +23,7 @@ public static partial class PhoneImport
     /// <summary>Only photos and videos, and never a zero-byte entry (a placeholder the phone lists
     /// but cannot give us).</summary>
     public static bool Wanted(PhoneItem item) =>
-        item.Kind is MediaKind.Image or MediaKind.Video && item.Size > 0;
+        item.Kind is MediaKind.Photo or MediaKind.Video && item.Size > 0;
 
     /// <summary>When a file <em>says</em> when it was taken, in its own name. WhatsApp writes
     /// <c>IMG-20240412-WA0003.jpg</c> and Android <c>PXL_20240412_163000.heic</c>. Null when the name

@@ -60,7 +60,7 @@ public partial class PhoneImportView : RootAwarePage
         var root = Destinations.FirstOrDefault(r => r.Id == _rootId)?.Label ?? "";
         var sample = scan.New[0];
         var folders = PhoneImport.Plan(new[] { sample }, new HashSet<string>(), _baseFolder);
-        var rel = folders[0].Destination;
+        var rel = folders[0].Folder;
         return $"{root} › {rel.Replace("\\", " › ")} › {sample.Name}";
     }
 

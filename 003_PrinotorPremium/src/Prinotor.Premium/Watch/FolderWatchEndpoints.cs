@@ -17,7 +17,7 @@ public static class FolderWatchEndpoints
         {
             if (ViewerScope.Role != ProfileRole.Owner) return Results.StatusCode(StatusCodes.Status403Forbidden);
             var files = watch.WaitingIn(id);
-            if (index < 0 || index >= files.Count || files[index].Kind != Prinotor.Core.Model.MediaKind.Image
+            if (index < 0 || index >= files.Count || files[index].Kind != Prinotor.Core.Model.MediaKind.Photo
                 || !File.Exists(files[index].Path))
                 return Results.NotFound();
 

@@ -128,7 +128,7 @@ public sealed class FolderWatchService : BackgroundService
             return "Network folders can't be watched.";
 
         var inLibrary = _roots.Roots.Values.FirstOrDefault(r =>
-            r.Kind != LibraryKind.Device && RootPolicy.IsWithin(r.Path, full));
+            r.Kind != LibraryKind.Reserved && RootPolicy.IsWithin(r.Path, full));
         if (inLibrary is not null)
             return $"That folder is part of the library \"{inLibrary.Label}\" already, so its new files show up by themselves.";
         if (_roots.IsReservedPath(full)) return "That's a private or never-scan place, so Prinotor doesn't look in it.";

@@ -111,10 +111,10 @@ public partial class ImportNewDialog: IDisposable
         {
             Kinds.Music => (LibraryKind.Music, MediaKind.Audio),
             Kinds.Documents => (LibraryKind.Documents, MediaKind.Document),
-            _ => (LibraryKind.Photos, MediaKind.Image),
+            _ => (LibraryKind.PersonalMedia, MediaKind.Photo),
         };
         return [.. Roots.Roots.Values
-            .Where(r => r.Kind is not LibraryKind.HomeVideos and not LibraryKind.Archive
+            .Where(r => r.Kind is not LibraryKind.Reserved
                         && MediaTypes.LibraryAccepts(r.Kind, kind) && Roots.IsOnline(r.Id))
             .OrderBy(r => r.Kind == best ? 0 : 1).ThenBy(r => r.Label, StringComparer.CurrentCultureIgnoreCase)];
     }

@@ -27,9 +27,9 @@ public sealed class SimilarMomentsService(
         // Only visible photos from picture libraries take part in Find —
         // a match is a photo, never a recording.
         var files = catalog.QueryMedia(new CatalogDb.MediaQuery { IncludeMissing = false })
-            .Where(f => f.Kind is MediaKind.Photo or MediaKind.Livephoto
+            .Where(f => f.Kind is MediaKind.Photo
                      && !f.IsHidden
-                     && roots.Get(f.RootId)?.Kind is LibraryKind.Picture or LibraryKind.Agregated)
+                     && roots.Get(f.RootId)?.Kind is LibraryKind.PersonalMedia)
             .ToList();
 
         var taken = best.TakenDates();

@@ -42,7 +42,7 @@ public class WatchFolderButton : ComponentBase
 
     void WatchIt()
     {
-        var err = Watch.Add(Path, forever: false);
+        var err = Watch.Add(Path, includeExisting: false);
         Report?.Invoke(err ?? $"Watching {System.IO.Path.GetFileName(Path.TrimEnd(Sep))}. When new photos, videos, music or documents land there, Prinotor tells you and offers to import them.", err != null);
     }
 }

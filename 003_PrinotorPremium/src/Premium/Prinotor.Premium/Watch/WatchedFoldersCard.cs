@@ -207,7 +207,7 @@ public class WatchedFoldersCard : ComponentBase, IDisposable
 
     void AddWatch(string path)
     {
-        _error = Watch.Add(path, forever: false);
+        _error = Watch.Add(path, includeExisting: false);
     }
 
     public void Dispose() => Watch.Changed -= OnChanged;

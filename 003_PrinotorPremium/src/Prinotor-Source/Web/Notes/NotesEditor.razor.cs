@@ -87,7 +87,7 @@ public partial class NotesEditor : ComponentBase
                 (nameMatches, noteFieldMatches) = Moments.ReadNote(note, [.. _tags.Mine, .. _tags.Ai], fields);
 
             if ((newTags.Count > 0 || newFields.Count > 0 || freshNote)
-                && File.Kind is MediaKind.Image or MediaKind.Video)
+                && File.Kind is MediaKind.Photo or MediaKind.Video)
                 Similar.Set(new SimilarOffer(File, newTags, newFields, freshNote ? note : null, nameMatches, noteFieldMatches));
         }
         catch (ArgumentException e)

@@ -15,8 +15,9 @@ public static class FolderWatch
     };
 
     /// <summary>Media under a watch that arrived after its start, newest first. Anything inside one of
-    /// the <paramref name="skip"/> roots is left out, and the list stops at <paramref name="max"/> entries.</summary>
-    public static List<WaitingFile> Waiting(WatchedFolder watch, IReadOnlyCollection<string> skip, int max = 2000)
+    /// the <paramref name="skip"/> roots is left out, as is a file smaller than <paramref name="minSize"/> bytes,
+    /// and the list stops at <paramref name="max"/> entries.</summary>
+    public static List<WaitingFile> Waiting(WatchedFolder watch, IReadOnlyCollection<string> skip, int max = 2000, long minSize = 1)
     {
         var found = new List<WaitingFile>();
         if (!Directory.Exists(watch.Path)) return found;
@@ -43,7 +44,7 @@ public static class FolderWatch
                 DateTime arrived;
                 try { size = info.Length; arrived = info.CreationTimeUtc > info.LastWriteTimeUtc ? info.CreationTimeUtc : info.LastWriteTimeUtc; }
                 catch (IOException) { continue; } // it went away under us
-                if (size == 0 || arrived <= watch.SinceUtc) // empty, or there before the watch began
+                if (size == 0 || size < minSize || arrived <= watch.SinceUtc) // empty or too small, or there before the watch began
                     continue;
                 if (skipped.Any(s => RootPolicy.IsWithin(s, info.DirectoryName ?? info.FullName)))
                     continue; // inside a skipped root
