@@ -19,6 +19,7 @@ internal static class PhoneDevices
     /// Shell hands out single-threaded COM interfaces. A failing bind means "no phones".</summary>
     public static IReadOnlyList<PhoneDevice> Connected()
     {
+        if (!OperatingSystem.IsWindows()) return []; // no Shell: only the test phone folder is a phone here
         var found = new List<PhoneDevice>();
         IShellItem? pc = null;
         try
@@ -55,6 +56,7 @@ internal static class PhoneDevices
     /// WhatsApp's images and videos. Null when the phone shows none of them.</summary>
     public static List<PhoneItem>? ListCameraRoll(string parsingName, Action<int>? found, CancellationToken ct)
     {
+        if (!OperatingSystem.IsWindows()) return ListFolder(parsingName);
         IShellItem? device = null;
         List<(IShellItem Storage, string Folder, string[] Skip)> rolls;
         try
@@ -262,6 +264,7 @@ internal static class PhoneDevices
     /// handler. A file the device will not give fails here and is the caller's to report.</summary>
     public static void CopyTo(string itemId, string destination, CancellationToken ct)
     {
+        if (!OperatingSystem.IsWindows()) { File.Copy(itemId, destination); return; }
         IShellItem? item = null;
         IStream? stream = null;
         var readPtr = Marshal.AllocCoTaskMem(4);
@@ -303,10 +306,17 @@ internal static class PhoneDevices
             try { tcs.SetResult(work()); }
             catch (Exception e) { tcs.SetException(e); }
         }) { IsBackground = true, Name = "Prinotor phone" };
-        thread.SetApartmentState(ApartmentState.STA);
+        if (OperatingSystem.IsWindows()) thread.SetApartmentState(ApartmentState.STA);
         thread.Start();
         return tcs.Task;
     }
+
+    /// <summary>Off Windows the phone is a plain folder (the test phone, <c>Prinotor:TestPhoneFolder</c>):
+    /// its files, each with its path as the id and its folder as the roll it is listed under.</summary>
+    private static List<PhoneItem>? ListFolder(string folder) =>
+        !Directory.Exists(folder) ? null : new DirectoryInfo(folder).EnumerateFiles("*", SearchOption.AllDirectories)
+            .Select(f => new PhoneItem(f.FullName, Path.GetRelativePath(folder, f.DirectoryName!), f.Name, f.Length, f.LastWriteTime))
+            .ToList();
 
     // ---- Shell P/Invoke ----
 
