@@ -1,0 +1,53 @@
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Prinotor.Core.Catalog;
+using Prinotor.Core.Model;
+using Prinotor.Premium.Phones;
+using Prinotor.Web.Services;
+
+namespace Prinotor.Tests.Premium;
+
+/// <summary>The program loads the Premium module; its phone import runs over the test phone folder.</summary>
+[Collection("Setup")] // it sets environment variables, like the start-up test
+public sealed class PhoneImportJobTests
+{
+    [Fact]
+    public async Task TheTestPhoneIsImportedOnceAndForgettingImportsItAgain()
+    {
+        using var dir = new TempFolder();
+        var phone = Directory.CreateDirectory(Path.Combine(dir.Path, "phone", "DCIM", "100APPLE")).FullName;
+        File.WriteAllBytes(Path.Combine(phone, "IMG_0001.JPG"), new byte[500]);
+        File.WriteAllBytes(Path.Combine(phone, "IMG_0002.MOV"), new byte[700]);
+        Environment.SetEnvironmentVariable("Prinotor__DataFolder", Path.Combine(dir.Path, "data"));
+        Environment.SetEnvironmentVariable("Prinotor__TestPhoneFolder", Path.Combine(dir.Path, "phone"));
+        try
+        {
+            await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseEnvironment("Testing"));
+            factory.CreateClient().Dispose();
+            Assert.Contains(Directory.GetFiles(Path.Combine(dir.Path, "data"), "*.log", SearchOption.AllDirectories),
+                f => File.ReadAllText(f).Contains("Module: Prinotor Premium"));
+            var service = factory.Services.GetRequiredService<PhoneImportService>();
+            var catalog = factory.Services.GetRequiredService<CatalogDb>();
+            var root = catalog.AddRoot(LibraryKind.PersonalMedia, Directory.CreateDirectory(Path.Combine(dir.Path, "lib")).FullName, "Photos");
+            factory.Services.GetRequiredService<RootRegistry>().Reload();
+
+            var device = Assert.Single(await service.RefreshAsync());
+            Assert.Equal("iPhone", device.Noun);
+            var scan = await service.ScanAsync(device);
+            Assert.Equal(2, scan!.New.Count);
+            var report = await service.ImportAsync(device, scan.New, root, "Phone");
+            Assert.Equal(2, report.Imported);
+            Assert.Equal(2, Directory.GetFiles(Path.Combine(dir.Path, "lib", "Phone"), "IMG_*", SearchOption.AllDirectories).Length);
+
+            Assert.Empty((await service.ScanAsync(device))!.New);
+            service.ForgetImported(device);
+            Assert.Equal(2, (await service.ScanAsync(device))!.New.Count);
+        }
+        finally
+        {
+            Environment.SetEnvironmentVariable("Prinotor__DataFolder", null);
+            Environment.SetEnvironmentVariable("Prinotor__TestPhoneFolder", null);
+        }
+    }
+}
