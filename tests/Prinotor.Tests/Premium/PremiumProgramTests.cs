@@ -4,13 +4,14 @@ using Microsoft.Extensions.DependencyInjection;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Model;
 using Prinotor.Premium.Phones;
+using Prinotor.Premium.Watch;
 using Prinotor.Web.Services;
 
 namespace Prinotor.Tests.Premium;
 
-/// <summary>The program loads the Premium module; its phone import runs over the test phone folder.</summary>
+/// <summary>The program loads the Premium module; its phone import (over the test phone folder) and watched folders run as it wires them.</summary>
 [Collection("Setup")] // it sets environment variables, like the start-up test
-public sealed class PhoneImportJobTests
+public sealed class PremiumProgramTests
 {
     [Fact]
     public async Task TheTestPhoneIsImportedOnceAndForgettingImportsItAgain()
@@ -49,5 +50,28 @@ public sealed class PhoneImportJobTests
             Environment.SetEnvironmentVariable("Prinotor__DataFolder", null);
             Environment.SetEnvironmentVariable("Prinotor__TestPhoneFolder", null);
         }
+    }
+
+    [Fact]
+    public async Task AWatchedFolderShowsWhatArrivesInItOnceItHasSettled()
+    {
+        using var dir = new TempFolder();
+        var downloads = Directory.CreateDirectory(Path.Combine(dir.Path, "Downloads")).FullName;
+        Environment.SetEnvironmentVariable("Prinotor__DataFolder", Path.Combine(dir.Path, "data"));
+        try
+        {
+            await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseEnvironment("Testing"));
+            factory.CreateClient().Dispose();
+            var watch = factory.Services.GetRequiredService<FolderWatchService>();
+
+            Assert.Equal("That folder doesn't exist, or its drive isn't connected.", watch.Add(Path.Combine(dir.Path, "nowhere")));
+            Assert.Null(watch.Add(downloads));
+            File.WriteAllBytes(Path.Combine(downloads, "photo.jpg"), new byte[3000]);
+            watch.Check();
+            Assert.Empty(watch.WaitingIn(watch.Watches[0].Id)); // its size is seen once: it may still be arriving
+            watch.Check();
+            Assert.Equal("photo.jpg", Assert.Single(watch.WaitingIn(watch.Watches[0].Id)).Name);
+        }
+        finally { Environment.SetEnvironmentVariable("Prinotor__DataFolder", null); }
     }
 }
