@@ -4,6 +4,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Model;
 using Prinotor.Premium.Phones;
+using Prinotor.Premium.Subtitles;
 using Prinotor.Premium.Watch;
 using Prinotor.Web.Services;
 
@@ -71,6 +72,31 @@ public sealed class PremiumProgramTests
             Assert.Empty(watch.WaitingIn(watch.Watches[0].Id)); // its size is seen once: it may still be arriving
             watch.Check();
             Assert.Equal("photo.jpg", Assert.Single(watch.WaitingIn(watch.Watches[0].Id)).Name);
+        }
+        finally { Environment.SetEnvironmentVariable("Prinotor__DataFolder", null); }
+    }
+
+    [Fact]
+    public async Task AMoviesSideSubtitlesAreListedAndReadAsWebVttWithTheShiftAsked()
+    {
+        using var dir = new TempFolder();
+        var movies = Directory.CreateDirectory(Path.Combine(dir.Path, "Movies")).FullName;
+        File.WriteAllBytes(Path.Combine(movies, "Film.mp4"), new byte[100]);
+        File.WriteAllText(Path.Combine(movies, "Film.srt"), "1\n00:00:10,000 --> 00:00:12,000\nHello\n\n");
+        Environment.SetEnvironmentVariable("Prinotor__DataFolder", Path.Combine(dir.Path, "data"));
+        try
+        {
+            await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseEnvironment("Testing"));
+            using var client = factory.CreateClient();
+            var catalog = factory.Services.GetRequiredService<CatalogDb>();
+            var root = catalog.AddRoot(LibraryKind.Movies, movies, "Movies");
+            factory.Services.GetRequiredService<RootRegistry>().Reload();
+            var film = catalog.AddMedia(root.Id, "Film.mp4", MediaKind.Video, 100, DateTime.UtcNow);
+
+            var subs = factory.Services.GetRequiredService<SubtitleService>();
+            Assert.Equal("f0", Assert.Single(await subs.TracksAsync(film)).Id);
+            Assert.Equal("WEBVTT\n\n00:00:12.500 --> 00:00:14.500\nHello\n\n", await subs.WebVttAsync(film.Id, "f0", 2.5));
+            Assert.Null(await subs.WebVttAsync(film.Id, "f1", 0));
         }
         finally { Environment.SetEnvironmentVariable("Prinotor__DataFolder", null); }
     }
