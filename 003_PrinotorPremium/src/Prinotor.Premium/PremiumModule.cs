@@ -27,6 +27,7 @@ namespace Prinotor.Premium
             services.AddSingleton<Subtitles.SubtitleService>();
             slots.Add("player.buttons", typeof(Subtitles.SubtitleMenu));
 
+#if PREMIUM_CAST_TOOLS // [premium-cast+tools]
             // Chromecast
             services.AddSingleton<Cast.CastDiscovery>();
             services.AddSingleton<ICastDevicesSeen>(sp => sp.GetRequiredService<Cast.CastDiscovery>());
@@ -35,6 +36,8 @@ namespace Prinotor.Premium
             services.AddScoped<Cast.CastState>();
             services.AddScoped<ICastSession>(sp => sp.GetRequiredService<Cast.CastState>());
 
+#endif
+#if PREMIUM_CAST_TOOLS // [premium-cast+tools]
             // folder shrink/collage
             services.AddSingleton<Tools.ShrinkService>();
             services.AddSingleton<Tools.ShrinkState>();
@@ -43,6 +46,7 @@ namespace Prinotor.Premium
             slots.Add("tools.shrink", typeof(Tools.ShrinkTool));
             slots.Add("tools.collage", typeof(Tools.CollageTool));
 
+#endif
             // file system watch
             services.AddSingleton<Watch.FolderWatchService>();
             if (!context.IsTesting) services.AddHostedService(sp => sp.GetRequiredService<Watch.FolderWatchService>());
@@ -50,6 +54,7 @@ namespace Prinotor.Premium
             slots.Add("layout.banner", typeof(Watch.WatchBanner));
             slots.Add("finder.watch", typeof(Watch.WatchFolderButton));
 
+#if PREMIUM_AI // [premium-ai]
             // AI tags
             AiTagWords.Tags = Ai.ContentTagger.Vocabulary.Select(v => v.Tag).ToList();
             services.AddSingleton<Ai.AiService>();
@@ -61,6 +66,8 @@ namespace Prinotor.Premium
             services.AddSingleton<Ask.CloudAiService>();
             services.AddSingleton<ICloudCaptions>(sp => sp.GetRequiredService<Ask.CloudAiService>());
 
+#endif
+#if PREMIUM_ASSISTANT // [premium-assistant]
             // photos: AI assistant + Edit with AI
             services.AddSingleton<Ask.PhotoAi>();
             services.AddSingleton<Ask.OpenAiPictures>();
@@ -73,33 +80,40 @@ namespace Prinotor.Premium
             slots.Add("editor.models", typeof(Ask.ModelPicker));
             slots.Add(Feature.AiEditing, typeof(Ask.AiEditTools));
 
+#endif
             // notes + similar moments
             services.AddScoped<Notes.SimilarOfferState>();
             services.AddSingleton<Notes.SimilarMomentsService>();
             slots.Add("info.notes", typeof(Notes.NotesEditor));
             slots.Add("info.similar", typeof(Notes.SimilarOfferCard));
 
+#if PREMIUM_AI // [premium-ai]
             // people + faces
             services.AddSingleton<People.FaceService>();
             services.AddSingleton<IPeople>(sp => sp.GetRequiredService<People.FaceService>());
             slots.Add(Feature.People, typeof(People.PeopleView));
             slots.Add("info.faces", typeof(People.FacesInPhoto));
 
+#endif
             // places
             services.AddSingleton<Places.PlaceNames>();
             services.AddSingleton<Places.PlaceService>();
             services.AddSingleton<IPlaces>(sp => sp.GetRequiredService<Places.PlaceService>());
             if (!context.IsTesting) services.AddHostedService(sp => sp.GetRequiredService<Places.PlaceService>());
 
+#if PREMIUM_AI // [premium-ai]
             // album ideas
             services.AddSingleton<Ideas.AlbumIdeasService>();
             services.AddSingleton<IAlbumIdeas, Ideas.AlbumIdeasHook>();
             slots.Add("photos.albumideas", typeof(Ideas.AlbumIdeasStrip));
 
+#endif
+#if PREMIUM_PENDING // [premium]
             // movie/song detail finders
             services.AddSingleton<IMovieFinder, Details.MovieFinder>();
             services.AddSingleton<ISongFinder, Details.SongFinder>();
 
+#endif
             // history / watch-later / custom libraries
             slots.Add(Feature.History, typeof(History.HistoryView));
             slots.Add(Feature.WatchLater, typeof(WatchLater.WatchLaterView));
@@ -112,9 +126,13 @@ namespace Prinotor.Premium
         public void Configure(WebApplication app, ModuleContext context)
         {
             Subtitles.SubtitleEndpoints.MapSubtitleEndpoints(app);
+#if PREMIUM_CAST_TOOLS // [premium-cast+tools]
             Cast.CastEndpoints.MapCastEndpoints(app);
+#endif
             app.MapPremiumAssets();
+#if PREMIUM_AI // [premium-ai]
             People.FaceEndpoints.MapFaceEndpoints(app);
+#endif
             Watch.FolderWatchEndpoints.MapFolderWatchEndpoints(app);
 
             // Test hook: inject a fake iPhone folder.
