@@ -75,6 +75,12 @@ public static class AiRuntime
             if (dir.Length is 0) continue;
             yield return Path.Combine(dir, "onnxruntime.dll");
             yield return Path.Combine(dir, "runtimes", RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "win-arm64" : "win-x64", "native", "onnxruntime.dll");
+            // Off Windows the NuGet package's native library sits under runtimes/linux-*/native or osx-*/native.
+            string arch = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "arm64" : "x64";
+            yield return Path.Combine(dir, "libonnxruntime.so");
+            yield return Path.Combine(dir, "runtimes", "linux-" + arch, "native", "libonnxruntime.so");
+            yield return Path.Combine(dir, "libonnxruntime.dylib");
+            yield return Path.Combine(dir, "runtimes", "osx-" + arch, "native", "libonnxruntime.dylib");
         }
     }
 
