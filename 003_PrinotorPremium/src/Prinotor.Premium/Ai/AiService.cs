@@ -411,7 +411,7 @@ public sealed class AiService(AppDataPaths paths, CatalogDb catalog, ImageServic
                 float[]? embedding = null;
                 string? error = null;
 
-                if (file.Kind == MediaKind.Image)
+                if (file.Kind == MediaKind.Photo)
                 {
                     // Through the same decoder the viewer uses, so an HEIC or a RAW the web
                     // browser can't open still gets looked at.

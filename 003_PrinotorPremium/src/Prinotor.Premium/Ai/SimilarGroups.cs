@@ -31,8 +31,8 @@ public static class SimilarGroups
     public static (float closeness, float consider) Thresholds(
         SimilarLevel level) => level switch
     {
-        SimilarLevel.VeryLoud => (0.97f, 0.95f),
-        SimilarLevel.Loud     => (0.93f, 0.89f),
+        SimilarLevel.NearlyIdentical => (0.97f, 0.95f),
+        SimilarLevel.VerySimilar => (0.93f, 0.89f),
         _                     => (0.90f, 0.86f),
     };
 
