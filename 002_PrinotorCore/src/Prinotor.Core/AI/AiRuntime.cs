@@ -73,14 +73,19 @@ public static class AiRuntime
         foreach (string dir in new[] { AppContext.BaseDirectory, Path.GetDirectoryName(typeof(SessionOptions).Assembly.Location) ?? "" }.Distinct())
         {
             if (dir.Length is 0) continue;
+            if (!OperatingSystem.IsWindows())
+            {
+                // Off Windows the NuGet package's native library sits under runtimes/linux-*/native or osx-*/native
+                // (the win-* copies sit there too, and don't load).
+                string arch = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "arm64" : "x64";
+                yield return Path.Combine(dir, "libonnxruntime.so");
+                yield return Path.Combine(dir, "runtimes", "linux-" + arch, "native", "libonnxruntime.so");
+                yield return Path.Combine(dir, "libonnxruntime.dylib");
+                yield return Path.Combine(dir, "runtimes", "osx-" + arch, "native", "libonnxruntime.dylib");
+                continue;
+            }
             yield return Path.Combine(dir, "onnxruntime.dll");
             yield return Path.Combine(dir, "runtimes", RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "win-arm64" : "win-x64", "native", "onnxruntime.dll");
-            // Off Windows the NuGet package's native library sits under runtimes/linux-*/native or osx-*/native.
-            string arch = RuntimeInformation.ProcessArchitecture == Architecture.Arm64 ? "arm64" : "x64";
-            yield return Path.Combine(dir, "libonnxruntime.so");
-            yield return Path.Combine(dir, "runtimes", "linux-" + arch, "native", "libonnxruntime.so");
-            yield return Path.Combine(dir, "libonnxruntime.dylib");
-            yield return Path.Combine(dir, "runtimes", "osx-" + arch, "native", "libonnxruntime.dylib");
         }
     }
 
