@@ -27,7 +27,6 @@ namespace Prinotor.Premium
             services.AddSingleton<Subtitles.SubtitleService>();
             slots.Add("player.buttons", typeof(Subtitles.SubtitleMenu));
 
-#if PREMIUM_CAST_TOOLS // [premium-cast+tools]
             // Chromecast
             services.AddSingleton<Cast.CastDiscovery>();
             services.AddSingleton<ICastDevicesSeen>(sp => sp.GetRequiredService<Cast.CastDiscovery>());
@@ -36,8 +35,6 @@ namespace Prinotor.Premium
             services.AddScoped<Cast.CastState>();
             services.AddScoped<ICastSession>(sp => sp.GetRequiredService<Cast.CastState>());
 
-#endif
-#if PREMIUM_CAST_TOOLS // [premium-cast+tools]
             // folder shrink/collage
             services.AddSingleton<Tools.ShrinkService>();
             services.AddSingleton<Tools.ShrinkState>();
@@ -46,7 +43,6 @@ namespace Prinotor.Premium
             slots.Add("tools.shrink", typeof(Tools.ShrinkTool));
             slots.Add("tools.collage", typeof(Tools.CollageTool));
 
-#endif
             // file system watch
             services.AddSingleton<Watch.FolderWatchService>();
             if (!context.IsTesting) services.AddHostedService(sp => sp.GetRequiredService<Watch.FolderWatchService>());
@@ -126,9 +122,7 @@ namespace Prinotor.Premium
         public void Configure(WebApplication app, ModuleContext context)
         {
             Subtitles.SubtitleEndpoints.MapSubtitleEndpoints(app);
-#if PREMIUM_CAST_TOOLS // [premium-cast+tools]
             Cast.CastEndpoints.MapCastEndpoints(app);
-#endif
             app.MapPremiumAssets();
 #if PREMIUM_AI // [premium-ai]
             People.FaceEndpoints.MapFaceEndpoints(app);

@@ -5,8 +5,10 @@ using System.Security.Cryptography;
 using System.Text;
 using System.Text.Json;
 using System.Text.Json.Nodes;
+#if WINDOWS
 using System.Windows.Media;
 using System.Windows.Media.Imaging;
+#endif
 using Prinotor.Core.Catalog;
 using Prinotor.Core.IO;
 using Prinotor.Core.Model;
@@ -135,7 +137,7 @@ public sealed class ShrinkService
     // ----------------------------------------------------------------------
 
     /// <summary>Whether the machine has an NVIDIA card at all.</summary>
-    public static bool HasGpu => Prinotor.Premium.Ask.PhotoAi.HasNvidia;
+    public static bool HasGpu => File.Exists(Path.Combine(Environment.SystemDirectory, "nvcuda.dll")); // NVIDIA's CUDA piece, as PhotoAi.HasNvidia reads it.
 
     // One probe per process. Some systems have an NVIDIA card FFmpeg simply
     // wasn't built to use; there's no point finding out again on every clip,
@@ -174,7 +176,7 @@ public sealed class ShrinkService
         foreach (var f in _catalog.QueryMedia(new() { Kind = kind, IncludeMissing = false }))
         {
             var root = _roots.Get(f.RootId);
-            if (root is null || root.Kind == LibraryKind.Cloud || !_roots.IsOnline(f.RootId))
+            if (root is null || root.Kind == LibraryKind.Reserved || !_roots.IsOnline(f.RootId))
                 continue;
 
             var path = _roots.TryResolve(f, out _);
@@ -486,7 +488,7 @@ public sealed class ShrinkService
             {
                 var root = _roots.Get(id);
                 if (root is not null)
-                    scanner.Scan(root, null, ct, _roots.ReservedPaths(), ScanMode.NewOnly);
+                    scanner.Scan(root, null, ct, _roots.ReservedPaths(), ScanMode.Quick);
             }
             _roots.Reload();
         }
@@ -513,7 +515,7 @@ public sealed class ShrinkService
             catch (Exception e) { tcs.SetException(e); }
         })
         { IsBackground = true, Name = "Prinotor RAW" };
-        t.SetApartmentState(ApartmentState.STA);
+        if (OperatingSystem.IsWindows()) t.SetApartmentState(ApartmentState.STA);
         t.Start();
         return tcs.Task;
     }
@@ -523,6 +525,9 @@ public sealed class ShrinkService
     /// orientation.
     ///
     /// Returns null, or why the file was left alone.</summary>
+#if !WINDOWS
+    internal static string ConvertRawToJpeg(string src, string dst) => NoRawCodec; // WPF imaging: Windows only.
+#else
     internal static string ConvertRawToJpeg(string src, string dst)
     {
         BitmapFrame frame;
@@ -583,6 +588,7 @@ public sealed class ShrinkService
             return "the JPEG came out a different size, so it was thrown away";
         return null;
     }
+#endif
 
     // ----------------------------------------------------------------------
     //  Video
