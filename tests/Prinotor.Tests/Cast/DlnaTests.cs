@@ -1,7 +1,6 @@
-using System.Net;
-using System.Text;
 using Prinotor.Core.Model;
 using Prinotor.Premium.Cast;
+using Prinotor.Stubs;
 using Prinotor.Web.Services;
 
 namespace Prinotor.Tests.Cast;
@@ -49,65 +48,37 @@ public sealed class DlnaTests
     [Fact]
     public async Task The_renderer_speaks_soap_and_reads_what_the_tv_says()
     {
-        var tv = new FakeTv();
-        var device = new DlnaDevice("uuid:1", "TV", null, null, new Uri("http://tv/av"),
-            "urn:schemas-upnp-org:service:AVTransport:1", new Uri("http://tv/rc"), "urn:schemas-upnp-org:service:RenderingControl:1");
-        await using var player = new DlnaRenderer(device, new HttpClient(tv));
+        using var tv = new DlnaTv();
+        using var http = new HttpClient();
+        var device = DlnaDevice.Parse(await http.GetStringAsync(tv.Description), tv.Description)!;
+        await using var player = new DlnaRenderer(device, http);
 
-        await player.LoadAsync(new CastMedia("http://pc:8090/cast/t/a&b.mp4", "video/mp4", "Tom & Jerry",
+        // Nothing loaded: the TV says no with UPnP's fault, and the message carries its code.
+        var no = await Assert.ThrowsAsync<CastException>(() => player.PauseAsync(CancellationToken.None));
+        Assert.Contains("error 701", no.Message);
+        // A link the TV can't fetch is refused even after the renderer stops and tries once more.
+        await Assert.ThrowsAsync<CastException>(() => player.LoadAsync(new CastMedia(tv.Url + "gone.mp4", "video/mp4", "Gone",
+            MediaKind.Video, 0, 1, false), CancellationToken.None));
+        Assert.Equal(["Pause", "SetAVTransportURI", "Stop", "SetAVTransportURI"], tv.Actions);
+
+        await player.LoadAsync(new CastMedia(tv.Url + "dmr?a=1&b=2", "video/mp4", "Tom & Jerry",
             MediaKind.Video, 0, 1234, false), CancellationToken.None);
-        Assert.Equal(["SetAVTransportURI", "Play"], tv.Actions);
-        var set = tv.Bodies[0];
-        Assert.Contains("<CurrentURI>http://pc:8090/cast/t/a&amp;b.mp4</CurrentURI>", set);
+        var set = tv.Bodies[^2];
+        Assert.Contains($"<CurrentURI>{tv.Url}dmr?a=1&amp;b=2</CurrentURI>", set);
         Assert.Contains("&lt;dc:title&gt;Tom &amp;amp; Jerry&lt;/dc:title&gt;", set); // DIDL-Lite escaped inside the SOAP body.
         Assert.Contains("object.item.videoItem", set);
+        Assert.Equal("Play", tv.Actions[^1]);
 
         await player.SeekAsync(3725, CancellationToken.None);
         Assert.Contains("<Target>1:02:05</Target>", tv.Bodies[^1]);
-        await player.SetVolumeAsync(0.3, CancellationToken.None);
-        Assert.Contains("<DesiredVolume>30</DesiredVolume>", tv.Bodies[^1]);
-
-        tv.State = "PAUSED_PLAYBACK";
+        await player.PauseAsync(CancellationToken.None);
         var status = await player.GetStatusAsync(CancellationToken.None);
-        Assert.Equal((CastPlayState.Paused, 65.5, (double?)5400), (status.State, status.Position, status.Duration));
-        Assert.Equal(0.3, status.Volume);
+        Assert.Equal((CastPlayState.Paused, 3725d, (double?)null, (double?)0.5), (status.State, status.Position, status.Duration, status.Volume));
+        await player.SetVolumeAsync(0.3, CancellationToken.None);
+        Assert.Equal(30, tv.Volume);
 
-        tv.Fault = true; // UPnP says no with a 500 and a fault body.
-        var no = await Assert.ThrowsAsync<CastException>(() => player.PauseAsync(CancellationToken.None));
-        Assert.Contains("error 701", no.Message);
-        Assert.Equal((double?)null, DlnaXml.ParseTime("NOT_IMPLEMENTED"));
-    }
-
-    /// <summary>Answers SOAP calls as a DLNA TV does, and keeps what it was told.</summary>
-    private sealed class FakeTv : HttpMessageHandler
-    {
-        public List<string> Actions { get; } = [];
-        public List<string> Bodies { get; } = [];
-        public string State { get; set; } = "PLAYING";
-        public bool Fault { get; set; }
-
-        protected override async Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
-        {
-            var action = request.Headers.GetValues("SOAPAction").Single().Trim('"').Split('#')[1];
-            Actions.Add(action);
-            Bodies.Add(await request.Content!.ReadAsStringAsync(ct));
-            if (Fault)
-                return Reply(HttpStatusCode.InternalServerError, "<s:Fault><detail><UPnPError xmlns=\"urn:schemas-upnp-org:control-1-0\">" +
-                    "<errorCode>701</errorCode><errorDescription>Transition not available</errorDescription></UPnPError></detail></s:Fault>");
-            var values = action switch
-            {
-                "GetTransportInfo" => $"<CurrentTransportState>{State}</CurrentTransportState><CurrentTransportStatus>OK</CurrentTransportStatus>",
-                "GetPositionInfo" => "<Track>1</Track><TrackDuration>1:30:00</TrackDuration><RelTime>0:01:05.500</RelTime>",
-                "GetVolume" => "<CurrentVolume>30</CurrentVolume>",
-                _ => "",
-            };
-            return Reply(HttpStatusCode.OK, $"<u:{action}Response xmlns:u=\"urn:x\">{values}</u:{action}Response>");
-        }
-
-        private static HttpResponseMessage Reply(HttpStatusCode code, string inner) => new(code)
-        {
-            Content = new StringContent("<?xml version=\"1.0\"?><s:Envelope xmlns:s=\"http://schemas.xmlsoap.org/soap/envelope/\"><s:Body>"
-                + inner + "</s:Body></s:Envelope>", Encoding.UTF8, "text/xml"),
-        };
+        Assert.Equal(65.5, DlnaXml.ParseTime("0:01:05.500"));
+        Assert.Equal(5400, DlnaXml.ParseTime("1:30:00"));
+        Assert.Null(DlnaXml.ParseTime("NOT_IMPLEMENTED"));
     }
 }
