@@ -75,6 +75,9 @@ public sealed class HomeWifiTests
         wifi.SetEnabled(true);
         wifi.Remove(wifi.Devices().Single().Id);
         Assert.Equal(403, await GuardAsync(app.Services, "192.168.1.20", cookie: cookie));
+        // The next phone may get the removed one's id: it is still seen when it comes.
+        Assert.Equal(200, await GuardAsync(app.Services, "192.168.1.22", cookie: wifi.Pair(wifi.NewPairCode(), "Tablet").Cookie));
+        Assert.NotNull(wifi.Devices().Single().LastSeenUtc);
     }
 
     [Fact]
@@ -120,5 +123,24 @@ public sealed class HomeWifiTests
         Assert.Throws<KidsProfileException>(() => wifi.SetEditing(id, true));
         wifi.Remove(id);
         Assert.True(wifi.CanPairMore);
+    }
+
+    [Fact]
+    public void AViewOnlyPhoneWatchesButCantDelete()
+    {
+        using var dir = new TempFolder();
+        using var db = new CatalogDb(Path.Combine(dir.Path, "catalog.db"));
+        var options = new PrinotorOptions();
+        var log = new FileLog(dir.Path);
+        var mode = new PrivateMode(options, new AppDataPaths { DataFolder = dir.Path, SharedFolder = dir.Path });
+        var profiles = new ProfileService(db, new EphemeralDataProtectionProvider(), new SessionToken(options), mode, new ProfileLooks(db));
+        var deleter = new DeleteService(new RootRegistry(db, log, new NoPrivatePolicy(), mode), db, log);
+
+        // What ProfileService.Resolve makes of a request from a device kept in View only (a Premium mode).
+        using (ViewerScope.Use(profiles.ContextOf(Viewer.Owner with { ViewOnly = true })))
+            Assert.Equal("Only the owner can delete files.", Assert.Throws<KidsProfileException>(() => deleter.Delete([])).Message);
+        Assert.Equal(0, deleter.Delete([]).Deleted);
+        Assert.True(ProfileSession.MayOpenViewOnly("movies"));
+        Assert.False(ProfileSession.MayOpenViewOnly("settings/home-wifi"));
     }
 }

@@ -210,6 +210,7 @@ public sealed class HomeWifiService
     public void Remove(long id)
     {
         _catalog.RemovePairedDevice(id);
+        _touched.TryRemove(id, out _); // the next device paired may get this id
         lock (_gate)
         {
             if (_locked.Remove(id)) Save(LockedPref, _locked);

@@ -28,6 +28,7 @@ public class FirewallSetup : ComponentBase
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
     {
+        if (!OperatingSystem.IsWindows()) return; // no Windows Firewall to ask: the step stays hidden
         builder.OpenElement(0, "div");
         builder.AddAttribute(1, "class", "fw-setup");
 
