@@ -1,9 +1,12 @@
 using System.Text;
+using Bunit;
 using Microsoft.Extensions.DependencyInjection;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Licensing;
 using Prinotor.Core.Profiles;
 using Prinotor.Stubs;
+using Prinotor.Web.Components.Shared;
+using Prinotor.Web.Modules;
 using Prinotor.Web.Services;
 
 namespace Prinotor.Tests.Licence;
@@ -66,6 +69,27 @@ public sealed class LicenceTests
         license.Remove();
         Assert.False(license.CanFreePcs);
         Assert.True(string.IsNullOrEmpty(db.GetSetting(LicenseService.Setting)));
+    }
+
+    [Fact]
+    public void WithoutALicenceEveryGateShowsThePremiumCardEvenWhereThePremiumPartIsThere()
+    {
+        using var dir = new TempFolder();
+        using var db = new CatalogDb(Path.Combine(dir.Path, "catalog.db"));
+        using var ctx = new BunitContext();
+        var slots = new ModuleSlots();
+        slots.Add(Feature.People, typeof(PremiumGate)); // stands for the module's own view, drawn under the feature's name
+        var premium = new PremiumState();
+        ctx.Services.AddSingleton(slots).AddSingleton(premium).AddSingleton(new LicenseService(db, new FileLog(Path.Combine(dir.Path, "logs"))));
+
+        foreach (var feature in Enum.GetValues<Feature>())
+        {
+            var gate = ctx.Render<PremiumGate>(p => p.Add(g => g.Feature, feature).AddChildContent("the feature itself"));
+            Assert.Contains(Edition.Name(feature), gate.Find(".premium-card strong").TextContent);
+            Assert.DoesNotContain("the feature itself", gate.Markup);
+            gate.Find(".premium-card button").Click();
+            Assert.Equal((true, feature), (premium.IsOpen, premium.Focus));
+        }
     }
 
     private sealed class CountedIdeas : IAlbumIdeas

@@ -107,7 +107,7 @@ public sealed class Diagnostics : BackgroundService
         var list = new List<string>
         {
             $"Prinotor {AppGuide.Version} · {(_license.IsPremium ? "Premium" : "Free")} · up {Up()}",
-            $"Windows {Environment.OSVersion.Version} · {(Environment.Is64BitOperatingSystem ? "64-bit" : "32-bit")} · " +
+            $"{(OperatingSystem.IsWindows() ? "Windows " + Environment.OSVersion.Version : System.Runtime.InteropServices.RuntimeInformation.OSDescription)} · {(Environment.Is64BitOperatingSystem ? "64-bit" : "32-bit")} · " +
             $".NET {Environment.Version} · {System.Globalization.CultureInfo.CurrentCulture.Name}"
         };
         try { list.Add("PC: " + Prinotor.Web.Setup.PcInfo.Detect().Summary); }

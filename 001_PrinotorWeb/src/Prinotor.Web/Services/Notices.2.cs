@@ -32,7 +32,7 @@ public sealed class Notices
     private readonly FileLog _log;
     private readonly LicenseService _license;
     private List<DoneNotice> _done;
-    private (DateTime At, List<Notice> List)? _cache;
+    private (DateTime At, long Disks, List<Notice> List)? _cache;
     public event Action? Changed;
 
     public Notices(CatalogDb catalog, RootRegistry roots, JobService jobs, BackgroundHelper helper,
@@ -51,6 +51,8 @@ public sealed class Notices
         ideas.Changed += Invalidate;
         roots.Changed += Invalidate;
     }
+
+    private long BackupVersion => _catalog.TableVersion("backup_sets", "backup_disks", "backup_runs");
 
     private static string Capital(string s) => s.Length == 0 ? s : char.ToUpperInvariant(s[0]) + s[1..];
 
@@ -71,7 +73,8 @@ public sealed class Notices
         List<Notice> all;
         lock (_gate)
         {
-            if (_cache is { } c && DateTime.UtcNow - c.At < TimeSpan.FromMinutes(1))
+            // A backup set, disk or run changed since (the engine's disk changes): worked out again.
+            if (_cache is { } c && DateTime.UtcNow - c.At < TimeSpan.FromMinutes(1) && c.Disks == BackupVersion)
                 all = c.List;
             else
                 all = null!;
@@ -80,7 +83,7 @@ public sealed class Notices
         {
             using (Prinotor.Core.Profiles.ViewerScope.AsOwner())
                 all = Work();
-            lock (_gate) _cache = (DateTime.UtcNow, all);
+            lock (_gate) _cache = (DateTime.UtcNow, BackupVersion, all);
         }
         return role == Prinotor.Core.Profiles.ProfileRole.Owner
             ? all
