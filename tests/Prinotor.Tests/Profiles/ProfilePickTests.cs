@@ -41,6 +41,9 @@ public sealed class ProfilePickTests
             var wrong = await client.PostAsJsonAsync("/profile/pick", new { profile = "owner", pin = "0000" });
             Assert.Equal(HttpStatusCode.Forbidden, wrong.StatusCode);
             Assert.Contains("That PIN isn't right.", await wrong.Content.ReadAsStringAsync());
+            for (var i = 0; i < 4; i++) await client.PostAsJsonAsync("/profile/pick", new { profile = "owner", pin = "0000" });
+            var locked = await client.PostAsJsonAsync("/profile/pick", new { profile = "owner", pin = "1234" }); // five wrong: a minute's rest
+            Assert.Contains("Too many wrong PINs.", await locked.Content.ReadAsStringAsync());
             Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/media/{ids["beach.jpg"]}/file")).StatusCode); // nobody picked yet
 
             var picked = await client.PostAsJsonAsync("/profile/pick", new { profile = kid.ToString() });
