@@ -108,12 +108,10 @@ namespace Prinotor.Premium
             slots.Add("photos.albumideas", typeof(Ideas.AlbumIdeasStrip));
 
 #endif
-#if PREMIUM_PENDING // [premium]
             // movie/song detail finders
             services.AddSingleton<IMovieFinder, Details.MovieFinder>();
             services.AddSingleton<ISongFinder, Details.SongFinder>();
 
-#endif
             // history / watch-later / custom libraries
             slots.Add(Feature.History, typeof(History.HistoryView));
             slots.Add(Feature.WatchLater, typeof(WatchLater.WatchLaterView));

@@ -45,7 +45,9 @@ public sealed partial class SongFinder : ISongFinder, IDetailsFinder
         _log = log;
     }
 
-    private static readonly HttpClient Http = CreateClient();
+    /// <summary>The client the questions go through.</summary>
+    internal HttpClient Http { get; set; } = Shared;
+    private static readonly HttpClient Shared = CreateClient();
     private static HttpClient CreateClient()
     {
         var c = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };

@@ -228,7 +228,7 @@ public sealed class FolderWatchService : BackgroundService
                 {
                     var root = group.First().Root;
                     string dest = ContentImporter.Destination(root, string.IsNullOrWhiteSpace(subfolder) ? null : subfolder.Trim());
-                    var files = group.Select(p => p.File).ToList();
+                    var files = group.Select(p => p.File).Where(f => !watch.SkipExistingNames || !File.Exists(Path.Combine(dest, f.Name))).ToList();
                     var report = await ContentImporter.ImportAsync(
                         files.Select(f => new ImportItem(
                             f.Name, f.Size, SafeWriteTime(f.Path),

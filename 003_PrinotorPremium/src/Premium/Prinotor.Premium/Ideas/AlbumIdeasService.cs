@@ -197,8 +197,8 @@ public sealed class AlbumIdeasService(CatalogDb catalog, RootRegistry roots, AiS
     }
 
     // Only visible photos on device libraries count, leaving out screenshots and the app's own output.
-    private bool Ideable(MediaFile f) => f.Kind is MediaKind.Image or MediaKind.RawImage && !f.IsHidden &&
-        roots.Get(f.RootId)?.Kind == LibraryKind.Device && !CleanupService.IsScreenshot(f) &&
+    private bool Ideable(MediaFile f) => f.Kind is MediaKind.Photo && !f.IsHidden &&
+        roots.Get(f.RootId)?.Kind == LibraryKind.PersonalMedia && !CleanupService.IsScreenshot(f) &&
         !f.RelativePath.StartsWith("Made with Prinotor\\", StringComparison.OrdinalIgnoreCase);
 
     private HashSet<string> Dismissed()
