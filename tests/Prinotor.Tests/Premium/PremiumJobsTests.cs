@@ -1,4 +1,5 @@
 using System.Text;
+using Prinotor.Premium.Ideas;
 using Prinotor.Premium.Notes;
 using Prinotor.Premium.Phones;
 using Prinotor.Premium.Places;
@@ -69,5 +70,30 @@ public sealed class PremiumJobsTests
         Assert.Equal(new PlaceName("Lisboa", "Lisbon", "PT"), names.Nearest(38.75, -9.2));
         Assert.Equal(new PlaceName(null, null, "PT"), names.Nearest(40.0, -8.0));
         Assert.Null(names.Nearest(0, 0));
+    }
+
+    [Fact]
+    public void AlbumIdeasFindTripsAwayAndAChildsPartyButNotHomeDaysAlbumsOrDismissedIdeas()
+    {
+        var photos = new List<IdeaPhoto>();
+        void Day(DateTime start, int count, string place, string[]? people = null, string[]? tags = null, int hours = 1)
+        {
+            for (var i = 0; i < count; i++)
+                photos.Add(new IdeaPhoto(photos.Count + 1, start.AddHours(i * hours), place, people ?? [], tags ?? [], i));
+        }
+        for (var d = 0; d < 10; d++) Day(new DateTime(2024, 3, 1 + d, 10, 0, 0), 4, "Lyon, France");    // home, a few a day
+        Day(new DateTime(2024, 6, 3, 9, 0, 0), 8, "Lisbon, Portugal");                                  // two days away, a night between
+        Day(new DateTime(2024, 6, 4, 9, 0, 0), 8, "Lisbon, Portugal");
+        Day(new DateTime(2024, 8, 12, 15, 0, 0), 12, "Lyon, France", ["Mia"], ["cake"], hours: 0);       // a party at home
+        Day(new DateTime(2024, 9, 1, 9, 0, 0), 12, "Porto, Portugal");                                   // already an album
+        var album = photos.Where(p => p.Place == "Porto, Portugal").Select(p => p.Id).ToHashSet();
+        Day(new DateTime(2024, 10, 5, 9, 0, 0), 12, "Sintra, Portugal");                                 // dismissed before
+
+        var ideas = AlbumIdeas.Find(photos, id => album.Contains(id) ? [7L] : [], new HashSet<string> { "2024-10-05|sintra" },
+            relations: new Dictionary<string, string> { ["Mia"] = "Child" });
+
+        Assert.Equal(["Lisbon trip · June 2024", "Mia's party · 12 Aug 2024"], ideas.Select(i => i.Name));
+        Assert.Equal(16, ideas[0].Ids.Count);
+        Assert.Equal([68L, 67, 66, 65], ideas[1].Covers); // the best shots lead
     }
 }

@@ -1,16 +1,25 @@
+using System.Diagnostics;
+using System.Net;
+using System.Text.Json;
+using System.Text.RegularExpressions;
+using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Model;
+using Prinotor.Premium.Details;
 using Prinotor.Premium.Phones;
+using Prinotor.Premium.Places;
 using Prinotor.Premium.Subtitles;
 using Prinotor.Premium.Watch;
 using Prinotor.Web.Services;
 
 namespace Prinotor.Tests.Premium;
 
-/// <summary>The program loads the Premium module; its phone import (over the test phone folder) and watched folders run as it wires them.</summary>
+/// <summary>The program loads the Premium module; its jobs run as it wires them (phone import over the test phone folder,
+/// watched folders, subtitles, places, online details), called directly behind the licence gate.</summary>
 [Collection("Setup")] // it sets environment variables, like the start-up test
 public sealed class PremiumProgramTests
 {
@@ -54,50 +63,158 @@ public sealed class PremiumProgramTests
     }
 
     [Fact]
-    public async Task AWatchedFolderShowsWhatArrivesInItOnceItHasSettled()
+    public async Task AWatchedFolderShowsWhatArrivesOnceItHasSettledAndImportsItSkippingNamesTheLibraryHas()
     {
         using var dir = new TempFolder();
         var downloads = Directory.CreateDirectory(Path.Combine(dir.Path, "Downloads")).FullName;
-        Environment.SetEnvironmentVariable("Prinotor__DataFolder", Path.Combine(dir.Path, "data"));
-        try
-        {
-            await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseEnvironment("Testing"));
-            factory.CreateClient().Dispose();
-            var watch = factory.Services.GetRequiredService<FolderWatchService>();
+        var photos = Directory.CreateDirectory(Path.Combine(dir.Path, "Photos")).FullName;
+        File.WriteAllBytes(Path.Combine(photos, "photo.jpg"), new byte[10]); // another photo of that name
+        await using var factory = Start(dir);
+        var watch = factory.Services.GetRequiredService<FolderWatchService>();
 
-            Assert.Equal("That folder doesn't exist, or its drive isn't connected.", watch.Add(Path.Combine(dir.Path, "nowhere")));
-            Assert.Null(watch.Add(downloads));
-            File.WriteAllBytes(Path.Combine(downloads, "photo.jpg"), new byte[3000]);
-            watch.Check();
-            Assert.Empty(watch.WaitingIn(watch.Watches[0].Id)); // its size is seen once: it may still be arriving
-            watch.Check();
-            Assert.Equal("photo.jpg", Assert.Single(watch.WaitingIn(watch.Watches[0].Id)).Name);
-        }
-        finally { Environment.SetEnvironmentVariable("Prinotor__DataFolder", null); }
+        Assert.Equal("That folder doesn't exist, or its drive isn't connected.", watch.Add(Path.Combine(dir.Path, "nowhere")));
+        Assert.Null(watch.Add(downloads));
+        File.WriteAllBytes(Path.Combine(downloads, "photo.jpg"), new byte[3000]);
+        watch.Check();
+        Assert.Empty(watch.WaitingIn(watch.Watches[0].Id)); // its size is seen once: it may still be arriving
+        watch.Check();
+        Assert.Equal("photo.jpg", Assert.Single(watch.WaitingIn(watch.Watches[0].Id)).Name);
+
+        File.WriteAllBytes(Path.Combine(downloads, "new.jpg"), new byte[3000]);
+        watch.Check();
+        watch.Check();
+        var root = AddMedia(factory, LibraryKind.PersonalMedia, photos, "photo.jpg", MediaKind.Photo).RootId;
+        var library = factory.Services.GetRequiredService<RootRegistry>().Get(root)!;
+        Assert.True(watch.Import(watch.Watches[0], watch.WaitingIn(watch.Watches[0].Id).Select(f => new ImportPick(f, library)).ToList(), null, false));
+        for (var jobs = factory.Services.GetRequiredService<JobService>(); jobs.IsBusy;) await Task.Delay(50);
+        Assert.Equal(["new.jpg", "photo.jpg"], Directory.GetFiles(photos).Select(Path.GetFileName).Order());
     }
 
     [Fact]
-    public async Task AMoviesSideSubtitlesAreListedAndReadAsWebVttWithTheShiftAsked()
+    public async Task AMoviesSideSubtitlesAreListedAndServedAsWebVttWithTheShiftAsked()
     {
         using var dir = new TempFolder();
         var movies = Directory.CreateDirectory(Path.Combine(dir.Path, "Movies")).FullName;
         File.WriteAllBytes(Path.Combine(movies, "Film.mp4"), new byte[100]);
         File.WriteAllText(Path.Combine(movies, "Film.srt"), "1\n00:00:10,000 --> 00:00:12,000\nHello\n\n");
+        await using var factory = Start(dir);
+        var film = AddMedia(factory, LibraryKind.Movies, movies, "Film.mp4", MediaKind.Video);
+        Assert.Equal("f0", Assert.Single(await factory.Services.GetRequiredService<SubtitleService>().TracksAsync(film)).Id);
+
+        using var client = factory.CreateClient();
+        var token = factory.Services.GetRequiredService<SessionToken>(); // /media answers only the program's own pages
+        client.DefaultRequestHeaders.Add("Cookie", $"{token.CookieName}={token.Value}");
+        Assert.Equal("WEBVTT\n\n00:00:12.500 --> 00:00:14.500\nHello\n\n", await client.GetStringAsync($"/media/{film.Id}/subtitles/f0.vtt?shift=2.5"));
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/media/{film.Id}/subtitles/f1.vtt")).StatusCode);
+    }
+
+    [Fact]
+    public async Task AVideosGpsTagPlacesItInTheBundledTownNearby()
+    {
+        using var dir = new TempFolder();
+        var photos = Directory.CreateDirectory(Path.Combine(dir.Path, "Photos")).FullName;
+        using (var make = Process.Start("ffmpeg", ["-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i", "color=c=red:s=32x32:d=0.2",
+            "-metadata", "location=+38.7223-009.1393/", "-y", Path.Combine(photos, "clip.mp4")]))
+            await make.WaitForExitAsync();
+        await using var factory = Start(dir);
+        var clip = AddMedia(factory, LibraryKind.PersonalMedia, photos, "clip.mp4", MediaKind.Video);
+
+        var places = factory.Services.GetRequiredService<PlaceService>(); // the program starts it; Testing leaves that to the test
+        await places.StartAsync(CancellationToken.None);
+        for (var i = 0; i < 300 && places.Of(clip.Id) is null; i++) await Task.Delay(100);
+        await places.StopAsync(CancellationToken.None);
+        var place = Assert.IsType<MediaPlace>(factory.Services.GetRequiredService<IPlaces>().Of(clip.Id));
+        Assert.Equal(("Lisbon", "PT"), (place.City, place.Country));
+    }
+
+    [Fact]
+    public async Task MovieAndSongDetailsAreFoundOnlineThroughTheHandedInClient()
+    {
+        using var dir = new TempFolder();
+        var movies = Directory.CreateDirectory(Path.Combine(dir.Path, "Movies")).FullName;
+        var music = Directory.CreateDirectory(Path.Combine(dir.Path, "Music")).FullName;
+        await using var server = await Encyclopedia();
+        var http = new HttpClient(new ToLoopback(server.Urls.First()));
+        await using var factory = Start(dir);
+        var heat = AddMedia(factory, LibraryKind.Movies, movies, "Heat.1995.1080p.BluRay.mkv", MediaKind.Video);
+        var unknown = AddMedia(factory, LibraryKind.Movies, movies, "Nobody Knows This (2001).mkv", MediaKind.Video);
+        var song = AddMedia(factory, LibraryKind.Music, music, "Moby - Porcelain (Official Video).mp3", MediaKind.Audio);
+        factory.Services.GetRequiredService<CatalogDb>().SaveFileInfo(song.Id, song.Size, song.ModifiedUtc, null, null, null, null, null, null);
+        ((MovieFinder)factory.Services.GetRequiredService<IMovieFinder>()).Http = http;
+        ((SongFinder)factory.Services.GetRequiredService<ISongFinder>()).Http = http;
+
+        var movieLookup = factory.Services.GetRequiredService<MovieLookup>();
+        Assert.Equal(1, await movieLookup.LookUpPendingAsync(null, CancellationToken.None));
+        var found = movieLookup.Of(heat.Id)!;
+        Assert.Equal(("Heat (1995 film)", 1995, "https://en.wikipedia.org/wiki/Heat_%281995_film%29"), (found.Title, found.Year, found.Link));
+        Assert.Equal("Crime / Michael Mann / Al Pacino, Robert De Niro", $"{found.Genres[0]} / {found.Directors[0]} / {string.Join(", ", found.Cast)}");
+        Assert.False(movieLookup.All()[unknown.Id].Found); // asked, not found: not asked again for a month
+        Assert.Equal(0, movieLookup.Pending());
+
+        var songs = factory.Services.GetRequiredService<MusicLookup>();
+        Assert.Equal(1, await songs.LookUpPendingAsync(null, CancellationToken.None));
+        Assert.Equal(("Porcelain", "Moby", "Play", 1999), (songs.Of(song.Id)!.Title, songs.Of(song.Id)!.Artist, songs.Of(song.Id)!.Album, songs.Of(song.Id)!.Year));
+    }
+
+    /// <summary>A loopback stand-in for Wikipedia's search, Wikidata's entities and MusicBrainz's recording search,
+    /// answering from a few articles and items by what each question asks.</summary>
+    private static async Task<WebApplication> Encyclopedia()
+    {
+        var articles = new[] { ("Heat", "Q44432", "Heat is energy in transfer."), ("Heat (1995 film)", "Q47703", "Heat is a 1995 American crime film.") };
+        var claims = new Dictionary<string, string>
+        {
+            ["Q44432"] = "{}",
+            ["Q47703"] = """{"P57":[{"mainsnak":{"datavalue":{"value":{"id":"Q1"}}}}],"P161":[{"mainsnak":{"datavalue":{"value":{"id":"Q2"}}}},{"mainsnak":{"datavalue":{"value":{"id":"Q3"}}}}],"P136":[{"mainsnak":{"datavalue":{"value":{"id":"Q4"}}}}],"P577":[{"mainsnak":{"datavalue":{"value":{"time":"+1995-12-15T00:00:00Z"}}}}]}""",
+        };
+        var labels = new Dictionary<string, string> { ["Q1"] = "Michael Mann", ["Q2"] = "Al Pacino", ["Q3"] = "Robert De Niro", ["Q4"] = "crime film" };
+        var builder = WebApplication.CreateSlimBuilder();
+        builder.WebHost.UseUrls("http://127.0.0.1:0");
+        var server = builder.Build();
+        server.MapGet("/en.wikipedia.org/w/api.php", (string gsrsearch) => Results.Text("""{"query":{"pages":[""" + string.Join(",", articles
+            .Where(a => a.Item1.StartsWith(gsrsearch.Split(' ')[0], StringComparison.OrdinalIgnoreCase))
+            .Select((a, i) => JsonSerializer.Serialize(new { index = i + 1, title = a.Item1, extract = a.Item3, pageprops = new { wikibase_item = a.Item2 } }))) + "]}}", "application/json"));
+        server.MapGet("/www.wikidata.org/w/api.php", (string ids, string props) => Results.Text("""{"entities":{""" + string.Join(",", ids.Split('|')
+            .Select(id => $"\"{id}\":" + (props == "claims" ? $"{{\"claims\":{claims.GetValueOrDefault(id, "{}")}}}"
+                : $"{{\"labels\":{{\"en\":{{\"value\":\"{labels.GetValueOrDefault(id)}\"}}}}}}"))) + "}}", "application/json"));
+        server.MapGet("/musicbrainz.org/ws/2/recording", (string query) =>
+        {
+            var asked = Regex.Matches(query, "\"([^\"]*)\"").Select(m => m.Groups[1].Value).ToList(); // recording, artist
+            return Results.Text($$$"""{"recordings":[{"id":"r1","score":100,"title":"{{{asked[0]}}}","first-release-date":"1999-05-17","artist-credit":[{"name":"{{{asked[1]}}}"}],"releases":[{"title":"Play","status":"Official","date":"1999-05-17","release-group":{"primary-type":"Album"}}]}]}""", "application/json");
+        });
+        await server.StartAsync();
+        return server;
+    }
+
+    /// <summary>Sends what is asked of any host to the stand-in, the host as the first part of the path.</summary>
+    private sealed class ToLoopback(string server) : DelegatingHandler(new HttpClientHandler())
+    {
+        protected override Task<HttpResponseMessage> SendAsync(HttpRequestMessage request, CancellationToken ct)
+        {
+            request.RequestUri = new Uri($"{server}/{request.RequestUri!.Host}{request.RequestUri.PathAndQuery}");
+            return base.SendAsync(request, ct);
+        }
+    }
+
+    /// <summary>The program as the tests start it, its data in the temp folder.</summary>
+    private static WebApplicationFactory<Program> Start(TempFolder dir)
+    {
         Environment.SetEnvironmentVariable("Prinotor__DataFolder", Path.Combine(dir.Path, "data"));
         try
         {
-            await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseEnvironment("Testing"));
-            using var client = factory.CreateClient();
-            var catalog = factory.Services.GetRequiredService<CatalogDb>();
-            var root = catalog.AddRoot(LibraryKind.Movies, movies, "Movies");
-            factory.Services.GetRequiredService<RootRegistry>().Reload();
-            var film = catalog.AddMedia(root.Id, "Film.mp4", MediaKind.Video, 100, DateTime.UtcNow);
-
-            var subs = factory.Services.GetRequiredService<SubtitleService>();
-            Assert.Equal("f0", Assert.Single(await subs.TracksAsync(film)).Id);
-            Assert.Equal("WEBVTT\n\n00:00:12.500 --> 00:00:14.500\nHello\n\n", await subs.WebVttAsync(film.Id, "f0", 2.5));
-            Assert.Null(await subs.WebVttAsync(film.Id, "f1", 0));
+            var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseEnvironment("Testing"));
+            factory.CreateClient().Dispose();
+            return factory;
         }
         finally { Environment.SetEnvironmentVariable("Prinotor__DataFolder", null); }
+    }
+
+    /// <summary>One file of a new library, in the program's catalog.</summary>
+    private static MediaFile AddMedia(WebApplicationFactory<Program> factory, LibraryKind kind, string folder, string name, MediaKind media)
+    {
+        var catalog = factory.Services.GetRequiredService<CatalogDb>();
+        var root = catalog.GetRoots().FirstOrDefault(r => r.Path == folder) ?? catalog.AddRoot(kind, folder, Path.GetFileName(folder));
+        factory.Services.GetRequiredService<RootRegistry>().Reload();
+        var file = new FileInfo(Path.Combine(folder, name));
+        return catalog.AddMedia(root.Id, name, media, file.Exists ? file.Length : 100, file.Exists ? file.LastWriteTimeUtc : DateTime.UtcNow);
     }
 }
