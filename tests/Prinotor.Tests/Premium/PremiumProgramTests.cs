@@ -2,6 +2,7 @@ using System.Diagnostics;
 using System.Net;
 using System.Text.Json;
 using System.Text.RegularExpressions;
+using Bunit;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -10,10 +11,13 @@ using Microsoft.Extensions.DependencyInjection;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Model;
 using Prinotor.Premium.Details;
+using Prinotor.Premium.History;
+using Prinotor.Premium.Libraries;
 using Prinotor.Premium.Phones;
 using Prinotor.Premium.Places;
 using Prinotor.Premium.Subtitles;
 using Prinotor.Premium.Watch;
+using Prinotor.Premium.WatchLater;
 using Prinotor.Web.Services;
 
 namespace Prinotor.Tests.Premium;
@@ -154,6 +158,31 @@ public sealed class PremiumProgramTests
         var songs = factory.Services.GetRequiredService<MusicLookup>();
         Assert.Equal(1, await songs.LookUpPendingAsync(null, CancellationToken.None));
         Assert.Equal(("Porcelain", "Moby", "Play", 1999), (songs.Of(song.Id)!.Title, songs.Of(song.Id)!.Artist, songs.Of(song.Id)!.Album, songs.Of(song.Id)!.Year));
+    }
+
+    [Fact]
+    public async Task HistoryWatchLaterAndACustomLibraryShowInTheModulesViews()
+    {
+        using var dir = new TempFolder();
+        var movies = Directory.CreateDirectory(Path.Combine(dir.Path, "Movies")).FullName;
+        await using var factory = Start(dir);
+        using var scope = factory.Services.CreateScope();
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        var played = AddMedia(factory, LibraryKind.Movies, movies, "Played film.mp4", MediaKind.Video);
+        var later = AddMedia(factory, LibraryKind.Movies, movies, "Later film.mp4", MediaKind.Video);
+        factory.Services.GetRequiredService<HistoryService>().Start(played.Id, 600, 600, 600);
+        factory.Services.GetRequiredService<WatchLaterService>().Add([later]);
+
+        Assert.Contains("Played film", ctx.Render<HistoryView>().Markup);
+        Assert.Contains("Later film", ctx.Render<WatchLaterView>().Markup);
+
+        long? created = null;
+        var form = ctx.Render<CustomLibraryForm>(p => p.Add(x => x.Done, id => created = id));
+        form.Find("input#prinotor-lib-name").Input("Concerts");
+        form.Find("form").Submit();
+        Assert.Equal("Concerts", ctx.Render<CustomLibraryView>(p => p.Add(x => x.Id, created!.Value)).Find("h1").TextContent);
     }
 
     /// <summary>A loopback stand-in for Wikipedia's search, Wikidata's entities and MusicBrainz's recording search,
