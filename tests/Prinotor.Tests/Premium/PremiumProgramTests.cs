@@ -13,6 +13,7 @@ using Prinotor.Core.Model;
 using Prinotor.Premium.Details;
 using Prinotor.Premium.History;
 using Prinotor.Premium.Libraries;
+using Prinotor.Premium.Notes;
 using Prinotor.Premium.Phones;
 using Prinotor.Premium.Places;
 using Prinotor.Premium.Subtitles;
@@ -183,6 +184,36 @@ public sealed class PremiumProgramTests
         form.Find("input#prinotor-lib-name").Input("Concerts");
         form.Find("form").Submit();
         Assert.Equal("Concerts", ctx.Render<CustomLibraryView>(p => p.Add(x => x.Id, created!.Value)).Find("h1").TextContent);
+    }
+
+    [Fact]
+    public async Task ANotesPicksAreOfferedToThePhotosOfTheSameMomentAndWrittenOntoThem()
+    {
+        using var dir = new TempFolder();
+        var photos = Directory.CreateDirectory(Path.Combine(dir.Path, "Photos")).FullName;
+        await using var factory = Start(dir);
+        var catalog = factory.Services.GetRequiredService<CatalogDb>();
+        MediaFile Photo(string name, string town, double lat, double lon)
+        {
+            var f = AddMedia(factory, LibraryKind.PersonalMedia, photos, name, MediaKind.Photo);
+            catalog.SaveGeo(f.Id, f.Size, f.ModifiedUtc, lat, lon, town, null, "PT");
+            return f;
+        }
+        var source = Photo("cake.jpg", "Lisbon", 38.7223, -9.1393);
+        var sameMoment = Photo("candles.jpg", "Lisbon", 38.7224, -9.1394);
+        foreach (var name in new[] { "home1.jpg", "home2.jpg", "home3.jpg" }) Photo(name, "Porto", 41.1496, -8.6110); // home
+
+        var moments = factory.Services.GetRequiredService<SimilarMomentsService>();
+        var (tags, fields) = moments.ReadNote("Sam's birthday in Lisbon #family_time", [], []);
+        var offer = new SimilarOffer(source, tags, fields, "Sam's birthday");
+        var match = Assert.Single(moments.Find(offer));
+        Assert.Equal((sameMoment.Id, "same place"), (match.File.Id, match.Match.Why[0]));
+
+        Assert.Equal(1, moments.Apply(offer, [match.File], withNote: true));
+        Assert.True(factory.Services.GetRequiredService<TagService>().All()[sameMoment.Id].Has("Birthday"));
+        var written = factory.Services.GetRequiredService<AnnotationService>().Get(sameMoment.Id);
+        Assert.Equal(("Sam's birthday", "Lisbon"), (written.Note, Assert.Single(written.Fields).Value));
+        Assert.Empty(moments.Find(offer)); // it wears every pick now
     }
 
     /// <summary>A loopback stand-in for Wikipedia's search, Wikidata's entities and MusicBrainz's recording search,
