@@ -199,7 +199,7 @@ public sealed class AlbumIdeasService(CatalogDb catalog, RootRegistry roots, AiS
     // Only visible photos on device libraries count, leaving out screenshots and the app's own output.
     private bool Ideable(MediaFile f) => f.Kind is MediaKind.Photo && !f.IsHidden &&
         roots.Get(f.RootId)?.Kind == LibraryKind.PersonalMedia && !CleanupService.IsScreenshot(f) &&
-        !f.RelativePath.StartsWith("Made with Prinotor\\", StringComparison.OrdinalIgnoreCase);
+        !f.RelativePath.StartsWith("Made with Prinotor" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 
     private HashSet<string> Dismissed()
     {
