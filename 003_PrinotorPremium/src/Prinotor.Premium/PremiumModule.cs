@@ -54,19 +54,19 @@ namespace Prinotor.Premium
             slots.Add("layout.banner", typeof(Watch.WatchBanner));
             slots.Add("finder.watch", typeof(Watch.WatchFolderButton));
 
-#if PREMIUM_AI // [premium-ai]
             // AI tags
             AiTagWords.Tags = Ai.ContentTagger.Vocabulary.Select(v => v.Tag).ToList();
             services.AddSingleton<Ai.AiService>();
             services.AddSingleton<ISmartSearch>(sp => sp.GetRequiredService<Ai.AiService>());
             slots.Add("ai.finder", typeof(Ai.AiTagFinder));
+#if PREMIUM_AI // [premium-ai] AiModelsView waits for the assistant's AssistantService and PhotoAi
             slots.Add(Feature.SmartSearch, typeof(Ai.AiModelsView));
+#endif
 
             // cloud AI
             services.AddSingleton<Ask.CloudAiService>();
             services.AddSingleton<ICloudCaptions>(sp => sp.GetRequiredService<Ask.CloudAiService>());
 
-#endif
 #if PREMIUM_ASSISTANT // [premium-assistant]
             // photos: AI assistant + Edit with AI
             services.AddSingleton<Ask.PhotoAi>();
@@ -87,14 +87,12 @@ namespace Prinotor.Premium
             slots.Add("info.notes", typeof(Notes.NotesEditor));
             slots.Add("info.similar", typeof(Notes.SimilarOfferCard));
 
-#if PREMIUM_AI // [premium-ai]
             // people + faces
             services.AddSingleton<People.FaceService>();
             services.AddSingleton<IPeople>(sp => sp.GetRequiredService<People.FaceService>());
             slots.Add(Feature.People, typeof(People.PeopleView));
             slots.Add("info.faces", typeof(People.FacesInPhoto));
 
-#endif
             // places
             services.AddSingleton<Places.PlaceNames>();
             services.AddSingleton<Places.PlaceService>();
@@ -130,9 +128,7 @@ namespace Prinotor.Premium
             Cast.CastEndpoints.MapCastEndpoints(app);
 #endif
             app.MapPremiumAssets();
-#if PREMIUM_AI // [premium-ai]
             People.FaceEndpoints.MapFaceEndpoints(app);
-#endif
             Watch.FolderWatchEndpoints.MapFolderWatchEndpoints(app);
 
             // Test hook: inject a fake iPhone folder.

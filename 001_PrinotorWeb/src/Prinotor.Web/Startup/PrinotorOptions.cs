@@ -29,6 +29,10 @@ public sealed class PrinotorOptions
     /// <summary>yt-dlp's path, when it isn't found by itself.</summary>
     public string? YtDlpPath { get; set; }
 
+    /// <summary>OpenAI's and Anthropic's addresses, when not their own (a stand-in on this machine).</summary>
+    public string? OpenAiEndpoint { get; set; }
+    public string? AnthropicEndpoint { get; set; }
+
     public PrivateOptions? Private { get; set; }
 
     /// <summary>A private copy of Prinotor, started by the regular one over a mounted vault.</summary>

@@ -337,7 +337,7 @@ public class AiTagFinder : ComponentBase
 			var ids = await ViewerScope.Run(() =>
 			{
 				var matches = Ai.FindMatches(query);
-				var files = Catalog.QueryMedia(new CatalogDb.MediaQuery { Library = LibraryKind.Personal, IncludeMissing = false })
+				var files = Catalog.QueryMedia(new CatalogDb.MediaQuery { Library = LibraryKind.PersonalMedia, IncludeMissing = false })
 					.Where(f => f.Kind is MediaKind.Photo or MediaKind.Video)
 					.ToDictionary(f => f.Id);
 				var names = Tags.All().Where(kv => kv.Value.Has(_tag.Trim())).Select(kv => kv.Key).ToHashSet();

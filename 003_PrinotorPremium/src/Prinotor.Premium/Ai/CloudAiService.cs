@@ -3,6 +3,7 @@ using System.Text.Json;
 using Microsoft.AspNetCore.DataProtection;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Model;
+using Prinotor.Core.Policy;
 using Prinotor.Web.Services;
 
 namespace Prinotor.Premium.Ask;
@@ -12,7 +13,8 @@ namespace Prinotor.Premium.Ask;
 /// the catalog, and only the picked provider's key leaves the machine), what the cloud said about
 /// photos (their captions, tags and text, read and searched here), and what it has cost so far.
 /// </summary>
-public sealed class CloudAiService(CatalogDb catalog, IDataProtectionProvider dp, FileLog log) : ICloudCaptions
+public sealed class CloudAiService(CatalogDb catalog, IDataProtectionProvider dp, FileLog log,
+    PrinotorOptions options, RootRegistry roots, ImageService images, Ffmpeg ffmpeg) : ICloudCaptions
 {
     const string KeySetting = "cloud.key.", FamilySetting = "cloud.family", SpendSetting = "cloud.spent";
 
@@ -124,6 +126,53 @@ public sealed class CloudAiService(CatalogDb catalog, IDataProtectionProvider dp
     static readonly HashSet<string> Common = ["the", "and", "with", "photo", "photos", "picture", "pictures", "of", "a", "an", "in", "on"];
 
     // ------------------------------------------------------------ Asking a model
+
+    /// <summary>Where a provider is asked: the setting's address (Prinotor:OpenAiEndpoint / AnthropicEndpoint), else the provider's own.</summary>
+    public Uri? EndpointFor(CloudProvider provider) =>
+        (provider == CloudProvider.OpenAI ? options.OpenAiEndpoint : options.AnthropicEndpoint) is { Length: > 0 } url ? new Uri(url) : null;
+
+    /// <summary>The photos and videos of the personal libraries that have no description of their current version.</summary>
+    public IReadOnlyList<MediaFile> Pending() =>
+        catalog.GetMediaNeedingCloud(roots.OfKind(LibraryKind.PersonalMedia).Where(r => roots.IsOnline(r.Id)).Select(r => r.Id).ToList());
+
+    /// <summary>
+    /// Describes every pending file with the model, under its provider's key: a photo as one picture, a video as
+    /// three frames. Each answer is stored (a failure with its cause) and its cost added; a key the provider
+    /// refuses, or an empty account, stops the run with the reason.
+    /// </summary>
+    public async Task DescribeAsync(CloudModel model, Action<int, int, string?> progress, CancellationToken ct)
+    {
+        var key = KeyFor(model.Provider) ?? throw new InvalidOperationException($"Add your {ProviderName(model.Provider)} key first.");
+        if (model.Provider != CloudProvider.OpenAI) throw new InvalidOperationException("Describing photos works with OpenAI's models for now.");
+        var ask = OpenAiDescriber.Asker(key, EndpointFor(model.Provider));
+        var todo = Pending();
+        for (int i = 0; i < todo.Count; i++)
+        {
+            var file = todo[i];
+            progress(i, todo.Count, file.FileName);
+            if (roots.Get(file.RootId) is not { } root) continue;
+            var pictures = new List<byte[]>();
+            if (file.Kind == MediaKind.Video)
+            {
+                string path = PathGuard.Resolve(root.Path, file.RelativePath);
+                double length = await ffmpeg.ProbeDurationAsync(path, ct) ?? 0;
+                foreach (double at in length > 2 ? new[] { length * .15, length * .5, length * .85 } : [0])
+                    if (await ffmpeg.VideoFrameAsync(path, 768, ct, at) is { } frame) pictures.Add(frame);
+            }
+            else if (await images.DecodeUncachedAsync(() => PathGuard.OpenRead(root.Path, file.RelativePath), 1024, keepTransparency: false) is { } jpeg)
+                pictures.Add(jpeg);
+
+            Reply reply;
+            try { reply = pictures.Count == 0 ? new(null, "Couldn't read this file.", 0, 0) : await ask(model, file.Kind, pictures, ct); }
+            catch (System.ClientModel.ClientResultException ex) when (OpenAiDescriber.Fatal(ex) is { } fatal) { throw new InvalidOperationException(fatal, ex); }
+            catch (System.ClientModel.ClientResultException ex) { reply = new(null, ex.Message, 0, 0); }
+            RecordSpend(model, reply.InputTokens, reply.OutputTokens);
+            catalog.SaveCloudDescription(file.Id, model.Id, file.Size, file.ModifiedUtc,
+                reply.Said?.Caption, reply.Said?.Tags ?? [], reply.Said?.Text, reply.Said is null ? reply.Error ?? "No answer." : null);
+        }
+        progress(todo.Count, todo.Count, null);
+        Changed?.Invoke();
+    }
 
     /// <summary>What a cloud model said about a file: one caption, a few tags, a longer text.</summary>
     public sealed record Said(string? Caption, IReadOnlyList<string> Tags, string Text);
