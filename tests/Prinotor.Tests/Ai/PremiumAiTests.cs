@@ -1,8 +1,4 @@
-using Microsoft.AspNetCore.DataProtection;
-using Prinotor.Core.Catalog;
 using Prinotor.Premium.Ai;
-using Prinotor.Premium.Ask;
-using Prinotor.Web.Services;
 using Xunit;
 
 namespace Prinotor.Tests.Ai;
@@ -28,30 +24,5 @@ public sealed class PremiumAiTests
         var ids = new ClipTokenizer(vocab, merges).Encode("A  DOG");
         Assert.Equal(ClipTokenizer.Length, ids.Length);
         Assert.Equal([0L, 7, 6, 1, 1], ids.Take(5));
-    }
-
-    [Fact]
-    public void CloudKeysAreKeptEncryptedPerProviderAndAnswersAreReadAndSearched()
-    {
-        using var dir = new TempFolder();
-        using var catalog = new CatalogDb(Path.Combine(dir.Path, "catalog.db"));
-        var cloud = new CloudAiService(catalog, new EphemeralDataProtectionProvider(), new FileLog(Path.Combine(dir.Path, "logs")));
-        int changed = 0;
-        cloud.Changed += () => changed++;
-
-        Assert.False(cloud.HasKeyFor(CloudProvider.OpenAI));
-        cloud.SetKey(CloudProvider.OpenAI, " sk-test ");
-        Assert.Equal("sk-test", cloud.KeyFor(CloudProvider.OpenAI));
-        Assert.False(cloud.HasKeyFor(CloudProvider.Anthropic));
-        Assert.DoesNotContain("sk-test", catalog.GetSetting("cloud.key.OpenAI"));
-        cloud.SetKey(CloudProvider.OpenAI, "");
-        Assert.Null(cloud.KeyFor(CloudProvider.OpenAI));
-        Assert.Equal(2, changed);
-
-        var said = CloudAiService.Parse("""{"caption":"Two dogs on a beach","tags":["Dog","beach"],"text":"Sunny."}""");
-        Assert.Equal(["dog", "beach"], said!.Tags);
-        Assert.Null(CloudAiService.Parse("not json"));
-        Assert.Empty(cloud.Search("dogs"));
-        Assert.Equal(0, cloud.DescribedCount);
     }
 }

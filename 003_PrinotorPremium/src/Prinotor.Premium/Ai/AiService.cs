@@ -111,8 +111,10 @@ public sealed class AiService(AppDataPaths paths, CatalogDb catalog, ImageServic
                 progress(done, total);
                 continue;
             }
-            string part = target + ".download";
-            using var response = await http.GetAsync(spec.Url(file), HttpCompletionOption.ResponseHeadersRead, ct);
+            string part = target + ".download", url = spec.Url(file);
+            // As for the installer's add-ons, PRINOTOR_SETUP_MODELS_URL stands in for huggingface.co (tests serve the files themselves).
+            if (Environment.GetEnvironmentVariable("PRINOTOR_SETUP_MODELS_URL") is { Length: > 0 } mirror) url = mirror.TrimEnd('/') + new Uri(url).AbsolutePath;
+            using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
             response.EnsureSuccessStatusCode();
             await using var input = await response.Content.ReadAsStreamAsync(ct);
             await using var output = File.Create(part);
