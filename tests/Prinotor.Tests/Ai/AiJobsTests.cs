@@ -183,6 +183,7 @@ public sealed class AiJobsTests
         Assert.True(faces.NamesByMedia().ContainsKey(ids["ann.png"]));
 
         using var http = app.Factory.CreateClient();
+        (await http.GetAsync("/")).Dispose(); // media asks for the session's cookie, as in a browser
         using var crop = await http.GetAsync($"/media/faces/{inTwo[1].Face.Id}/crop");
         Assert.Equal("image/jpeg", crop.Content.Headers.ContentType?.MediaType);
         using var bitmap = SKBitmap.Decode(await crop.Content.ReadAsByteArrayAsync());
