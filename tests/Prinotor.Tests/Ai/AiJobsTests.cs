@@ -165,17 +165,21 @@ public sealed class AiJobsTests
 
         var catalog = app.Get<CatalogDb>();
         var ann = catalog.AddPerson("Ann");
-        var added = Assert.Single(await faces.AddReferencesAsync(ann.Id, [("ann.png", Png(black, 640, (320, 320, SKColors.Red)))]));
-        Assert.True(added.Ok, added.Message);
+        faces.Confirm(Assert.Single(faces.FacesIn(ids["ann.png"])).Face.Id, ann.Id);
         var names = faces.NamesByMedia();
         Assert.Equal(["Ann"], names[ids["ann.png"]]);
         Assert.Equal(["Ann"], names[ids["two.png"]]);
         Assert.Equal(["Ann"], names[ids["alike.png"]]);
 
+        Assert.Equal(Assert.Single(faces.UnknownFaces()).MediaId, ids["two.png"]); // the blue face
+
         var inTwo = faces.FacesIn(ids["two.png"]);
         Assert.Equal(2, inTwo.Count);
         Assert.Equal(ann.Id, inTwo[0].Match!.PersonId); // the red face, left of the blue one
         Assert.Null(inTwo[1].Match);
+
+        var upload = Assert.Single(await faces.AddReferencesAsync(ann.Id, [("dark.png", Png(black, 640))]));
+        Assert.Equal((false, "No face found. Use a photo where the face is clearly visible."), (upload.Ok, upload.Message));
 
         var wrong = Assert.Single(faces.FacesIn(ids["alike.png"])).Face;
         faces.Reject(wrong.Id, ann.Id);
