@@ -67,7 +67,6 @@ namespace Prinotor.Premium
             services.AddSingleton<ICloudCaptions>(sp => sp.GetRequiredService<Ask.CloudAiService>());
 
 #endif
-#if PREMIUM_ASSISTANT // [premium-assistant]
             // photos: AI assistant + Edit with AI
             services.AddSingleton<Ask.PhotoAi>();
             services.AddSingleton<Ask.OpenAiPictures>();
@@ -80,7 +79,6 @@ namespace Prinotor.Premium
             slots.Add("editor.models", typeof(Ask.ModelPicker));
             slots.Add(Feature.AiEditing, typeof(Ask.AiEditTools));
 
-#endif
             // notes + similar moments
             services.AddScoped<Notes.SimilarOfferState>();
             services.AddSingleton<Notes.SimilarMomentsService>();

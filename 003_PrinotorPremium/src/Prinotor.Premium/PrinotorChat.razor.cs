@@ -232,7 +232,7 @@ public class PrinotorChat : ComponentBase, IDisposable
             builder.AddAttribute(103, "class", "chat-file");
             builder.AddAttribute(104, "title", f.FileName);
             builder.AddAttribute(105, "onclick", EventCallback.Factory.Create<MouseEventArgs>(this, () => OpenFile(turn, f)));
-            if (f.Kind is MediaKind.Image or MediaKind.Video && availability == Availability.Online)
+            if (f.Kind is MediaKind.Photo or MediaKind.Video && availability == Availability.Online)
             {
                 builder.OpenElement(106, "img");
                 builder.AddAttribute(107, "loading", "lazy");
@@ -460,7 +460,7 @@ public class PrinotorChat : ComponentBase, IDisposable
     {
         switch (f.Kind)
         {
-            case Prinotor.Core.Model.MediaKind.Image:
+            case Prinotor.Core.Model.MediaKind.Photo:
                 Viewer.Open(turn.Files, f, v => Player.Play(v));
                 break;
             case Prinotor.Core.Model.MediaKind.Video:
@@ -471,7 +471,7 @@ public class PrinotorChat : ComponentBase, IDisposable
                     break;
                 }
             default:
-                Info.Open(f, fromChat: false);
+                Info.Open(f);
                 break;
         }
     }

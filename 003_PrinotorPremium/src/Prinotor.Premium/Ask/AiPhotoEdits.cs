@@ -91,7 +91,7 @@ public sealed class AiPhotoEdits(
     /// <summary>New picture behind the subject: a scene by description, not a colour.</summary>
     public async Task GenerateBackgroundAsync(EditSession s, string prompt, IProgress<double> progress, CancellationToken ct)
     {
-        if (ai.Status.Active == PhotoAi.ActiveEditor.Klein)
+        if (ai.Status.Active == ImageModel.Klein)
         {
             await InstructAsync(s, "replace the background with " + prompt.Trim() + ", keep the main subject exactly as it is",
                 progress, ct, step: "New background: “" + prompt.Trim() + "”");
@@ -116,7 +116,7 @@ public sealed class AiPhotoEdits(
         var status = ai.Status;
         // Described, into open sky: that's a repaint, and the small model's
         // purpose, so don't send it through inpainting's worse masking.
-        if ((strokes is null || strokes.Count == 0) && status.Active == PhotoAi.ActiveEditor.Klein)
+        if ((strokes is null || strokes.Count == 0) && status.Active == ImageModel.Klein)
         {
             await InstructAsync(s, "add " + prompt.Trim(), progress, ct, step: "Added “" + prompt.Trim() + "”");
             return;
@@ -182,14 +182,14 @@ public sealed class AiPhotoEdits(
             throw new InvalidOperationException("The image generator isn't installed yet. Open any photo, press Edit, and download it there (one time).");
 
         var root = roots.Roots.Values
-            .Where(r => r.Kind == LibraryKind.Photos && roots.IsOnline(r.Id))
+            .Where(r => r.Kind == LibraryKind.PersonalMedia && roots.IsOnline(r.Id))
             .OrderBy(r => r.Id).FirstOrDefault()
             ?? throw new InvalidOperationException("Add a photos & videos library first (Libraries), so there's somewhere to save it.");
 
         RgbaImage image;
         if (viaChatGpt) image = await openAi.MakeAsync(prompt, ct);
         else if (drawsScenes) image = await ai.DreamShaperAsync(prompt, progress, ct);
-        else if (status.Active == PhotoAi.ActiveEditor.Klein)
+        else if (status.Active == ImageModel.Klein)
             image = await ai.KleinAsync(prompt, null, 768, 768, progress, ct);
         else
         {

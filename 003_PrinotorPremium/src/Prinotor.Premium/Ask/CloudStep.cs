@@ -98,7 +98,7 @@ internal sealed class ClaudeChat : ICloudChat
         };
         // A routed account asks for that second pass itself — the two pieces stay one decision, here.
         if (_model.ServerFallback)
-            create = create with { Betas = [global::Anthropic.Models.Beta.AnthropicBeta.AdvisorTool20260301], Fallbacks = new global::Anthropic.Models.Beta.Messages.Default() };
+            create = create with { Betas = [global::Anthropic.Models.Beta.AnthropicBeta.AdvisorTool2026_03_01], Fallbacks = new global::Anthropic.Models.Beta.Messages.Default() };
 
         global::Anthropic.Models.Beta.Messages.BetaMessage reply;
         try { reply = await _client.Beta.Messages.Create(create, ct); }

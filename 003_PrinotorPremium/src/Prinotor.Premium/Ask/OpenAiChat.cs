@@ -1,3 +1,4 @@
+#pragma warning disable OPENAI001 // the Responses API is marked for evaluation in OpenAI 2.15.0
 using System.Text.Json.Nodes;
 using OpenAI.Responses;
 

@@ -1,3 +1,4 @@
+#pragma warning disable OPENAI001 // the Responses API is marked for evaluation in OpenAI 2.15.0
 using OpenAI.Responses;
 
 namespace Prinotor.Premium.Ask;
@@ -6,9 +7,10 @@ internal static class OpenAiDescriber
 {
     static readonly BinaryData SchemaJson = BinaryData.FromObjectAsJson(CloudAiService.Schema);
 
-    public static CloudAiService.Asker Asker(string key)
+    /// <summary>Asks OpenAI with this key, at <paramref name="endpoint"/> instead of api.openai.com when given.</summary>
+    public static CloudAiService.Asker Asker(string key, Uri? endpoint = null)
     {
-        var client = new ResponsesClient(key);
+        var client = endpoint is null ? new ResponsesClient(key) : new ResponsesClient(new System.ClientModel.ApiKeyCredential(key), new ResponsesClientOptions { Endpoint = endpoint });
         return (model, kind, pictures, ct) => AskAsync(client, model, kind, pictures, ct);
     }
 
@@ -18,7 +20,7 @@ internal static class OpenAiDescriber
         var content = new List<ResponseContentPart>();
         foreach (var picture in pictures)
         {
-            content.Add(ResponseContentPart.CreateInputImagePart(BinaryData.FromBytes(picture), "image/jpeg"));
+            content.Add(ResponseContentPart.CreateInputImagePart(BinaryData.FromBytes(picture, "image/jpeg")));
         }
         content.Add(ResponseContentPart.CreateInputTextPart(CloudAiService.Prompt(kind, pictures.Count)));
 
@@ -33,12 +35,12 @@ internal static class OpenAiDescriber
             },
             TextOptions = new ResponseTextOptions
             {
-                TextFormat = ResponseTextFormat.CreateJsonSchemaFormat("media_description", SchemaJson, strictSchemaEnabled: true),
+                TextFormat = ResponseTextFormat.CreateJsonSchemaFormat("media_description", SchemaJson, jsonSchemaIsStrict: true),
             },
         };
         request.InputItems.Add(ResponseItem.CreateUserMessageItem(content));
 
-        var response = await client.CreateResponseAsync(request, ct);
+        ResponseResult response = await client.CreateResponseAsync(request, ct);
         var usage = response.Usage;
         var input = usage?.InputTokenCount ?? 0;
         var output = usage?.OutputTokenCount ?? 0;

@@ -1,3 +1,4 @@
+#pragma warning disable OPENAI001 // newer Images members are marked for evaluation in OpenAI 2.15.0
 using System.ClientModel;
 using System.IO;
 using Prinotor.Core.Editing;
@@ -95,7 +96,7 @@ public sealed class OpenAiPictures(CloudAiService cloud, ImageService images, Fi
     /// names the real cause.</summary>
     private ImageClient Client(string model)
     {
-        if (ViewerScope.Role != ProfileRole.Parent && !cloud.FamilyMayUse)
+        if (ViewerScope.Role != ProfileRole.Owner && !cloud.FamilyMayUse)
             throw new InvalidOperationException("Pictures here are made by OpenAI, and the owner hasn't allowed Family profiles to use it yet (Settings › AI models).");
         var key = cloud.KeyFor(CloudProvider.OpenAI)
             ?? throw new InvalidOperationException("Add your OpenAI API key in Settings › AI models › Cloud AI to make pictures with OpenAI.");

@@ -1,0 +1,71 @@
+// STAND-IN for OpenAI's Responses API (https://api.openai.com/v1/responses) as the assistant's chat uses it
+// (OpenAiChat, through the OpenAI package), which can't be reached here. A loopback HTTP server for
+// POST /v1/responses: no Bearer key is refused as OpenAI does (401); otherwise it answers in the Responses
+// shape with StandInModel (OllamaServer.cs): a question asking to find something gets a function_call to
+// find_files, a function_call_output is said back as output_text. It keeps each response's question, so a
+// later call that names previous_response_id carries on from it. The tests point Prinotor:OpenAiEndpoint at Url + "/v1".
+using System.Net;
+using System.Text.Json.Nodes;
+
+namespace Prinotor.Stubs;
+
+public sealed class OpenAiChatApi() : LoopbackServer(0)
+{
+    private readonly Dictionary<string, string> _asked = new();
+    private int _count;
+
+    protected override async Task HandleAsync(HttpListenerContext context, string path, JsonNode? body)
+    {
+        if (path != "/v1/responses" || body is null)
+        {
+            await WriteAsync(context, 404, Error("Not found"));
+            return;
+        }
+        if (context.Request.Headers["Authorization"] is not { Length: > 7 })
+        {
+            await WriteAsync(context, 401, Error("You didn't provide an API key."));
+            return;
+        }
+        var question = "";
+        lock (_asked) if (body["previous_response_id"]?.GetValue<string>() is { } previous) question = _asked.GetValueOrDefault(previous, "");
+        string? result = null;
+        foreach (var item in body["input"]?.AsArray().OfType<JsonObject>() ?? [])
+        {
+            if (item["type"]?.GetValue<string>() == "function_call_output") result = item["output"]!.GetValue<string>();
+            else if (item["role"]?.GetValue<string>() == "user") { question = Text(item["content"]); result = null; }
+        }
+        var id = "resp_" + Interlocked.Increment(ref _count);
+        lock (_asked) _asked[id] = question;
+        JsonObject output;
+        if (result is null && StandInModel.FindCall(question, body["tools"] is JsonArray { Count: > 0 }) is { } arguments)
+            output = new JsonObject
+            {
+                ["type"] = "function_call", ["id"] = "fc_" + _count, ["call_id"] = "call_" + _count, ["name"] = "find_files",
+                ["arguments"] = arguments.ToJsonString(), ["status"] = "completed",
+            };
+        else
+            output = new JsonObject
+            {
+                ["type"] = "message", ["id"] = "msg_" + _count, ["role"] = "assistant", ["status"] = "completed",
+                ["content"] = new JsonArray(new JsonObject { ["type"] = "output_text", ["text"] = StandInModel.Answer(question, result), ["annotations"] = new JsonArray() }),
+            };
+        var input = body.ToJsonString().Length / 4;
+        await WriteAsync(context, 200, new JsonObject
+        {
+            ["id"] = id, ["object"] = "response", ["created_at"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["status"] = "completed",
+            ["model"] = body["model"]?.GetValue<string>(), ["output"] = new JsonArray(output),
+            ["usage"] = new JsonObject
+            {
+                ["input_tokens"] = input, ["output_tokens"] = 10, ["total_tokens"] = input + 10,
+                ["input_tokens_details"] = new JsonObject { ["cached_tokens"] = 0 }, ["output_tokens_details"] = new JsonObject { ["reasoning_tokens"] = 0 },
+            },
+        });
+    }
+
+    /// <summary>A message's text: a plain string, or its input_text parts.</summary>
+    private static string Text(JsonNode? content) =>
+        content is JsonArray parts ? string.Concat(parts.Select(p => p?["text"]?.GetValue<string>())) : content?.GetValue<string>() ?? "";
+
+    private static JsonObject Error(string message) =>
+        new() { ["error"] = new JsonObject { ["message"] = message, ["type"] = "invalid_request_error", ["code"] = null } };
+}
