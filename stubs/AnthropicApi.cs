@@ -1,6 +1,6 @@
 // STAND-IN for Anthropic's Messages API (https://api.anthropic.com/v1/messages), which Claude answers and which
 // can't be reached here. A loopback HTTP server for the one call ClaudeChat makes through the Anthropic package:
-// POST /v1/messages. A request without an x-api-key is refused as Anthropic does (401); otherwise it answers
+// POST /v1/messages. A request with no key (x-api-key, or Authorization: Bearer as the package sends it) is refused as Anthropic does (401); otherwise it answers
 // in Anthropic's shape with StandInModel (OllamaServer.cs): a question asking to find something gets a
 // tool_use block for find_files, a tool_result is said back as text. The tests point Prinotor:AnthropicEndpoint at Url.
 using System.Net;
@@ -19,7 +19,7 @@ public sealed class AnthropicApi() : LoopbackServer(0)
             await WriteAsync(context, 404, Error("not_found_error", "Not found"));
             return;
         }
-        if (string.IsNullOrEmpty(context.Request.Headers["x-api-key"]))
+        if (string.IsNullOrEmpty(context.Request.Headers["x-api-key"]) && context.Request.Headers["Authorization"] is not { Length: > 7 })
         {
             await WriteAsync(context, 401, Error("authentication_error", "x-api-key header is required"));
             return;

@@ -68,6 +68,7 @@ namespace Prinotor.Premium
 
 #endif
             // photos: AI assistant + Edit with AI
+            Microsoft.Extensions.DependencyInjection.Extensions.ServiceCollectionDescriptorExtensions.TryAddSingleton<Ask.CloudAiService>(services); // the keys; also registered with the cloud AI above
             services.AddSingleton<Ask.PhotoAi>();
             services.AddSingleton<Ask.OpenAiPictures>();
             services.AddSingleton<Ask.AiPhotoEdits>();

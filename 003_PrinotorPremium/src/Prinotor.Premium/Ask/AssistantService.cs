@@ -33,8 +33,8 @@ public sealed class AssistantService(CatalogDb catalog, CloudAiService cloud, Li
     readonly HttpClient _http = new() { Timeout = TimeSpan.FromMinutes(10) };
     readonly GuideHelp _guide = new(license, direct, facts);
 
-    /// <summary>Ollama's address: Prinotor:OllamaUrl, else where Ollama listens by default.</summary>
-    Uri Ollama => new((config["Prinotor:OllamaUrl"] is { Length: > 0 } url ? url : "http://127.0.0.1:11434").TrimEnd('/') + "/");
+    /// <summary>Ollama's address: Prinotor:OllamaEndpoint, else where Ollama listens by default.</summary>
+    Uri Ollama => new((config["Prinotor:OllamaEndpoint"] is { Length: > 0 } url ? url : "http://127.0.0.1:11434").TrimEnd('/') + "/");
 
     /// <summary>The chat model picked: an Ollama model's name or a cloud model's id.</summary>
     public string Model => catalog.GetSetting(ModelSetting) is { Length: > 0 } m ? m : DefaultModel;
@@ -153,7 +153,7 @@ public sealed class AssistantService(CatalogDb catalog, CloudAiService cloud, Li
     public async Task<string?> CompleteJsonAsync(string system, string prompt, CancellationToken ct)
     {
         var messages = new JsonArray { Say("system", system), Say("user", prompt) };
-        var reply = await StepAsync(messages, [], json: true, ct);
+        var reply = await StepAsync(OpenCloud(), messages, [], json: true, ct);
         return Ask.CloudChat.Text(reply) is { Length: > 0 } text ? text : null;
     }
 
@@ -164,9 +164,10 @@ public sealed class AssistantService(CatalogDb catalog, CloudAiService cloud, Li
         foreach (var turn in turns.Where(t => !t.Failed && t.Text.Length > 0)) messages.Add(Say(turn.Role, turn.Text));
         var found = new List<MediaFile>();
         var steps = new List<string>();
+        var chat = OpenCloud();   // one per answer: a cloud chat keeps what it already sent
         for (var round = 0; round < MaxRounds; round++)
         {
-            var reply = await StepAsync(messages, Tools, json: false, ct);
+            var reply = await StepAsync(chat, messages, Tools, json: false, ct);
             messages.Add(reply);
             if (reply["tool_calls"] is not JsonArray { Count: > 0 } calls)
                 return new ChatTurn("assistant", Ask.CloudChat.Text(reply)) { Files = found, Steps = steps };
@@ -182,15 +183,22 @@ public sealed class AssistantService(CatalogDb catalog, CloudAiService cloud, Li
         throw new InvalidOperationException("Prinotor went round in circles on that one. Try asking it another way.");
     }
 
-    /// <summary>One turn of the picked model: Ollama's /api/chat, or the cloud model's own API.</summary>
-    async Task<JsonObject> StepAsync(JsonArray messages, JsonArray tools, bool json, CancellationToken ct)
+    /// <summary>The picked cloud model's chat, with the user's key and the endpoint setting; null for Ollama.</summary>
+    ICloudChat? OpenCloud()
     {
-        if (CloudChat is { } model)
+        if (CloudChat is not { } model) return null;
+        var key = cloud.KeyFor(model.Provider) ?? throw new InvalidOperationException($"Add your {CloudAiService.ProviderName(model.Provider)} key first.");
+        var endpoint = config[model.Provider == CloudProvider.OpenAI ? "Prinotor:OpenAiEndpoint" : "Prinotor:AnthropicEndpoint"];
+        return Ask.CloudChat.For(model, key, endpoint is { Length: > 0 } ? new Uri(endpoint) : null);
+    }
+
+    /// <summary>One turn of the picked model: Ollama's /api/chat, or the cloud model's own API.</summary>
+    async Task<JsonObject> StepAsync(ICloudChat? chat, JsonArray messages, JsonArray tools, bool json, CancellationToken ct)
+    {
+        if (chat is not null)
         {
-            var key = cloud.KeyFor(model.Provider) ?? throw new InvalidOperationException($"Add your {CloudAiService.ProviderName(model.Provider)} key first.");
-            var endpoint = config[model.Provider == CloudProvider.OpenAI ? "Prinotor:OpenAiUrl" : "Prinotor:AnthropicUrl"];
-            var step = await Ask.CloudChat.For(model, key, endpoint is { Length: > 0 } ? new Uri(endpoint) : null).StepAsync(messages, tools, ct);
-            cloud.RecordSpend(model, step.InputTokens, step.OutputTokens);
+            var step = await chat.StepAsync(messages, tools, ct);
+            cloud.RecordSpend(CloudChat!, step.InputTokens, step.OutputTokens);
             return step.Message;
         }
         var body = new JsonObject { ["model"] = Model, ["messages"] = messages.DeepClone(), ["stream"] = false };

@@ -80,6 +80,8 @@ public sealed class AssistantSetup
             if (!status.OllamaInstalled && !status.OllamaRunning)
             {
                 Report(Stage.Install, null, "Getting Ollama, the free app that runs the AI on this PC…");
+                if (!OperatingSystem.IsWindows())
+                    throw new InvalidOperationException("Prinotor installs Ollama on Windows only. Install it from ollama.com, then press Try again.");
                 await Extras.InstallAsync(
                     Extras.Ollama,
                     new Reporter(p => Report(Stage.Install, p.fraction, p.text)),

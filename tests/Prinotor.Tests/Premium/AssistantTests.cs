@@ -1,0 +1,128 @@
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Prinotor.Core.Catalog;
+using Prinotor.Core.Model;
+using Prinotor.Premium.Ask;
+using Prinotor.Stubs;
+using Prinotor.Web.Services;
+
+namespace Prinotor.Tests.Premium;
+
+/// <summary>Ask Prinotor with Premium, against the Ollama, OpenAI and Anthropic stand-ins, through the services the module registers
+/// (behind the licence gate, which is not passed).</summary>
+[Collection("Setup")] // it sets environment variables, like the start-up test
+public sealed class AssistantTests
+{
+    /// <summary>Runs the program with the assistant's endpoints pointed at the stand-ins.</summary>
+    private static async Task WithProgramAsync(string ollama, Func<IServiceProvider, Task> test, string? openAi = null, string? anthropic = null)
+    {
+        using var dir = new TempFolder();
+        string[] names = ["DataFolder", "OllamaEndpoint", "OpenAiEndpoint", "AnthropicEndpoint"];
+        string?[] values = [Path.Combine(dir.Path, "data"), ollama, openAi, anthropic];
+        for (var i = 0; i < names.Length; i++) Environment.SetEnvironmentVariable("Prinotor__" + names[i], values[i]);
+        try
+        {
+            await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseEnvironment("Testing"));
+            factory.CreateClient().Dispose();
+            var catalog = factory.Services.GetRequiredService<CatalogDb>();
+            var root = catalog.AddRoot(LibraryKind.PersonalMedia, Directory.CreateDirectory(Path.Combine(dir.Path, "lib")).FullName, "Photos");
+            catalog.AddMedia(root.Id, Path.Combine("Holidays", "beach 1.jpg"), MediaKind.Photo, 100, DateTime.UtcNow);
+            catalog.AddMedia(root.Id, "beach song.mp3", MediaKind.Audio, 100, DateTime.UtcNow);
+            catalog.AddMedia(root.Id, "garden.jpg", MediaKind.Photo, 100, DateTime.UtcNow);
+            await test(factory.Services);
+        }
+        finally
+        {
+            foreach (var name in names) Environment.SetEnvironmentVariable("Prinotor__" + name, null);
+        }
+    }
+
+    [Fact]
+    public async Task AskingToBeShownPhotosFindsThemWithAToolThroughOllamaOpenAiAndClaude()
+    {
+        using var ollama = new OllamaServer("qwen2.5:3b");
+        using var openAi = new OpenAiChatApi();
+        using var claude = new AnthropicApi();
+        await WithProgramAsync(ollama.Url, async services =>
+        {
+            var assistant = Assert.IsType<AssistantService>(services.GetRequiredService<IAskPrinotor>());
+            var cloud = services.GetRequiredService<CloudAiService>();
+            cloud.SetKey(CloudProvider.OpenAI, "sk-test");
+            cloud.SetKey(CloudProvider.Anthropic, "sk-ant-test");
+            foreach (var model in new[] { "qwen2.5:3b", "gpt-5-mini", "claude-haiku-4-5" })
+            {
+                assistant.UseModel(model);
+                Assert.True((await assistant.StatusAsync()).Ready);
+                using var scope = services.CreateScope();
+                var session = scope.ServiceProvider.GetRequiredService<PrinotorSession>();
+                var failed = await session.AskAsync("Show me beach photos", scope.ServiceProvider.GetRequiredService<AskContext>());
+                var answer = session.Turns[^1];
+                Assert.False(failed, model + ": " + answer.Text);
+                Assert.Equal("beach 1.jpg", Assert.Single(answer.Files).FileName);
+                Assert.Equal("Looked for “beach”: 1 found", Assert.Single(answer.Steps));
+                Assert.StartsWith("Here is what I found. 1 found", answer.Text);
+            }
+            Assert.Equal(2, ollama.Calls.Count(c => c == "POST /api/chat"));
+            Assert.Equal(2, openAi.Calls.Count(c => c == "POST /v1/responses"));
+            Assert.Equal(2, claude.Calls.Count(c => c == "POST /v1/messages"));
+            Assert.True(cloud.Spent > 0);
+        }, openAi.Url + "/v1", claude.Url);
+    }
+
+    [Fact]
+    public async Task SetupPullsTheModelWithProgressAndAnotherModelCanBeChosen()
+    {
+        using var ollama = new OllamaServer();
+        await WithProgramAsync(ollama.Url, async services =>
+        {
+            var assistant = services.GetRequiredService<AssistantService>();
+            var setup = services.GetRequiredService<AssistantSetup>();
+            var status = await assistant.StatusAsync();
+            Assert.True(status.OllamaRunning);
+            Assert.False(status.ModelReady);
+
+            var seen = new List<double?>();
+            var finished = new TaskCompletionSource();
+            setup.Changed += () => { lock (seen) seen.Add(setup.Fraction); if (!setup.Running) finished.TrySetResult(); };
+            setup.Start();
+            await finished.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.Null(setup.Error);
+            Assert.Equal("Ask Prinotor is ready.", setup.Text);
+            Assert.Contains(0.5, seen);
+            Assert.True((await assistant.StatusAsync()).Ready);
+            Assert.Equal(["qwen2.5:3b"], await assistant.InstalledModelsAsync());
+
+            assistant.UseModel("qwen2.5:7b");
+            Assert.Contains(("qwen2.5:7b", "Qwen 2.5 7B · smarter (not downloaded)"), AssistantService.ChatChoices(["qwen2.5:3b"], assistant.Model, []));
+            Assert.False((await assistant.StatusAsync()).ModelReady);
+        });
+        // No Ollama at all: on this (non-Windows) PC the setup says it can't install it.
+        await WithProgramAsync("http://127.0.0.1:9", async services =>
+        {
+            var setup = services.GetRequiredService<AssistantSetup>();
+            var finished = new TaskCompletionSource();
+            setup.Changed += () => { if (!setup.Running) finished.TrySetResult(); };
+            setup.Start();
+            await finished.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.StartsWith("Prinotor installs Ollama on Windows only.", setup.Error);
+        });
+    }
+
+    [Fact]
+    public void PullProgressCountsBytesKeepsTheLastFractionAndStopsOnAnError()
+    {
+        double fraction = 0;
+        Assert.Equal("pulling manifest", AssistantService.PullLine("""{"status":"pulling manifest"}""", ref fraction));
+        Assert.Equal(0, fraction);
+        Assert.Equal("pulling 0123", AssistantService.PullLine("""{"status":"pulling 0123","digest":"sha256:0123","total":2000,"completed":500}""", ref fraction));
+        Assert.Equal(0.25, fraction);
+        Assert.Equal("verifying sha256 digest", AssistantService.PullLine("""{"status":"verifying sha256 digest"}""", ref fraction));
+        Assert.Equal(0.25, fraction);
+        Assert.Null(AssistantService.PullLine("  ", ref fraction));
+        Assert.Equal("success", AssistantService.PullLine("""{"status":"success"}""", ref fraction));
+        Assert.Equal(1, fraction);
+        Assert.Equal("pull model manifest: file does not exist",
+            Assert.Throws<InvalidOperationException>(() => AssistantService.PullLine("""{"error":"pull model manifest: file does not exist"}""", ref fraction)).Message);
+    }
+}
