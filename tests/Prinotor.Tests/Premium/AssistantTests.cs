@@ -2,6 +2,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Prinotor.Core.Catalog;
+using Prinotor.Core.Editing;
 using Prinotor.Core.Model;
 using Prinotor.Premium.Ask;
 using Prinotor.Stubs;
@@ -9,8 +10,8 @@ using Prinotor.Web.Services;
 
 namespace Prinotor.Tests.Premium;
 
-/// <summary>Ask Prinotor with Premium, against the Ollama, OpenAI and Anthropic stand-ins, through the services the module registers
-/// (behind the licence gate, which is not passed).</summary>
+/// <summary>Ask Prinotor and the AI photo edits with Premium, against the Ollama, OpenAI and Anthropic stand-ins, the sd-cli stand-in
+/// and a BiRefNet-shaped model, through the services the module registers (behind the licence gate, which is not passed).</summary>
 [Collection("Setup")] // it sets environment variables, like the start-up test
 public sealed class AssistantTests
 {
@@ -30,6 +31,7 @@ public sealed class AssistantTests
             catalog.AddMedia(root.Id, Path.Combine("Holidays", "beach 1.jpg"), MediaKind.Photo, 100, DateTime.UtcNow);
             catalog.AddMedia(root.Id, "beach song.mp3", MediaKind.Audio, 100, DateTime.UtcNow);
             catalog.AddMedia(root.Id, "garden.jpg", MediaKind.Photo, 100, DateTime.UtcNow);
+            factory.Services.GetRequiredService<RootRegistry>().Reload();
             await test(factory.Services);
         }
         finally
@@ -124,5 +126,54 @@ public sealed class AssistantTests
         Assert.Equal(1, fraction);
         Assert.Equal("pull model manifest: file does not exist",
             Assert.Throws<InvalidOperationException>(() => AssistantService.PullLine("""{"error":"pull model manifest: file does not exist"}""", ref fraction)).Message);
+    }
+
+    [Fact]
+    public async Task BackgroundRemovedAndReplacedAChangeDescribedAnAreaFilledAndAPictureMadeEachAnUndoableEdit()
+    {
+        await WithProgramAsync("http://127.0.0.1:9", async services =>
+        {
+            var paths = services.GetRequiredService<AppDataPaths>();
+            var birefnet = Directory.CreateDirectory(Path.Combine(paths.ModelsFolder, "birefnet-lite")).FullName;
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Premium", "birefnet-stand-in.onnx"), Path.Combine(birefnet, "model.onnx"));
+            var sd15 = Directory.CreateDirectory(Path.Combine(paths.ModelsFolder, "sd15-inpaint")).FullName;
+            File.WriteAllBytes(Path.Combine(sd15, "sd15-inpainting-f16.gguf"), []); // a placeholder: only the stand-in is given its path
+            var sd = Path.Combine(Directory.CreateDirectory(Path.Combine(paths.ToolsFolder, "sdcpp")).FullName, "sd-cli.exe");
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Stubs", "sd-cli.exe"), sd);
+            File.SetUnixFileMode(sd, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var edits = services.GetRequiredService<AiPhotoEdits>();
+            edits.Ai.Preferred = ImageModel.Sd15;
+
+            // A white square (the subject) on black.
+            var photo = RgbaImage.Solid(64, 48, new Rgb(0, 0, 0));
+            for (var y = 12; y < 36; y++)
+                for (var x = 16; x < 48; x++) Array.Fill(photo.Px, (byte)255, (y * 64 + x) * 4, 3);
+            var file = services.GetRequiredService<CatalogDb>().QueryMedia(new()).First(f => f.FileName == "garden.jpg");
+            var s = new EditSession(file, photo);
+            var middle = (24 * 64 + 32) * 4;
+            var progress = new Progress<double>();
+
+            await edits.RemoveBackgroundAsync(s);
+            Assert.Equal(0, s.Current.Px[3]);              // a corner: background, now see-through
+            Assert.Equal(255, s.Current.Px[middle + 3]);   // the middle: the subject, kept
+            await edits.BackdropAsync(s, BackdropKind.Color, new Rgb(0, 0, 255));
+            Assert.Equal([0, 0, 255, 255], s.Current.Px[..4]);
+            Assert.Equal([255, 255, 255, 255], s.Current.Px[middle..(middle + 4)]);
+            await edits.InstructAsync(s, "make it autumn", progress, default);
+            Stroke[] painted = [new([(0.5f, 0.1f), (0.6f, 0.1f)], 0.05f)];
+            await edits.GenerateFillAsync(s, "a balloon", painted, progress, default);
+            Assert.Equal(["Removed the background", "Changed: “make it autumn”", "Added “a balloon”"], s.Steps.Where(t => !t.StartsWith("New ")));
+            Assert.Equal(4, s.Steps.Count);
+            Assert.Equal("Prinotor doesn't make revealing or sexual edits of photos.",
+                (await Assert.ThrowsAsync<InvalidOperationException>(() => edits.GenerateFillAsync(s, "make her naked", painted, progress, default))).Message);
+            Assert.Equal(4, s.Steps.Count);
+            var editor = services.GetRequiredService<PhotoEditor>();
+            while (s.CanUndo) editor.Undo(s);
+            Assert.Same(photo, s.Current);
+
+            var made = await edits.CreateAsync("a red boat", progress, default);
+            Assert.Equal(Path.Combine("Made with Prinotor", "a red boat.jpg"), made.RelativePath);
+            Assert.True(File.Exists(services.GetRequiredService<RootRegistry>().TryResolve(made, out _)));
+        });
     }
 }
