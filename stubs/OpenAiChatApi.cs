@@ -1,10 +1,14 @@
 // STAND-IN for OpenAI's Responses API (https://api.openai.com/v1/responses) as the assistant's chat uses it
-// (OpenAiChat, through the OpenAI package), which can't be reached here. A loopback HTTP server for
-// POST /v1/responses: no Bearer key is refused as OpenAI does (401); otherwise it answers in the Responses
+// (OpenAiChat, through the OpenAI package), and its Images API as OpenAiPictures makes a picture with it, which
+// can't be reached here. A loopback HTTP server. POST /v1/images/generations answers a flat PNG of the size
+// asked, coloured from the prompt. POST /v1/responses: no Bearer key is refused as OpenAI does (401); otherwise it answers in the Responses
 // shape with StandInModel (OllamaServer.cs): a question asking to find something gets a function_call to
 // find_files, a function_call_output is said back as output_text. It keeps each response's question, so a
 // later call that names previous_response_id carries on from it. The tests point Prinotor:OpenAiEndpoint at Url + "/v1".
+using System.Buffers.Binary;
+using System.IO.Compression;
 using System.Net;
+using System.Text;
 using System.Text.Json.Nodes;
 
 namespace Prinotor.Stubs;
@@ -16,6 +20,18 @@ public sealed class OpenAiChatApi() : LoopbackServer(0)
 
     protected override async Task HandleAsync(HttpListenerContext context, string path, JsonNode? body)
     {
+        if (path == "/v1/images/generations" && body is not null && context.Request.Headers["Authorization"] is { Length: > 7 })
+        {
+            var size = (body["size"]?.GetValue<string>() ?? "1024x1024").Split('x').Select(int.Parse).ToArray();
+            var colour = BitConverter.GetBytes(body["prompt"]!.GetValue<string>().Aggregate(17, (h, c) => h * 31 + c));
+            await WriteAsync(context, 200, new JsonObject
+            {
+                ["created"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+                ["data"] = new JsonArray(new JsonObject { ["b64_json"] = Convert.ToBase64String(Png(size[0], size[1], colour)) }),
+                ["usage"] = new JsonObject { ["input_tokens"] = 10, ["output_tokens"] = 1000, ["total_tokens"] = 1010, ["input_tokens_details"] = new JsonObject { ["text_tokens"] = 10, ["image_tokens"] = 0 } },
+            });
+            return;
+        }
         if (path != "/v1/responses" || body is null)
         {
             await WriteAsync(context, 404, Error("Not found"));
@@ -60,6 +76,44 @@ public sealed class OpenAiChatApi() : LoopbackServer(0)
                 ["input_tokens_details"] = new JsonObject { ["cached_tokens"] = 0 }, ["output_tokens_details"] = new JsonObject { ["reasoning_tokens"] = 0 },
             },
         });
+    }
+
+    /// <summary>A flat PNG in the first three bytes' colour.</summary>
+    private static byte[] Png(int width, int height, byte[] rgb)
+    {
+        var pixels = new MemoryStream();
+        using (var z = new ZLibStream(pixels, CompressionLevel.Fastest, leaveOpen: true))
+        {
+            var row = new byte[1 + width * 3];
+            for (var x = 0; x < width; x++) rgb.AsSpan(0, 3).CopyTo(row.AsSpan(1 + x * 3));
+            for (var y = 0; y < height; y++) z.Write(row);
+        }
+        var png = new MemoryStream();
+        png.Write([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
+        void Chunk(string type, byte[] data)
+        {
+            var bytes = Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
+            uint crc = 0xFFFFFFFF;
+            foreach (var b in bytes)
+            {
+                crc ^= b;
+                for (var k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
+            }
+            var number = new byte[4];
+            BinaryPrimitives.WriteInt32BigEndian(number, data.Length);
+            png.Write(number);
+            png.Write(bytes);
+            BinaryPrimitives.WriteUInt32BigEndian(number, ~crc);
+            png.Write(number);
+        }
+        var header = new byte[13];
+        BinaryPrimitives.WriteInt32BigEndian(header, width);
+        BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
+        header[8] = 8; header[9] = 2; // 8 bits, RGB
+        Chunk("IHDR", header);
+        Chunk("IDAT", pixels.ToArray());
+        Chunk("IEND", []);
+        return png.ToArray();
     }
 
     /// <summary>A message's text: a plain string, or its input_text parts.</summary>

@@ -133,6 +133,8 @@ namespace Prinotor.Premium
             People.FaceEndpoints.MapFaceEndpoints(app);
 #endif
             Watch.FolderWatchEndpoints.MapFolderWatchEndpoints(app);
+            if (context.Configuration["Prinotor:OpenAiEndpoint"] is { Length: > 0 } openAi) // OpenAI's address, when not its own
+                app.Services.GetRequiredService<Ask.OpenAiPictures>().Endpoint = new Uri(openAi);
 
             // Test hook: inject a fake iPhone folder.
             var testPhone = context.Configuration["Prinotor:TestPhoneFolder"];

@@ -131,6 +131,7 @@ public sealed class AssistantTests
     [Fact]
     public async Task BackgroundRemovedAndReplacedAChangeDescribedAnAreaFilledAndAPictureMadeEachAnUndoableEdit()
     {
+        using var openAi = new OpenAiChatApi();
         await WithProgramAsync("http://127.0.0.1:9", async services =>
         {
             var paths = services.GetRequiredService<AppDataPaths>();
@@ -174,6 +175,12 @@ public sealed class AssistantTests
             var made = await edits.CreateAsync("a red boat", progress, default);
             Assert.Equal(Path.Combine("Made with Prinotor", "a red boat.jpg"), made.RelativePath);
             Assert.True(File.Exists(services.GetRequiredService<RootRegistry>().TryResolve(made, out _)));
-        });
+            services.GetRequiredService<CloudAiService>().SetKey(CloudProvider.OpenAI, "sk-test");
+            edits.Ai.Preferred = ImageModel.OpenAI;
+            made = await edits.CreateAsync("a green kite", progress, default);
+            var picture = await services.GetRequiredService<ImageService>().DecodeRgbaAsync(() => File.OpenRead(services.GetRequiredService<RootRegistry>().TryResolve(made, out _)!), 4096);
+            Assert.Equal((1024, 1024), (picture!.Width, picture.Height));
+            Assert.Contains("POST /v1/images/generations", openAi.Calls);
+        }, openAi.Url + "/v1");
     }
 }
