@@ -79,7 +79,7 @@ public sealed class AssistantService(CatalogDb catalog, CloudAiService cloud, Li
         using (var wait = CancellationTokenSource.CreateLinkedTokenSource(ct))
         {
             wait.CancelAfter(TimeSpan.FromSeconds(3));
-            try { running = (await _http.GetAsync(new Uri(Ollama, "api/version"), wait.Token)).IsSuccessStatusCode; }
+            try { using var version = await _http.GetAsync(new Uri(Ollama, "api/version"), wait.Token); running = version.IsSuccessStatusCode; }
             catch (Exception e) when (e is HttpRequestException or TaskCanceledException && !ct.IsCancellationRequested) { running = false; }
         }
         var ready = running && Has(await InstalledModelsAsync(), Model);
