@@ -12,7 +12,7 @@ public sealed class AnthropicApi() : LoopbackServer(0)
 {
     private int _count;
 
-    protected override async Task HandleAsync(HttpListenerContext context, string path, JsonNode? body)
+    protected override async Task HandleAsync(HttpListenerContext context, string path, JsonNode? body, byte[] raw)
     {
         if (path != "/v1/messages" || body is null)
         {

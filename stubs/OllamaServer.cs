@@ -49,16 +49,19 @@ public abstract class LoopbackServer : IDisposable
             catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }
             var path = context.Request.Url!.AbsolutePath;
             lock (_calls) _calls.Add(context.Request.HttpMethod + " " + path);
+            var raw = new MemoryStream();
+            await context.Request.InputStream.CopyToAsync(raw);
             JsonNode? body;
-            try { body = JsonNode.Parse(await new StreamReader(context.Request.InputStream).ReadToEndAsync()); }
+            try { body = JsonNode.Parse(raw.ToArray()); }
             catch (JsonException) { body = null; }
-            try { await HandleAsync(context, path, body); }
+            try { await HandleAsync(context, path, body, raw.ToArray()); }
             catch (Exception ex) when (ex is HttpListenerException or IOException) { }
             finally { context.Response.Close(); }
         }
     }
 
-    protected abstract Task HandleAsync(HttpListenerContext context, string path, JsonNode? body);
+    /// <summary>Answers one call: its path, its body as JSON (null when it isn't JSON) and as sent.</summary>
+    protected abstract Task HandleAsync(HttpListenerContext context, string path, JsonNode? body, byte[] raw);
 
     protected static async Task WriteAsync(HttpListenerContext context, int status, JsonNode answer, bool line = false)
     {
@@ -108,7 +111,7 @@ public sealed class OllamaServer(params string[] models) : LoopbackServer(0)
 
     private bool Holds(string model) { lock (_models) return _models.Contains(model); }
 
-    protected override async Task HandleAsync(HttpListenerContext context, string path, JsonNode? body)
+    protected override async Task HandleAsync(HttpListenerContext context, string path, JsonNode? body, byte[] raw)
     {
         var model = body?["model"]?.GetValue<string>() ?? "";
         switch (path)

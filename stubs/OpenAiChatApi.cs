@@ -1,7 +1,7 @@
 // STAND-IN for OpenAI's Responses API (https://api.openai.com/v1/responses) as the assistant's chat uses it
 // (OpenAiChat, through the OpenAI package), and its Images API as OpenAiPictures makes a picture with it, which
 // can't be reached here. A loopback HTTP server. POST /v1/images/generations answers a flat PNG of the size
-// asked, coloured from the prompt. POST /v1/responses: no Bearer key is refused as OpenAI does (401); otherwise it answers in the Responses
+// asked, coloured from the prompt; POST /v1/images/edits answers the photo it was sent. POST /v1/responses: no Bearer key is refused as OpenAI does (401); otherwise it answers in the Responses
 // shape with StandInModel (OllamaServer.cs): a question asking to find something gets a function_call to
 // find_files, a function_call_output is said back as output_text. It keeps each response's question, so a
 // later call that names previous_response_id carries on from it. The tests point Prinotor:OpenAiEndpoint at Url + "/v1".
@@ -18,16 +18,27 @@ public sealed class OpenAiChatApi() : LoopbackServer(0)
     private readonly Dictionary<string, string> _asked = new();
     private int _count;
 
-    protected override async Task HandleAsync(HttpListenerContext context, string path, JsonNode? body)
+    protected override async Task HandleAsync(HttpListenerContext context, string path, JsonNode? body, byte[] raw)
     {
-        if (path == "/v1/images/generations" && body is not null && context.Request.Headers["Authorization"] is { Length: > 7 })
+        if (path is "/v1/images/generations" or "/v1/images/edits" && context.Request.Headers["Authorization"] is { Length: > 7 })
         {
-            var size = (body["size"]?.GetValue<string>() ?? "1024x1024").Split('x').Select(int.Parse).ToArray();
-            var colour = BitConverter.GetBytes(body["prompt"]!.GetValue<string>().Aggregate(17, (h, c) => h * 31 + c));
+            byte[] picture;
+            if (body is not null)
+            {
+                var size = (body["size"]?.GetValue<string>() ?? "1024x1024").Split('x').Select(int.Parse).ToArray();
+                picture = Png(size[0], size[1], BitConverter.GetBytes(body["prompt"]!.GetValue<string>().Aggregate(17, (h, c) => h * 31 + c)));
+            }
+            else
+            {
+                // An edit is a multipart form: the photo sent (its PNG, up to the end of its IEND chunk) comes back.
+                var start = raw.AsSpan().IndexOf([(byte)0x89, (byte)'P', (byte)'N', (byte)'G']);
+                var end = raw.AsSpan().IndexOf("IEND"u8) + 8;
+                picture = raw[start..end];
+            }
             await WriteAsync(context, 200, new JsonObject
             {
                 ["created"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-                ["data"] = new JsonArray(new JsonObject { ["b64_json"] = Convert.ToBase64String(Png(size[0], size[1], colour)) }),
+                ["data"] = new JsonArray(new JsonObject { ["b64_json"] = Convert.ToBase64String(picture) }),
                 ["usage"] = new JsonObject { ["input_tokens"] = 10, ["output_tokens"] = 1000, ["total_tokens"] = 1010, ["input_tokens_details"] = new JsonObject { ["text_tokens"] = 10, ["image_tokens"] = 0 } },
             });
             return;

@@ -180,7 +180,9 @@ public sealed class AssistantTests
             made = await edits.CreateAsync("a green kite", progress, default);
             var picture = await services.GetRequiredService<ImageService>().DecodeRgbaAsync(() => File.OpenRead(services.GetRequiredService<RootRegistry>().TryResolve(made, out _)!), 4096);
             Assert.Equal((1024, 1024), (picture!.Width, picture.Height));
-            Assert.Contains("POST /v1/images/generations", openAi.Calls);
+            await edits.InstructAsync(s, "make it snowy", progress, default);
+            Assert.Equal("Changed: “make it snowy”", Assert.Single(s.Steps));
+            Assert.Equal(["POST /v1/images/generations", "POST /v1/images/edits"], openAi.Calls);
         }, openAi.Url + "/v1");
     }
 }
