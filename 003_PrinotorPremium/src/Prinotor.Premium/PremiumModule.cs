@@ -55,15 +55,12 @@ namespace Prinotor.Premium
             services.AddSingleton<Ai.AiService>();
             services.AddSingleton<ISmartSearch>(sp => sp.GetRequiredService<Ai.AiService>());
             slots.Add("ai.finder", typeof(Ai.AiTagFinder));
-#if PREMIUM_AI // [premium-ai] AiModelsView waits for the assistant's AssistantService and PhotoAi
             slots.Add(Feature.SmartSearch, typeof(Ai.AiModelsView));
-#endif
 
             // cloud AI
             services.AddSingleton<Ask.CloudAiService>();
             services.AddSingleton<ICloudCaptions>(sp => sp.GetRequiredService<Ask.CloudAiService>());
 
-#if PREMIUM_ASSISTANT // [premium-assistant]
             // photos: AI assistant + Edit with AI
             services.AddSingleton<Ask.PhotoAi>();
             services.AddSingleton<Ask.OpenAiPictures>();
@@ -76,7 +73,6 @@ namespace Prinotor.Premium
             slots.Add("editor.models", typeof(Ask.ModelPicker));
             slots.Add(Feature.AiEditing, typeof(Ask.AiEditTools));
 
-#endif
             // notes + similar moments
             services.AddScoped<Notes.SimilarOfferState>();
             services.AddSingleton<Notes.SimilarMomentsService>();
@@ -120,6 +116,8 @@ namespace Prinotor.Premium
             app.MapPremiumAssets();
             People.FaceEndpoints.MapFaceEndpoints(app);
             Watch.FolderWatchEndpoints.MapFolderWatchEndpoints(app);
+            if (context.Configuration["Prinotor:OpenAiEndpoint"] is { Length: > 0 } openAi) // OpenAI's address, when not its own
+                app.Services.GetRequiredService<Ask.OpenAiPictures>().Endpoint = new Uri(openAi);
 
             // Test hook: inject a fake iPhone folder.
             var testPhone = context.Configuration["Prinotor:TestPhoneFolder"];

@@ -1,0 +1,188 @@
+using Microsoft.AspNetCore.Hosting;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
+using Prinotor.Core.Catalog;
+using Prinotor.Core.Editing;
+using Prinotor.Core.Model;
+using Prinotor.Premium.Ask;
+using Prinotor.Stubs;
+using Prinotor.Web.Services;
+
+namespace Prinotor.Tests.Premium;
+
+/// <summary>Ask Prinotor and the AI photo edits with Premium, against the Ollama, OpenAI and Anthropic stand-ins, the sd-cli stand-in
+/// and a BiRefNet-shaped model, through the services the module registers (behind the licence gate, which is not passed).</summary>
+[Collection("Setup")] // it sets environment variables, like the start-up test
+public sealed class AssistantTests
+{
+    /// <summary>Runs the program with the assistant's endpoints pointed at the stand-ins.</summary>
+    private static async Task WithProgramAsync(string ollama, Func<IServiceProvider, Task> test, string? openAi = null, string? anthropic = null)
+    {
+        using var dir = new TempFolder();
+        string[] names = ["DataFolder", "OllamaEndpoint", "OpenAiEndpoint", "AnthropicEndpoint"];
+        string?[] values = [Path.Combine(dir.Path, "data"), ollama, openAi, anthropic];
+        for (var i = 0; i < names.Length; i++) Environment.SetEnvironmentVariable("Prinotor__" + names[i], values[i]);
+        try
+        {
+            await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseEnvironment("Testing"));
+            factory.CreateClient().Dispose();
+            var catalog = factory.Services.GetRequiredService<CatalogDb>();
+            var root = catalog.AddRoot(LibraryKind.PersonalMedia, Directory.CreateDirectory(Path.Combine(dir.Path, "lib")).FullName, "Photos");
+            catalog.AddMedia(root.Id, Path.Combine("Holidays", "beach 1.jpg"), MediaKind.Photo, 100, DateTime.UtcNow);
+            catalog.AddMedia(root.Id, "beach song.mp3", MediaKind.Audio, 100, DateTime.UtcNow);
+            catalog.AddMedia(root.Id, "garden.jpg", MediaKind.Photo, 100, DateTime.UtcNow);
+            factory.Services.GetRequiredService<RootRegistry>().Reload();
+            await test(factory.Services);
+        }
+        finally
+        {
+            foreach (var name in names) Environment.SetEnvironmentVariable("Prinotor__" + name, null);
+        }
+    }
+
+    [Fact]
+    public async Task AskingToBeShownPhotosFindsThemWithAToolThroughOllamaOpenAiAndClaude()
+    {
+        using var ollama = new OllamaServer("qwen2.5:3b");
+        using var openAi = new OpenAiChatApi();
+        using var claude = new AnthropicApi();
+        await WithProgramAsync(ollama.Url, async services =>
+        {
+            var assistant = Assert.IsType<AssistantService>(services.GetRequiredService<IAskPrinotor>());
+            var cloud = services.GetRequiredService<CloudAiService>();
+            cloud.SetKey(CloudProvider.OpenAI, "sk-test");
+            cloud.SetKey(CloudProvider.Anthropic, "sk-ant-test");
+            foreach (var model in new[] { "qwen2.5:3b", "gpt-5-mini", "claude-haiku-4-5" })
+            {
+                assistant.UseModel(model);
+                Assert.True((await assistant.StatusAsync()).Ready);
+                using var scope = services.CreateScope();
+                var session = scope.ServiceProvider.GetRequiredService<PrinotorSession>();
+                var failed = await session.AskAsync("Show me beach photos", scope.ServiceProvider.GetRequiredService<AskContext>());
+                var answer = session.Turns[^1];
+                Assert.False(failed, model + ": " + answer.Text);
+                Assert.Equal("beach 1.jpg", Assert.Single(answer.Files).FileName);
+                Assert.Equal("Looked for “beach”: 1 found", Assert.Single(answer.Steps));
+                Assert.StartsWith("Here is what I found. 1 found", answer.Text);
+            }
+            Assert.Equal(2, ollama.Calls.Count(c => c == "POST /api/chat"));
+            Assert.Equal(2, openAi.Calls.Count(c => c == "POST /v1/responses"));
+            Assert.Equal(2, claude.Calls.Count(c => c == "POST /v1/messages"));
+            Assert.True(cloud.Spent > 0);
+        }, openAi.Url + "/v1", claude.Url);
+    }
+
+    [Fact]
+    public async Task SetupPullsTheModelWithProgressAndAnotherModelCanBeChosen()
+    {
+        using var ollama = new OllamaServer();
+        await WithProgramAsync(ollama.Url, async services =>
+        {
+            var assistant = services.GetRequiredService<AssistantService>();
+            var setup = services.GetRequiredService<AssistantSetup>();
+            var status = await assistant.StatusAsync();
+            Assert.True(status.OllamaRunning);
+            Assert.False(status.ModelReady);
+
+            var seen = new List<double?>();
+            var finished = new TaskCompletionSource();
+            setup.Changed += () => { lock (seen) seen.Add(setup.Fraction); if (!setup.Running) finished.TrySetResult(); };
+            setup.Start();
+            await finished.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.Null(setup.Error);
+            Assert.Equal("Ask Prinotor is ready.", setup.Text);
+            Assert.Contains(0.5, seen);
+            Assert.True((await assistant.StatusAsync()).Ready);
+            Assert.Equal(["qwen2.5:3b"], await assistant.InstalledModelsAsync());
+
+            assistant.UseModel("qwen2.5:7b");
+            Assert.Contains(("qwen2.5:7b", "Qwen 2.5 7B · smarter (not downloaded)"), AssistantService.ChatChoices(["qwen2.5:3b"], assistant.Model, []));
+            Assert.False((await assistant.StatusAsync()).ModelReady);
+        });
+        // No Ollama at all: on this (non-Windows) PC the setup says it can't install it.
+        await WithProgramAsync("http://127.0.0.1:9", async services =>
+        {
+            var setup = services.GetRequiredService<AssistantSetup>();
+            var finished = new TaskCompletionSource();
+            setup.Changed += () => { if (!setup.Running) finished.TrySetResult(); };
+            setup.Start();
+            await finished.Task.WaitAsync(TimeSpan.FromSeconds(30));
+            Assert.StartsWith("Prinotor installs Ollama on Windows only.", setup.Error);
+        });
+    }
+
+    [Fact]
+    public void PullProgressCountsBytesKeepsTheLastFractionAndStopsOnAnError()
+    {
+        double fraction = 0;
+        Assert.Equal("pulling manifest", AssistantService.PullLine("""{"status":"pulling manifest"}""", ref fraction));
+        Assert.Equal(0, fraction);
+        Assert.Equal("pulling 0123", AssistantService.PullLine("""{"status":"pulling 0123","digest":"sha256:0123","total":2000,"completed":500}""", ref fraction));
+        Assert.Equal(0.25, fraction);
+        Assert.Equal("verifying sha256 digest", AssistantService.PullLine("""{"status":"verifying sha256 digest"}""", ref fraction));
+        Assert.Equal(0.25, fraction);
+        Assert.Null(AssistantService.PullLine("  ", ref fraction));
+        Assert.Equal("success", AssistantService.PullLine("""{"status":"success"}""", ref fraction));
+        Assert.Equal(1, fraction);
+        Assert.Equal("pull model manifest: file does not exist",
+            Assert.Throws<InvalidOperationException>(() => AssistantService.PullLine("""{"error":"pull model manifest: file does not exist"}""", ref fraction)).Message);
+    }
+
+    [Fact]
+    public async Task BackgroundRemovedAndReplacedAChangeDescribedAnAreaFilledAndAPictureMadeEachAnUndoableEdit()
+    {
+        using var openAi = new OpenAiChatApi();
+        await WithProgramAsync("http://127.0.0.1:9", async services =>
+        {
+            var paths = services.GetRequiredService<AppDataPaths>();
+            var birefnet = Directory.CreateDirectory(Path.Combine(paths.ModelsFolder, "birefnet-lite")).FullName;
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Premium", "birefnet-stand-in.onnx"), Path.Combine(birefnet, "model.onnx"));
+            var sd15 = Directory.CreateDirectory(Path.Combine(paths.ModelsFolder, "sd15-inpaint")).FullName;
+            File.WriteAllBytes(Path.Combine(sd15, "sd15-inpainting-f16.gguf"), []); // a placeholder: only the stand-in is given its path
+            var sd = Path.Combine(Directory.CreateDirectory(Path.Combine(paths.ToolsFolder, "sdcpp")).FullName, "sd-cli.exe");
+            File.Copy(Path.Combine(AppContext.BaseDirectory, "Stubs", "sd-cli.exe"), sd);
+            File.SetUnixFileMode(sd, UnixFileMode.UserRead | UnixFileMode.UserWrite | UnixFileMode.UserExecute);
+            var edits = services.GetRequiredService<AiPhotoEdits>();
+            edits.Ai.Preferred = ImageModel.Sd15;
+
+            // A white square (the subject) on black.
+            var photo = RgbaImage.Solid(64, 48, new Rgb(0, 0, 0));
+            for (var y = 12; y < 36; y++)
+                for (var x = 16; x < 48; x++) Array.Fill(photo.Px, (byte)255, (y * 64 + x) * 4, 3);
+            var file = services.GetRequiredService<CatalogDb>().QueryMedia(new()).First(f => f.FileName == "garden.jpg");
+            var s = new EditSession(file, photo);
+            var middle = (24 * 64 + 32) * 4;
+            var progress = new Progress<double>();
+
+            await edits.RemoveBackgroundAsync(s);
+            Assert.Equal(0, s.Current.Px[3]);              // a corner: background, now see-through
+            Assert.Equal(255, s.Current.Px[middle + 3]);   // the middle: the subject, kept
+            await edits.BackdropAsync(s, BackdropKind.Color, new Rgb(0, 0, 255));
+            Assert.Equal([0, 0, 255, 255], s.Current.Px[..4]);
+            Assert.Equal([255, 255, 255, 255], s.Current.Px[middle..(middle + 4)]);
+            await edits.InstructAsync(s, "make it autumn", progress, default);
+            Stroke[] painted = [new([(0.5f, 0.1f), (0.6f, 0.1f)], 0.05f)];
+            await edits.GenerateFillAsync(s, "a balloon", painted, progress, default);
+            Assert.Equal(["Removed the background", "Changed: “make it autumn”", "Added “a balloon”"], s.Steps.Where(t => !t.StartsWith("New ")));
+            Assert.Equal(4, s.Steps.Count);
+            Assert.Equal("Prinotor doesn't make revealing or sexual edits of photos.",
+                (await Assert.ThrowsAsync<InvalidOperationException>(() => edits.GenerateFillAsync(s, "make her naked", painted, progress, default))).Message);
+            Assert.Equal(4, s.Steps.Count);
+            var editor = services.GetRequiredService<PhotoEditor>();
+            while (s.CanUndo) editor.Undo(s);
+            Assert.Same(photo, s.Current);
+
+            var made = await edits.CreateAsync("a red boat", progress, default);
+            Assert.Equal(Path.Combine("Made with Prinotor", "a red boat.jpg"), made.RelativePath);
+            Assert.True(File.Exists(services.GetRequiredService<RootRegistry>().TryResolve(made, out _)));
+            services.GetRequiredService<CloudAiService>().SetKey(CloudProvider.OpenAI, "sk-test");
+            edits.Ai.Preferred = ImageModel.OpenAI;
+            made = await edits.CreateAsync("a green kite", progress, default);
+            var picture = await services.GetRequiredService<ImageService>().DecodeRgbaAsync(() => File.OpenRead(services.GetRequiredService<RootRegistry>().TryResolve(made, out _)!), 4096);
+            Assert.Equal((1024, 1024), (picture!.Width, picture.Height));
+            await edits.InstructAsync(s, "make it snowy", progress, default);
+            Assert.Equal("Changed: “make it snowy”", Assert.Single(s.Steps));
+            Assert.Equal(["POST /v1/images/generations", "POST /v1/images/edits"], openAi.Calls);
+        }, openAi.Url + "/v1");
+    }
+}
