@@ -171,6 +171,9 @@ public sealed partial class CatalogDb : IDisposable
         }
     }
 
+    /// <summary>The folder separator in stored relative paths, and the character after it (where a folder's range ends).</summary>
+    private static readonly string Sep = Path.DirectorySeparatorChar.ToString(), AfterSep = ((char)(Path.DirectorySeparatorChar + 1)).ToString();
+
     /// <summary>
     /// Stamp a folder — and, for a subtree, everything under it — as seen this scan.
     /// <para>
@@ -187,7 +190,7 @@ public sealed partial class CatalogDb : IDisposable
                     null, ("$r", rootId), ("$s", scanId));
             else
                 Exec("UPDATE scan_folders SET last_seen_scan=$s WHERE root_id=$r AND (rel_path=$p OR (rel_path >= $lo AND rel_path < $hi))",
-                    null, ("$r", rootId), ("$s", scanId), ("$p", rel), ("$lo", rel + "\\"), ("$hi", rel + "]"));
+                    null, ("$r", rootId), ("$s", scanId), ("$p", rel), ("$lo", rel + Sep), ("$hi", rel + AfterSep));
             // A folder the walker never reached — including one created in the middle
             // of the scan — is unknown, not unchanged: zero it so the next scan walks it.
             Exec("INSERT INTO scan_folders(root_id, rel_path, mtime_ticks, last_seen_scan) VALUES($r, $p, 0, $s) "
@@ -218,15 +221,15 @@ public sealed partial class CatalogDb : IDisposable
     {
         lock (_gate)
             Exec("DELETE FROM scan_folders WHERE root_id=$r AND (rel_path=$p OR (rel_path >= $lo AND rel_path < $hi))",
-                null, ("$r", rootId), ("$p", rel), ("$lo", rel + "\\"), ("$hi", rel + "]"));
+                null, ("$r", rootId), ("$p", rel), ("$lo", rel + Sep), ("$hi", rel + AfterSep));
     }
 
     /// <summary>How many files <c>MarkUnseenInMissing</c> would mark missing — for a diligence report.</summary>
     public int CountUnseenIn(long rootId, long scanId, string rel)
     {
         lock (_gate)
-            return (int)(Scalar<long?>("SELECT COUNT(*) FROM media WHERE root_id=$r AND missing=0 AND (CASE WHEN $p = '' THEN instr(rel_path, '\\') = 0\r\n    ELSE rel_path >= $lo AND rel_path < $hi AND instr(substr(rel_path, length($lo) + 1), '\\') = 0 END) AND last_seen_scan<>$s",
-                null, ("$r", rootId), ("$s", scanId), ("$p", rel), ("$lo", rel + "\\"), ("$hi", rel + "]")) ?? 0);
+            return (int)(Scalar<long?>("SELECT COUNT(*) FROM media WHERE root_id=$r AND missing=0 AND (CASE WHEN $p = '' THEN instr(rel_path, $sep) = 0\r\n    ELSE rel_path >= $lo AND rel_path < $hi AND instr(substr(rel_path, length($lo) + 1), $sep) = 0 END) AND last_seen_scan<>$s",
+                null, ("$r", rootId), ("$s", scanId), ("$p", rel), ("$lo", rel + Sep), ("$hi", rel + AfterSep), ("$sep", Sep)) ?? 0);
         
     }
 
@@ -237,8 +240,8 @@ public sealed partial class CatalogDb : IDisposable
     public int MarkUnseenInMissing(long rootId, long scanId, string rel)
     {
         lock (_gate)
-            return Exec("UPDATE media SET missing=1 WHERE root_id=$r AND missing=0 AND (CASE WHEN $p = '' THEN instr(rel_path, '\\') = 0\r\n    ELSE rel_path >= $lo AND rel_path < $hi AND instr(substr(rel_path, length($lo) + 1), '\\') = 0 END) AND last_seen_scan<>$s",
-                null, ("$r", rootId), ("$s", scanId), ("$p", rel), ("$lo", rel + "\\"), ("$hi", rel + "]"));
+            return Exec("UPDATE media SET missing=1 WHERE root_id=$r AND missing=0 AND (CASE WHEN $p = '' THEN instr(rel_path, $sep) = 0\r\n    ELSE rel_path >= $lo AND rel_path < $hi AND instr(substr(rel_path, length($lo) + 1), $sep) = 0 END) AND last_seen_scan<>$s",
+                null, ("$r", rootId), ("$s", scanId), ("$p", rel), ("$lo", rel + Sep), ("$hi", rel + AfterSep), ("$sep", Sep));
     }
 
     /// <summary>How many current files sit under a folder — the count a matching hash walk is checked against.</summary>
@@ -246,7 +249,7 @@ public sealed partial class CatalogDb : IDisposable
     {
         lock (_gate)
             return (int)(Scalar<long?>("SELECT COUNT(*) FROM media WHERE root_id=$r AND missing=0 AND rel_path >= $lo AND rel_path < $hi",
-                null, ("$r", rootId), ("$lo", rel + "\\"), ("$hi", rel + "]")) ?? 0);
+                null, ("$r", rootId), ("$lo", rel + Sep), ("$hi", rel + AfterSep)) ?? 0);
     }
 
     /// <summary>Mark every known file under a folder missing — its source is gone for good (never deleted).</summary>
@@ -254,7 +257,7 @@ public sealed partial class CatalogDb : IDisposable
     {
         lock (_gate)
             return Exec("UPDATE media SET missing=1 WHERE root_id=$r AND missing=0 AND rel_path >= $lo AND rel_path < $hi",
-                null, ("$r", rootId), ("$lo", rel + "\\"), ("$hi", rel + "]"));
+                null, ("$r", rootId), ("$lo", rel + Sep), ("$hi", rel + AfterSep));
     }
 
     private void MigrateToV16(SqliteTransaction tx)

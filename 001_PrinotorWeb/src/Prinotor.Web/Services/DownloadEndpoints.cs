@@ -42,6 +42,8 @@ public static class DownloadEndpoints
             }
             var files = ticket.MediaIds!.Select(id => Lookup(id, catalog, roots)).OfType<(MediaFile File, LibraryRoot Root)>()
                 .Select(h => (h.File.FileName, (Func<Stream>)(() => PathGuard.OpenRead(h.Root.Path, h.File.RelativePath, 64 * 1024))));
+            // ZipArchive writes each entry's trailer synchronously when the entry closes.
+            ctx.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpBodyControlFeature>()!.AllowSynchronousIO = true;
             ctx.Response.ContentType = "application/zip";
             var disposition = new Microsoft.Net.Http.Headers.ContentDispositionHeaderValue("attachment");
             disposition.SetHttpFileName(ticket.Name);

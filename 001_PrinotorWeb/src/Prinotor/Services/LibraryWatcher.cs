@@ -72,8 +72,8 @@ public sealed partial class LibraryWatcher(RootRegistry roots, CatalogDb catalog
             .Where(r => MediaTypes.IsScannable(r.Kind))
             .ToDictionary(r => r.Id);
 
-        // Gone or offline: drop the old watcher.
-        foreach (var id in _watchers.Keys.Where(id => !live.ContainsKey(id) || !_roots.IsOnline(id)).ToList())
+        // Gone, offline or pointed at another folder: drop the old watcher.
+        foreach (var id in _watchers.Keys.Where(id => !live.ContainsKey(id) || !_roots.IsOnline(id) || _watchers[id].Path != live[id].Path).ToList())
         {
             if (_watchers.TryRemove(id, out var old))
             {

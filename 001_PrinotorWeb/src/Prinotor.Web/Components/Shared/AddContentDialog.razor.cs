@@ -172,7 +172,7 @@ public class AddContentDialog : ComponentBase, IDisposable
                 builder.AddContent(63, _folders[0].Label);
                 builder.CloseElement();
             }
-            builder.AddMarkupContent(64, "<span class=\"muted\">\\</span>");
+            builder.AddMarkupContent(64, $"<span class=\"muted\">{Path.DirectorySeparatorChar}</span>");
             builder.OpenElement(65, "input");
             builder.AddAttribute(66, "class", "grow");
             builder.AddAttribute(67, "list", "add-subfolders");
@@ -608,7 +608,7 @@ public class AddContentDialog : ComponentBase, IDisposable
             {
                 _subfolders.Add(Path.GetFileName(d));
                 foreach (string sub in Directory.EnumerateDirectories(d, "*", options).Take(50))
-                    _subfolders.Add(Path.GetFileName(d) + "\\" + Path.GetFileName(sub));
+                    _subfolders.Add(Path.Combine(Path.GetFileName(d), Path.GetFileName(sub)));
             }
             _subfolders.Sort(StringComparer.CurrentCultureIgnoreCase);
         }

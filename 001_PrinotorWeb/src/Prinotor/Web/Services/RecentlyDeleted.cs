@@ -228,7 +228,7 @@ public sealed class RecentlyDeleted : BackgroundService
         foreach (var s in kept)
         {
             string newRel = !item.IsFolder || string.Equals(oldRel, rel, StringComparison.OrdinalIgnoreCase)
-                        || !s.RelativePath.StartsWith(oldRel + "\\",
+                        || !s.RelativePath.StartsWith(oldRel + Path.DirectorySeparatorChar,
                             StringComparison.OrdinalIgnoreCase)
                     ? (item.IsFolder ? s.RelativePath : rel)
                     : rel + s.RelativePath[oldRel.Length..];
@@ -331,7 +331,7 @@ public sealed class RecentlyDeleted : BackgroundService
 
     private static bool IsUnder(string path, string folder)
     {
-        string f = Path.GetFullPath(folder).TrimEnd('\\') + '\\';
+        string f = Path.GetFullPath(folder).TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         return Path.GetFullPath(path).StartsWith(f, StringComparison.OrdinalIgnoreCase);
     }
 

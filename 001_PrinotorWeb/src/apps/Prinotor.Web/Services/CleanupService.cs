@@ -198,7 +198,7 @@ public sealed partial class CleanupService(
     {
         if (f.Kind != MediaKind.Photo) return false;
         return ScreenshotName().IsMatch(f.FileName)
-            || f.RelativeFolder.Split('\\').Any(p => p.Equals("Screenshots", StringComparison.OrdinalIgnoreCase)
+            || f.RelativeFolder.Split(Path.DirectorySeparatorChar).Any(p => p.Equals("Screenshots", StringComparison.OrdinalIgnoreCase)
                                                    || p.Equals("Screen Shots", StringComparison.OrdinalIgnoreCase));
     }
 

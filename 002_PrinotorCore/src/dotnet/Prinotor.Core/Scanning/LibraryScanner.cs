@@ -338,7 +338,7 @@ public sealed partial class LibraryScanner(CatalogDb catalog)
         {
             ct.ThrowIfCancellationRequested();
             var (rel, ticks) = queue.Dequeue();
-            if (unseen.Any(g => rel.StartsWith(g + "\\", StringComparison.OrdinalIgnoreCase)))
+            if (unseen.Any(g => rel.StartsWith(g + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase)))
             { continue; }                        // already inside a folder we are removing
             examined++;
             progress?.Report(new ScanProgress(root.Label, indexed, total, Full(rel),
