@@ -79,6 +79,10 @@ public sealed class LibrariesTests : IDisposable
         Assert.Equal(["beach.jpg", "clip.mp4", "party.png"], Files(photos.Id).Select(f => f.FileName).Order());
         Assert.Equal(["one.mp3", "two.flac"], Files(music.Id).Select(f => f.FileName).Order());
         Assert.Equal(3, _catalog.GetRootStats()[photos.Id].Count);
+        // A quick check (an upload's, a restore's) keeps what sits in subfolders and finds what is new.
+        _dir.File("Photos/new.jpg", "jpeg");
+        new LibraryScanner(_catalog).Scan(photos, null, default, null, ScanMode.Quick);
+        Assert.Equal((4, 0), (_catalog.GetRootStats()[photos.Id].Count, _catalog.GetRootStats()[photos.Id].Missing));
         // A folder inside a library, or the data folder, can't be added again.
         Assert.NotNull(RootPolicy.Validate(Path.Combine(_dir.Path, "Photos", "2024"), _roots.Guarded(), _paths.DataFolder));
         Assert.NotNull(RootPolicy.Validate(_paths.DataFolder, _roots.Guarded(), _paths.DataFolder));
@@ -88,7 +92,7 @@ public sealed class LibrariesTests : IDisposable
         await ScanAsync(photos);
         Assert.Equal(1, _catalog.GetRootStats()[photos.Id].Missing);
         _catalog.RemoveMedia(Files(photos.Id, missing: true).Where(m => m.IsMissing).Select(m => m.Id));
-        Assert.Equal((2, 0), (_catalog.GetRootStats()[photos.Id].Count, _catalog.GetRootStats()[photos.Id].Missing));
+        Assert.Equal((3, 0), (_catalog.GetRootStats()[photos.Id].Count, _catalog.GetRootStats()[photos.Id].Missing));
 
         // Rename, then repoint at the folder's new place: its files are found there.
         _catalog.RenameRoot(photos.Id, "Family");
@@ -100,7 +104,7 @@ public sealed class LibrariesTests : IDisposable
         _catalog.UpdateRootPath(photos.Id, moved);
         _roots.Reload();
         await ScanAsync(_roots.Get(photos.Id)!);
-        Assert.Equal(2, Files(photos.Id).Count(f => File.Exists(Path.Combine(moved, f.RelativePath))));
+        Assert.Equal(3, Files(photos.Id).Count(f => File.Exists(Path.Combine(moved, f.RelativePath))));
 
         // Remove: the library and its files leave Prinotor, the files stay on disk.
         _catalog.RemoveRoot(photos.Id);
@@ -134,6 +138,15 @@ public sealed class LibrariesTests : IDisposable
             for (var i = 0; i < 100 && Files(root.Id).All(f => f.FileName != "new.jpg"); i++)
                 await Task.Delay(200);
             Assert.Contains(Files(root.Id), f => f.FileName == "new.jpg");
+
+            // Pointed at another folder (the old one still there), it watches the new one.
+            _dir.File("Lib2/old.jpg", "jpeg");
+            _catalog.UpdateRootPath(root.Id, Path.Combine(_dir.Path, "Lib2"));
+            _roots.Reload();
+            _dir.File("Lib2/later.jpg", "jpeg");
+            for (var i = 0; i < 100 && Files(root.Id).All(f => f.FileName != "later.jpg"); i++)
+                await Task.Delay(200);
+            Assert.Contains(Files(root.Id), f => f.FileName == "later.jpg");
         }
         finally
         {

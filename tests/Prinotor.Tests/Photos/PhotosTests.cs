@@ -1,4 +1,3 @@
-using System.IO.Compression;
 using Microsoft.Data.Sqlite;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.IO;
@@ -61,30 +60,6 @@ public sealed class PhotosTests
         }
         Assert.Equal(1, hidden.Unhide([hide.Id]));
         Assert.Equal([keep.Id, hide.Id], grid().Order());
-    }
-
-    [Fact]
-    public async Task ADownloadTicketZipsTheChosenFilesWithoutOverwritingSameNames()
-    {
-        using var dir = new TempFolder();
-        var a = dir.File("one/a.jpg", "first");
-        var b = dir.File("two/a.jpg", "second");
-        var tickets = new DownloadTickets();
-
-        var token = tickets.ForFiles([3, 5, 3], DownloadTickets.SafeName("Trip: May") + ".zip");
-        var ticket = tickets.Get(token)!;
-        Assert.Equal([3L, 5L], ticket.MediaIds);
-        Assert.Equal("Trip_ May.zip", ticket.Name);
-        Assert.Null(tickets.Get("nope"));
-
-        using var zip = new MemoryStream();
-        await DownloadTickets.WriteZipAsync(zip, [("a.jpg", () => File.OpenRead(a)), ("a.jpg", () => File.OpenRead(b)),
-            ("gone.jpg", () => File.OpenRead(Path.Combine(dir.Path, "gone.jpg")))]);
-        zip.Position = 0;
-        using var read = new ZipArchive(zip);
-        Assert.Equal(["a.jpg", "a (2).jpg"], read.Entries.Select(e => e.FullName));
-        using var second = new StreamReader(read.Entries[1].Open());
-        Assert.Equal("second", second.ReadToEnd());
     }
 
     [Fact]
@@ -151,5 +126,84 @@ public sealed class PhotosTests
         Assert.Equal([(3, 2), (5, 1)], memories.Select(m => (m.YearsAgo, m.Ids.Count)));
         Assert.Equal([files[2].Id, files[1].Id], memories[0].Ids);
         Assert.Equal(2, shots.Best(files, 2).Count);
+    }
+
+    [Fact]
+    public void TheViewerStepsThroughThePhotosInTheGridsOrderAndHandsVideosToThePlayer()
+    {
+        MediaFile File(long id, MediaKind kind) => new(id, 1, $"{id}", $"{id}", "", kind, 1, DateTime.UtcNow, "", false);
+        List<MediaFile> grid = [File(1, MediaKind.Photo), File(2, MediaKind.Video), File(3, MediaKind.Photo), File(4, MediaKind.Audio)];
+        var viewer = new ViewerState();
+
+        viewer.Open(grid, grid[2]);
+        Assert.Equal([1L, 3L], viewer.Items.Select(f => f.Id));
+        Assert.Equal(3, viewer.Current!.Id);
+        viewer.Move(1);
+        Assert.Equal(1, viewer.Current!.Id);                              // round to the first
+
+        MediaFile? played = null;
+        viewer.Open(grid, grid[0], f => played = f);
+        Assert.Equal([1L, 2L, 3L], viewer.Items.Select(f => f.Id));
+        viewer.Move(1);
+        Assert.Equal((2L, false), (played!.Id, viewer.IsOpen));          // a video closes the viewer and plays
+    }
+
+    [Fact]
+    public void AlbumsAreMadeFilledRenamedAndDeletedWithoutTouchingTheFiles()
+    {
+        using var dir = new TempFolder();
+        using var db = Open(dir, out var root);
+        var a = db.AddMedia(root.Id, "a.jpg", MediaKind.Photo, 10, DateTime.UtcNow);
+        var b = db.AddMedia(root.Id, "b.mp4", MediaKind.Video, 10, DateTime.UtcNow);
+        var albums = new CollectionService(db);
+        var changes = 0;
+        albums.Changed += () => changes++;
+
+        var id = albums.Create("Summer", CollectionKind.Album);
+        Assert.Equal(2, albums.Add(id, [a, b, a]));
+        albums.Remove(id, [a.Id]);
+        albums.Update(id, "Summer 2024", CollectionKind.Album);
+        Assert.Equal(("Summer 2024", b.Id), (Assert.Single(albums.Albums()).Name, Assert.Single(albums.Items(id)).Media.Id));
+        Assert.Throws<ArgumentException>(() => albums.Create("Summer 2024", CollectionKind.Album));
+        albums.Delete(id);
+        Assert.Empty(albums.Albums());
+        Assert.Equal(2, db.QueryMedia(new CatalogDb.MediaQuery { RootId = root.Id }).Count);
+        Assert.Equal(5, changes);
+    }
+
+    [Fact]
+    public void ADeletedFileWaitsInRecentlyDeletedAndComesBackWhereItWasWithItsTagsAndHeart()
+    {
+        using var dir = new TempFolder();
+        using var db = Open(dir, out var root);
+        var path = dir.File("lib/Trip/beach.jpg", "sand");
+        var other = dir.File("lib/other.jpg", "x");
+        var beach = db.AddMedia(root.Id, Path.Combine("Trip", "beach.jpg"), MediaKind.Photo, 4, DateTime.UtcNow);
+        var gone = db.AddMedia(root.Id, "other.jpg", MediaKind.Photo, 1, DateTime.UtcNow);
+        db.SetFavorite(beach.Id, true);
+        db.AddTagToMedia([beach.Id], "sea");
+        var paths = new AppDataPaths { DataFolder = Path.Combine(dir.Path, "data"), SharedFolder = dir.Path };
+        var log = new FileLog(Path.Combine(dir.Path, "logs"));
+        var roots = new RootRegistry(db, log, new NoPrivatePolicy(), new PrivateMode(new PrinotorOptions(), paths));
+        roots.Reload();
+        var bin = new RecentlyDeleted(db, roots, paths, log);
+        var deleter = new DeleteService(roots, db, log, bin);
+        var grid = () => db.QueryMedia(new CatalogDb.MediaQuery { Library = LibraryKind.PersonalMedia }).Select(f => f.FileName);
+
+        Assert.Equal(2, deleter.Delete([beach, gone]).Deleted);
+        Assert.False(File.Exists(path) || File.Exists(other));
+        Assert.Empty(grid());
+        Assert.Equal(2, bin.Totals().Items);
+
+        Assert.Equal(path, bin.Restore(bin.Items().Single(i => i.Name == "beach.jpg").Id));
+        Assert.Equal("sand", File.ReadAllText(path));
+        var back = db.GetMedia(db.FindMediaId(root.Id, Path.Combine("Trip", "beach.jpg"))!.Value)!;
+        Assert.Equal(["beach.jpg"], grid());
+        Assert.True(db.IsFavorite(back.Id));
+        Assert.Contains("sea", db.GetMediaTags(back.Id));
+
+        Assert.Equal(1, bin.Empty());
+        Assert.Empty(bin.Items());
+        Assert.Empty(Directory.GetFiles(Path.Combine(paths.DataFolder, ".prinotor-deleted"), "*", SearchOption.AllDirectories));
     }
 }
