@@ -26,6 +26,8 @@ public sealed class EditorTests
         var editor = new PhotoEditor(images, roots, catalog, log);
         MediaFile? announced = null;
         editor.Saved += f => announced = f;
+        var redrawn = false;
+        roots.Changed += () => redrawn = true;                              // the grid redraws with the copy
 
         var s = await editor.OpenAsync(photo);
         Assert.False(s.CanUndo);
@@ -45,7 +47,7 @@ public sealed class EditorTests
 
         var saved = await editor.SaveAsync(s);
         Assert.Equal(Path.Combine("Trip", "beach (edited).jpg"), saved.RelativePath);
-        Assert.Same(saved, announced);
+        Assert.True(redrawn && ReferenceEquals(saved, announced));
         Assert.Equal(saved.Id, catalog.GetMedia(saved.Id)!.Id);
         var back = await images.DecodeRgbaAsync(() => File.OpenRead(Path.Combine(lib, saved.RelativePath)), 100);
         Assert.Equal((40, 30), (back!.Width, back.Height));

@@ -146,6 +146,7 @@ public sealed class PhotoEditor(ImageService images, RootRegistry roots, Catalog
         var info = new FileInfo(full);
         var media = catalog.AddMedia(root.Id, rel, MediaKind.Photo, info.Length, info.LastWriteTimeUtc);
         log.Info($"Saved an edit of media #{f.Id} as media #{media.Id}.");
+        roots.Reload();   // the pages showing the library draw the new copy
         NotifySaved(media);
         return media;
     }
