@@ -48,6 +48,11 @@ public sealed class PhotosProgramTests
             var frame = await client.GetByteArrayAsync($"/media/{files["clip.mp4"].Id}/thumb");
             Assert.NotNull(await images.DecodeRgbaAsync(() => new MemoryStream(frame), 320));   // a video's frame, through ffmpeg
 
+            // The info panel's details: what ffprobe finds inside the video.
+            var meta = await factory.Services.GetRequiredService<FileMetaService>().ReadAsync(files["clip.mp4"]);
+            Assert.Contains(new MetaLine("Format", "Video codec", "H.264"), meta);
+            Assert.Contains(meta, m => m.Label == "Size" && m.Value.StartsWith("160 x 120"));
+
             var tickets = factory.Services.GetRequiredService<DownloadTickets>();
             var token = tickets.ForFiles([files["a.jpg"].Id, files[Path.Combine("Trip", "a.jpg")].Id, 999], "Trip.zip");
             using var zip = new ZipArchive(new MemoryStream(await client.GetByteArrayAsync($"/media/download/{token}")));

@@ -1,10 +1,14 @@
+using Bunit;
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.IO;
 using Prinotor.Core.Model;
 using Prinotor.Core.Organize;
 using Prinotor.Core.Profiles;
+using Prinotor.Web.Components.Shared;
 using Prinotor.Web.Services;
+using static Prinotor.Web.Components.Shared.Slideshow;
 
 namespace Prinotor.Tests.Photos;
 
@@ -205,5 +209,29 @@ public sealed class PhotosTests
         Assert.Equal(1, bin.Empty());
         Assert.Empty(bin.Items());
         Assert.Empty(Directory.GetFiles(Path.Combine(paths.DataFolder, ".prinotor-deleted"), "*", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public void TheSlideshowTimesPhotosAndLetsAVideoPlayToItsEnd()
+    {
+        using var dir = new TempFolder();
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddSingleton(new Ffmpeg(new FileLog(dir.Path)));
+        MediaFile File(long id, string name, MediaKind kind) => new(id, 1, name, name, Path.GetExtension(name), kind, 1, DateTime.UtcNow, "", false);
+        var closed = false;
+        var show = ctx.Render<Slideshow>(p => p
+            .Add(x => x.Slides, [new(File(1, "a.jpg", MediaKind.Photo)), new(File(2, "b.mp4", MediaKind.Video)), new(null, "The end")])
+            .Add(x => x.Seconds, 1)
+            .Add(x => x.OnClose, () => closed = true));
+
+        Assert.StartsWith("/media/1/preview", show.Find("img.slide-media").GetAttribute("src"));
+        show.WaitForAssertion(() => Assert.Equal("/media/2/file", show.Find("video").GetAttribute("src")), TimeSpan.FromSeconds(5));
+        Thread.Sleep(1500);
+        Assert.Single(show.FindAll("video"));                             // a video isn't timed
+        show.Find("video").TriggerEvent("onended", EventArgs.Empty);
+        Assert.Contains("The end", show.Find(".slide-title").TextContent);
+        show.Find(".slideshow").KeyDown(new Microsoft.AspNetCore.Components.Web.KeyboardEventArgs { Key = "Escape" });
+        Assert.True(closed);
     }
 }
