@@ -10,7 +10,7 @@ using Prinotor.Web.Services;
 
 namespace Prinotor.Tests.Libraries;
 
-/// <summary>The first run's page and a library's refresh button, drawn over the program's own services.</summary>
+/// <summary>The first run's page, the Photos page and a library's refresh button, drawn over the program's own services.</summary>
 [Collection("Setup")] // it sets environment variables, like the start-up test
 public sealed class LibrariesProgramTests
 {
@@ -41,6 +41,14 @@ public sealed class LibrariesProgramTests
             var root = Assert.Single(catalog.GetRoots());
             Assert.Equal((LibraryKind.PersonalMedia, pictures), (root.Kind, root.Path));
             Assert.Equal(2, catalog.GetRootStats()[root.Id].Count);
+
+            // The Photos page shows them, and by folder (whatever this system's separator).
+            var photos = ctx.Render<Prinotor.Web.Components.Pages.Photos>();
+            photos.WaitForAssertion(() => Assert.Equal(2, photos.FindAll(".tile").Count));
+            photos.FindAll("button").First(b => b.TextContent.Trim() == "Folders").Click();
+            photos.Find(".folder-tile").Click();
+            Assert.Equal("cake.jpg", photos.Find(".tile").TextContent.Trim()[..8]);
+            Assert.Contains("folder=2024", photos.FindAll("a").Single(a => a.TextContent.Contains("Organize here")).GetAttribute("href"));
 
             dir.File("Pictures/2024/new.jpg", "jpeg");
             var refresh = ctx.Render<RefreshButton>(p => p.Add(x => x.Library, LibraryKind.PersonalMedia));
