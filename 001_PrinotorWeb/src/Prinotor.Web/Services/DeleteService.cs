@@ -146,7 +146,7 @@ public sealed class DeleteService(RootRegistry roots, CatalogDb catalog, FileLog
         if (!CanDiscard(path)) throw new ArgumentException("This drive can't keep deleted files, so delete the folder" +
             " in File Explorer if you're sure.");
 
-        var prefix = relFolder.TrimEnd('\\') + '\\';
+        var prefix = relFolder.TrimEnd(Path.DirectorySeparatorChar) + Path.DirectorySeparatorChar;
         var targets = catalog.QueryMedia(new CatalogDb.MediaQuery { RootId = rootId })
             .Where(f => f.RelativePath.StartsWith(prefix, StringComparison.OrdinalIgnoreCase))
             .ToList();
