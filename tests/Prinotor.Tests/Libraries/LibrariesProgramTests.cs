@@ -46,8 +46,8 @@ public sealed class LibrariesProgramTests
             var photos = ctx.Render<Prinotor.Web.Components.Pages.Photos>();
             photos.WaitForAssertion(() => Assert.Equal(2, photos.FindAll(".tile").Count));
             photos.FindAll("button").First(b => b.TextContent.Trim() == "Folders").Click();
-            photos.Find(".folder-tile").Click();
-            Assert.Equal("cake.jpg", photos.Find(".tile").TextContent.Trim()[..8]);
+            photos.WaitForElement(".folder-tile", TimeSpan.FromSeconds(5)).Click();
+            photos.WaitForAssertion(() => Assert.Equal("cake.jpg", photos.Find(".tile").TextContent.Trim()[..8]));
             Assert.Contains("folder=2024", photos.FindAll("a").Single(a => a.TextContent.Contains("Organize here")).GetAttribute("href"));
 
             dir.File("Pictures/2024/new.jpg", "jpeg");
