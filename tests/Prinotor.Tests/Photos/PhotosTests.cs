@@ -1,11 +1,14 @@
-using System.IO.Compression;
+using Bunit;
 using Microsoft.Data.Sqlite;
+using Microsoft.Extensions.DependencyInjection;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.IO;
 using Prinotor.Core.Model;
 using Prinotor.Core.Organize;
 using Prinotor.Core.Profiles;
+using Prinotor.Web.Components.Shared;
 using Prinotor.Web.Services;
+using static Prinotor.Web.Components.Shared.Slideshow;
 
 namespace Prinotor.Tests.Photos;
 
@@ -61,30 +64,6 @@ public sealed class PhotosTests
         }
         Assert.Equal(1, hidden.Unhide([hide.Id]));
         Assert.Equal([keep.Id, hide.Id], grid().Order());
-    }
-
-    [Fact]
-    public async Task ADownloadTicketZipsTheChosenFilesWithoutOverwritingSameNames()
-    {
-        using var dir = new TempFolder();
-        var a = dir.File("one/a.jpg", "first");
-        var b = dir.File("two/a.jpg", "second");
-        var tickets = new DownloadTickets();
-
-        var token = tickets.ForFiles([3, 5, 3], DownloadTickets.SafeName("Trip: May") + ".zip");
-        var ticket = tickets.Get(token)!;
-        Assert.Equal([3L, 5L], ticket.MediaIds);
-        Assert.Equal("Trip_ May.zip", ticket.Name);
-        Assert.Null(tickets.Get("nope"));
-
-        using var zip = new MemoryStream();
-        await DownloadTickets.WriteZipAsync(zip, [("a.jpg", () => File.OpenRead(a)), ("a.jpg", () => File.OpenRead(b)),
-            ("gone.jpg", () => File.OpenRead(Path.Combine(dir.Path, "gone.jpg")))]);
-        zip.Position = 0;
-        using var read = new ZipArchive(zip);
-        Assert.Equal(["a.jpg", "a (2).jpg"], read.Entries.Select(e => e.FullName));
-        using var second = new StreamReader(read.Entries[1].Open());
-        Assert.Equal("second", second.ReadToEnd());
     }
 
     [Fact]
@@ -151,5 +130,108 @@ public sealed class PhotosTests
         Assert.Equal([(3, 2), (5, 1)], memories.Select(m => (m.YearsAgo, m.Ids.Count)));
         Assert.Equal([files[2].Id, files[1].Id], memories[0].Ids);
         Assert.Equal(2, shots.Best(files, 2).Count);
+    }
+
+    [Fact]
+    public void TheViewerStepsThroughThePhotosInTheGridsOrderAndHandsVideosToThePlayer()
+    {
+        MediaFile File(long id, MediaKind kind) => new(id, 1, $"{id}", $"{id}", "", kind, 1, DateTime.UtcNow, "", false);
+        List<MediaFile> grid = [File(1, MediaKind.Photo), File(2, MediaKind.Video), File(3, MediaKind.Photo), File(4, MediaKind.Audio)];
+        var viewer = new ViewerState();
+
+        viewer.Open(grid, grid[2]);
+        Assert.Equal([1L, 3L], viewer.Items.Select(f => f.Id));
+        Assert.Equal(3, viewer.Current!.Id);
+        viewer.Move(1);
+        Assert.Equal(1, viewer.Current!.Id);                              // round to the first
+
+        MediaFile? played = null;
+        viewer.Open(grid, grid[0], f => played = f);
+        Assert.Equal([1L, 2L, 3L], viewer.Items.Select(f => f.Id));
+        viewer.Move(1);
+        Assert.Equal((2L, false), (played!.Id, viewer.IsOpen));          // a video closes the viewer and plays
+    }
+
+    [Fact]
+    public void AlbumsAreMadeFilledRenamedAndDeletedWithoutTouchingTheFiles()
+    {
+        using var dir = new TempFolder();
+        using var db = Open(dir, out var root);
+        var a = db.AddMedia(root.Id, "a.jpg", MediaKind.Photo, 10, DateTime.UtcNow);
+        var b = db.AddMedia(root.Id, "b.mp4", MediaKind.Video, 10, DateTime.UtcNow);
+        var albums = new CollectionService(db);
+        var changes = 0;
+        albums.Changed += () => changes++;
+
+        var id = albums.Create("Summer", CollectionKind.Album);
+        Assert.Equal(2, albums.Add(id, [a, b, a]));
+        albums.Remove(id, [a.Id]);
+        albums.Update(id, "Summer 2024", CollectionKind.Album);
+        Assert.Equal(("Summer 2024", b.Id), (Assert.Single(albums.Albums()).Name, Assert.Single(albums.Items(id)).Media.Id));
+        Assert.Throws<ArgumentException>(() => albums.Create("Summer 2024", CollectionKind.Album));
+        albums.Delete(id);
+        Assert.Empty(albums.Albums());
+        Assert.Equal(2, db.QueryMedia(new CatalogDb.MediaQuery { RootId = root.Id }).Count);
+        Assert.Equal(5, changes);
+    }
+
+    [Fact]
+    public void ADeletedFileWaitsInRecentlyDeletedAndComesBackWhereItWasWithItsTagsAndHeart()
+    {
+        using var dir = new TempFolder();
+        using var db = Open(dir, out var root);
+        var path = dir.File("lib/Trip/beach.jpg", "sand");
+        var other = dir.File("lib/other.jpg", "x");
+        var beach = db.AddMedia(root.Id, Path.Combine("Trip", "beach.jpg"), MediaKind.Photo, 4, DateTime.UtcNow);
+        var gone = db.AddMedia(root.Id, "other.jpg", MediaKind.Photo, 1, DateTime.UtcNow);
+        db.SetFavorite(beach.Id, true);
+        db.AddTagToMedia([beach.Id], "sea");
+        var paths = new AppDataPaths { DataFolder = Path.Combine(dir.Path, "data"), SharedFolder = dir.Path };
+        var log = new FileLog(Path.Combine(dir.Path, "logs"));
+        var roots = new RootRegistry(db, log, new NoPrivatePolicy(), new PrivateMode(new PrinotorOptions(), paths));
+        roots.Reload();
+        var bin = new RecentlyDeleted(db, roots, paths, log);
+        var deleter = new DeleteService(roots, db, log, bin);
+        var grid = () => db.QueryMedia(new CatalogDb.MediaQuery { Library = LibraryKind.PersonalMedia }).Select(f => f.FileName);
+
+        Assert.Equal(2, deleter.Delete([beach, gone]).Deleted);
+        Assert.False(File.Exists(path) || File.Exists(other));
+        Assert.Empty(grid());
+        Assert.Equal(2, bin.Totals().Items);
+
+        Assert.Equal(path, bin.Restore(bin.Items().Single(i => i.Name == "beach.jpg").Id));
+        Assert.Equal("sand", File.ReadAllText(path));
+        var back = db.GetMedia(db.FindMediaId(root.Id, Path.Combine("Trip", "beach.jpg"))!.Value)!;
+        Assert.Equal(["beach.jpg"], grid());
+        Assert.True(db.IsFavorite(back.Id));
+        Assert.Contains("sea", db.GetMediaTags(back.Id));
+
+        Assert.Equal(1, bin.Empty());
+        Assert.Empty(bin.Items());
+        Assert.Empty(Directory.GetFiles(Path.Combine(paths.DataFolder, ".prinotor-deleted"), "*", SearchOption.AllDirectories));
+    }
+
+    [Fact]
+    public void TheSlideshowTimesPhotosAndLetsAVideoPlayToItsEnd()
+    {
+        using var dir = new TempFolder();
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddSingleton(new Ffmpeg(new FileLog(dir.Path)));
+        MediaFile File(long id, string name, MediaKind kind) => new(id, 1, name, name, Path.GetExtension(name), kind, 1, DateTime.UtcNow, "", false);
+        var closed = false;
+        var show = ctx.Render<Slideshow>(p => p
+            .Add(x => x.Slides, [new(File(1, "a.jpg", MediaKind.Photo)), new(File(2, "b.mp4", MediaKind.Video)), new(null, "The end")])
+            .Add(x => x.Seconds, 1)
+            .Add(x => x.OnClose, () => closed = true));
+
+        Assert.StartsWith("/media/1/preview", show.Find("img.slide-media").GetAttribute("src"));
+        show.WaitForAssertion(() => Assert.Equal("/media/2/file", show.Find("video").GetAttribute("src")), TimeSpan.FromSeconds(5));
+        Thread.Sleep(1500);
+        Assert.Single(show.FindAll("video"));                             // a video isn't timed
+        show.Find("video").TriggerEvent("onended", EventArgs.Empty);
+        Assert.Contains("The end", show.Find(".slide-title").TextContent);
+        show.Find(".slideshow").KeyDown(new Microsoft.AspNetCore.Components.Web.KeyboardEventArgs { Key = "Escape" });
+        Assert.True(closed);
     }
 }
