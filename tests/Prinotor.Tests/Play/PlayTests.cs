@@ -103,4 +103,40 @@ public sealed class PlayTests
         Assert.Equal(["c.mp3", "b.mp3"], db.GetPlaylistEntries(list.Id).Select(e => e.Media.FileName));
         Assert.Equal(("Summer", 2), db.GetPlaylists().Select(p => (p.Name, p.ItemCount)).Single());
     }
+
+    [Fact]
+    public void ATvShowKeepsItsEpisodesInOrderAndKidsCantChangeIt()
+    {
+        using var dir = new TempFolder();
+        using var db = Open(dir, LibraryKind.Movies, out var root);
+        MediaFile Video(string name) => db.AddMedia(root.Id, name, MediaKind.Video, 1, DateTime.UtcNow);
+        var episodes = new[] { Video("Show S01E02.mp4"), Video("Show 1x01.mkv"), Video("Show S02E01.mp4") };
+        var collections = new CollectionService(db);
+
+        Assert.Equal(CollectionKind.Season, CollectionService.Guess(episodes));
+        Assert.Equal(CollectionKind.Playlist, CollectionService.Guess([Video("Film Pt. 2 (1999).mp4")]));
+        var show = collections.Create("Show", CollectionService.Guess(episodes));
+        Assert.Equal(3, collections.Add(show, episodes.Append(db.AddMedia(root.Id, "poster.jpg", MediaKind.Photo, 1, DateTime.UtcNow))));
+        Assert.Equal(["S01E01", "S01E02", "S02E01"], collections.Items(show).Select(i => i.Label));
+        Assert.Equal((CollectionKind.Season, 3), collections.Movies().Select(c => (c.Kind, c.ItemCount)).Single());
+        using (ViewerScope.Use(new ViewerContext(3, ProfileRole.Kids, new ViewerFilter([root.Id], [], []))))
+            Assert.ThrowsAny<Exception>(() => collections.Remove(show, [episodes[0].Id]));
+    }
+
+    [Fact]
+    public void ACustomLibraryShowsItsOwnFoldersKindsAndGoesWithThem()
+    {
+        using var dir = new TempFolder();
+        using var db = Open(dir, LibraryKind.Movies, out _);
+        var id = db.CreateCustomLibrary("Concerts", LibraryContent.Videos);
+        Assert.Throws<ArgumentException>(() => db.CreateCustomLibrary("concerts", LibraryContent.Music));
+        Assert.Throws<ArgumentException>(() => db.CreateCustomLibrary("Movies", LibraryContent.Music));
+        var folder = db.AddRoot(LibraryKind.Custom, Directory.CreateDirectory(Path.Combine(dir.Path, "gigs")).FullName, "gigs", id);
+
+        var concerts = Assert.Single(db.GetCustomLibraries());
+        Assert.Equal(("Concerts", LibraryContent.Videos, id), (concerts.Name, concerts.Content, folder.LibraryId));
+        Assert.True(concerts.Shows(MediaKind.Video) && !concerts.Shows(MediaKind.Audio) && !concerts.Shows(MediaKind.Photo));
+        db.DeleteCustomLibrary(id);
+        Assert.DoesNotContain(db.GetRoots(), r => r.Id == folder.Id);
+    }
 }

@@ -55,6 +55,46 @@ public sealed class PlayerAndIndexerTests
     }
 
     [Fact]
+    public void AVideoTheBrowserCantPlayIsConvertedRecordedAndResumedWhereItStopped()
+    {
+        using var dir = new TempFolder();
+        using var db = Open(dir, LibraryKind.Movies, out var root, out var roots);
+        var log = new FileLog(dir.Path);
+        var (progress, later, history) = (new ProgressService(db), new WatchLaterService(db), new HistoryService(db));
+        var player = new PlayerState(roots, new Ffmpeg(log), progress, new UiPrefs(db, log), db, later, history);
+        var film = db.AddMedia(root.Id, "Old film.avi", MediaKind.Video, 1, DateTime.UtcNow);
+        Assert.True(later.Toggle(film));                                // the clock button
+
+        player.Play(film);
+        Assert.StartsWith($"/media/{film.Id}/transcode?start=0&v=", player.Source);
+        foreach (var at in new[] { 0.0, 5, 9, 30, 95 }) player.ReportPosition(at, 600); // the jump to 95 isn't listening
+        var play = Assert.Single(history.List(false));
+        Assert.Equal((film.Id, 30.0, 95.0), (play.Media.Id, play.Seconds, play.Position));
+        Assert.Equal(95, progress.Get(film.Id)!.Position);
+
+        player.Play(film);                                              // again: the stream starts a little before
+        Assert.Equal((95.0, 92.0), (player.ResumedFrom, player.TranscodeStart));
+        Assert.StartsWith($"/media/{film.Id}/transcode?start=92&v=", player.Source);
+        player.ReportPosition(200, 600);
+        player.Ended();
+        Assert.Null(progress.Get(film.Id));
+        Assert.False(later.Contains(film.Id));                          // watched: off the Watch later list
+    }
+
+    [Fact]
+    public async Task MusicLookupDoesNothingWithoutSongFinders()
+    {
+        using var dir = new TempFolder();
+        using var db = Open(dir, LibraryKind.Music, out var root, out var roots);
+        var song = db.AddMedia(root.Id, "a.mp3", MediaKind.Audio, 1, DateTime.UtcNow);
+        db.SaveFileInfo(song.Id, song.Size, song.ModifiedUtc, "A", "Someone", null, null, null, null); // no album: to look up
+        var lookup = new MusicLookup(db, roots, []);
+        Assert.Equal(1, lookup.Pending());
+        Assert.Equal(0, await lookup.LookUpPendingAsync(null, CancellationToken.None));
+        Assert.Empty(lookup.All());
+    }
+
+    [Fact]
     public async Task DocumentsAreFoundByAWordInside()
     {
         using var dir = new TempFolder();
