@@ -105,18 +105,21 @@ public sealed class PlayerAndIndexerTests
         await File.WriteAllBytesAsync(Path.Combine(dir.Path, "lib", "policy.pdf"), pdf.Build());
         dir.File("lib/notes.txt", "Remember the boathouse key.");
         dir.File("lib/plan.docx", "not read");
-        foreach (var name in new[] { "policy.pdf", "notes.txt", "plan.docx" })
+        using (var docx = new System.IO.Compression.ZipArchive(File.Create(Path.Combine(dir.Path, "lib", "minutes.docx")), System.IO.Compression.ZipArchiveMode.Create))
+        using (var xml = new StreamWriter(docx.CreateEntry("word/document.xml").Open()))
+            xml.Write("""<w:document xmlns:w="w"><w:body><w:p><w:r><w:t>Paint the boat</w:t></w:r><w:r><w:t>house</w:t></w:r></w:p></w:body></w:document>""");
+        foreach (var name in new[] { "policy.pdf", "notes.txt", "plan.docx", "minutes.docx" })
             db.AddMedia(root.Id, name, MediaKind.Document, new FileInfo(Path.Combine(dir.Path, "lib", name)).Length, DateTime.UtcNow);
 
         var indexer = new DocumentIndexer(db, roots, new FileLog(dir.Path));
         var done = new TaskCompletionSource();
-        indexer.Changed += () => { if (indexer.Status() is { Read: 2, Failed: 1 }) done.TrySetResult(); };
+        indexer.Changed += () => { if (indexer.Status() is { Read: 3, Failed: 1 }) done.TrySetResult(); };
         await indexer.StartAsync(CancellationToken.None);
         await done.Task.WaitAsync(TimeSpan.FromSeconds(60));
         await indexer.StopAsync(CancellationToken.None);
 
-        Assert.Equal(["notes.txt", "policy.pdf"],
+        Assert.Equal(["minutes.docx", "notes.txt", "policy.pdf"],
             db.SearchDocumentText("boathouse").Select(h => db.GetMediaByIds([h.MediaId])[0].FileName).Order());
-        Assert.Equal((3, 2, 1), (indexer.Status().Total, indexer.Status().Read, indexer.Status().Failed));
+        Assert.Equal((4, 3, 1), (indexer.Status().Total, indexer.Status().Read, indexer.Status().Failed));
     }
 }
