@@ -127,7 +127,7 @@ public sealed class CatalogMembersTests
     public void DocumentTextReadsPlainTextAndPdf()
     {
         Assert.True(DocumentText.CanRead(".PDF") && DocumentText.CanRead("md"));
-        Assert.False(DocumentText.CanRead(".docx"));
+        Assert.False(DocumentText.CanRead(".doc"));
         using var dir = new TempFolder();
         Assert.Equal("hello notes", DocumentText.Extract(dir.File("a.txt", "  hello notes\n")));
 

@@ -139,4 +139,24 @@ public sealed class PlayTests
         db.DeleteCustomLibrary(id);
         Assert.DoesNotContain(db.GetRoots(), r => r.Id == folder.Id);
     }
+
+    [Fact]
+    public void YourGenreWinsOverTheFilesAndTheAssistants()
+    {
+        using var dir = new TempFolder();
+        using var db = Open(dir, LibraryKind.Movies, out var root);
+        var film = db.AddMedia(root.Id, "film.mp4", MediaKind.Video, 1, DateTime.UtcNow);
+        var other = db.AddMedia(root.Id, "other.mp4", MediaKind.Video, 1, DateTime.UtcNow);
+        db.SaveFileInfo(film.Id, 1, film.ModifiedUtc, null, null, null, "Drama", null, null);
+        Assert.Equal(1, db.SetGenre([film.Id, other.Id], "Comedy; comedy", GenreSource.Ai));   // only where there is none
+        db.SetGenre([film.Id], "Comedy", GenreSource.You);                                     // GenreDialog's Save
+        db.SaveFileInfo(film.Id, 2, film.ModifiedUtc, null, null, null, "Drama", null, null); // the file read again
+        db.SetGenre([film.Id], "Horror", GenreSource.Ai);
+
+        var info = db.GetMediaInfo();
+        Assert.Equal(("Comedy", GenreSource.You), (info[film.Id].Genre, info[film.Id].GenreFrom));
+        Assert.Equal(("Comedy", GenreSource.Ai), (info[other.Id].Genre, info[other.Id].GenreFrom));
+        db.SetGenre([film.Id], null, GenreSource.You);                                         // GenreDialog's Clear
+        Assert.Equal(GenreSource.None, db.GetMediaInfo()[film.Id].GenreFrom);
+    }
 }
