@@ -55,6 +55,46 @@ public sealed class PlayerAndIndexerTests
     }
 
     [Fact]
+    public void AVideoTheBrowserCantPlayIsConvertedRecordedAndResumedWhereItStopped()
+    {
+        using var dir = new TempFolder();
+        using var db = Open(dir, LibraryKind.Movies, out var root, out var roots);
+        var log = new FileLog(dir.Path);
+        var (progress, later, history) = (new ProgressService(db), new WatchLaterService(db), new HistoryService(db));
+        var player = new PlayerState(roots, new Ffmpeg(log), progress, new UiPrefs(db, log), db, later, history);
+        var film = db.AddMedia(root.Id, "Old film.avi", MediaKind.Video, 1, DateTime.UtcNow);
+        Assert.True(later.Toggle(film));                                // the clock button
+
+        player.Play(film);
+        Assert.StartsWith($"/media/{film.Id}/transcode?start=0&v=", player.Source);
+        foreach (var at in new[] { 0.0, 5, 9, 30, 95 }) player.ReportPosition(at, 600); // the jump to 95 isn't listening
+        var play = Assert.Single(history.List(false));
+        Assert.Equal((film.Id, 30.0, 95.0), (play.Media.Id, play.Seconds, play.Position));
+        Assert.Equal(95, progress.Get(film.Id)!.Position);
+
+        player.Play(film);                                              // again: the stream starts a little before
+        Assert.Equal((95.0, 92.0), (player.ResumedFrom, player.TranscodeStart));
+        Assert.StartsWith($"/media/{film.Id}/transcode?start=92&v=", player.Source);
+        player.ReportPosition(200, 600);
+        player.Ended();
+        Assert.Null(progress.Get(film.Id));
+        Assert.False(later.Contains(film.Id));                          // watched: off the Watch later list
+    }
+
+    [Fact]
+    public async Task MusicLookupDoesNothingWithoutSongFinders()
+    {
+        using var dir = new TempFolder();
+        using var db = Open(dir, LibraryKind.Music, out var root, out var roots);
+        var song = db.AddMedia(root.Id, "a.mp3", MediaKind.Audio, 1, DateTime.UtcNow);
+        db.SaveFileInfo(song.Id, song.Size, song.ModifiedUtc, "A", "Someone", null, null, null, null); // no album: to look up
+        var lookup = new MusicLookup(db, roots, []);
+        Assert.Equal(1, lookup.Pending());
+        Assert.Equal(0, await lookup.LookUpPendingAsync(null, CancellationToken.None));
+        Assert.Empty(lookup.All());
+    }
+
+    [Fact]
     public async Task DocumentsAreFoundByAWordInside()
     {
         using var dir = new TempFolder();
@@ -65,18 +105,21 @@ public sealed class PlayerAndIndexerTests
         await File.WriteAllBytesAsync(Path.Combine(dir.Path, "lib", "policy.pdf"), pdf.Build());
         dir.File("lib/notes.txt", "Remember the boathouse key.");
         dir.File("lib/plan.docx", "not read");
-        foreach (var name in new[] { "policy.pdf", "notes.txt", "plan.docx" })
+        using (var docx = new System.IO.Compression.ZipArchive(File.Create(Path.Combine(dir.Path, "lib", "minutes.docx")), System.IO.Compression.ZipArchiveMode.Create))
+        using (var xml = new StreamWriter(docx.CreateEntry("word/document.xml").Open()))
+            xml.Write("""<w:document xmlns:w="w"><w:body><w:p><w:r><w:t>Paint the boat</w:t></w:r><w:r><w:t>house</w:t></w:r></w:p></w:body></w:document>""");
+        foreach (var name in new[] { "policy.pdf", "notes.txt", "plan.docx", "minutes.docx" })
             db.AddMedia(root.Id, name, MediaKind.Document, new FileInfo(Path.Combine(dir.Path, "lib", name)).Length, DateTime.UtcNow);
 
         var indexer = new DocumentIndexer(db, roots, new FileLog(dir.Path));
         var done = new TaskCompletionSource();
-        indexer.Changed += () => { if (indexer.Status() is { Read: 2, Failed: 1 }) done.TrySetResult(); };
+        indexer.Changed += () => { if (indexer.Status() is { Read: 3, Failed: 1 }) done.TrySetResult(); };
         await indexer.StartAsync(CancellationToken.None);
         await done.Task.WaitAsync(TimeSpan.FromSeconds(60));
         await indexer.StopAsync(CancellationToken.None);
 
-        Assert.Equal(["notes.txt", "policy.pdf"],
+        Assert.Equal(["minutes.docx", "notes.txt", "policy.pdf"],
             db.SearchDocumentText("boathouse").Select(h => db.GetMediaByIds([h.MediaId])[0].FileName).Order());
-        Assert.Equal((3, 2, 1), (indexer.Status().Total, indexer.Status().Read, indexer.Status().Failed));
+        Assert.Equal((4, 3, 1), (indexer.Status().Total, indexer.Status().Read, indexer.Status().Failed));
     }
 }
