@@ -48,8 +48,6 @@ public static class DownloadEndpoints
             var disposition = new Microsoft.Net.Http.Headers.ContentDispositionHeaderValue("attachment");
             disposition.SetHttpFileName(ticket.Name);
             ctx.Response.Headers.ContentDisposition = disposition.ToString();
-            // The zip writes each entry's closing record synchronously when its stream is closed.
-            ctx.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpBodyControlFeature>()!.AllowSynchronousIO = true;
             await DownloadTickets.WriteZipAsync(ctx.Response.Body, files, ctx.RequestAborted);
         });
     }
