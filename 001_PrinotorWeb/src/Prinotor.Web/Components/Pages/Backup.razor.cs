@@ -501,7 +501,7 @@ public class Backup : RootAwarePage
                 __builder.AddContent(126, 
 #nullable restore
 #line 198 "Pages/Backup.razor"
-                      last is null ? "Never run" : "Last run " + Format.Date(last.StartedUtc) + " · " + (last.State == RunState.Succeeded ? "done" : last.State == RunState.Failed ? "finished with problems" : last.State.ToString().ToLowerInvariant())
+                      last is null ? "Never run" : "Last run " + Format.Date(last.StartedUtc) + " · " + (last.State == RunState.Succeeded ? "done" : last.State is RunState.Failed or RunState.CompletedWithErrors ? "finished with problems" : last.State.ToString().ToLowerInvariant())
 
 #line default
 #line hidden

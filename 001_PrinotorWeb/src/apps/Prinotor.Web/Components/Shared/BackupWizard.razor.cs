@@ -338,7 +338,7 @@ public class BackupWizard : ComponentBase, IDisposable
 
     // Disk checks need a `BackupSet` to compare overlaps against, but the set
     // may not exist yet, so build a throwaway one from what's on screen.
-    private BackupSet Draft => _set ?? new BackupSet(0, _tempKey, _name, 0, new Dictionary<string, string>(), [], DateTime.UtcNow, new HashSet<string>());
+    private BackupSet Draft => _set ?? new BackupSet(0, _tempKey, _name, 0, new Dictionary<string, string>(), [], DateTime.UtcNow, new HashSet<string>(_picked));
 
     private bool DiskReady => _checks.Count > 0 && _checks.Where(c => c.Blocking).All(c => c.Ok);
 
