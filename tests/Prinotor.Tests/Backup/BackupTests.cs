@@ -113,6 +113,47 @@ public sealed class BackupTests : IDisposable
     }
 
     [Fact]
+    public void AnUnpluggedDiskIsCleanedWhenItComesBackAndADeletedSetTakesItsFiles()
+    {
+        var (db, sets, root, set, disk) = Setup("1GB", ("a.jpg", "one"), ("trip/b.jpg", "two"));
+        using var _ = db;
+        List<BackupSource> sources = [MultiDiskBackup.FromRoot(root, true)];
+        sets.Run(set.Id, sources, null, default, []);
+        db.RenameBackupDisk(set.Disks.Single().Id, "Blue Seagate");
+        set = db.GetBackupSet(set.Id)!;
+
+        // Removed while unplugged: its files wait for it, and the page asks once it's back.
+        Directory.Move(disk, disk + "-away");
+        Assert.Equal(["Blue Seagate"], sets.RemoveDisk(set, set.Disks.Single(), deleteFromDisk: true).Deferred);
+        var pending = Assert.Single(sets.PendingDeletes());
+        Assert.Null(sets.Locate(pending));
+        Directory.Move(disk + "-away", disk);
+        Assert.Equal(disk, sets.Locate(pending));
+        Assert.Equal(2, sets.DeletePending(pending.Key).Files);
+        Assert.Empty(sets.PendingDeletes());
+        Assert.Empty(Directory.GetFileSystemEntries(disk));
+
+        // Deleting a set deletes its files on a connected disk, and what its last run left undone.
+        sets.AddDisk(set, disk, "Blue Seagate");
+        sets.Run(set.Id, sources, null, default, []);
+        db.SetSetting(MultiDiskBackup.IncompleteKey(set.Id), "1 file(s) didn't fit");
+        Assert.Equal(2, sets.RemoveSet(db.GetBackupSet(set.Id)!, deleteFromDisks: true).DeletedFiles);
+        Assert.Empty(Directory.GetFileSystemEntries(disk));
+        Assert.Null(db.GetBackupSet(set.Id));
+        Assert.Null(db.GetSetting(MultiDiskBackup.IncompleteKey(set.Id)));
+    }
+
+    [Fact]
+    public void AReconnectedDriveIsFoundByItsSerialUnderAnotherLetter()
+    {
+        string[] drives = [@"C:\", @"E:\", @"F:\"];
+        string? Serial(string drive) => drive == @"F:\" ? "CAFE-0001" : "0000-0000";
+        Assert.Equal(@"F:\Photos", DriveReconnect.NewHome(@"E:\Photos", "CAFE-0001", drives, Serial, p => p == @"F:\Photos"));
+        Assert.Null(DriveReconnect.NewHome(@"E:\Photos", "CAFE-0001", drives, Serial, _ => false));
+        Assert.Null(DriveReconnect.NewHome("/media/usb/Photos", "CAFE-0001", ["/"], Serial, _ => true));
+    }
+
+    [Fact]
     public void ALibraryWhoseFolderIsGoneIsShownFromItsBackupAndSwitchedBack()
     {
         var (db, sets, root, set, disk) = Setup("1GB", ("a.jpg", "one"), ("trip/b.jpg", "two"));
