@@ -156,7 +156,7 @@ public sealed class MemorySafety(CatalogDb catalog, IDiskIdentity disks)
     public static string TopFolder(string relPath)
     {
         var parts = relPath.Replace('/', '\\').Split('\\', StringSplitOptions.RemoveEmptyEntries);
-        return parts.Length <= 1 ? "" : string.Join('\\', parts.Take(Math.Min(2, parts.Length - 1)));
+        return parts.Length <= 1 ? "" : string.Join(Path.DirectorySeparatorChar, parts.Take(Math.Min(2, parts.Length - 1)));
     }
 
     private sealed class HeldComparer : IEqualityComparer<(long, string, string)>
