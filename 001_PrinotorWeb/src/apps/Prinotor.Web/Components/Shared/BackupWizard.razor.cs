@@ -1147,7 +1147,7 @@ public class BackupWizard : ComponentBase, IDisposable
                 builder.AddContent(479, " ");
                 builder.OpenElement(480, "span");
                 builder.AddAttribute(481, "class", "mono");
-                builder.AddContent(482, sample.RootFolder + "\\" + sample.RelPath);
+                builder.AddContent(482, Path.Combine(sample.RootFolder, sample.RelPath));
                 builder.CloseElement();
                 builder.AddContent(483, " ");
                 builder.OpenElement(484, "span");
