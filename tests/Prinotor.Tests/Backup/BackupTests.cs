@@ -90,6 +90,15 @@ public sealed class BackupTests : IDisposable
 
         Assert.Equal((1, 1, RunState.CompletedWithErrors), (report.Copied, report.NoRoom, report.State));
         Assert.Contains("didn't fit", db.GetSetting(MultiDiskBackup.IncompleteKey(set.Id)));
+
+        // A second disk takes the rest: the set spreads over both.
+        var second = Directory.CreateDirectory(Path.Combine(_dir.Path, "usb2")).FullName;
+        TestDisks.Configure(TestDisks.Parse($"{Path.Combine(_dir.Path, "home")}=1GB;{Path.Combine(_dir.Path, "usb")}=1KB;{second}=1GB"));
+        sets.AddDisk(set, second, "Second");
+        var again = sets.Run(set.Id, [MultiDiskBackup.FromRoot(root, true)], null, default, []);
+        Assert.Equal((1, 0, RunState.Succeeded), (again.Copied, again.NoRoom, again.State));
+        Assert.Single(Directory.GetFiles(Path.Combine(second, "Photos")));
+        Assert.Null(db.GetSetting(MultiDiskBackup.IncompleteKey(set.Id)));
     }
 
     [Fact]
