@@ -63,9 +63,9 @@ public sealed class BackupTests : IDisposable
     }
 
     [Fact]
-    public void ValidateDiskRefusesALibraryAndTheDataFolder()
+    public void ValidateDiskRefusesALibraryAndTheDataFolderAndWarnsWhenTooSmall()
     {
-        var (db, sets, root, set, disk) = Setup("1GB", ("a.jpg", "photo"));
+        var (db, sets, root, set, disk) = Setup("1KB", ("a.jpg", new string('a', 2000)));
         using var _ = db;
         var data = Path.GetDirectoryName(db.DatabasePath)!;
         var inLibrary = Directory.CreateDirectory(Path.Combine(root.Path, "backup")).FullName;
@@ -77,6 +77,8 @@ public sealed class BackupTests : IDisposable
         Assert.Equal("Not used yet", Refused(disk));
         Assert.Equal("Folder", Refused(Path.Combine(_dir.Path, "usb", "missing")));
         Assert.Null(Refused(other));
+        // Too small for everything: a warning (another disk can take the rest), not a refusal.
+        Assert.Contains(sets.ValidateDisk(other, set, [root], data, false), c => c is { Name: "Room", Ok: false, Blocking: false });
         Assert.Equal("Separate disk", Refused(Directory.CreateDirectory(Path.Combine(_dir.Path, "elsewhere")).FullName));
     }
 
