@@ -63,9 +63,9 @@ public sealed class BackupTests : IDisposable
     }
 
     [Fact]
-    public void ValidateDiskRefusesALibraryAndTheDataFolder()
+    public void ValidateDiskRefusesALibraryAndTheDataFolderAndWarnsWhenTooSmall()
     {
-        var (db, sets, root, set, disk) = Setup("1GB", ("a.jpg", "photo"));
+        var (db, sets, root, set, disk) = Setup("1KB", ("a.jpg", new string('a', 2000)));
         using var _ = db;
         var data = Path.GetDirectoryName(db.DatabasePath)!;
         var inLibrary = Directory.CreateDirectory(Path.Combine(root.Path, "backup")).FullName;
@@ -77,6 +77,8 @@ public sealed class BackupTests : IDisposable
         Assert.Equal("Not used yet", Refused(disk));
         Assert.Equal("Folder", Refused(Path.Combine(_dir.Path, "usb", "missing")));
         Assert.Null(Refused(other));
+        // Too small for everything: a warning (another disk can take the rest), not a refusal.
+        Assert.Contains(sets.ValidateDisk(other, set, [root], data, false), c => c is { Name: "Room", Ok: false, Blocking: false });
         Assert.Equal("Separate disk", Refused(Directory.CreateDirectory(Path.Combine(_dir.Path, "elsewhere")).FullName));
     }
 
@@ -90,6 +92,15 @@ public sealed class BackupTests : IDisposable
 
         Assert.Equal((1, 1, RunState.CompletedWithErrors), (report.Copied, report.NoRoom, report.State));
         Assert.Contains("didn't fit", db.GetSetting(MultiDiskBackup.IncompleteKey(set.Id)));
+
+        // A second disk takes the rest: the set spreads over both.
+        var second = Directory.CreateDirectory(Path.Combine(_dir.Path, "usb2")).FullName;
+        TestDisks.Configure(TestDisks.Parse($"{Path.Combine(_dir.Path, "home")}=1GB;{Path.Combine(_dir.Path, "usb")}=1KB;{second}=1GB"));
+        sets.AddDisk(set, second, "Second");
+        var again = sets.Run(set.Id, [MultiDiskBackup.FromRoot(root, true)], null, default, []);
+        Assert.Equal((1, 0, RunState.Succeeded), (again.Copied, again.NoRoom, again.State));
+        Assert.Single(Directory.GetFiles(Path.Combine(second, "Photos")));
+        Assert.Null(db.GetSetting(MultiDiskBackup.IncompleteKey(set.Id)));
     }
 
     [Fact]
@@ -110,6 +121,47 @@ public sealed class BackupTests : IDisposable
         Assert.StartsWith("Damaged", Assert.Single(check.Samples).Detail);
         Assert.Equal(1, sets.Run(set.Id, sources, null, default, []).Copied);
         Assert.True(sets.CheckEveryFile(set.Id, sources, null, default, []).Passed);
+    }
+
+    [Fact]
+    public void AnUnpluggedDiskIsCleanedWhenItComesBackAndADeletedSetTakesItsFiles()
+    {
+        var (db, sets, root, set, disk) = Setup("1GB", ("a.jpg", "one"), ("trip/b.jpg", "two"));
+        using var _ = db;
+        List<BackupSource> sources = [MultiDiskBackup.FromRoot(root, true)];
+        sets.Run(set.Id, sources, null, default, []);
+        db.RenameBackupDisk(set.Disks.Single().Id, "Blue Seagate");
+        set = db.GetBackupSet(set.Id)!;
+
+        // Removed while unplugged: its files wait for it, and the page asks once it's back.
+        Directory.Move(disk, disk + "-away");
+        Assert.Equal(["Blue Seagate"], sets.RemoveDisk(set, set.Disks.Single(), deleteFromDisk: true).Deferred);
+        var pending = Assert.Single(sets.PendingDeletes());
+        Assert.Null(sets.Locate(pending));
+        Directory.Move(disk + "-away", disk);
+        Assert.Equal(disk, sets.Locate(pending));
+        Assert.Equal(2, sets.DeletePending(pending.Key).Files);
+        Assert.Empty(sets.PendingDeletes());
+        Assert.Empty(Directory.GetFileSystemEntries(disk));
+
+        // Deleting a set deletes its files on a connected disk, and what its last run left undone.
+        sets.AddDisk(set, disk, "Blue Seagate");
+        sets.Run(set.Id, sources, null, default, []);
+        db.SetSetting(MultiDiskBackup.IncompleteKey(set.Id), "1 file(s) didn't fit");
+        Assert.Equal(2, sets.RemoveSet(db.GetBackupSet(set.Id)!, deleteFromDisks: true).DeletedFiles);
+        Assert.Empty(Directory.GetFileSystemEntries(disk));
+        Assert.Null(db.GetBackupSet(set.Id));
+        Assert.Null(db.GetSetting(MultiDiskBackup.IncompleteKey(set.Id)));
+    }
+
+    [Fact]
+    public void AReconnectedDriveIsFoundByItsSerialUnderAnotherLetter()
+    {
+        string[] drives = [@"C:\", @"E:\", @"F:\"];
+        string? Serial(string drive) => drive == @"F:\" ? "CAFE-0001" : "0000-0000";
+        Assert.Equal(@"F:\Photos", DriveReconnect.NewHome(@"E:\Photos", "CAFE-0001", drives, Serial, p => p == @"F:\Photos"));
+        Assert.Null(DriveReconnect.NewHome(@"E:\Photos", "CAFE-0001", drives, Serial, _ => false));
+        Assert.Null(DriveReconnect.NewHome("/media/usb/Photos", "CAFE-0001", ["/"], Serial, _ => true));
     }
 
     [Fact]
