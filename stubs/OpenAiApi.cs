@@ -1,98 +1,104 @@
-// STAND-IN for OpenAI's API (https://api.openai.com/v1), which can't be had here: a loopback HTTP server
-// with the one call Prinotor's caption client (OpenAiDescriber) makes, POST /v1/responses, answered in the
-// Responses API's JSON. A key that doesn't start with "sk-" is refused (401, like a wrong key). For a
-// request with pictures and a json_schema text format, the answer is worked out from the pictures sent: their
-// mean colour named as a caption, a tag and a sentence, in the schema's fields; token counts follow the sizes
-// of what was sent and said. Point the program at it with Prinotor:OpenAiEndpoint = Url.
+// STAND-IN for OpenAI's API (https://api.openai.com/v1), which can't be reached here: a loopback HTTP server with
+// the calls Prinotor makes through the OpenAI package. A key that doesn't start with "sk-" is refused (401, like a
+// wrong key). POST /v1/responses: a request with pictures and a json_schema text format (OpenAiDescriber's cloud
+// captions) is answered from the pictures sent: their mean colour named as a caption, a tag and a sentence, in the
+// schema's fields; anything else is the assistant's chat (OpenAiChat), answered with StandInModel (OllamaServer.cs):
+// a question asking to find something gets a function_call to find_files, a function_call_output is said back as
+// output_text, and a call naming previous_response_id carries on from that response's question. Token counts follow
+// the sizes of what was sent and said. POST /v1/images/generations (OpenAiPictures) answers a flat PNG of the size
+// asked, coloured from the prompt; POST /v1/images/edits answers the photo it was sent. Point the program at it
+// with Prinotor:OpenAiEndpoint = Url + "/v1".
+using System.Buffers.Binary;
+using System.IO.Compression;
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Text.Json.Nodes;
 using SkiaSharp;
 
 namespace Prinotor.Stubs;
 
-public sealed class OpenAiApi : IDisposable
+public sealed class OpenAiApi() : LoopbackServer(0)
 {
-    private readonly HttpListener _listener = new();
     private readonly List<JsonNode> _requests = new();
+    private readonly Dictionary<string, string> _asked = new();
+    private int _count;
 
-    public OpenAiApi()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Url = $"http://127.0.0.1:{port}/v1";
-        _listener.Prefixes.Add(Url + "/");
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
-    }
-
-    /// <summary>The API's base address, for Prinotor:OpenAiEndpoint.</summary>
-    public string Url { get; }
-
-    /// <summary>The bodies of the requests received, in order.</summary>
+    /// <summary>The JSON bodies of the requests received, in order.</summary>
     public IReadOnlyList<JsonNode> Requests { get { lock (_requests) return _requests.ToList(); } }
 
-    private async Task ServeAsync()
+    protected override async Task HandleAsync(HttpListenerContext context, string path, JsonNode? body, byte[] raw)
     {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }
-            var body = JsonNode.Parse(await new StreamReader(context.Request.InputStream).ReadToEndAsync()) ?? new JsonObject();
-            lock (_requests) _requests.Add(body);
-            var key = context.Request.Headers["Authorization"]?.Replace("Bearer ", "") ?? "";
-            var (status, answer) = !key.StartsWith("sk-", StringComparison.Ordinal)
-                ? (401, new JsonObject { ["error"] = new JsonObject { ["message"] = "Incorrect API key provided.", ["type"] = "invalid_request_error", ["code"] = "invalid_api_key" } })
-                : context.Request.Url!.AbsolutePath.EndsWith("/responses", StringComparison.Ordinal)
-                    ? (200, Respond(body))
-                    : (404, new JsonObject { ["error"] = new JsonObject { ["message"] = "Unknown path.", ["type"] = "invalid_request_error" } });
-            var bytes = Encoding.UTF8.GetBytes(answer.ToJsonString());
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            await context.Response.OutputStream.WriteAsync(bytes);
-            context.Response.Close();
-        }
+        if (body is not null) lock (_requests) _requests.Add(body);
+        if (context.Request.Headers["Authorization"]?.Replace("Bearer ", "").StartsWith("sk-", StringComparison.Ordinal) != true)
+            await WriteAsync(context, 401, Error("Incorrect API key provided."));
+        else if (path is "/v1/images/generations" or "/v1/images/edits")
+            await WriteAsync(context, 200, new JsonObject
+            {
+                ["created"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
+                ["data"] = new JsonArray(new JsonObject { ["b64_json"] = Convert.ToBase64String(Picture(body, raw)) }),
+                ["usage"] = new JsonObject { ["input_tokens"] = 10, ["output_tokens"] = 1000, ["total_tokens"] = 1010, ["input_tokens_details"] = new JsonObject { ["text_tokens"] = 10, ["image_tokens"] = 0 } },
+            });
+        else if (path == "/v1/responses" && body is not null)
+            await WriteAsync(context, 200, Respond(body));
+        else
+            await WriteAsync(context, 404, Error("Not found"));
     }
 
-    /// <summary>A completed response whose output text says what colour the pictures sent are.</summary>
-    private static JsonObject Respond(JsonNode request)
+    /// <summary>A completed response: a description of the pictures sent, or the chat's next step.</summary>
+    private JsonObject Respond(JsonNode body)
     {
-        var parts = (request["input"] as JsonArray ?? []).SelectMany(item => item?["content"] as JsonArray ?? []).ToList();
-        var pictures = parts.Where(p => (string?)p?["type"] == "input_image")
+        var id = Interlocked.Increment(ref _count);
+        var pictures = (body["input"] as JsonArray ?? []).SelectMany(item => item?["content"] as JsonArray ?? [])
+            .Where(p => (string?)p?["type"] == "input_image")
             .Select(p => Convert.FromBase64String(((string)p!["image_url"]!).Split(',', 2)[1])).ToList();
-        var colour = ColourOf(pictures);
-        var said = new JsonObject
+        JsonObject output;
+        if (pictures.Count > 0 && (string?)body["text"]?["format"]?["type"] == "json_schema")
         {
-            ["caption"] = $"A {colour} picture",
-            ["tags"] = new JsonArray(colour, pictures.Count > 1 ? "video" : "photo"),
-            ["text"] = $"{pictures.Count} picture(s), mostly {colour}.",
-        }.ToJsonString();
-        int input = request.ToJsonString().Length / 4, output = said.Length / 4;
+            var colour = ColourOf(pictures);
+            output = Message(id, new JsonObject
+            {
+                ["caption"] = $"A {colour} picture",
+                ["tags"] = new JsonArray(colour, pictures.Count > 1 ? "video" : "photo"),
+                ["text"] = $"{pictures.Count} picture(s), mostly {colour}.",
+            }.ToJsonString());
+        }
+        else
+        {
+            var question = "";
+            lock (_asked) if (body["previous_response_id"]?.GetValue<string>() is { } previous) question = _asked.GetValueOrDefault(previous, "");
+            string? result = null;
+            foreach (var item in body["input"]?.AsArray().OfType<JsonObject>() ?? [])
+            {
+                if (item["type"]?.GetValue<string>() == "function_call_output") result = item["output"]!.GetValue<string>();
+                else if (item["role"]?.GetValue<string>() == "user") { question = Text(item["content"]); result = null; }
+            }
+            lock (_asked) _asked["resp_" + id] = question;
+            output = result is null && StandInModel.FindCall(question, body["tools"] is JsonArray { Count: > 0 }) is { } arguments
+                ? new JsonObject
+                {
+                    ["type"] = "function_call", ["id"] = "fc_" + id, ["call_id"] = "call_" + id, ["name"] = "find_files",
+                    ["arguments"] = arguments.ToJsonString(), ["status"] = "completed",
+                }
+                : Message(id, StandInModel.Answer(question, result));
+        }
+        int input = body.ToJsonString().Length / 4, said = output.ToJsonString().Length / 4;
         return new JsonObject
         {
-            ["id"] = "resp_" + Guid.NewGuid().ToString("N"),
-            ["object"] = "response",
-            ["created_at"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(),
-            ["status"] = "completed",
-            ["model"] = (string?)request["model"],
-            ["output"] = new JsonArray(new JsonObject
-            {
-                ["type"] = "message", ["id"] = "msg_" + Guid.NewGuid().ToString("N"), ["status"] = "completed", ["role"] = "assistant",
-                ["content"] = new JsonArray(new JsonObject { ["type"] = "output_text", ["text"] = said, ["annotations"] = new JsonArray() }),
-            }),
+            ["id"] = "resp_" + id, ["object"] = "response", ["created_at"] = DateTimeOffset.UtcNow.ToUnixTimeSeconds(), ["status"] = "completed",
+            ["model"] = body["model"]?.GetValue<string>(), ["output"] = new JsonArray(output),
             ["usage"] = new JsonObject
             {
-                ["input_tokens"] = input, ["output_tokens"] = output, ["total_tokens"] = input + output,
-                ["input_tokens_details"] = new JsonObject { ["cached_tokens"] = 0 },
-                ["output_tokens_details"] = new JsonObject { ["reasoning_tokens"] = 0 },
+                ["input_tokens"] = input, ["output_tokens"] = said, ["total_tokens"] = input + said,
+                ["input_tokens_details"] = new JsonObject { ["cached_tokens"] = 0 }, ["output_tokens_details"] = new JsonObject { ["reasoning_tokens"] = 0 },
             },
-            ["parallel_tool_calls"] = true, ["tool_choice"] = "auto", ["tools"] = new JsonArray(),
         };
     }
+
+    private static JsonObject Message(int id, string text) => new()
+    {
+        ["type"] = "message", ["id"] = "msg_" + id, ["role"] = "assistant", ["status"] = "completed",
+        ["content"] = new JsonArray(new JsonObject { ["type"] = "output_text", ["text"] = text, ["annotations"] = new JsonArray() }),
+    };
 
     /// <summary>The name of the strongest channel of the pictures' mean colour, or grey/black/white when none stands out.</summary>
     private static string ColourOf(List<byte[]> pictures)
@@ -111,5 +117,54 @@ public sealed class OpenAiApi : IDisposable
         return top == r ? "red" : top == g ? "green" : "blue";
     }
 
-    public void Dispose() => _listener.Close();
+    /// <summary>A made picture (JSON: a flat PNG of the size asked, coloured from the prompt), or an edited one
+    /// (a multipart form: the photo sent, its PNG up to the end of its IEND chunk, comes back).</summary>
+    private static byte[] Picture(JsonNode? body, byte[] raw)
+    {
+        if (body is null)
+            return raw[raw.AsSpan().IndexOf([(byte)0x89, (byte)'P', (byte)'N', (byte)'G'])..(raw.AsSpan().IndexOf("IEND"u8) + 8)];
+        var size = (body["size"]?.GetValue<string>() ?? "1024x1024").Split('x').Select(int.Parse).ToArray();
+        int width = size[0], height = size[1];
+        var rgb = BitConverter.GetBytes(body["prompt"]!.GetValue<string>().Aggregate(17, (h, c) => h * 31 + c));
+        var pixels = new MemoryStream();
+        using (var z = new ZLibStream(pixels, CompressionLevel.Fastest, leaveOpen: true))
+        {
+            var row = new byte[1 + width * 3];
+            for (var x = 0; x < width; x++) rgb.AsSpan(0, 3).CopyTo(row.AsSpan(1 + x * 3));
+            for (var y = 0; y < height; y++) z.Write(row);
+        }
+        var png = new MemoryStream();
+        png.Write([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
+        void Chunk(string type, byte[] data)
+        {
+            var bytes = Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
+            uint crc = 0xFFFFFFFF;
+            foreach (var b in bytes)
+            {
+                crc ^= b;
+                for (var k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
+            }
+            var number = new byte[4];
+            BinaryPrimitives.WriteInt32BigEndian(number, data.Length);
+            png.Write(number);
+            png.Write(bytes);
+            BinaryPrimitives.WriteUInt32BigEndian(number, ~crc);
+            png.Write(number);
+        }
+        var header = new byte[13];
+        BinaryPrimitives.WriteInt32BigEndian(header, width);
+        BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
+        header[8] = 8; header[9] = 2; // 8 bits, RGB
+        Chunk("IHDR", header);
+        Chunk("IDAT", pixels.ToArray());
+        Chunk("IEND", []);
+        return png.ToArray();
+    }
+
+    /// <summary>A message's text: a plain string, or its input_text parts.</summary>
+    private static string Text(JsonNode? content) =>
+        content is JsonArray parts ? string.Concat(parts.Select(p => p?["text"]?.GetValue<string>())) : content?.GetValue<string>() ?? "";
+
+    private static JsonObject Error(string message) =>
+        new() { ["error"] = new JsonObject { ["message"] = message, ["type"] = "invalid_request_error", ["code"] = null } };
 }

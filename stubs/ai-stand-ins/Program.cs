@@ -3,7 +3,7 @@
 using Prinotor.Stubs;
 
 using var ollama = new OllamaServer(args);
-using var openAi = new OpenAiChatApi();
+using var openAi = new OpenAiApi();
 using var anthropic = new AnthropicApi();
 Console.WriteLine($"--Prinotor:OllamaEndpoint={ollama.Url} --Prinotor:OpenAiEndpoint={openAi.Url}/v1 --Prinotor:AnthropicEndpoint={anthropic.Url}");
 var stop = new TaskCompletionSource();

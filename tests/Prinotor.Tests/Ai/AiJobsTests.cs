@@ -245,7 +245,7 @@ public sealed class AiJobsTests
     public async Task PhotosAreDescribedByTheCloudWithTheUsersKeyShownAndSearched()
     {
         using var openAi = new OpenAiApi();
-        await using var app = new App(models: false, openAi: openAi.Url);
+        await using var app = new App(models: false, openAi: openAi.Url + "/v1");
         var ids = app.Library(("red.png", Png(SKColors.Red)), ("sea.mp4", Video(app.Dir, "blue")));
         var cloud = app.Get<CloudAiService>();
         var model = CloudAiService.Models[0];

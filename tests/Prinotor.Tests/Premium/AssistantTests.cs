@@ -44,7 +44,7 @@ public sealed class AssistantTests
     public async Task AskingToBeShownPhotosFindsThemWithAToolThroughOllamaOpenAiAndClaude()
     {
         using var ollama = new OllamaServer("qwen2.5:3b");
-        using var openAi = new OpenAiChatApi();
+        using var openAi = new OpenAiApi();
         using var claude = new AnthropicApi();
         await WithProgramAsync(ollama.Url, async services =>
         {
@@ -131,7 +131,7 @@ public sealed class AssistantTests
     [Fact]
     public async Task BackgroundRemovedAndReplacedAChangeDescribedAnAreaFilledAndAPictureMadeEachAnUndoableEdit()
     {
-        using var openAi = new OpenAiChatApi();
+        using var openAi = new OpenAiApi();
         await WithProgramAsync("http://127.0.0.1:9", async services =>
         {
             var paths = services.GetRequiredService<AppDataPaths>();
