@@ -188,8 +188,7 @@ public sealed class AssistantService(CatalogDb catalog, CloudAiService cloud, Li
     {
         if (CloudChat is not { } model) return null;
         var key = cloud.KeyFor(model.Provider) ?? throw new InvalidOperationException($"Add your {CloudAiService.ProviderName(model.Provider)} key first.");
-        var endpoint = config[model.Provider == CloudProvider.OpenAI ? "Prinotor:OpenAiEndpoint" : "Prinotor:AnthropicEndpoint"];
-        return Ask.CloudChat.For(model, key, endpoint is { Length: > 0 } ? new Uri(endpoint) : null);
+        return Ask.CloudChat.For(model, key, cloud.EndpointFor(model.Provider));
     }
 
     /// <summary>One turn of the picked model: Ollama's /api/chat, or the cloud model's own API.</summary>
