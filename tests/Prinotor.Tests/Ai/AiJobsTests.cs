@@ -1,5 +1,6 @@
 using System.Diagnostics;
 using System.Text.Json.Nodes;
+using Bunit;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
@@ -229,12 +230,15 @@ public sealed class AiJobsTests
         {
             var ai = app.Get<AiService>();
             Assert.False(ai.IsInstalledCurrent);
-            long last = 0;
-            await ai.DownloadAsync(ClipModels.Fast, (done, _) => last = done, CancellationToken.None);
-            ai.Use(ClipModels.Fast);
+            app.Get<AssistantService>().UseModel("gpt-5-mini"); // a cloud chat: the view asks no Ollama
+            using var ctx = new BunitContext();
+            ctx.Services.AddFallbackServiceProvider(app.Factory.Services.CreateScope().ServiceProvider);
+            var view = ctx.Render<AiModelsView>();
+            await view.InvokeAsync(() => view.FindAll(".model-choice")[ClipModels.All.ToList().IndexOf(ClipModels.Fast)].QuerySelector("button")!.Click());
+            view.WaitForAssertion(() => Assert.Equal("FastIn use", view.Find(".model-choice.active .model-name").TextContent), TimeSpan.FromSeconds(30));
 
+            Assert.Equal("Fast model installed. Press Analyse to look at your photos with it.", app.Get<JobService>().Status);
             Assert.Equal(ClipModel.RequiredFiles.Order(), Directory.GetFiles(ai.FolderFor(ClipModels.Fast)).Select(Path.GetFileName).Order());
-            Assert.Equal(Directory.GetFiles(served).Sum(f => new FileInfo(f).Length), last);
             Assert.True(ai.IsInstalledCurrent);
             Assert.Equal("Fast", ((ISmartSearch)ai).ModelName);
         }
