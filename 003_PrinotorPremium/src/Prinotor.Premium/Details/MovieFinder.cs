@@ -1,6 +1,5 @@
 using System.Globalization;
 using System.Net;
-using System.Net.Http.Headers;
 using System.Text;
 using System.Text.Json.Nodes;
 using System.Text.RegularExpressions;
@@ -20,17 +19,8 @@ public sealed partial class MovieFinder(CatalogDb catalog, RootRegistry roots, M
 {
     private readonly SemaphoreSlim _one = new(1, 1);
 
-    /// <summary>The client the questions go through.</summary>
-    internal HttpClient Http { get; set; } = Shared;
-
-    private static readonly HttpClient Shared = CreateClient();
-    private static HttpClient CreateClient()
-    {
-        var c = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
-        c.DefaultRequestHeaders.UserAgent.ParseAdd("Prinotor/1.0 ( https://music-app.example )");
-        c.DefaultRequestHeaders.Accept.Add(new MediaTypeWithQualityHeaderValue("application/json"));
-        return c;
-    }
+    /// <summary>The client the questions go through: the song finder's, with its user agent.</summary>
+    internal HttpClient Http { get; set; } = SongFinder.Shared;
 
     /// <summary>Look up every movie that needs it. Returns how many were found; 0 when nothing's due or a
     /// run is already on.</summary>

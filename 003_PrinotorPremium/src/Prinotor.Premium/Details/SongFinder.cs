@@ -47,7 +47,7 @@ public sealed partial class SongFinder : ISongFinder, IDetailsFinder
 
     /// <summary>The client the questions go through.</summary>
     internal HttpClient Http { get; set; } = Shared;
-    private static readonly HttpClient Shared = CreateClient();
+    internal static readonly HttpClient Shared = CreateClient();
     private static HttpClient CreateClient()
     {
         var c = new HttpClient { Timeout = TimeSpan.FromSeconds(20) };
