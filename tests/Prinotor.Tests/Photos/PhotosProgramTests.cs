@@ -1,4 +1,5 @@
 using System.Diagnostics;
+using System.Globalization;
 using System.IO.Compression;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -59,6 +60,48 @@ public sealed class PhotosProgramTests
             Assert.Equal(["a.jpg", "a (2).jpg"], zip.Entries.Select(e => e.FullName));   // same names never overwrite; an unknown id is left out
             Assert.Equal(jpeg.Length - 2, zip.Entries[1].Length);
             Assert.Equal(System.Net.HttpStatusCode.NotFound, (await client.GetAsync("/media/download/nope")).StatusCode);
+        }
+        finally { Environment.SetEnvironmentVariable("Prinotor__DataFolder", null); }
+    }
+
+    /// <summary>The photo with an APP1 EXIF segment holding only DateTimeOriginal, written by hand.</summary>
+    private static byte[] WithExifDate(byte[] jpeg, DateTime taken)
+    {
+        byte[] tiff = [0x49, 0x49, 42, 0, 8, 0, 0, 0, 1, 0, 0x69, 0x87, 4, 0, 1, 0, 0, 0, 26, 0, 0, 0, 0, 0, 0, 0,   // IFD0: where the Exif IFD is
+            1, 0, 0x03, 0x90, 2, 0, 20, 0, 0, 0, 44, 0, 0, 0, 0, 0, 0, 0,   // Exif IFD: DateTimeOriginal, 20 characters at 44
+            .. System.Text.Encoding.ASCII.GetBytes(taken.ToString("yyyy:MM:dd HH:mm:ss", CultureInfo.InvariantCulture) + "\0")];
+        return [.. jpeg[..2], 0xFF, 0xE1, 0, (byte)(tiff.Length + 8), .. "Exif\0\0"u8, .. tiff, .. jpeg[2..]];
+    }
+
+    [Fact]
+    public async Task OnThisDayShowsEarlierYearsOnceTheHelperHasReadTheNewPhotosDates()
+    {
+        using var dir = new TempFolder();
+        Environment.SetEnvironmentVariable("Prinotor__DataFolder", Path.Combine(dir.Path, "data"));
+        try
+        {
+            await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
+                b.UseEnvironment("Testing").UseSetting("Prinotor:TestToday", "2025-05-17"));
+            var images = factory.Services.GetRequiredService<ImageService>();
+            var lib = Directory.CreateDirectory(Path.Combine(dir.Path, "lib")).FullName;
+            var jpeg = await images.EncodeAsync(RgbaImage.Solid(64, 48, new Rgb(20, 120, 220)), false, 90);
+            DateTime[] taken = [new(2020, 5, 17, 9, 0, 0), new(2022, 5, 17, 10, 0, 0), new(2022, 5, 17, 8, 0, 0), new(2022, 3, 1)];
+            for (var i = 0; i < taken.Length; i++) File.WriteAllBytes(Path.Combine(lib, $"{i}.jpg"), WithExifDate(jpeg, taken[i]));
+            File.WriteAllBytes(Path.Combine(lib, "no-exif.jpg"), jpeg);
+            File.SetLastWriteTime(Path.Combine(lib, "no-exif.jpg"), new DateTime(2021, 5, 17));   // a file date is no capture date
+            var catalog = factory.Services.GetRequiredService<CatalogDb>();
+            var root = catalog.AddRoot(LibraryKind.PersonalMedia, lib, "Photos");
+            factory.Services.GetRequiredService<RootRegistry>().Reload();
+            new LibraryScanner(catalog).Scan(root, null, default);
+            var files = catalog.QueryMedia(new CatalogDb.MediaQuery { Library = LibraryKind.PersonalMedia });
+            var memories = factory.Services.GetRequiredService<MemoriesService>();
+            Assert.Empty(memories.Find(files));
+
+            await factory.Services.GetRequiredService<BackgroundHelper>().RunAsync(default);
+            var cards = memories.Find(files);
+            Assert.Equal([(3, 2), (5, 1)], cards.Select(c => (c.Memory.YearsAgo, c.Photos.Count)));
+            Assert.Equal(["2.jpg", "1.jpg"], cards[0].Photos.Select(f => f.FileName));
+            Assert.Equal(files.Count, catalog.GetSharpness().Count);   // every photo measured, the dateless one too
         }
         finally { Environment.SetEnvironmentVariable("Prinotor__DataFolder", null); }
     }

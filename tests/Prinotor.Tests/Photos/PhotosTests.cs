@@ -102,37 +102,6 @@ public sealed class PhotosTests
     }
 
     [Fact]
-    public void OnThisDayFindsEarlierYearsFromTheTakenDatesBestShotsReads()
-    {
-        using var dir = new TempFolder();
-        using var db = Open(dir, out var root);
-        var files = new[] { "2020.jpg", "2022.jpg", "2022b.jpg", "other.jpg" }
-            .Select(n => db.AddMedia(root.Id, n, MediaKind.Photo, 10, DateTime.UtcNow)).ToList();
-        DateTime[] taken = [new(2020, 5, 17, 9, 0, 0), new(2022, 5, 17, 10, 0, 0), new(2022, 5, 17, 8, 0, 0), new(2022, 3, 1)];
-        using (var sql = new SqliteConnection($"Data Source={Path.Combine(dir.Path, "catalog.db")}"))
-        {
-            sql.Open();
-            for (var i = 0; i < files.Count; i++)
-            {
-                using var cmd = sql.CreateCommand();
-                cmd.CommandText = "INSERT INTO media_quality(media_id, size, mtime_ticks, taken_ticks) VALUES($m, $s, $t, $k)";
-                cmd.Parameters.AddWithValue("$m", files[i].Id);
-                cmd.Parameters.AddWithValue("$s", files[i].Size);
-                cmd.Parameters.AddWithValue("$t", files[i].ModifiedUtc.Ticks);
-                cmd.Parameters.AddWithValue("$k", taken[i].Ticks);
-                cmd.ExecuteNonQuery();
-            }
-        }
-        var shots = new BestShots(db, new NoSmartSearch());
-        var dates = shots.TakenDates();
-
-        var memories = OnThisDay.Find(files.Select(f => (f.Id, dates[f.Id])), new DateTime(2025, 5, 17));
-        Assert.Equal([(3, 2), (5, 1)], memories.Select(m => (m.YearsAgo, m.Ids.Count)));
-        Assert.Equal([files[2].Id, files[1].Id], memories[0].Ids);
-        Assert.Equal(2, shots.Best(files, 2).Count);
-    }
-
-    [Fact]
     public void TheViewerStepsThroughThePhotosInTheGridsOrderAndHandsVideosToThePlayer()
     {
         MediaFile File(long id, MediaKind kind) => new(id, 1, $"{id}", $"{id}", "", kind, 1, DateTime.UtcNow, "", false);

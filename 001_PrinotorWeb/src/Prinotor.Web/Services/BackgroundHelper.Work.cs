@@ -4,10 +4,18 @@ namespace Prinotor.Web.Services;
 
 public sealed partial class BackgroundHelper
 {
-    /// <summary>What's in each photo (smart search and AI tags) and whose faces, when those add-ons are
-    /// installed; movie and song details, when the owner turned looking them up on.</summary>
+    /// <summary>New photos' sharpness and capture dates (the clean-up's blur check); what's in each photo (smart search
+    /// and AI tags) and whose faces, when those add-ons are installed; movie and song details, when the owner turned
+    /// looking them up on.</summary>
     partial void MoreSteps(List<Step> steps)
     {
+        if (_services.GetService<CleanupService>() is { } cleanup)
+            steps.Add(new Step("Checking new photos", cleanup.Unmeasured, (_, ct) => Task.Run(() =>
+            {
+                int n = cleanup.Unmeasured();
+                cleanup.Find(null, ct);
+                return (string?)$"checked {n:N0} new photo{(n == 1 ? "" : "s")}";
+            }, ct)));
         if (_services.GetService<ISmartSearch>() is { IsInstalledCurrent: true } ai)
             steps.Add(new Step("Looking at new photos", ai.PendingAnalysisCount, async (progress, ct) =>
             {

@@ -84,17 +84,19 @@ public sealed partial class CatalogDb
         }
     }
 
-    /// <summary>Saves one file version's sharpness and pixel size; a null score marks a photo that couldn't be decoded.</summary>
-    public void SaveSharpness(long mediaId, long size, DateTime modifiedUtc, double? score, int? width, int? height)
+    /// <summary>Saves one file version's sharpness, pixel size and capture time (null where its EXIF has none); a null
+    /// score marks a photo that couldn't be decoded.</summary>
+    public void SaveSharpness(long mediaId, long size, DateTime modifiedUtc, double? score, int? width, int? height, DateTime? taken)
     {
         lock (_gate)
         {
             if (!MediaExists(mediaId)) return;
             Exec("""
-                INSERT INTO media_quality(media_id, size, mtime_ticks, sharpness, width, height) VALUES($m, $s, $t, $q, $w, $h)
+                INSERT INTO media_quality(media_id, size, mtime_ticks, sharpness, width, height, taken_ticks) VALUES($m, $s, $t, $q, $w, $h, $k)
                 ON CONFLICT(media_id) DO UPDATE SET size=excluded.size, mtime_ticks=excluded.mtime_ticks, sharpness=excluded.sharpness,
-                    width=excluded.width, height=excluded.height
-                """, null, ("$m", mediaId), ("$s", size), ("$t", modifiedUtc.Ticks), ("$q", score), ("$w", width), ("$h", height));
+                    width=excluded.width, height=excluded.height, taken_ticks=excluded.taken_ticks
+                """, null, ("$m", mediaId), ("$s", size), ("$t", modifiedUtc.Ticks), ("$q", score), ("$w", width), ("$h", height),
+                ("$k", taken?.Ticks));
         }
     }
 

@@ -196,16 +196,22 @@ public static partial class FileMover
     /// <summary>When a photo was taken, from its EXIF; otherwise when the file was last changed (local time).</summary>
     public static DateTime DateTaken(LibraryRoot root, MediaFile f)
     {
+        try { return ExifTaken(PathGuard.Resolve(root.Path, f.RelativePath)) ?? f.ModifiedUtc.ToLocalTime(); }
+        catch (PathGuardException) { return f.ModifiedUtc.ToLocalTime(); }
+    }
+
+    /// <summary>When a photo was taken, from its EXIF; null where it has no such date or can't be read.</summary>
+    public static DateTime? ExifTaken(string path)
+    {
         try
         {
-            var path = PathGuard.Resolve(root.Path, f.RelativePath);
             var exif = MetadataExtractor.ImageMetadataReader.ReadMetadata(path).OfType<ExifSubIfdDirectory>().FirstOrDefault();
             if (exif is not null && MetadataExtractor.DirectoryExtensions.TryGetDateTime(exif, ExifDirectoryBase.TagDateTimeOriginal, out var taken))
                 return taken;
         }
         catch (Exception e) when (e is IOException or UnauthorizedAccessException
                                       or MetadataExtractor.ImageProcessingException or MetadataExtractor.MetadataException) { }
-        return f.ModifiedUtc.ToLocalTime();
+        return null;
     }
 
     /// <summary>Makes a folder (or a path of them, "2026/Birthday Party") inside <paramref name="parent"/>;

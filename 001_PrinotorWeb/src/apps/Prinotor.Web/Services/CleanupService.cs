@@ -210,6 +210,15 @@ public sealed partial class CleanupService(
             return path == null ? null : new CleanupItem(CleanupKind.Screenshot, path, f.FileName, location(f), f.Size, "Screenshot", f);
         }).OfType<CleanupItem>();
 
+    /// <summary>Photos on online libraries the blur check (and the capture dates it reads) hasn't measured yet: new ones and
+    /// ones changed since. The background helper runs <see cref="Find"/> for them.</summary>
+    public int Unmeasured()
+    {
+        var known = catalog.GetSharpness();
+        return catalog.QueryMedia(new CatalogDb.MediaQuery { Kind = MediaKind.Photo, IncludeMissing = false }).Count(f => f.Size > 0
+            && !known.ContainsKey(f.Id) && roots.Get(f.RootId) is { Kind: not LibraryKind.Reserved } r && roots.IsOnline(r.Id));
+    }
+
     /// <summary>Photos whose sharpness is known and below the line, screenshots excluded. Stored scores win: a photo is only decoded when it's never been measured; the rest re-use what was learned.</summary>
     private List<CleanupItem> Blurry(IReadOnlyList<MediaFile> photos, Func<MediaFile, string?> fullPath, Action<string>? progress, CancellationToken ct)
     {
@@ -233,7 +242,7 @@ public sealed partial class CleanupService(
             {
                 // Undecodable (truncated, exotic codec): saved without a score.
             }
-            catalog.SaveSharpness(f.Id, f.Size, f.ModifiedUtc, score, w, h);
+            catalog.SaveSharpness(f.Id, f.Size, f.ModifiedUtc, score, w, h, Prinotor.Core.Organize.FileMover.ExifTaken(path));
             known[f.Id] = score;
         }
 
