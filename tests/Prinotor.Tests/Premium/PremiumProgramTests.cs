@@ -79,13 +79,19 @@ public sealed class PremiumProgramTests
 
         Assert.Equal("That folder doesn't exist, or its drive isn't connected.", watch.Add(Path.Combine(dir.Path, "nowhere")));
         Assert.Null(watch.Add(downloads));
-        File.WriteAllBytes(Path.Combine(downloads, "photo.jpg"), new byte[3000]);
+        void Arrive(string name)
+        {
+            File.WriteAllBytes(Path.Combine(downloads, name), new byte[3000]);
+            // The disk stamps a new file by a clock that can lag a tick (ms) behind DateTime.UtcNow, which the watch began at.
+            File.SetLastWriteTimeUtc(Path.Combine(downloads, name), DateTime.UtcNow);
+        }
+        Arrive("photo.jpg");
         watch.Check();
         Assert.Empty(watch.WaitingIn(watch.Watches[0].Id)); // its size is seen once: it may still be arriving
         watch.Check();
         Assert.Equal("photo.jpg", Assert.Single(watch.WaitingIn(watch.Watches[0].Id)).Name);
 
-        File.WriteAllBytes(Path.Combine(downloads, "new.jpg"), new byte[3000]);
+        Arrive("new.jpg");
         watch.Check();
         watch.Check();
         var root = AddMedia(factory, LibraryKind.PersonalMedia, photos, "photo.jpg", MediaKind.Photo).RootId;
