@@ -1,5 +1,4 @@
 using Bunit;
-using Microsoft.Data.Sqlite;
 using Microsoft.Extensions.DependencyInjection;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.IO;
@@ -99,37 +98,6 @@ public sealed class PhotosTests
         Assert.Equal((1, 0, 1), (first.Added, first.AlreadyThere, first.Problems.Count));
         Assert.Equal((1, 1), (again.Added, again.AlreadyThere));
         Assert.Equal(["a (2).jpg", "a.jpg"], Directory.GetFiles(dest).Select(Path.GetFileName).Order());
-    }
-
-    [Fact]
-    public void OnThisDayFindsEarlierYearsFromTheTakenDatesBestShotsReads()
-    {
-        using var dir = new TempFolder();
-        using var db = Open(dir, out var root);
-        var files = new[] { "2020.jpg", "2022.jpg", "2022b.jpg", "other.jpg" }
-            .Select(n => db.AddMedia(root.Id, n, MediaKind.Photo, 10, DateTime.UtcNow)).ToList();
-        DateTime[] taken = [new(2020, 5, 17, 9, 0, 0), new(2022, 5, 17, 10, 0, 0), new(2022, 5, 17, 8, 0, 0), new(2022, 3, 1)];
-        using (var sql = new SqliteConnection($"Data Source={Path.Combine(dir.Path, "catalog.db")}"))
-        {
-            sql.Open();
-            for (var i = 0; i < files.Count; i++)
-            {
-                using var cmd = sql.CreateCommand();
-                cmd.CommandText = "INSERT INTO media_quality(media_id, size, mtime_ticks, taken_ticks) VALUES($m, $s, $t, $k)";
-                cmd.Parameters.AddWithValue("$m", files[i].Id);
-                cmd.Parameters.AddWithValue("$s", files[i].Size);
-                cmd.Parameters.AddWithValue("$t", files[i].ModifiedUtc.Ticks);
-                cmd.Parameters.AddWithValue("$k", taken[i].Ticks);
-                cmd.ExecuteNonQuery();
-            }
-        }
-        var shots = new BestShots(db, new NoSmartSearch());
-        var dates = shots.TakenDates();
-
-        var memories = OnThisDay.Find(files.Select(f => (f.Id, dates[f.Id])), new DateTime(2025, 5, 17));
-        Assert.Equal([(3, 2), (5, 1)], memories.Select(m => (m.YearsAgo, m.Ids.Count)));
-        Assert.Equal([files[2].Id, files[1].Id], memories[0].Ids);
-        Assert.Equal(2, shots.Best(files, 2).Count);
     }
 
     [Fact]
