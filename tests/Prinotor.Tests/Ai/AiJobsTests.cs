@@ -4,12 +4,10 @@ using Bunit;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Duplicates;
 using Prinotor.Core.Model;
-using Prinotor.Core.Scanning;
 using Prinotor.Premium.Ai;
 using Prinotor.Premium.Ask;
 using Prinotor.Premium.People;
@@ -23,44 +21,25 @@ namespace Prinotor.Tests.Ai;
 [Collection("Setup")] // it sets environment variables, like the start-up test
 public sealed class AiJobsTests
 {
-    /// <summary>The program over a scratch data folder, with the tiny models in its models folder and a photo library.</summary>
-    private sealed class App : IAsyncDisposable
+    /// <summary>The program over a scratch data folder, with the tiny models in its models folder unless told not to.</summary>
+    private static TestProgram App(bool models = true, string? openAi = null)
     {
-        public readonly TempFolder Dir = new();
-        public readonly WebApplicationFactory<Program> Factory;
+        var app = new TestProgram(("OpenAiEndpoint", openAi));
+        if (!models) return app;
+        var folder = app.Get<AppDataPaths>().ModelsFolder;
+        foreach (var (from, to) in new[] { ("clip", "clip-vit-l14"), ("faces", "faces") })
+            foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Ai", "Models", from)))
+                File.Copy(file, Path.Combine(Directory.CreateDirectory(Path.Combine(folder, to)).FullName, Path.GetFileName(file)));
+        return app;
+    }
 
-        public App(bool models = true, string? openAi = null)
-        {
-            Environment.SetEnvironmentVariable("Prinotor__DataFolder", Path.Combine(Dir.Path, "data"));
-            Environment.SetEnvironmentVariable("Prinotor__OpenAiEndpoint", openAi);
-            Factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseEnvironment("Testing"));
-            Factory.CreateClient().Dispose();
-            if (!models) return;
-            var folder = Get<AppDataPaths>().ModelsFolder;
-            foreach (var (from, to) in new[] { ("clip", "clip-vit-l14"), ("faces", "faces") })
-                foreach (var file in Directory.GetFiles(Path.Combine(AppContext.BaseDirectory, "Ai", "Models", from)))
-                    File.Copy(file, Path.Combine(Directory.CreateDirectory(Path.Combine(folder, to)).FullName, Path.GetFileName(file)));
-        }
-
-        public T Get<T>() where T : notnull => Factory.Services.GetRequiredService<T>();
-
-        /// <summary>The files, in a personal library, scanned into the catalog; their ids by name.</summary>
-        public Dictionary<string, long> Library(params (string Name, byte[] Bytes)[] files)
-        {
-            var root = Get<CatalogDb>().AddRoot(LibraryKind.PersonalMedia, Directory.CreateDirectory(Path.Combine(Dir.Path, "lib")).FullName, "Photos");
-            foreach (var (name, bytes) in files) File.WriteAllBytes(Path.Combine(root.Path, name), bytes);
-            Get<RootRegistry>().Reload();
-            new LibraryScanner(Get<CatalogDb>()).Scan(root);
-            return Get<CatalogDb>().QueryMedia(new CatalogDb.MediaQuery { RootId = root.Id }).ToDictionary(f => f.FileName, f => f.Id);
-        }
-
-        public async ValueTask DisposeAsync()
-        {
-            await Factory.DisposeAsync();
-            Environment.SetEnvironmentVariable("Prinotor__DataFolder", null);
-            Environment.SetEnvironmentVariable("Prinotor__OpenAiEndpoint", null);
-            Dir.Dispose();
-        }
+    /// <summary>The files, in a personal library, scanned into the catalog; their ids by name.</summary>
+    private static Dictionary<string, long> Library(TestProgram app, params (string Name, byte[] Bytes)[] files)
+    {
+        var lib = Directory.CreateDirectory(Path.Combine(app.Dir.Path, "lib")).FullName;
+        foreach (var (name, bytes) in files) File.WriteAllBytes(Path.Combine(lib, name), bytes);
+        var root = app.AddRoot(LibraryKind.PersonalMedia, "lib", "Photos", scan: true);
+        return app.Get<CatalogDb>().QueryMedia(new CatalogDb.MediaQuery { RootId = root.Id }).ToDictionary(f => f.FileName, f => f.Id);
     }
 
     /// <summary>A PNG of one colour, with squares of other colours at (x, y) 32 pixels wide.</summary>
@@ -91,8 +70,8 @@ public sealed class AiJobsTests
     [Fact]
     public async Task APhotoIsFoundByDescribingIt()
     {
-        await using var app = new App();
-        var ids = app.Library(("red.png", Png(SKColors.Red)), ("green.png", Png(SKColors.Lime)), ("blue.png", Png(SKColors.Blue)));
+        await using var app = App();
+        var ids = Library(app, ("red.png", Png(SKColors.Red)), ("green.png", Png(SKColors.Lime)), ("blue.png", Png(SKColors.Blue)));
         var ai = app.Get<AiService>();
         Assert.True(ai.IsInstalledCurrent);
         Assert.Empty(ai.FindMatches("red")); // nothing analysed yet
@@ -108,8 +87,8 @@ public sealed class AiJobsTests
     [Fact]
     public async Task PhotosAndVideoFramesGetTheirAiTags()
     {
-        await using var app = new App();
-        var ids = app.Library(("sunset.png", Png(SKColors.Red)), ("sea.mp4", Video(app.Dir, "blue")), ("wood.png", Png(SKColors.Lime)));
+        await using var app = App();
+        var ids = Library(app, ("sunset.png", Png(SKColors.Red)), ("sea.mp4", Video(app.Dir, "blue")), ("wood.png", Png(SKColors.Lime)));
         var ai = app.Get<AiService>();
         Assert.Equal(3, ai.PendingAnalysisCount());
         await Analyse(ai);
@@ -125,8 +104,8 @@ public sealed class AiJobsTests
     [Fact]
     public async Task LookalikePhotosAreGroupedAtTheChosenLevel()
     {
-        await using var app = new App();
-        var ids = app.Library(("a.png", Png(SKColors.Red)), ("b.png", Png(new SKColor(250, 20, 10))), ("c.png", Png(SKColors.Blue)));
+        await using var app = App();
+        var ids = Library(app, ("a.png", Png(SKColors.Red)), ("b.png", Png(new SKColor(250, 20, 10))), ("c.png", Png(SKColors.Blue)));
         var ai = app.Get<AiService>();
         await Analyse(ai);
         var photos = app.Get<CatalogDb>().QueryMedia(new CatalogDb.MediaQuery()).ToList();
@@ -152,9 +131,9 @@ public sealed class AiJobsTests
     [Fact]
     public async Task APersonNamedFromOneFaceIsFoundInEveryPhotoUntilAMatchIsRejected()
     {
-        await using var app = new App();
+        await using var app = App();
         var black = SKColors.Black;
-        var ids = app.Library(
+        var ids = Library(app,
             ("ann.png", Png(black, 640, (320, 320, SKColors.Red))),
             ("two.png", Png(black, 640, (64, 64, SKColors.Red), (448, 448, SKColors.Blue))),
             ("alike.png", Png(black, 640, (192, 192, new SKColor(255, 110, 0)))));
@@ -218,7 +197,7 @@ public sealed class AiJobsTests
     [Fact]
     public async Task TheSearchModelIsDownloadedIntoTheModelsFolderAndUsed()
     {
-        await using var app = new App(models: false);
+        await using var app = App(models: false);
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         await using var server = builder.Build();
@@ -232,7 +211,7 @@ public sealed class AiJobsTests
             Assert.False(ai.IsInstalledCurrent);
             app.Get<AssistantService>().UseModel("gpt-5-mini"); // a cloud chat: the view asks no Ollama
             using var ctx = new BunitContext();
-            ctx.Services.AddFallbackServiceProvider(app.Factory.Services.CreateScope().ServiceProvider);
+            ctx.Services.AddFallbackServiceProvider(app.Services.CreateScope().ServiceProvider);
             var view = ctx.Render<AiModelsView>();
             await view.InvokeAsync(() => view.FindAll(".model-choice")[ClipModels.All.ToList().IndexOf(ClipModels.Fast)].QuerySelector("button")!.Click());
             view.WaitForAssertion(() => Assert.Equal("FastIn use", view.Find(".model-choice.active .model-name").TextContent), TimeSpan.FromSeconds(30));
@@ -249,8 +228,8 @@ public sealed class AiJobsTests
     public async Task PhotosAreDescribedByTheCloudWithTheUsersKeyShownAndSearched()
     {
         using var openAi = new OpenAiApi();
-        await using var app = new App(models: false, openAi: openAi.Url + "/v1");
-        var ids = app.Library(("red.png", Png(SKColors.Red)), ("sea.mp4", Video(app.Dir, "blue")));
+        await using var app = App(models: false, openAi: openAi.Url + "/v1");
+        var ids = Library(app, ("red.png", Png(SKColors.Red)), ("sea.mp4", Video(app.Dir, "blue")));
         var cloud = app.Get<CloudAiService>();
         var model = CloudAiService.Models[0];
         Assert.Equal(2, cloud.Pending().Count);

@@ -1,12 +1,8 @@
 using Bunit;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.DependencyInjection;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Model;
 using Prinotor.Web.Components.Pages;
 using Prinotor.Web.Components.Shared;
-using Prinotor.Web.Services;
 
 namespace Prinotor.Tests.Libraries;
 
@@ -17,44 +13,38 @@ public sealed class LibrariesProgramTests
     [Fact]
     public async Task OnTheFirstRunAFolderIsPickedAndReadThenRefreshFindsWhatIsNew()
     {
-        using var dir = new TempFolder();
-        Environment.SetEnvironmentVariable("Prinotor__DataFolder", Path.Combine(dir.Path, "data"));
-        try
-        {
-            await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseEnvironment("Testing"));
-            factory.CreateClient().Dispose();
-            using var ctx = new BunitContext();
-            ctx.Services.AddFallbackServiceProvider(factory.Services);
-            ctx.JSInterop.Mode = JSRuntimeMode.Loose;
-            var catalog = factory.Services.GetRequiredService<CatalogDb>();
-            var pictures = Path.GetDirectoryName(dir.File("Pictures/beach.jpg", "jpeg"))!;
-            dir.File("Pictures/2024/cake.jpg", "jpeg");
+        await using var app = new TestProgram();
+        var dir = app.Dir;
+        using var ctx = new BunitContext();
+        ctx.Services.AddFallbackServiceProvider(app.Services);
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        var catalog = app.Get<CatalogDb>();
+        var pictures = Path.GetDirectoryName(dir.File("Pictures/beach.jpg", "jpeg"))!;
+        dir.File("Pictures/2024/cake.jpg", "jpeg");
 
-            var welcome = ctx.Render<Welcome>();
-            void Press(string text) => welcome.FindAll("button").First(b => b.TextContent.Trim().StartsWith(text)).Click();
-            Press("I know where they are");
-            Press("Choose a folder");
-            welcome.Find(".picker-path input").Change(pictures);
-            Press("Select this folder");
-            Press("Add this folder");
-            welcome.WaitForAssertion(() => Assert.Contains("Your files are in Prinotor", welcome.Markup), TimeSpan.FromSeconds(20));
-            var root = Assert.Single(catalog.GetRoots());
-            Assert.Equal((LibraryKind.PersonalMedia, pictures), (root.Kind, root.Path));
-            Assert.Equal(2, catalog.GetRootStats()[root.Id].Count);
+        var welcome = ctx.Render<Welcome>();
+        void Press(string text) => welcome.FindAll("button").First(b => b.TextContent.Trim().StartsWith(text)).Click();
+        Press("I know where they are");
+        Press("Choose a folder");
+        welcome.Find(".picker-path input").Change(pictures);
+        Press("Select this folder");
+        Press("Add this folder");
+        welcome.WaitForAssertion(() => Assert.Contains("Your files are in Prinotor", welcome.Markup), TimeSpan.FromSeconds(20));
+        var root = Assert.Single(catalog.GetRoots());
+        Assert.Equal((LibraryKind.PersonalMedia, pictures), (root.Kind, root.Path));
+        Assert.Equal(2, catalog.GetRootStats()[root.Id].Count);
 
-            // The Photos page shows them, and by folder (whatever this system's separator).
-            var photos = ctx.Render<Prinotor.Web.Components.Pages.Photos>();
-            photos.WaitForAssertion(() => Assert.Equal(2, photos.FindAll(".tile").Count));
-            photos.FindAll("button").First(b => b.TextContent.Trim() == "Folders").Click();
-            photos.WaitForElement(".folder-tile", TimeSpan.FromSeconds(5)).Click();
-            photos.WaitForAssertion(() => Assert.Equal("cake.jpg", photos.Find(".tile").TextContent.Trim()[..8]));
-            Assert.Contains("folder=2024", photos.FindAll("a").Single(a => a.TextContent.Contains("Organize here")).GetAttribute("href"));
+        // The Photos page shows them, and by folder (whatever this system's separator).
+        var photos = ctx.Render<Prinotor.Web.Components.Pages.Photos>();
+        photos.WaitForAssertion(() => Assert.Equal(2, photos.FindAll(".tile").Count));
+        photos.FindAll("button").First(b => b.TextContent.Trim() == "Folders").Click();
+        photos.WaitForElement(".folder-tile", TimeSpan.FromSeconds(5)).Click();
+        photos.WaitForAssertion(() => Assert.Equal("cake.jpg", photos.Find(".tile").TextContent.Trim()[..8]));
+        Assert.Contains("folder=2024", photos.FindAll("a").Single(a => a.TextContent.Contains("Organize here")).GetAttribute("href"));
 
-            dir.File("Pictures/2024/new.jpg", "jpeg");
-            var refresh = ctx.Render<RefreshButton>(p => p.Add(x => x.Library, LibraryKind.PersonalMedia));
-            refresh.Find("button").Click();
-            refresh.WaitForAssertion(() => Assert.Equal(3, catalog.GetRootStats()[root.Id].Count), TimeSpan.FromSeconds(20));
-        }
-        finally { Environment.SetEnvironmentVariable("Prinotor__DataFolder", null); }
+        dir.File("Pictures/2024/new.jpg", "jpeg");
+        var refresh = ctx.Render<RefreshButton>(p => p.Add(x => x.Library, LibraryKind.PersonalMedia));
+        refresh.Find("button").Click();
+        refresh.WaitForAssertion(() => Assert.Equal(3, catalog.GetRootStats()[root.Id].Count), TimeSpan.FromSeconds(20));
     }
 }

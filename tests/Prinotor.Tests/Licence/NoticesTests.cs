@@ -1,11 +1,8 @@
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Prinotor.Core.Backup;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Model;
 using Prinotor.Core.Profiles;
-using Prinotor.Core.Scanning;
 using Prinotor.Web.Services;
 
 namespace Prinotor.Tests.Licence;
@@ -14,25 +11,15 @@ namespace Prinotor.Tests.Licence;
 [Collection("Setup")] // it sets environment variables, like the start-up test
 public sealed class NoticesTests
 {
-    private static async Task<T> WithProgramAsync<T>(TempFolder dir, Func<IServiceProvider, LibraryRoot, Task<T>> work)
+    private static async Task WithProgramAsync(Func<IServiceProvider, LibraryRoot, Task> work)
     {
-        dir.File("lib/Rose birthday/cake.jpg", "a photo");
-        Environment.SetEnvironmentVariable("Prinotor__DataFolder", Path.Combine(dir.Path, "data"));
-        try
-        {
-            await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseEnvironment("Testing"));
-            factory.CreateClient().Dispose();
-            var catalog = factory.Services.GetRequiredService<CatalogDb>();
-            var root = catalog.AddRoot(LibraryKind.PersonalMedia, Path.Combine(dir.Path, "lib"), "Family photos");
-            new LibraryScanner(catalog).Scan(root);
-            factory.Services.GetRequiredService<RootRegistry>().Reload();
-            return await work(factory.Services, root);
-        }
-        finally { Environment.SetEnvironmentVariable("Prinotor__DataFolder", null); }
+        await using var app = new TestProgram();
+        app.Dir.File("lib/Rose birthday/cake.jpg", "a photo");
+        await work(app.Services, app.AddRoot(LibraryKind.PersonalMedia, "lib", "Family photos", scan: true));
     }
 
     [Fact]
-    public Task AFinishedJobAndAnOutOfDateBackupShowInTheBellAndDoneItemsClear() => WithProgramAsync(new TempFolder(), async (services, root) =>
+    public Task AFinishedJobAndAnOutOfDateBackupShowInTheBellAndDoneItemsClear() => WithProgramAsync(async (services, root) =>
     {
         var notices = services.GetRequiredService<Notices>();
         var catalog = services.GetRequiredService<CatalogDb>();
@@ -55,11 +42,10 @@ public sealed class NoticesTests
         notices.ClearDone();
         Assert.Empty(notices.Done(ProfileRole.Owner, 0));
         Assert.Equal("[]", catalog.GetSetting("notices.done"));
-        return 0;
     });
 
     [Fact]
-    public Task TheLogSavedFromAboutSaysWhatRunsWithoutPrivateNamesOrPaths() => WithProgramAsync(new TempFolder(), (services, root) =>
+    public Task TheLogSavedFromAboutSaysWhatRunsWithoutPrivateNamesOrPaths() => WithProgramAsync((services, root) =>
     {
         services.GetRequiredService<FileLog>().Info("Scanned " + Path.Combine(root.Path, "Rose birthday", "cake.jpg"));
         var diagnostics = services.GetRequiredService<Diagnostics>();
@@ -70,6 +56,6 @@ public sealed class NoticesTests
         Assert.Contains("[Library 1]", log);
         foreach (var secret in new[] { root.Path, "Rose", "cake", "Family photos" })
             Assert.DoesNotContain(secret, log);
-        return Task.FromResult(0);
+        return Task.CompletedTask;
     });
 }

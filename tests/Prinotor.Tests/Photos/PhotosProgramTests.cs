@@ -1,12 +1,8 @@
 using System.Diagnostics;
 using System.IO.Compression;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.DependencyInjection;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Editing;
 using Prinotor.Core.Model;
-using Prinotor.Core.Scanning;
 using Prinotor.Web.Services;
 
 namespace Prinotor.Tests.Photos;
@@ -18,48 +14,40 @@ public sealed class PhotosProgramTests
     [Fact]
     public async Task TheGridsThumbnailsAndAZipOfTheChosenFilesComeFromTheProgram()
     {
-        using var dir = new TempFolder();
-        Environment.SetEnvironmentVariable("Prinotor__DataFolder", Path.Combine(dir.Path, "data"));
-        try
+        await using var app = new TestProgram();
+        var client = app.Client;
+        await client.GetAsync("/");   // the page hands out the cookie /media asks for
+        var images = app.Get<ImageService>();
+        var lib = Directory.CreateDirectory(Path.Combine(app.Dir.Path, "lib", "Trip")).Parent!.FullName;
+        var jpeg = await images.EncodeAsync(RgbaImage.Solid(64, 48, new Rgb(20, 120, 220)), false, 90);
+        File.WriteAllBytes(Path.Combine(lib, "a.jpg"), jpeg);
+        File.WriteAllBytes(Path.Combine(lib, "Trip", "a.jpg"), jpeg[..^2]);
+        using (var ffmpeg = Process.Start("ffmpeg", ["-loglevel", "error", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=5",
+                   "-t", "1", "-pix_fmt", "yuv420p", Path.Combine(lib, "clip.mp4")])!)
+            await ffmpeg.WaitForExitAsync();
+        var catalog = app.Get<CatalogDb>();
+        app.AddRoot(LibraryKind.PersonalMedia, "lib", "Photos", scan: true);
+        var files = catalog.QueryMedia(new CatalogDb.MediaQuery { Library = LibraryKind.PersonalMedia }).ToDictionary(f => f.RelativePath);
+
+        foreach (var (path, what) in new[] { ("a.jpg", "thumb"), ("clip.mp4", "thumb"), ("a.jpg", "preview") })
         {
-            await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseEnvironment("Testing"));
-            using var client = factory.CreateClient();
-            await client.GetAsync("/");   // the page hands out the cookie /media asks for
-            var images = factory.Services.GetRequiredService<ImageService>();
-            var lib = Directory.CreateDirectory(Path.Combine(dir.Path, "lib", "Trip")).Parent!.FullName;
-            var jpeg = await images.EncodeAsync(RgbaImage.Solid(64, 48, new Rgb(20, 120, 220)), false, 90);
-            File.WriteAllBytes(Path.Combine(lib, "a.jpg"), jpeg);
-            File.WriteAllBytes(Path.Combine(lib, "Trip", "a.jpg"), jpeg[..^2]);
-            using (var ffmpeg = Process.Start("ffmpeg", ["-loglevel", "error", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=5",
-                       "-t", "1", "-pix_fmt", "yuv420p", Path.Combine(lib, "clip.mp4")])!)
-                await ffmpeg.WaitForExitAsync();
-            var catalog = factory.Services.GetRequiredService<CatalogDb>();
-            var root = catalog.AddRoot(LibraryKind.PersonalMedia, lib, "Photos");
-            factory.Services.GetRequiredService<RootRegistry>().Reload();
-            new LibraryScanner(catalog).Scan(root, null, default);
-            var files = catalog.QueryMedia(new CatalogDb.MediaQuery { Library = LibraryKind.PersonalMedia }).ToDictionary(f => f.RelativePath);
-
-            foreach (var (path, what) in new[] { ("a.jpg", "thumb"), ("clip.mp4", "thumb"), ("a.jpg", "preview") })
-            {
-                using var answer = await client.GetAsync($"/media/{files[path].Id}/{what}");
-                Assert.True(answer.IsSuccessStatusCode, $"{path} {what}: {answer.StatusCode}");
-                Assert.StartsWith("image/", answer.Content.Headers.ContentType!.MediaType);
-            }
-            var frame = await client.GetByteArrayAsync($"/media/{files["clip.mp4"].Id}/thumb");
-            Assert.NotNull(await images.DecodeRgbaAsync(() => new MemoryStream(frame), 320));   // a video's frame, through ffmpeg
-
-            // The info panel's details: what ffprobe finds inside the video.
-            var meta = await factory.Services.GetRequiredService<FileMetaService>().ReadAsync(files["clip.mp4"]);
-            Assert.Contains(new MetaLine("Format", "Video codec", "H.264"), meta);
-            Assert.Contains(meta, m => m.Label == "Size" && m.Value.StartsWith("160 x 120"));
-
-            var tickets = factory.Services.GetRequiredService<DownloadTickets>();
-            var token = tickets.ForFiles([files["a.jpg"].Id, files[Path.Combine("Trip", "a.jpg")].Id, 999], "Trip.zip");
-            using var zip = new ZipArchive(new MemoryStream(await client.GetByteArrayAsync($"/media/download/{token}")));
-            Assert.Equal(["a.jpg", "a (2).jpg"], zip.Entries.Select(e => e.FullName));   // same names never overwrite; an unknown id is left out
-            Assert.Equal(jpeg.Length - 2, zip.Entries[1].Length);
-            Assert.Equal(System.Net.HttpStatusCode.NotFound, (await client.GetAsync("/media/download/nope")).StatusCode);
+            using var answer = await client.GetAsync($"/media/{files[path].Id}/{what}");
+            Assert.True(answer.IsSuccessStatusCode, $"{path} {what}: {answer.StatusCode}");
+            Assert.StartsWith("image/", answer.Content.Headers.ContentType!.MediaType);
         }
-        finally { Environment.SetEnvironmentVariable("Prinotor__DataFolder", null); }
+        var frame = await client.GetByteArrayAsync($"/media/{files["clip.mp4"].Id}/thumb");
+        Assert.NotNull(await images.DecodeRgbaAsync(() => new MemoryStream(frame), 320));   // a video's frame, through ffmpeg
+
+        // The info panel's details: what ffprobe finds inside the video.
+        var meta = await app.Get<FileMetaService>().ReadAsync(files["clip.mp4"]);
+        Assert.Contains(new MetaLine("Format", "Video codec", "H.264"), meta);
+        Assert.Contains(meta, m => m.Label == "Size" && m.Value.StartsWith("160 x 120"));
+
+        var tickets = app.Get<DownloadTickets>();
+        var token = tickets.ForFiles([files["a.jpg"].Id, files[Path.Combine("Trip", "a.jpg")].Id, 999], "Trip.zip");
+        using var zip = new ZipArchive(new MemoryStream(await client.GetByteArrayAsync($"/media/download/{token}")));
+        Assert.Equal(["a.jpg", "a (2).jpg"], zip.Entries.Select(e => e.FullName));   // same names never overwrite; an unknown id is left out
+        Assert.Equal(jpeg.Length - 2, zip.Entries[1].Length);
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await client.GetAsync("/media/download/nope")).StatusCode);
     }
 }

@@ -1,5 +1,3 @@
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Editing;
@@ -18,26 +16,13 @@ public sealed class AssistantTests
     /// <summary>Runs the program with the assistant's endpoints pointed at the stand-ins.</summary>
     private static async Task WithProgramAsync(string ollama, Func<IServiceProvider, Task> test, string? openAi = null, string? anthropic = null)
     {
-        using var dir = new TempFolder();
-        string[] names = ["DataFolder", "OllamaEndpoint", "OpenAiEndpoint", "AnthropicEndpoint"];
-        string?[] values = [Path.Combine(dir.Path, "data"), ollama, openAi, anthropic];
-        for (var i = 0; i < names.Length; i++) Environment.SetEnvironmentVariable("Prinotor__" + names[i], values[i]);
-        try
-        {
-            await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseEnvironment("Testing"));
-            factory.CreateClient().Dispose();
-            var catalog = factory.Services.GetRequiredService<CatalogDb>();
-            var root = catalog.AddRoot(LibraryKind.PersonalMedia, Directory.CreateDirectory(Path.Combine(dir.Path, "lib")).FullName, "Photos");
-            catalog.AddMedia(root.Id, Path.Combine("Holidays", "beach 1.jpg"), MediaKind.Photo, 100, DateTime.UtcNow);
-            catalog.AddMedia(root.Id, "beach song.mp3", MediaKind.Audio, 100, DateTime.UtcNow);
-            catalog.AddMedia(root.Id, "garden.jpg", MediaKind.Photo, 100, DateTime.UtcNow);
-            factory.Services.GetRequiredService<RootRegistry>().Reload();
-            await test(factory.Services);
-        }
-        finally
-        {
-            foreach (var name in names) Environment.SetEnvironmentVariable("Prinotor__" + name, null);
-        }
+        await using var app = new TestProgram(("OllamaEndpoint", ollama), ("OpenAiEndpoint", openAi), ("AnthropicEndpoint", anthropic));
+        var catalog = app.Get<CatalogDb>();
+        var root = app.AddRoot(LibraryKind.PersonalMedia, "lib", "Photos");
+        catalog.AddMedia(root.Id, Path.Combine("Holidays", "beach 1.jpg"), MediaKind.Photo, 100, DateTime.UtcNow);
+        catalog.AddMedia(root.Id, "beach song.mp3", MediaKind.Audio, 100, DateTime.UtcNow);
+        catalog.AddMedia(root.Id, "garden.jpg", MediaKind.Photo, 100, DateTime.UtcNow);
+        await test(app.Services);
     }
 
     [Fact]

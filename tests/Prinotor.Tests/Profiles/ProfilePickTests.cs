@@ -1,13 +1,9 @@
 using System.Net;
 using System.Net.Http.Json;
-using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc.Testing;
-using Microsoft.Extensions.DependencyInjection;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Model;
 using Prinotor.Core.Profiles;
-using Prinotor.Core.Scanning;
 using Prinotor.Web.Services;
 
 namespace Prinotor.Tests.Profiles;
@@ -19,50 +15,42 @@ public sealed class ProfilePickTests
     [Fact]
     public async Task APickedKidsProfileSeesOnlyItsFilesAndNoOwnerPagesUntilItLeaves()
     {
-        using var dir = new TempFolder();
-        dir.File("lib/beach.jpg", "a photo");
-        dir.File("lib/grown-ups/party.jpg", "another photo");
-        Environment.SetEnvironmentVariable("Prinotor__DataFolder", Path.Combine(dir.Path, "data"));
-        try
-        {
-            await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseEnvironment("Testing"));
-            using var client = factory.CreateClient();
-            var catalog = factory.Services.GetRequiredService<CatalogDb>();
-            var profiles = factory.Services.GetRequiredService<ProfileService>();
-            var root = catalog.AddRoot(LibraryKind.PersonalMedia, Path.Combine(dir.Path, "lib"), "Photos");
-            new LibraryScanner(catalog).Scan(root);
-            factory.Services.GetRequiredService<RootRegistry>().Reload();
-            var ids = catalog.QueryMedia(new CatalogDb.MediaQuery { RootId = root.Id }).ToDictionary(f => f.FileName, f => f.Id);
-            profiles.SetOwnerPin("1234");
-            var kid = profiles.Add("Mia", ProfileRole.Kids, new ProfileRules([root.Id], [new ProfileFolder(root.Id, "grown-ups")], []));
+        await using var app = new TestProgram();
+        var client = app.Client;
+        app.Dir.File("lib/beach.jpg", "a photo");
+        app.Dir.File("lib/grown-ups/party.jpg", "another photo");
+        var catalog = app.Get<CatalogDb>();
+        var profiles = app.Get<ProfileService>();
+        var root = app.AddRoot(LibraryKind.PersonalMedia, "lib", "Photos", scan: true);
+        var ids = catalog.QueryMedia(new CatalogDb.MediaQuery { RootId = root.Id }).ToDictionary(f => f.FileName, f => f.Id);
+        profiles.SetOwnerPin("1234");
+        var kid = profiles.Add("Mia", ProfileRole.Kids, new ProfileRules([root.Id], [new ProfileFolder(root.Id, "grown-ups")], []));
 
-            // The first page sets the session cookie; a wrong owner PIN is refused with the picker's message.
-            await client.GetStringAsync("/");
-            var wrong = await client.PostAsJsonAsync("/profile/pick", new { profile = "owner", pin = "0000" });
-            Assert.Equal(HttpStatusCode.Forbidden, wrong.StatusCode);
-            Assert.Contains("That PIN isn't right.", await wrong.Content.ReadAsStringAsync());
-            for (var i = 0; i < 4; i++) await client.PostAsJsonAsync("/profile/pick", new { profile = "owner", pin = "0000" });
-            var locked = await client.PostAsJsonAsync("/profile/pick", new { profile = "owner", pin = "1234" }); // five wrong: a minute's rest
-            Assert.Contains("Too many wrong PINs.", await locked.Content.ReadAsStringAsync());
-            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/media/{ids["beach.jpg"]}/file")).StatusCode); // nobody picked yet
+        // The first page sets the session cookie; a wrong owner PIN is refused with the picker's message.
+        await client.GetStringAsync("/");
+        var wrong = await client.PostAsJsonAsync("/profile/pick", new { profile = "owner", pin = "0000" });
+        Assert.Equal(HttpStatusCode.Forbidden, wrong.StatusCode);
+        Assert.Contains("That PIN isn't right.", await wrong.Content.ReadAsStringAsync());
+        for (var i = 0; i < 4; i++) await client.PostAsJsonAsync("/profile/pick", new { profile = "owner", pin = "0000" });
+        var locked = await client.PostAsJsonAsync("/profile/pick", new { profile = "owner", pin = "1234" }); // five wrong: a minute's rest
+        Assert.Contains("Too many wrong PINs.", await locked.Content.ReadAsStringAsync());
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/media/{ids["beach.jpg"]}/file")).StatusCode); // nobody picked yet
 
-            var picked = await client.PostAsJsonAsync("/profile/pick", new { profile = kid.ToString() });
-            picked.EnsureSuccessStatusCode();
-            Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"/media/{ids["beach.jpg"]}/file")).StatusCode);
-            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/media/{ids["party.jpg"]}/file")).StatusCode);
+        var picked = await client.PostAsJsonAsync("/profile/pick", new { profile = kid.ToString() });
+        picked.EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"/media/{ids["beach.jpg"]}/file")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/media/{ids["party.jpg"]}/file")).StatusCode);
 
-            // The pages a request with this cookie may open, as the layout asks.
-            var cookie = picked.Headers.GetValues("Set-Cookie").Single(c => c.StartsWith(ProfileService.CookieName + "="));
-            var request = new DefaultHttpContext { RequestServices = factory.Services };
-            request.Request.Headers.Cookie = cookie.Split(';')[0];
-            var who = new ProfileSession(profiles, new HttpContextAccessor { HttpContext = request });
-            Assert.True(who.IsKids);
-            Assert.True(who.MayOpen("movies"));
-            Assert.False(who.MayOpen("settings/profiles") || who.MayOpen("libraries") || who.MayOpen("backup"));
+        // The pages a request with this cookie may open, as the layout asks.
+        var cookie = picked.Headers.GetValues("Set-Cookie").Single(c => c.StartsWith(ProfileService.CookieName + "="));
+        var request = new DefaultHttpContext { RequestServices = app.Services };
+        request.Request.Headers.Cookie = cookie.Split(';')[0];
+        var who = new ProfileSession(profiles, new HttpContextAccessor { HttpContext = request });
+        Assert.True(who.IsKids);
+        Assert.True(who.MayOpen("movies"));
+        Assert.False(who.MayOpen("settings/profiles") || who.MayOpen("libraries") || who.MayOpen("backup"));
 
-            (await client.PostAsync("/profile/leave", null)).EnsureSuccessStatusCode();
-            Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/media/{ids["beach.jpg"]}/file")).StatusCode);
-        }
-        finally { Environment.SetEnvironmentVariable("Prinotor__DataFolder", null); }
+        (await client.PostAsync("/profile/leave", null)).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/media/{ids["beach.jpg"]}/file")).StatusCode);
     }
 }

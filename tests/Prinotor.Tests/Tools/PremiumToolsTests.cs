@@ -1,11 +1,7 @@
 using System.Diagnostics;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
-using Microsoft.Extensions.DependencyInjection.Extensions;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Model;
-using Prinotor.Premium.Ai;
 using Prinotor.Premium.Tools;
 using Prinotor.Web.Services;
 
@@ -27,20 +23,9 @@ public sealed class PremiumToolsTests
 
     private static async Task WithProgram(Func<IServiceProvider, LibraryRoot, string, Task> job)
     {
-        using var dir = new TempFolder();
-        Environment.SetEnvironmentVariable("Prinotor__DataFolder", Path.Combine(dir.Path, "data"));
-        try
-        {
-            // The AI service the collage picks with, where [premium-ai]'s registration isn't in yet.
-            await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseEnvironment("Testing")
-                .ConfigureServices(s => { s.TryAddSingleton<Prinotor.Premium.Ask.CloudAiService>(); s.TryAddSingleton<AiService>(); }));
-            factory.CreateClient().Dispose();
-            var media = Directory.CreateDirectory(Path.Combine(dir.Path, "Media")).FullName;
-            var root = factory.Services.GetRequiredService<CatalogDb>().AddRoot(LibraryKind.PersonalMedia, media, "Media");
-            factory.Services.GetRequiredService<RootRegistry>().Reload();
-            await job(factory.Services, root, media);
-        }
-        finally { Environment.SetEnvironmentVariable("Prinotor__DataFolder", null); }
+        await using var app = new TestProgram();
+        var root = app.AddRoot(LibraryKind.PersonalMedia, "Media", "Media");
+        await job(app.Services, root, root.Path);
     }
 
     private static MediaFile Add(IServiceProvider sp, LibraryRoot root, string path, MediaKind kind) =>

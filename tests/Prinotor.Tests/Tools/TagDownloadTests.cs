@@ -1,6 +1,4 @@
 using System.IO.Compression;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.JSInterop;
 using Prinotor.Core.Catalog;
@@ -24,34 +22,27 @@ public sealed class TagDownloadTests
     [Fact]
     public async Task ATagsFilesComeAsOneZip()
     {
-        using var dir = new TempFolder();
-        dir.File("photos/a.jpg", "first");
-        dir.File("photos/b/a.jpg", "second");
-        Environment.SetEnvironmentVariable("Prinotor__DataFolder", Path.Combine(dir.Path, "data"));
-        try
-        {
-            await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseEnvironment("Testing"));
-            using var client = factory.CreateClient();
-            await client.GetAsync("/");                                   // the session cookie /media asks for
-            var services = factory.Services;
-            var catalog = services.GetRequiredService<CatalogDb>();
-            var root = catalog.AddRoot(LibraryKind.PersonalMedia, Path.Combine(dir.Path, "photos"), "Photos");
-            services.GetRequiredService<RootRegistry>().Reload();
-            var files = new[] { "a.jpg", "b/a.jpg" }.Select(p => catalog.AddMedia(root.Id, p, MediaKind.Photo, 5, DateTime.UtcNow)).ToList();
-            var tags = services.GetRequiredService<TagService>();
-            tags.Create("Beach");
-            tags.AddToMany(files.Select(f => f.Id), "Beach");
+        await using var app = new TestProgram();
+        var client = app.Client;
+        await client.GetAsync("/");                                   // the session cookie /media asks for
+        app.Dir.File("photos/a.jpg", "first");
+        app.Dir.File("photos/b/a.jpg", "second");
+        var services = app.Services;
+        var catalog = services.GetRequiredService<CatalogDb>();
+        var root = app.AddRoot(LibraryKind.PersonalMedia, "photos", "Photos");
+        var files = new[] { "a.jpg", "b/a.jpg" }.Select(p => catalog.AddMedia(root.Id, p, MediaKind.Photo, 5, DateTime.UtcNow)).ToList();
+        var tags = services.GetRequiredService<TagService>();
+        tags.Create("Beach");
+        tags.AddToMany(files.Select(f => f.Id), "Beach");
 
-            var browser = new Browser();
-            var tagged = catalog.GetMediaByIds(tags.All().Where(t => t.Value.Mine.Contains("Beach")).Select(t => t.Key).ToList());
-            var said = await new Downloader(browser, services.GetRequiredService<DownloadTickets>(), services.GetRequiredService<RootRegistry>())
-                .ManyAsync(tagged, "Beach");
-            Assert.StartsWith("Downloading 2 files", said);
+        var browser = new Browser();
+        var tagged = catalog.GetMediaByIds(tags.All().Where(t => t.Value.Mine.Contains("Beach")).Select(t => t.Key).ToList());
+        var said = await new Downloader(browser, services.GetRequiredService<DownloadTickets>(), services.GetRequiredService<RootRegistry>())
+            .ManyAsync(tagged, "Beach");
+        Assert.StartsWith("Downloading 2 files", said);
 
-            using var answer = await client.GetAsync((string)Assert.Single(browser.Calls)![0]!);
-            using var zip = new ZipArchive(new MemoryStream(await answer.Content.ReadAsByteArrayAsync()));
-            Assert.Equal(["a (2).jpg", "a.jpg"], zip.Entries.Select(e => e.FullName).Order());
-        }
-        finally { Environment.SetEnvironmentVariable("Prinotor__DataFolder", null); }
+        using var answer = await client.GetAsync((string)Assert.Single(browser.Calls)![0]!);
+        using var zip = new ZipArchive(new MemoryStream(await answer.Content.ReadAsByteArrayAsync()));
+        Assert.Equal(["a (2).jpg", "a.jpg"], zip.Entries.Select(e => e.FullName).Order());
     }
 }

@@ -1,6 +1,4 @@
 using System.Reflection;
-using Microsoft.AspNetCore.Hosting;
-using Microsoft.AspNetCore.Mvc.Testing;
 
 namespace Prinotor.Tests.Web;
 
@@ -11,19 +9,13 @@ public sealed class StartTests
     [Fact]
     public async Task TheProgramStartsAndAnswersItsPages()
     {
-        using var dir = new TempFolder();
-        Environment.SetEnvironmentVariable("Prinotor__DataFolder", dir.Path);
-        try
-        {
-            await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseEnvironment("Testing"));
-            using var client = factory.CreateClient();
-            var home = await client.GetStringAsync("/");
-            Assert.Contains("<title>Prinotor</title>", home);
-            Assert.Contains("_framework/blazor.web.js", home);
-            Assert.Contains("<title>Prinotor</title>", await client.GetStringAsync("/music"));
-            Assert.True(File.Exists(Path.Combine(dir.Path, "catalog.db")));
-        }
-        finally { Environment.SetEnvironmentVariable("Prinotor__DataFolder", null); }
+        await using var app = new TestProgram();
+        var client = app.Client;
+        var home = await client.GetStringAsync("/");
+        Assert.Contains("<title>Prinotor</title>", home);
+        Assert.Contains("_framework/blazor.web.js", home);
+        Assert.Contains("<title>Prinotor</title>", await client.GetStringAsync("/music"));
+        Assert.True(File.Exists(Path.Combine(app.Dir.Path, "data", "catalog.db")));
     }
 
     [Fact]
