@@ -40,10 +40,7 @@ public sealed class TestProgram : IAsyncDisposable
         return root;
     }
 
-    private void Clear()
-    {
-        foreach (var name in _names) Environment.SetEnvironmentVariable(name, null);
-    }
+    private void Clear() => Array.ForEach(_names, name => Environment.SetEnvironmentVariable(name, null));
 
     public async ValueTask DisposeAsync()
     {

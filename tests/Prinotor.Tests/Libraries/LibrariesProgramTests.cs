@@ -14,13 +14,12 @@ public sealed class LibrariesProgramTests
     public async Task OnTheFirstRunAFolderIsPickedAndReadThenRefreshFindsWhatIsNew()
     {
         await using var app = new TestProgram();
-        var dir = app.Dir;
         using var ctx = new BunitContext();
         ctx.Services.AddFallbackServiceProvider(app.Services);
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         var catalog = app.Get<CatalogDb>();
-        var pictures = Path.GetDirectoryName(dir.File("Pictures/beach.jpg", "jpeg"))!;
-        dir.File("Pictures/2024/cake.jpg", "jpeg");
+        var pictures = Path.GetDirectoryName(app.Dir.File("Pictures/beach.jpg", "jpeg"))!;
+        app.Dir.File("Pictures/2024/cake.jpg", "jpeg");
 
         var welcome = ctx.Render<Welcome>();
         void Press(string text) => welcome.FindAll("button").First(b => b.TextContent.Trim().StartsWith(text)).Click();
@@ -42,7 +41,7 @@ public sealed class LibrariesProgramTests
         photos.WaitForAssertion(() => Assert.Equal("cake.jpg", photos.Find(".tile").TextContent.Trim()[..8]));
         Assert.Contains("folder=2024", photos.FindAll("a").Single(a => a.TextContent.Contains("Organize here")).GetAttribute("href"));
 
-        dir.File("Pictures/2024/new.jpg", "jpeg");
+        app.Dir.File("Pictures/2024/new.jpg", "jpeg");
         var refresh = ctx.Render<RefreshButton>(p => p.Add(x => x.Library, LibraryKind.PersonalMedia));
         refresh.Find("button").Click();
         refresh.WaitForAssertion(() => Assert.Equal(3, catalog.GetRootStats()[root.Id].Count), TimeSpan.FromSeconds(20));

@@ -15,8 +15,7 @@ public sealed class PhotosProgramTests
     public async Task TheGridsThumbnailsAndAZipOfTheChosenFilesComeFromTheProgram()
     {
         await using var app = new TestProgram();
-        var client = app.Client;
-        await client.GetAsync("/");   // the page hands out the cookie /media asks for
+        await app.Client.GetAsync("/");   // the page hands out the cookie /media asks for
         var images = app.Get<ImageService>();
         var lib = Directory.CreateDirectory(Path.Combine(app.Dir.Path, "lib", "Trip")).Parent!.FullName;
         var jpeg = await images.EncodeAsync(RgbaImage.Solid(64, 48, new Rgb(20, 120, 220)), false, 90);
@@ -31,11 +30,11 @@ public sealed class PhotosProgramTests
 
         foreach (var (path, what) in new[] { ("a.jpg", "thumb"), ("clip.mp4", "thumb"), ("a.jpg", "preview") })
         {
-            using var answer = await client.GetAsync($"/media/{files[path].Id}/{what}");
+            using var answer = await app.Client.GetAsync($"/media/{files[path].Id}/{what}");
             Assert.True(answer.IsSuccessStatusCode, $"{path} {what}: {answer.StatusCode}");
             Assert.StartsWith("image/", answer.Content.Headers.ContentType!.MediaType);
         }
-        var frame = await client.GetByteArrayAsync($"/media/{files["clip.mp4"].Id}/thumb");
+        var frame = await app.Client.GetByteArrayAsync($"/media/{files["clip.mp4"].Id}/thumb");
         Assert.NotNull(await images.DecodeRgbaAsync(() => new MemoryStream(frame), 320));   // a video's frame, through ffmpeg
 
         // The info panel's details: what ffprobe finds inside the video.
@@ -45,9 +44,9 @@ public sealed class PhotosProgramTests
 
         var tickets = app.Get<DownloadTickets>();
         var token = tickets.ForFiles([files["a.jpg"].Id, files[Path.Combine("Trip", "a.jpg")].Id, 999], "Trip.zip");
-        using var zip = new ZipArchive(new MemoryStream(await client.GetByteArrayAsync($"/media/download/{token}")));
+        using var zip = new ZipArchive(new MemoryStream(await app.Client.GetByteArrayAsync($"/media/download/{token}")));
         Assert.Equal(["a.jpg", "a (2).jpg"], zip.Entries.Select(e => e.FullName));   // same names never overwrite; an unknown id is left out
         Assert.Equal(jpeg.Length - 2, zip.Entries[1].Length);
-        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await client.GetAsync("/media/download/nope")).StatusCode);
+        Assert.Equal(System.Net.HttpStatusCode.NotFound, (await app.Client.GetAsync("/media/download/nope")).StatusCode);
     }
 }

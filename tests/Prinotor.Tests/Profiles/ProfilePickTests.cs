@@ -16,7 +16,6 @@ public sealed class ProfilePickTests
     public async Task APickedKidsProfileSeesOnlyItsFilesAndNoOwnerPagesUntilItLeaves()
     {
         await using var app = new TestProgram();
-        var client = app.Client;
         app.Dir.File("lib/beach.jpg", "a photo");
         app.Dir.File("lib/grown-ups/party.jpg", "another photo");
         var catalog = app.Get<CatalogDb>();
@@ -27,19 +26,19 @@ public sealed class ProfilePickTests
         var kid = profiles.Add("Mia", ProfileRole.Kids, new ProfileRules([root.Id], [new ProfileFolder(root.Id, "grown-ups")], []));
 
         // The first page sets the session cookie; a wrong owner PIN is refused with the picker's message.
-        await client.GetStringAsync("/");
-        var wrong = await client.PostAsJsonAsync("/profile/pick", new { profile = "owner", pin = "0000" });
+        await app.Client.GetStringAsync("/");
+        var wrong = await app.Client.PostAsJsonAsync("/profile/pick", new { profile = "owner", pin = "0000" });
         Assert.Equal(HttpStatusCode.Forbidden, wrong.StatusCode);
         Assert.Contains("That PIN isn't right.", await wrong.Content.ReadAsStringAsync());
-        for (var i = 0; i < 4; i++) await client.PostAsJsonAsync("/profile/pick", new { profile = "owner", pin = "0000" });
-        var locked = await client.PostAsJsonAsync("/profile/pick", new { profile = "owner", pin = "1234" }); // five wrong: a minute's rest
+        for (var i = 0; i < 4; i++) await app.Client.PostAsJsonAsync("/profile/pick", new { profile = "owner", pin = "0000" });
+        var locked = await app.Client.PostAsJsonAsync("/profile/pick", new { profile = "owner", pin = "1234" }); // five wrong: a minute's rest
         Assert.Contains("Too many wrong PINs.", await locked.Content.ReadAsStringAsync());
-        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/media/{ids["beach.jpg"]}/file")).StatusCode); // nobody picked yet
+        Assert.Equal(HttpStatusCode.NotFound, (await app.Client.GetAsync($"/media/{ids["beach.jpg"]}/file")).StatusCode); // nobody picked yet
 
-        var picked = await client.PostAsJsonAsync("/profile/pick", new { profile = kid.ToString() });
+        var picked = await app.Client.PostAsJsonAsync("/profile/pick", new { profile = kid.ToString() });
         picked.EnsureSuccessStatusCode();
-        Assert.Equal(HttpStatusCode.OK, (await client.GetAsync($"/media/{ids["beach.jpg"]}/file")).StatusCode);
-        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/media/{ids["party.jpg"]}/file")).StatusCode);
+        Assert.Equal(HttpStatusCode.OK, (await app.Client.GetAsync($"/media/{ids["beach.jpg"]}/file")).StatusCode);
+        Assert.Equal(HttpStatusCode.NotFound, (await app.Client.GetAsync($"/media/{ids["party.jpg"]}/file")).StatusCode);
 
         // The pages a request with this cookie may open, as the layout asks.
         var cookie = picked.Headers.GetValues("Set-Cookie").Single(c => c.StartsWith(ProfileService.CookieName + "="));
@@ -50,7 +49,7 @@ public sealed class ProfilePickTests
         Assert.True(who.MayOpen("movies"));
         Assert.False(who.MayOpen("settings/profiles") || who.MayOpen("libraries") || who.MayOpen("backup"));
 
-        (await client.PostAsync("/profile/leave", null)).EnsureSuccessStatusCode();
-        Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/media/{ids["beach.jpg"]}/file")).StatusCode);
+        (await app.Client.PostAsync("/profile/leave", null)).EnsureSuccessStatusCode();
+        Assert.Equal(HttpStatusCode.NotFound, (await app.Client.GetAsync($"/media/{ids["beach.jpg"]}/file")).StatusCode);
     }
 }

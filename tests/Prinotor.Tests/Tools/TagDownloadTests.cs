@@ -23,8 +23,7 @@ public sealed class TagDownloadTests
     public async Task ATagsFilesComeAsOneZip()
     {
         await using var app = new TestProgram();
-        var client = app.Client;
-        await client.GetAsync("/");                                   // the session cookie /media asks for
+        await app.Client.GetAsync("/");   // the session cookie /media asks for
         app.Dir.File("photos/a.jpg", "first");
         app.Dir.File("photos/b/a.jpg", "second");
         var services = app.Services;
@@ -41,7 +40,7 @@ public sealed class TagDownloadTests
             .ManyAsync(tagged, "Beach");
         Assert.StartsWith("Downloading 2 files", said);
 
-        using var answer = await client.GetAsync((string)Assert.Single(browser.Calls)![0]!);
+        using var answer = await app.Client.GetAsync((string)Assert.Single(browser.Calls)![0]!);
         using var zip = new ZipArchive(new MemoryStream(await answer.Content.ReadAsByteArrayAsync()));
         Assert.Equal(["a (2).jpg", "a.jpg"], zip.Entries.Select(e => e.FullName).Order());
     }

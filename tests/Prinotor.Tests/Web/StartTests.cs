@@ -10,11 +10,10 @@ public sealed class StartTests
     public async Task TheProgramStartsAndAnswersItsPages()
     {
         await using var app = new TestProgram();
-        var client = app.Client;
-        var home = await client.GetStringAsync("/");
+        var home = await app.Client.GetStringAsync("/");
         Assert.Contains("<title>Prinotor</title>", home);
         Assert.Contains("_framework/blazor.web.js", home);
-        Assert.Contains("<title>Prinotor</title>", await client.GetStringAsync("/music"));
+        Assert.Contains("<title>Prinotor</title>", await app.Client.GetStringAsync("/music"));
         Assert.True(File.Exists(Path.Combine(app.Dir.Path, "data", "catalog.db")));
     }
 
