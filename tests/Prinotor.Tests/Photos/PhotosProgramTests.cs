@@ -63,33 +63,24 @@ public sealed class PhotosProgramTests
     [Fact]
     public async Task OnThisDayShowsEarlierYearsOnceTheHelperHasReadTheNewPhotosDates()
     {
-        using var dir = new TempFolder();
-        Environment.SetEnvironmentVariable("Prinotor__DataFolder", Path.Combine(dir.Path, "data"));
-        try
-        {
-            await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b =>
-                b.UseEnvironment("Testing").UseSetting("Prinotor:TestToday", "2025-05-17"));
-            var images = factory.Services.GetRequiredService<ImageService>();
-            var lib = Directory.CreateDirectory(Path.Combine(dir.Path, "lib")).FullName;
-            var jpeg = await images.EncodeAsync(RgbaImage.Solid(64, 48, new Rgb(20, 120, 220)), false, 90);
-            DateTime[] taken = [new(2020, 5, 17, 9, 0, 0), new(2022, 5, 17, 10, 0, 0), new(2022, 5, 17, 8, 0, 0), new(2022, 3, 1)];
-            for (var i = 0; i < taken.Length; i++) File.WriteAllBytes(Path.Combine(lib, $"{i}.jpg"), WithExifDate(jpeg, taken[i]));
-            File.WriteAllBytes(Path.Combine(lib, "no-exif.jpg"), jpeg);
-            File.SetLastWriteTime(Path.Combine(lib, "no-exif.jpg"), new DateTime(2021, 5, 17));   // a file date is no capture date
-            var catalog = factory.Services.GetRequiredService<CatalogDb>();
-            var root = catalog.AddRoot(LibraryKind.PersonalMedia, lib, "Photos");
-            factory.Services.GetRequiredService<RootRegistry>().Reload();
-            new LibraryScanner(catalog).Scan(root, null, default);
-            var files = catalog.QueryMedia(new CatalogDb.MediaQuery { Library = LibraryKind.PersonalMedia });
-            var memories = factory.Services.GetRequiredService<MemoriesService>();
-            Assert.Empty(memories.Find(files));
+        await using var app = new TestProgram(("TestToday", "2025-05-17"));
+        var images = app.Get<ImageService>();
+        var lib = Directory.CreateDirectory(Path.Combine(app.Dir.Path, "lib")).FullName;
+        var jpeg = await images.EncodeAsync(RgbaImage.Solid(64, 48, new Rgb(20, 120, 220)), false, 90);
+        DateTime[] taken = [new(2020, 5, 17, 9, 0, 0), new(2022, 5, 17, 10, 0, 0), new(2022, 5, 17, 8, 0, 0), new(2022, 3, 1)];
+        for (var i = 0; i < taken.Length; i++) File.WriteAllBytes(Path.Combine(lib, $"{i}.jpg"), WithExifDate(jpeg, taken[i]));
+        File.WriteAllBytes(Path.Combine(lib, "no-exif.jpg"), jpeg);
+        File.SetLastWriteTime(Path.Combine(lib, "no-exif.jpg"), new DateTime(2021, 5, 17));   // a file date is no capture date
+        app.AddRoot(LibraryKind.PersonalMedia, "lib", "Photos", scan: true);
+        var catalog = app.Get<CatalogDb>();
+        var files = catalog.QueryMedia(new CatalogDb.MediaQuery { Library = LibraryKind.PersonalMedia });
+        var memories = app.Get<MemoriesService>();
+        Assert.Empty(memories.Find(files));
 
-            await factory.Services.GetRequiredService<BackgroundHelper>().RunAsync(default);
-            var cards = memories.Find(files);
-            Assert.Equal([(3, 2), (5, 1)], cards.Select(c => (c.Memory.YearsAgo, c.Photos.Count)));
-            Assert.Equal(["2.jpg", "1.jpg"], cards[0].Photos.Select(f => f.FileName));
-            Assert.Equal(files.Count, catalog.GetSharpness().Count);   // every photo measured, the dateless one too
-        }
-        finally { Environment.SetEnvironmentVariable("Prinotor__DataFolder", null); }
+        await app.Get<BackgroundHelper>().RunAsync(default);
+        var cards = memories.Find(files);
+        Assert.Equal([(3, 2), (5, 1)], cards.Select(c => (c.Memory.YearsAgo, c.Photos.Count)));
+        Assert.Equal(["2.jpg", "1.jpg"], cards[0].Photos.Select(f => f.FileName));
+        Assert.Equal(files.Count, catalog.GetSharpness().Count);   // every photo measured, the dateless one too
     }
 }
