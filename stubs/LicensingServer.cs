@@ -3,58 +3,22 @@
 // POST /deactivate {key, machine} and POST /send-free-link {key}. It knows no licence, so it ALWAYS
 // refuses: each answer is worked out from what was sent (a missing key or machine is a bad request;
 // anything else is a key it doesn't know). It never signs an activation. The tests start it and point
-// LicenseService's ApiBase seam at Url; the program itself never talks to it.
+// LicenseService's ApiBase seam at Api (it answers on the loopback server OllamaServer.cs holds); the program itself never talks to it.
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
-using System.Text.Json;
 using System.Text.Json.Nodes;
 
 namespace Prinotor.Stubs;
 
-public sealed class LicensingServer : IDisposable
+public sealed class LicensingServer() : LoopbackServer(0)
 {
-    private readonly HttpListener _listener = new();
-    private readonly List<string> _calls = new();
-
-    public LicensingServer()
-    {
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        var port = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
-        Url = $"http://127.0.0.1:{port}/api";
-        _listener.Prefixes.Add(Url + "/");
-        _listener.Start();
-        _ = Task.Run(ServeAsync);
-    }
-
     /// <summary>The api folder, for LicenseService's ApiBase.</summary>
-    public string Url { get; }
+    public string Api => Url + "/api";
 
-    /// <summary>The paths asked for, in order.</summary>
-    public IReadOnlyList<string> Calls { get { lock (_calls) return _calls.ToList(); } }
-
-    private async Task ServeAsync()
+    protected override Task HandleAsync(HttpListenerContext context, string path, JsonNode? body, byte[] raw)
     {
-        while (_listener.IsListening)
-        {
-            HttpListenerContext context;
-            try { context = await _listener.GetContextAsync(); }
-            catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }
-            var call = context.Request.Url!.AbsolutePath;
-            if (call.StartsWith("/api/", StringComparison.Ordinal)) call = call[4..];
-            lock (_calls) _calls.Add(call);
-            JsonNode? body;
-            try { body = JsonNode.Parse(await new StreamReader(context.Request.InputStream).ReadToEndAsync()); }
-            catch (JsonException) { body = null; }
-            var (status, answer) = Answer(call, body?["key"]?.GetValue<string>(), body?["machine"]?.GetValue<string>());
-            var bytes = Encoding.UTF8.GetBytes(answer.ToJsonString());
-            context.Response.StatusCode = status;
-            context.Response.ContentType = "application/json";
-            await context.Response.OutputStream.WriteAsync(bytes);
-            context.Response.Close();
-        }
+        var (status, answer) = Answer(path.StartsWith("/api/", StringComparison.Ordinal) ? path[4..] : path,
+            body?["key"]?.GetValue<string>(), body?["machine"]?.GetValue<string>());
+        return WriteAsync(context, status, answer);
     }
 
     private static (int, JsonObject) Answer(string call, string? key, string? machine)
@@ -70,6 +34,4 @@ public sealed class LicensingServer : IDisposable
             _ => (404, new JsonObject { ["error"] = "not-found", ["message"] = "There's no " + call + " here." }),
         };
     }
-
-    public void Dispose() => _listener.Close();
 }

@@ -4,7 +4,7 @@
 // Ollama's NDJSON progress lines, then holds the model) and POST /api/chat. Its "model" is StandInModel below:
 // no AI, every answer is worked out from the conversation sent (a question asking to find or show something
 // becomes a find_files tool call with its words; a tool's result is said back). The tests start it and point
-// the setting Prinotor:OllamaEndpoint at Url. Also holds the loopback server the OpenAI and Anthropic stand-ins share.
+// the setting Prinotor:OllamaEndpoint at Url. Also holds the loopback server the OpenAI, Anthropic and licensing stand-ins share.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;

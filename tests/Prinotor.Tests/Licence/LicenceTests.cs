@@ -49,7 +49,7 @@ public sealed class LicenceTests
         using var dir = new TempFolder();
         using var db = new CatalogDb(Path.Combine(dir.Path, "catalog.db"));
         using var server = new LicensingServer();
-        var license = new LicenseService(db, new FileLog(Path.Combine(dir.Path, "logs"))) { ApiBase = server.Url };
+        var license = new LicenseService(db, new FileLog(Path.Combine(dir.Path, "logs"))) { ApiBase = server.Api };
         using var owner = ViewerScope.AsOwner();
 
         // Off Windows the machine id comes from the id saved in the catalog.
@@ -64,7 +64,7 @@ public sealed class LicenceTests
         db.SetSetting("license.refused_key", Unsigned);
         Assert.True(license.CanFreePcs);
         Assert.EndsWith("so no email was sent.", await license.EmailFreeLinkAsync());
-        Assert.Equal(new[] { "/activate", "/send-free-link" }, server.Calls);
+        Assert.Equal(new[] { "POST /api/activate", "POST /api/send-free-link" }, server.Calls);
 
         license.Remove();
         Assert.False(license.CanFreePcs);
