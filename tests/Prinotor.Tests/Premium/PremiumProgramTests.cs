@@ -6,7 +6,6 @@ using Bunit;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Http;
-using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Model;
@@ -31,53 +30,39 @@ public sealed class PremiumProgramTests
     [Fact]
     public async Task TheTestPhoneIsImportedOnceAndForgettingImportsItAgain()
     {
-        using var dir = new TempFolder();
-        var phone = Directory.CreateDirectory(Path.Combine(dir.Path, "phone", "DCIM", "100APPLE")).FullName;
+        using var phoneDir = new TempFolder();
+        var phone = Directory.CreateDirectory(Path.Combine(phoneDir.Path, "DCIM", "100APPLE")).FullName;
         File.WriteAllBytes(Path.Combine(phone, "IMG_0001.JPG"), new byte[500]);
         File.WriteAllBytes(Path.Combine(phone, "IMG_0002.MOV"), new byte[700]);
-        Environment.SetEnvironmentVariable("Prinotor__DataFolder", Path.Combine(dir.Path, "data"));
-        Environment.SetEnvironmentVariable("Prinotor__TestPhoneFolder", Path.Combine(dir.Path, "phone"));
-        try
-        {
-            await using var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseEnvironment("Testing"));
-            factory.CreateClient().Dispose();
-            Assert.Contains(Directory.GetFiles(Path.Combine(dir.Path, "data"), "*.log", SearchOption.AllDirectories),
-                f => File.ReadAllText(f).Contains("Module: Prinotor Premium"));
-            var service = factory.Services.GetRequiredService<PhoneImportService>();
-            var catalog = factory.Services.GetRequiredService<CatalogDb>();
-            var root = catalog.AddRoot(LibraryKind.PersonalMedia, Directory.CreateDirectory(Path.Combine(dir.Path, "lib")).FullName, "Photos");
-            factory.Services.GetRequiredService<RootRegistry>().Reload();
+        await using var app = new TestProgram(("TestPhoneFolder", phoneDir.Path));
+        Assert.Contains(Directory.GetFiles(Path.Combine(app.Dir.Path, "data"), "*.log", SearchOption.AllDirectories),
+            f => File.ReadAllText(f).Contains("Module: Prinotor Premium"));
+        var service = app.Get<PhoneImportService>();
+        var root = app.AddRoot(LibraryKind.PersonalMedia, "lib", "Photos");
 
-            var device = Assert.Single(await service.RefreshAsync());
-            Assert.Equal("iPhone", device.Noun);
-            var scan = await service.ScanAsync(device);
-            Assert.Equal(2, scan!.New.Count);
-            var report = await service.ImportAsync(device, scan.New, root, "Phone");
-            Assert.Equal(2, report.Imported);
-            Assert.Equal(2, Directory.GetFiles(Path.Combine(dir.Path, "lib", "Phone"), "IMG_*", SearchOption.AllDirectories).Length);
+        var device = Assert.Single(await service.RefreshAsync());
+        Assert.Equal("iPhone", device.Noun);
+        var scan = await service.ScanAsync(device);
+        Assert.Equal(2, scan!.New.Count);
+        var report = await service.ImportAsync(device, scan.New, root, "Phone");
+        Assert.Equal(2, report.Imported);
+        Assert.Equal(2, Directory.GetFiles(Path.Combine(app.Dir.Path, "lib", "Phone"), "IMG_*", SearchOption.AllDirectories).Length);
 
-            Assert.Empty((await service.ScanAsync(device))!.New);
-            service.ForgetImported(device);
-            Assert.Equal(2, (await service.ScanAsync(device))!.New.Count);
-        }
-        finally
-        {
-            Environment.SetEnvironmentVariable("Prinotor__DataFolder", null);
-            Environment.SetEnvironmentVariable("Prinotor__TestPhoneFolder", null);
-        }
+        Assert.Empty((await service.ScanAsync(device))!.New);
+        service.ForgetImported(device);
+        Assert.Equal(2, (await service.ScanAsync(device))!.New.Count);
     }
 
     [Fact]
     public async Task AWatchedFolderShowsWhatArrivesOnceItHasSettledAndImportsItSkippingNamesTheLibraryHas()
     {
-        using var dir = new TempFolder();
-        var downloads = Directory.CreateDirectory(Path.Combine(dir.Path, "Downloads")).FullName;
-        var photos = Directory.CreateDirectory(Path.Combine(dir.Path, "Photos")).FullName;
+        await using var app = new TestProgram();
+        var downloads = Directory.CreateDirectory(Path.Combine(app.Dir.Path, "Downloads")).FullName;
+        var photos = Directory.CreateDirectory(Path.Combine(app.Dir.Path, "Photos")).FullName;
         File.WriteAllBytes(Path.Combine(photos, "photo.jpg"), new byte[10]); // another photo of that name
-        await using var factory = Start(dir);
-        var watch = factory.Services.GetRequiredService<FolderWatchService>();
+        var watch = app.Get<FolderWatchService>();
 
-        Assert.Equal("That folder doesn't exist, or its drive isn't connected.", watch.Add(Path.Combine(dir.Path, "nowhere")));
+        Assert.Equal("That folder doesn't exist, or its drive isn't connected.", watch.Add(Path.Combine(app.Dir.Path, "nowhere")));
         Assert.Null(watch.Add(downloads));
         void Arrive(string name)
         {
@@ -94,27 +79,25 @@ public sealed class PremiumProgramTests
         Arrive("new.jpg");
         watch.Check();
         watch.Check();
-        var root = AddMedia(factory, LibraryKind.PersonalMedia, photos, "photo.jpg", MediaKind.Photo).RootId;
-        var library = factory.Services.GetRequiredService<RootRegistry>().Get(root)!;
+        var root = AddMedia(app, LibraryKind.PersonalMedia, photos, "photo.jpg", MediaKind.Photo).RootId;
+        var library = app.Get<RootRegistry>().Get(root)!;
         Assert.True(watch.Import(watch.Watches[0], watch.WaitingIn(watch.Watches[0].Id).Select(f => new ImportPick(f, library)).ToList(), null, false));
-        for (var jobs = factory.Services.GetRequiredService<JobService>(); jobs.IsBusy;) await Task.Delay(50);
+        for (var jobs = app.Get<JobService>(); jobs.IsBusy;) await Task.Delay(50);
         Assert.Equal(["new.jpg", "photo.jpg"], Directory.GetFiles(photos).Select(Path.GetFileName).Order());
     }
 
     [Fact]
     public async Task AMoviesSideSubtitlesAreListedAndServedAsWebVttWithTheShiftAsked()
     {
-        using var dir = new TempFolder();
-        var movies = Directory.CreateDirectory(Path.Combine(dir.Path, "Movies")).FullName;
+        await using var app = new TestProgram();
+        var movies = Directory.CreateDirectory(Path.Combine(app.Dir.Path, "Movies")).FullName;
         File.WriteAllBytes(Path.Combine(movies, "Film.mp4"), new byte[100]);
         File.WriteAllText(Path.Combine(movies, "Film.srt"), "1\n00:00:10,000 --> 00:00:12,000\nHello\n\n");
-        await using var factory = Start(dir);
-        var film = AddMedia(factory, LibraryKind.Movies, movies, "Film.mp4", MediaKind.Video);
-        Assert.Equal("f0", Assert.Single(await factory.Services.GetRequiredService<SubtitleService>().TracksAsync(film)).Id);
+        var film = AddMedia(app, LibraryKind.Movies, movies, "Film.mp4", MediaKind.Video);
+        Assert.Equal("f0", Assert.Single(await app.Get<SubtitleService>().TracksAsync(film)).Id);
 
-        using var client = factory.CreateClient();
-        var token = factory.Services.GetRequiredService<SessionToken>(); // /media answers only the program's own pages
-        client.DefaultRequestHeaders.Add("Cookie", $"{token.CookieName}={token.Value}");
+        var client = app.Client;
+        await client.GetAsync("/");   // the page hands out the cookie /media asks for
         Assert.Equal("WEBVTT\n\n00:00:12.500 --> 00:00:14.500\nHello\n\n", await client.GetStringAsync($"/media/{film.Id}/subtitles/f0.vtt?shift=2.5"));
         Assert.Equal(HttpStatusCode.NotFound, (await client.GetAsync($"/media/{film.Id}/subtitles/f1.vtt")).StatusCode);
     }
@@ -122,39 +105,37 @@ public sealed class PremiumProgramTests
     [Fact]
     public async Task AVideosGpsTagPlacesItInTheBundledTownNearby()
     {
-        using var dir = new TempFolder();
-        var photos = Directory.CreateDirectory(Path.Combine(dir.Path, "Photos")).FullName;
+        await using var app = new TestProgram();
+        var photos = Directory.CreateDirectory(Path.Combine(app.Dir.Path, "Photos")).FullName;
         using (var make = Process.Start("ffmpeg", ["-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i", "color=c=red:s=32x32:d=0.2",
             "-metadata", "location=+38.7223-009.1393/", "-y", Path.Combine(photos, "clip.mp4")]))
             await make.WaitForExitAsync();
-        await using var factory = Start(dir);
-        var clip = AddMedia(factory, LibraryKind.PersonalMedia, photos, "clip.mp4", MediaKind.Video);
+        var clip = AddMedia(app, LibraryKind.PersonalMedia, photos, "clip.mp4", MediaKind.Video);
 
-        var places = factory.Services.GetRequiredService<PlaceService>(); // the program starts it; Testing leaves that to the test
+        var places = app.Get<PlaceService>(); // the program starts it; Testing leaves that to the test
         await places.StartAsync(CancellationToken.None);
         for (var i = 0; i < 300 && places.Of(clip.Id) is null; i++) await Task.Delay(100);
         await places.StopAsync(CancellationToken.None);
-        var place = Assert.IsType<MediaPlace>(factory.Services.GetRequiredService<IPlaces>().Of(clip.Id));
+        var place = Assert.IsType<MediaPlace>(app.Get<IPlaces>().Of(clip.Id));
         Assert.Equal(("Lisbon", "PT"), (place.City, place.Country));
     }
 
     [Fact]
     public async Task MovieAndSongDetailsAreFoundOnlineThroughTheHandedInClient()
     {
-        using var dir = new TempFolder();
-        var movies = Directory.CreateDirectory(Path.Combine(dir.Path, "Movies")).FullName;
-        var music = Directory.CreateDirectory(Path.Combine(dir.Path, "Music")).FullName;
+        await using var app = new TestProgram();
+        var movies = Directory.CreateDirectory(Path.Combine(app.Dir.Path, "Movies")).FullName;
+        var music = Directory.CreateDirectory(Path.Combine(app.Dir.Path, "Music")).FullName;
         await using var server = await Encyclopedia();
         var http = new HttpClient(new ToLoopback(server.Urls.First()));
-        await using var factory = Start(dir);
-        var heat = AddMedia(factory, LibraryKind.Movies, movies, "Heat.1995.1080p.BluRay.mkv", MediaKind.Video);
-        var unknown = AddMedia(factory, LibraryKind.Movies, movies, "Nobody Knows This (2001).mkv", MediaKind.Video);
-        var song = AddMedia(factory, LibraryKind.Music, music, "Moby - Porcelain (Official Video).mp3", MediaKind.Audio);
-        factory.Services.GetRequiredService<CatalogDb>().SaveFileInfo(song.Id, song.Size, song.ModifiedUtc, null, null, null, null, null, null);
-        ((MovieFinder)factory.Services.GetRequiredService<IMovieFinder>()).Http = http;
-        ((SongFinder)factory.Services.GetRequiredService<ISongFinder>()).Http = http;
+        var heat = AddMedia(app, LibraryKind.Movies, movies, "Heat.1995.1080p.BluRay.mkv", MediaKind.Video);
+        var unknown = AddMedia(app, LibraryKind.Movies, movies, "Nobody Knows This (2001).mkv", MediaKind.Video);
+        var song = AddMedia(app, LibraryKind.Music, music, "Moby - Porcelain (Official Video).mp3", MediaKind.Audio);
+        app.Get<CatalogDb>().SaveFileInfo(song.Id, song.Size, song.ModifiedUtc, null, null, null, null, null, null);
+        ((MovieFinder)app.Get<IMovieFinder>()).Http = http;
+        ((SongFinder)app.Get<ISongFinder>()).Http = http;
 
-        var movieLookup = factory.Services.GetRequiredService<MovieLookup>();
+        var movieLookup = app.Get<MovieLookup>();
         Assert.Equal(1, await movieLookup.LookUpPendingAsync(null, CancellationToken.None));
         var found = movieLookup.Of(heat.Id)!;
         Assert.Equal(("Heat (1995 film)", 1995, "https://en.wikipedia.org/wiki/Heat_%281995_film%29"), (found.Title, found.Year, found.Link));
@@ -162,7 +143,7 @@ public sealed class PremiumProgramTests
         Assert.False(movieLookup.All()[unknown.Id].Found); // asked, not found: not asked again for a month
         Assert.Equal(0, movieLookup.Pending());
 
-        var songs = factory.Services.GetRequiredService<MusicLookup>();
+        var songs = app.Get<MusicLookup>();
         Assert.Equal(1, await songs.LookUpPendingAsync(null, CancellationToken.None));
         Assert.Equal(("Porcelain", "Moby", "Play", 1999), (songs.Of(song.Id)!.Title, songs.Of(song.Id)!.Artist, songs.Of(song.Id)!.Album, songs.Of(song.Id)!.Year));
     }
@@ -170,17 +151,16 @@ public sealed class PremiumProgramTests
     [Fact]
     public async Task HistoryWatchLaterAndACustomLibraryShowInTheModulesViews()
     {
-        using var dir = new TempFolder();
-        var movies = Directory.CreateDirectory(Path.Combine(dir.Path, "Movies")).FullName;
-        await using var factory = Start(dir);
-        using var scope = factory.Services.CreateScope();
+        await using var app = new TestProgram();
+        var movies = Directory.CreateDirectory(Path.Combine(app.Dir.Path, "Movies")).FullName;
+        using var scope = app.Services.CreateScope();
         using var ctx = new BunitContext();
         ctx.JSInterop.Mode = JSRuntimeMode.Loose;
         ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
-        var played = AddMedia(factory, LibraryKind.Movies, movies, "Played film.mp4", MediaKind.Video);
-        var later = AddMedia(factory, LibraryKind.Movies, movies, "Later film.mp4", MediaKind.Video);
-        factory.Services.GetRequiredService<HistoryService>().Start(played.Id, 600, 600, 600);
-        factory.Services.GetRequiredService<WatchLaterService>().Add([later]);
+        var played = AddMedia(app, LibraryKind.Movies, movies, "Played film.mp4", MediaKind.Video);
+        var later = AddMedia(app, LibraryKind.Movies, movies, "Later film.mp4", MediaKind.Video);
+        app.Get<HistoryService>().Start(played.Id, 600, 600, 600);
+        app.Get<WatchLaterService>().Add([later]);
 
         Assert.Contains("Played film", ctx.Render<HistoryView>().Markup);
         Assert.Contains("Later film", ctx.Render<WatchLaterView>().Markup);
@@ -195,13 +175,12 @@ public sealed class PremiumProgramTests
     [Fact]
     public async Task ANotesPicksAreOfferedToThePhotosOfTheSameMomentAndWrittenOntoThem()
     {
-        using var dir = new TempFolder();
-        var photos = Directory.CreateDirectory(Path.Combine(dir.Path, "Photos")).FullName;
-        await using var factory = Start(dir);
-        var catalog = factory.Services.GetRequiredService<CatalogDb>();
+        await using var app = new TestProgram();
+        var photos = Directory.CreateDirectory(Path.Combine(app.Dir.Path, "Photos")).FullName;
+        var catalog = app.Get<CatalogDb>();
         MediaFile Photo(string name, string town, double lat, double lon)
         {
-            var f = AddMedia(factory, LibraryKind.PersonalMedia, photos, name, MediaKind.Photo);
+            var f = AddMedia(app, LibraryKind.PersonalMedia, photos, name, MediaKind.Photo);
             catalog.SaveGeo(f.Id, f.Size, f.ModifiedUtc, lat, lon, town, null, "PT");
             return f;
         }
@@ -209,15 +188,15 @@ public sealed class PremiumProgramTests
         var sameMoment = Photo("candles.jpg", "Lisbon", 38.7224, -9.1394);
         foreach (var name in new[] { "home1.jpg", "home2.jpg", "home3.jpg" }) Photo(name, "Porto", 41.1496, -8.6110); // home
 
-        var moments = factory.Services.GetRequiredService<SimilarMomentsService>();
+        var moments = app.Get<SimilarMomentsService>();
         var (tags, fields) = moments.ReadNote("Sam's birthday in Lisbon #family_time", [], []);
         var offer = new SimilarOffer(source, tags, fields, "Sam's birthday");
         var match = Assert.Single(moments.Find(offer));
         Assert.Equal((sameMoment.Id, "same place"), (match.File.Id, match.Match.Why[0]));
 
         Assert.Equal(1, moments.Apply(offer, [match.File], withNote: true));
-        Assert.True(factory.Services.GetRequiredService<TagService>().All()[sameMoment.Id].Has("Birthday"));
-        var written = factory.Services.GetRequiredService<AnnotationService>().Get(sameMoment.Id);
+        Assert.True(app.Get<TagService>().All()[sameMoment.Id].Has("Birthday"));
+        var written = app.Get<AnnotationService>().Get(sameMoment.Id);
         Assert.Equal(("Sam's birthday", "Lisbon"), (written.Note, Assert.Single(written.Fields).Value));
         Assert.Empty(moments.Find(offer)); // it wears every pick now
     }
@@ -261,25 +240,12 @@ public sealed class PremiumProgramTests
         }
     }
 
-    /// <summary>The program as the tests start it, its data in the temp folder.</summary>
-    private static WebApplicationFactory<Program> Start(TempFolder dir)
-    {
-        Environment.SetEnvironmentVariable("Prinotor__DataFolder", Path.Combine(dir.Path, "data"));
-        try
-        {
-            var factory = new WebApplicationFactory<Program>().WithWebHostBuilder(b => b.UseEnvironment("Testing"));
-            factory.CreateClient().Dispose();
-            return factory;
-        }
-        finally { Environment.SetEnvironmentVariable("Prinotor__DataFolder", null); }
-    }
-
     /// <summary>One file of a new library, in the program's catalog.</summary>
-    private static MediaFile AddMedia(WebApplicationFactory<Program> factory, LibraryKind kind, string folder, string name, MediaKind media)
+    private static MediaFile AddMedia(TestProgram app, LibraryKind kind, string folder, string name, MediaKind media)
     {
-        var catalog = factory.Services.GetRequiredService<CatalogDb>();
+        var catalog = app.Get<CatalogDb>();
         var root = catalog.GetRoots().FirstOrDefault(r => r.Path == folder) ?? catalog.AddRoot(kind, folder, Path.GetFileName(folder));
-        factory.Services.GetRequiredService<RootRegistry>().Reload();
+        app.Get<RootRegistry>().Reload();
         var file = new FileInfo(Path.Combine(folder, name));
         return catalog.AddMedia(root.Id, name, media, file.Exists ? file.Length : 100, file.Exists ? file.LastWriteTimeUtc : DateTime.UtcNow);
     }
