@@ -41,15 +41,15 @@ public static class RestoreValidator
     public static RestoreSample Compare(string rootFolder, string relPath, string copy, string original)
     {
         if (!File.Exists(copy)) return new RestoreSample(rootFolder, relPath, false, "The copy is missing from the disk.");
-        byte[] copyHash;
-        try { copyHash = Hash(copy); }
+        string copyHash;
+        try { copyHash = IO.SafeCopy.HashFile(copy); }
         catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
         {
             return new RestoreSample(rootFolder, relPath, false, "The copy can't be read, so the disk may be failing: " + ex.Message);
         }
         try
         {
-            return Hash(original).AsSpan().SequenceEqual(copyHash)
+            return IO.SafeCopy.HashFile(original) == copyHash
                 ? new RestoreSample(rootFolder, relPath, true, "Same as the original.")
                 : new RestoreSample(rootFolder, relPath, false, Damaged);
         }
@@ -57,11 +57,5 @@ public static class RestoreValidator
         {
             return new RestoreSample(rootFolder, relPath, false, "The original can't be read: " + ex.Message);
         }
-    }
-
-    private static byte[] Hash(string path)
-    {
-        using var stream = new FileStream(path, FileMode.Open, FileAccess.Read, FileShare.ReadWrite | FileShare.Delete, 1 << 16);
-        return SHA256.HashData(stream);
     }
 }
