@@ -129,7 +129,7 @@ public sealed partial class CatalogDb : IDisposable
                 return;
             }
             Exec("UPDATE media SET last_seen_scan=$s WHERE root_id=$r AND substr(rel_path, 1, length($p)) = $p COLLATE NOCASE",
-                null, ("$r", rootId), ("$s", scanId), ("$p", folder.TrimEnd('\\') + '\\'));
+                null, ("$r", rootId), ("$s", scanId), ("$p", folder.TrimEnd(Path.DirectorySeparatorChar) + Sep));
         }
     }
 
