@@ -137,7 +137,7 @@ public sealed class ShrinkService
     // ----------------------------------------------------------------------
 
     /// <summary>Whether the machine has an NVIDIA card at all.</summary>
-    public static bool HasGpu => File.Exists(Path.Combine(Environment.SystemDirectory, "nvcuda.dll")); // NVIDIA's CUDA piece, as PhotoAi.HasNvidia reads it.
+    public static bool HasGpu => Prinotor.Premium.Ask.PhotoAi.HasNvidia;
 
     // One probe per process. Some systems have an NVIDIA card FFmpeg simply
     // wasn't built to use; there's no point finding out again on every clip,

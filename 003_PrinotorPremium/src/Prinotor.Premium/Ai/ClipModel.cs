@@ -57,12 +57,7 @@ public sealed class ClipModel : IClipEmbedder, IDisposable
     readonly Dictionary<string, float[]> _texts = [];
 
     /// <summary>How alike two normalised vectors are: their dot product, -1 to 1.</summary>
-    public static float Dot(float[] a, float[] b)
-    {
-        float sum = 0;
-        for (int i = 0; i < Math.Min(a.Length, b.Length); i++) sum += a[i] * b[i];
-        return sum;
-    }
+    public static float Dot(float[] a, float[] b) => SimilarGroups.Dot(a, b);
 
     /// <summary>The vector scaled to length 1 (left as it is when all zero).</summary>
     public static float[] Normalize(float[] v)

@@ -20,7 +20,7 @@ namespace Prinotor.Premium.Ask;
 public sealed class AssistantService(CatalogDb catalog, CloudAiService cloud, LicenseService license,
     DirectAnswers direct, IConfiguration config, AskFacts? facts = null) : IAskPrinotor
 {
-    const string ModelSetting = "assistant.model", DefaultModel = "qwen2.5:3b";
+    const string ModelSetting = "assistant.model", DefaultModel = Addons.AssistantModel; // the model the installer downloads
     const int MaxRounds = 6;
 
     /// <summary>The local models offered, with their name and download size.</summary>
