@@ -281,7 +281,7 @@ public sealed partial class AskFacts
         if (_firewall.Has("Prinotor (Home Wi-Fi)") == false)
             fixes.Add("Windows Firewall isn't letting phones in yet: " +
                       "**Settings** › **Home Wi-Fi** › **Allow phones on my home Wi-Fi**.");
-        IReadOnlyList<(string Return, string Label)> addresses = _wifi.Addresses();
+        IReadOnlyList<(string IpV4, string Type)> addresses = _wifi.Addresses();
         if (addresses.Count == 0)
             fixes.Add("This PC isn't on a home network right now: connect it to your Wi-Fi or router.");
         if (_wifi.Devices().Count == 0)
@@ -290,7 +290,7 @@ public sealed partial class AskFacts
         fixes.Add("The phone is on the **same Wi-Fi** as this PC (not mobile data or a guest network), and this PC " +
                   "is on with Prinotor running.");
         if (addresses.Count > 0)
-            fixes.Add($"On a paired phone, Prinotor is at **http://{addresses[0].Return}:{_options.Port}/** " +
+            fixes.Add($"On a paired phone, Prinotor is at **http://{addresses[0].IpV4}:{_options.Port}/** " +
                       "(add it to the home screen).");
         return "Let's get your phone connected:\n" + string.Join("\n", fixes.Select((s, i) => $"{i + 1}. {s}"));
     }
