@@ -16,7 +16,6 @@ public sealed partial class ClipTokenizer
 
     readonly Dictionary<string, int> _vocab;
     readonly Dictionary<(string, string), int> _ranks = [];
-    readonly Dictionary<string, string[]> _cache = [];
     static readonly string[] ByteChars = BytesToUnicode();
 
     public ClipTokenizer(string vocabPath, string mergesPath)
@@ -53,7 +52,6 @@ public sealed partial class ClipTokenizer
     /// <summary>One word's pieces: its characters, the last marked as ending the word, merged by rank until no known pair is left.</summary>
     string[] Bpe(string word)
     {
-        if (_cache.TryGetValue(word, out var done)) return done;
         var parts = word.Select(c => c.ToString()).ToList();
         parts[^1] += "</w>";
         while (parts.Count > 1)
@@ -71,7 +69,7 @@ public sealed partial class ClipTokenizer
             }
             parts = merged;
         }
-        return _cache[word] = [.. parts];
+        return [.. parts];
     }
 
     /// <summary>GPT-2's table giving each byte a printable character, which vocab.json and merges.txt are written in.</summary>
