@@ -24,10 +24,6 @@ public static class Format
         return local.ToString("d MMM yyyy", CultureInfo.InvariantCulture);
     }
 
-    /// <summary>A play time in seconds as "4:05", or "1:02:03" from an hour up.</summary>
-    public static string Duration(double seconds)
-    {
-        var t = TimeSpan.FromSeconds(double.IsFinite(seconds) ? Math.Max(0, Math.Floor(seconds)) : 0);
-        return t.TotalHours >= 1 ? $"{(int)t.TotalHours}:{t.Minutes:00}:{t.Seconds:00}" : $"{t.Minutes}:{t.Seconds:00}";
-    }
+    /// <summary>A play time in seconds as "4:05", or "1:02:03" from an hour up (as the scene timeline reads them).</summary>
+    public static string Duration(double seconds) => Prinotor.Core.Catalog.SceneTimeline.Format(double.IsFinite(seconds) ? seconds : 0);
 }
