@@ -22,9 +22,7 @@ public sealed partial class ImageService
             using var data = bitmap.Encode(SKEncodedImageFormat.Png, 100);
             return data.ToArray();
         }
-        using var flat = Flatten(bitmap);
-        using var jpeg = flat.Encode(SKEncodedImageFormat.Jpeg, quality);
-        return jpeg.ToArray();
+        return Encode(bitmap, keepTransparency: false, quality);
     });
 
     /// <summary>
