@@ -240,11 +240,8 @@
     // ---- Grids of tiles: how many columns fit, told to .NET as SetColumns(cols, rowHeight) whenever the width
     // changes. opts (the card grids) carries the card widths to choose from and the one in use.
     function tileWidth(opts) {
-        if (!opts) return 180;
-        var values = Object.keys(opts).map(function (k) { return opts[k]; });
-        var sizes = values.filter(Array.isArray)[0] || [190];
-        var at = values.filter(function (v) { return typeof v === "number"; })[0] || 0;
-        return sizes[Math.max(0, Math.min(at, sizes.length - 1))];
+        if (!opts || !opts.widths) return 180;
+        return opts.widths[Math.max(0, Math.min(opts.at || 0, opts.widths.length - 1))];
     }
     p.photoGrid = {
         attach: function (el, ref, gap, opts) {
