@@ -38,14 +38,14 @@ public static class Installer
     /// <summary>The user's local application data folder.</summary>
     private static string Local => Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData);
 
-    /// <summary>Prinotor's own data (libraries, tags, settings, models): PRINOTOR_DATA when set, as the
-    /// app reads it, otherwise Prinotor under the local application data folder. Not created here.</summary>
+    /// <summary>Prinotor's own data (libraries, tags, settings, models): PRINOTOR_DATA when set, otherwise the
+    /// folder the app picks under the local application data folder (AppPaths). Not created here.</summary>
     public static string DataFolder
     {
         get
         {
             var overridePath = Environment.GetEnvironmentVariable("PRINOTOR_DATA");
-            return string.IsNullOrWhiteSpace(overridePath) ? Path.Combine(Local, AppName) : Path.GetFullPath(overridePath);
+            return string.IsNullOrWhiteSpace(overridePath) ? Prinotor.Core.AppPaths.DefaultFolder(Local) : Path.GetFullPath(overridePath);
         }
     }
 
