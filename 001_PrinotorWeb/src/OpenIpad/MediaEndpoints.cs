@@ -161,7 +161,7 @@ public static class MediaEndpoints
         });
     }
 
-    private static FileStream? TryOpen(Hit hit)
+    internal static FileStream? TryOpen(Hit hit)
     {
         try
         {
@@ -174,7 +174,7 @@ public static class MediaEndpoints
         }
     }
 
-    private static Hit? Lookup(long id, CatalogDb catalog, RootRegistry roots)
+    internal static Hit? Lookup(long id, CatalogDb catalog, RootRegistry roots)
     {
         var file = catalog.GetMedia(id);
         if (file is null || file.IsMissing)
@@ -189,5 +189,5 @@ public static class MediaEndpoints
         return new Hit(file, root);
     }
 
-    private sealed record Hit(MediaFile File, LibraryRoot Root);
+    internal sealed record Hit(MediaFile File, LibraryRoot Root);
 }

@@ -1,5 +1,4 @@
 using Prinotor.Core.Catalog;
-using Prinotor.Core.Model;
 using Prinotor.Core.Policy;
 
 namespace Prinotor.Web.Services;
@@ -14,18 +13,9 @@ public static class DownloadEndpoints
     public static void MapDownloadEndpoints(this WebApplication app)
     {
         app.MapGet("/media/{id:long}/download", (long id, CatalogDb catalog, RootRegistry roots) =>
-        {
-            if (Lookup(id, catalog, roots) is not var (file, root)) return Results.NotFound();
-            try
-            {
-                return Results.File(PathGuard.OpenRead(root.Path, file.RelativePath, 64 * 1024),
-                    WebMedia.ContentType(file.Extension), file.FileName, file.ModifiedUtc, enableRangeProcessing: true);
-            }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
-            {
-                return Results.NotFound();
-            }
-        });
+            MediaEndpoints.Lookup(id, catalog, roots) is { } hit && MediaEndpoints.TryOpen(hit) is { } stream
+                ? Results.File(stream, WebMedia.ContentType(hit.File.Extension), hit.File.FileName, hit.File.ModifiedUtc, enableRangeProcessing: true)
+                : Results.NotFound());
 
         app.MapGet("/media/download/{token}", async (string token, HttpContext ctx, DownloadTickets tickets,
             CatalogDb catalog, RootRegistry roots) =>
@@ -40,7 +30,7 @@ public static class DownloadEndpoints
                 await Results.File(bytes, ticket.ContentType, ticket.Name).ExecuteAsync(ctx);
                 return;
             }
-            var files = ticket.MediaIds!.Select(id => Lookup(id, catalog, roots)).OfType<(MediaFile File, LibraryRoot Root)>()
+            var files = ticket.MediaIds!.Select(id => MediaEndpoints.Lookup(id, catalog, roots)).OfType<MediaEndpoints.Hit>()
                 .Select(h => (h.File.FileName, (Func<Stream>)(() => PathGuard.OpenRead(h.Root.Path, h.File.RelativePath, 64 * 1024))));
             // ZipArchive writes each entry's trailer synchronously when the entry closes.
             ctx.Features.Get<Microsoft.AspNetCore.Http.Features.IHttpBodyControlFeature>()!.AllowSynchronousIO = true;
@@ -50,14 +40,5 @@ public static class DownloadEndpoints
             ctx.Response.Headers.ContentDisposition = disposition.ToString();
             await DownloadTickets.WriteZipAsync(ctx.Response.Body, files, ctx.RequestAborted);
         });
-    }
-
-    private static (MediaFile File, LibraryRoot Root)? Lookup(long id, CatalogDb catalog, RootRegistry roots)
-    {
-        var file = catalog.GetMedia(id);
-        if (file is null || file.IsMissing) return null;
-        var root = roots.Get(file.RootId);
-        if (root is null || root.Kind == LibraryKind.Reserved || !roots.IsOnline(root.Id)) return null;
-        return (file, root);
     }
 }
