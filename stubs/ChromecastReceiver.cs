@@ -2,7 +2,7 @@
 // self-signed certificate speaking Cast v2 as the device does: each message a CastMessage protobuf
 // (read and written here by hand, field by field) behind a 4-byte big-endian length, its payload JSON.
 // It answers as the receiver and Google's Default Media Receiver do: LAUNCH starts the app and reports
-// its transport id, LOAD fetches the contentId link the way the device's player does (kept in Fetched),
+// its transport id, LOAD fetches the contentId link the way the device's player does (DlnaTv.cs's LinkPlayer; kept in Fetched),
 // PLAY/PAUSE/SEEK/STOP/SET_VOLUME change the state each MEDIA_STATUS/RECEIVER_STATUS reports; CONNECT,
 // PING and CLOSE are taken as the protocol has them. It is not found by mDNS (no multicast here): a test
 // makes the CastDevice from Port on 127.0.0.1.
@@ -22,9 +22,8 @@ public sealed class ChromecastReceiver : IDisposable
     public const string DefaultMediaReceiver = "CC1AD845";
     private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
     private readonly X509Certificate2 _cert;
-    private readonly HttpClient _player = new();
+    private readonly LinkPlayer _player = new();
     private readonly List<string> _requests = new();
-    private readonly List<(string Url, int Status, long Bytes)> _fetched = new();
     private string _state = "IDLE";
     private string? _idleReason;
     private double _time, _volume = 1;
@@ -45,7 +44,7 @@ public sealed class ChromecastReceiver : IDisposable
     /// <summary>The request types asked of it (connection and heartbeat messages left out), in order.</summary>
     public IReadOnlyList<string> Requests { get { lock (_requests) return _requests.ToList(); } }
     /// <summary>The links it fetched: the status it got and how many bytes came.</summary>
-    public IReadOnlyList<(string Url, int Status, long Bytes)> Fetched { get { lock (_fetched) return _fetched.ToList(); } }
+    public IReadOnlyList<(string Url, int Status, long Bytes)> Fetched => _player.Fetched;
 
     private async Task AcceptAsync()
     {
@@ -111,8 +110,7 @@ public sealed class ChromecastReceiver : IDisposable
                 {
                     case "LOAD":
                         var url = (string)json["media"]!["contentId"]!;
-                        var (status, bytes) = await FetchAsync(url);
-                        if (status != 200) { reply = new JsonObject { ["type"] = "LOAD_FAILED" }; goto send; }
+                        if (await _player.FetchAsync(url) != 200) { reply = new JsonObject { ["type"] = "LOAD_FAILED" }; goto send; }
                         _state = json["autoplay"]?.GetValue<bool>() == false ? "PAUSED" : "PLAYING";
                         _time = json["currentTime"]?.GetValue<double>() ?? 0;
                         _duration = json["media"]!["duration"]?.GetValue<double>();
@@ -137,22 +135,6 @@ public sealed class ChromecastReceiver : IDisposable
             reply["requestId"] = json["requestId"]?.GetValue<int>() ?? 0;
             await ssl.WriteAsync(Write(destination, source, ns, reply.ToJsonString()));
         }
-    }
-
-    private async Task<(int, long)> FetchAsync(string url)
-    {
-        int status; long bytes = 0;
-        try
-        {
-            using var response = await _player.GetAsync(url, HttpCompletionOption.ResponseHeadersRead);
-            status = (int)response.StatusCode;
-            await using var body = await response.Content.ReadAsStreamAsync();
-            var buffer = new byte[81920];
-            for (int n; (n = await body.ReadAsync(buffer)) > 0;) bytes += n;
-        }
-        catch (HttpRequestException) { status = 0; }
-        lock (_fetched) _fetched.Add((url, status, bytes));
-        return (status, bytes);
     }
 
     // CastMessage: 1 protocol_version (varint), 2 source_id, 3 destination_id, 4 namespace (strings),
@@ -210,7 +192,6 @@ public sealed class ChromecastReceiver : IDisposable
     public void Dispose()
     {
         _listener.Stop();
-        _player.Dispose();
         _cert.Dispose();
     }
 }

@@ -4,7 +4,7 @@
 // Ollama's NDJSON progress lines, then holds the model) and POST /api/chat. Its "model" is StandInModel below:
 // no AI, every answer is worked out from the conversation sent (a question asking to find or show something
 // becomes a find_files tool call with its words; a tool's result is said back). The tests start it and point
-// the setting Prinotor:OllamaEndpoint at Url. Also holds the loopback server the OpenAI, Anthropic and licensing stand-ins share.
+// the setting Prinotor:OllamaEndpoint at Url. Also holds the loopback server the OpenAI, Anthropic, licensing and DLNA TV stand-ins share.
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
@@ -49,14 +49,17 @@ public abstract class LoopbackServer : IDisposable
             catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException) { return; }
             var path = context.Request.Url!.AbsolutePath;
             lock (_calls) _calls.Add(context.Request.HttpMethod + " " + path);
-            var raw = new MemoryStream();
-            await context.Request.InputStream.CopyToAsync(raw);
-            JsonNode? body;
-            try { body = JsonNode.Parse(raw.ToArray()); }
-            catch (JsonException) { body = null; }
-            try { await HandleAsync(context, path, body, raw.ToArray()); }
-            catch (Exception ex) when (ex is HttpListenerException or IOException) { }
-            finally { context.Response.Close(); }
+            _ = Task.Run(async () => // Each call is answered on its own, as a TV answers while it fetches from itself.
+            {
+                var raw = new MemoryStream();
+                await context.Request.InputStream.CopyToAsync(raw);
+                JsonNode? body;
+                try { body = JsonNode.Parse(raw.ToArray()); }
+                catch (JsonException) { body = null; }
+                try { await HandleAsync(context, path, body, raw.ToArray()); }
+                catch (Exception ex) when (ex is HttpListenerException or IOException) { }
+                finally { context.Response.Close(); }
+            });
         }
     }
 

@@ -57,14 +57,14 @@ public sealed class DlnaTests
         var no = await Assert.ThrowsAsync<CastException>(() => player.PauseAsync(CancellationToken.None));
         Assert.Contains("error 701", no.Message);
         // A link the TV can't fetch is refused even after the renderer stops and tries once more.
-        await Assert.ThrowsAsync<CastException>(() => player.LoadAsync(new CastMedia(tv.Url + "gone.mp4", "video/mp4", "Gone",
+        await Assert.ThrowsAsync<CastException>(() => player.LoadAsync(new CastMedia(tv.Url + "/gone.mp4", "video/mp4", "Gone",
             MediaKind.Video, 0, 1, false), CancellationToken.None));
         Assert.Equal(["Pause", "SetAVTransportURI", "Stop", "SetAVTransportURI"], tv.Actions);
 
-        await player.LoadAsync(new CastMedia(tv.Url + "dmr?a=1&b=2", "video/mp4", "Tom & Jerry",
+        await player.LoadAsync(new CastMedia(tv.Url + "/dmr?a=1&b=2", "video/mp4", "Tom & Jerry",
             MediaKind.Video, 0, 1234, false), CancellationToken.None);
         var set = tv.Bodies[^2];
-        Assert.Contains($"<CurrentURI>{tv.Url}dmr?a=1&amp;b=2</CurrentURI>", set);
+        Assert.Contains($"<CurrentURI>{tv.Url}/dmr?a=1&amp;b=2</CurrentURI>", set);
         Assert.Contains("&lt;dc:title&gt;Tom &amp;amp; Jerry&lt;/dc:title&gt;", set); // DIDL-Lite escaped inside the SOAP body.
         Assert.Contains("object.item.videoItem", set);
         Assert.Equal("Play", tv.Actions[^1]);
