@@ -8,10 +8,7 @@
 // the sizes of what was sent and said. POST /v1/images/generations (OpenAiPictures) answers a flat PNG of the size
 // asked, coloured from the prompt; POST /v1/images/edits answers the photo it was sent. Point the program at it
 // with Prinotor:OpenAiEndpoint = Url + "/v1".
-using System.Buffers.Binary;
-using System.IO.Compression;
 using System.Net;
-using System.Text;
 using System.Text.Json.Nodes;
 using SkiaSharp;
 
@@ -124,41 +121,10 @@ public sealed class OpenAiApi() : LoopbackServer(0)
         if (body is null)
             return raw[raw.AsSpan().IndexOf([(byte)0x89, (byte)'P', (byte)'N', (byte)'G'])..(raw.AsSpan().IndexOf("IEND"u8) + 8)];
         var size = (body["size"]?.GetValue<string>() ?? "1024x1024").Split('x').Select(int.Parse).ToArray();
-        int width = size[0], height = size[1];
         var rgb = BitConverter.GetBytes(body["prompt"]!.GetValue<string>().Aggregate(17, (h, c) => h * 31 + c));
-        var pixels = new MemoryStream();
-        using (var z = new ZLibStream(pixels, CompressionLevel.Fastest, leaveOpen: true))
-        {
-            var row = new byte[1 + width * 3];
-            for (var x = 0; x < width; x++) rgb.AsSpan(0, 3).CopyTo(row.AsSpan(1 + x * 3));
-            for (var y = 0; y < height; y++) z.Write(row);
-        }
-        var png = new MemoryStream();
-        png.Write([0x89, 0x50, 0x4E, 0x47, 0x0D, 0x0A, 0x1A, 0x0A]);
-        void Chunk(string type, byte[] data)
-        {
-            var bytes = Encoding.ASCII.GetBytes(type).Concat(data).ToArray();
-            uint crc = 0xFFFFFFFF;
-            foreach (var b in bytes)
-            {
-                crc ^= b;
-                for (var k = 0; k < 8; k++) crc = (crc & 1) != 0 ? 0xEDB88320 ^ (crc >> 1) : crc >> 1;
-            }
-            var number = new byte[4];
-            BinaryPrimitives.WriteInt32BigEndian(number, data.Length);
-            png.Write(number);
-            png.Write(bytes);
-            BinaryPrimitives.WriteUInt32BigEndian(number, ~crc);
-            png.Write(number);
-        }
-        var header = new byte[13];
-        BinaryPrimitives.WriteInt32BigEndian(header, width);
-        BinaryPrimitives.WriteInt32BigEndian(header.AsSpan(4), height);
-        header[8] = 8; header[9] = 2; // 8 bits, RGB
-        Chunk("IHDR", header);
-        Chunk("IDAT", pixels.ToArray());
-        Chunk("IEND", []);
-        return png.ToArray();
+        using var bitmap = new SKBitmap(size[0], size[1]);
+        bitmap.Erase(new SKColor(rgb[0], rgb[1], rgb[2]));
+        return bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray();
     }
 
     /// <summary>A message's text: a plain string, or its input_text parts.</summary>
