@@ -31,7 +31,7 @@ public sealed class AnthropicApi() : LoopbackServer(0)
             foreach (var block in Blocks(message!["content"]!))
             {
                 if (block["type"]?.GetValue<string>() == "text") { question = block["text"]!.GetValue<string>(); result = null; }
-                else if (block["type"]?.GetValue<string>() == "tool_result") result = Text(block["content"]);
+                else if (block["type"]?.GetValue<string>() == "tool_result") result = StandInModel.Text(block["content"]);
             }
         JsonObject content;
         var stop = "end_turn";
@@ -53,9 +53,6 @@ public sealed class AnthropicApi() : LoopbackServer(0)
     /// <summary>A message's content as blocks: a plain string is one text block.</summary>
     private static IEnumerable<JsonNode> Blocks(JsonNode content) =>
         content is JsonArray blocks ? blocks.OfType<JsonNode>() : [new JsonObject { ["type"] = "text", ["text"] = content.GetValue<string>() }];
-
-    private static string Text(JsonNode? content) =>
-        content is JsonArray blocks ? string.Concat(blocks.Select(b => b?["text"]?.GetValue<string>())) : content?.GetValue<string>() ?? "";
 
     private static JsonObject Error(string type, string message) =>
         new() { ["type"] = "error", ["error"] = new JsonObject { ["type"] = type, ["message"] = message } };

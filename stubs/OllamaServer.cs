@@ -96,6 +96,10 @@ public static partial class StandInModel
         ? $"You asked: “{question}”. (I'm a stand-in model: I can only say it back.)"
         : "Here is what I found. " + toolResult;
 
+    /// <summary>A message's text: a plain string, or its parts' text (OpenAI's input_text, Anthropic's text blocks).</summary>
+    public static string Text(JsonNode? content) =>
+        content is JsonArray parts ? string.Concat(parts.Select(p => p?["text"]?.GetValue<string>())) : content?.GetValue<string>() ?? "";
+
     private static readonly Dictionary<string, string> Kinds = new()
     {
         ["photos"] = "photo", ["pictures"] = "photo", ["videos"] = "video", ["songs"] = "song", ["documents"] = "document",

@@ -67,7 +67,7 @@ public sealed class OpenAiApi() : LoopbackServer(0)
             foreach (var item in body["input"]?.AsArray().OfType<JsonObject>() ?? [])
             {
                 if (item["type"]?.GetValue<string>() == "function_call_output") result = item["output"]!.GetValue<string>();
-                else if (item["role"]?.GetValue<string>() == "user") { question = Text(item["content"]); result = null; }
+                else if (item["role"]?.GetValue<string>() == "user") { question = StandInModel.Text(item["content"]); result = null; }
             }
             lock (_asked) _asked["resp_" + id] = question;
             output = result is null && StandInModel.FindCall(question, body["tools"] is JsonArray { Count: > 0 }) is { } arguments
@@ -126,10 +126,6 @@ public sealed class OpenAiApi() : LoopbackServer(0)
         bitmap.Erase(new SKColor(rgb[0], rgb[1], rgb[2]));
         return bitmap.Encode(SKEncodedImageFormat.Png, 100).ToArray();
     }
-
-    /// <summary>A message's text: a plain string, or its input_text parts.</summary>
-    private static string Text(JsonNode? content) =>
-        content is JsonArray parts ? string.Concat(parts.Select(p => p?["text"]?.GetValue<string>())) : content?.GetValue<string>() ?? "";
 
     private static JsonObject Error(string message) =>
         new() { ["error"] = new JsonObject { ["message"] = message, ["type"] = "invalid_request_error", ["code"] = null } };
