@@ -104,15 +104,4 @@ public sealed class HelpTests : IDisposable
         Assert.Equal(TourState.Stops.Count(s => s.For == TourFor.Everyone), kids.Count);
         Assert.Equal("Welcome to Prinotor", kids[0].Title);
     }
-
-    [Fact]
-    public void ExportHelpWritesEveryTopic()
-    {
-        var file = Path.Combine(_dir.Path, "help.md");
-        HelpExport.Write(file);
-
-        var text = File.ReadAllText(file);
-        Assert.StartsWith("# Prinotor help\n", text);
-        Assert.All(AppGuide.Topics, t => Assert.Contains("\n## " + t.Section + "\n\n" + t.Text, text));
-    }
 }

@@ -1,4 +1,5 @@
 using System.Reflection;
+using Prinotor.Web.Services;
 
 namespace Prinotor.Tests.Web;
 
@@ -24,7 +25,7 @@ public sealed class StartTests
         var file = Path.Combine(dir.Path, "help.md");
         typeof(Program).Assembly.EntryPoint!.Invoke(null, [new[] { "--export-help", file }]);
         var text = File.ReadAllText(file);
-        Assert.Contains("## Prinotor in general", text);
-        Assert.Contains("## Duplicates", text);
+        Assert.StartsWith("# Prinotor help\n", text);
+        Assert.All(AppGuide.Topics, t => Assert.Contains("\n## " + t.Section + "\n\n" + t.Text, text));
     }
 }
