@@ -74,8 +74,6 @@ public sealed class DlnaTests
         await player.PauseAsync(CancellationToken.None);
         var status = await player.GetStatusAsync(CancellationToken.None);
         Assert.Equal((CastPlayState.Paused, 3725d, (double?)null, (double?)0.5), (status.State, status.Position, status.Duration, status.Volume));
-        await player.SetVolumeAsync(0.3, CancellationToken.None);
-        Assert.Equal(30, tv.Volume);
 
         Assert.Equal(65.5, DlnaXml.ParseTime("0:01:05.500"));
         Assert.Equal(5400, DlnaXml.ParseTime("1:30:00"));

@@ -1,13 +1,8 @@
 using Prinotor.Core.Catalog;
-using Prinotor.Core.Documents;
 using Prinotor.Core.Model;
 using Prinotor.Core.Organize;
 using Prinotor.Core.Profiles;
 using Prinotor.Core.Scanning;
-using UglyToad.PdfPig.Content;
-using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
-using UglyToad.PdfPig.Writer;
 
 namespace Prinotor.Tests.Catalog;
 
@@ -121,21 +116,5 @@ public sealed class CatalogMembersTests
         Assert.Equal(["a.jpg", "a.xmp"], Directory.GetFiles(Path.Combine(dir.Path, "lib")).Select(Path.GetFileName).Order());
         Assert.Contains("a.jpg", db.QueryMedia(new CatalogDb.MediaQuery { RootId = root.Id }).Select(f => f.RelativePath));
         Assert.True(Directory.Exists(Path.Combine(dir.Path, "lib", "New", "Sub")));
-    }
-
-    [Fact]
-    public void DocumentTextReadsPlainTextAndPdf()
-    {
-        Assert.True(DocumentText.CanRead(".PDF") && DocumentText.CanRead("md"));
-        Assert.False(DocumentText.CanRead(".doc"));
-        using var dir = new TempFolder();
-        Assert.Equal("hello notes", DocumentText.Extract(dir.File("a.txt", "  hello notes\n")));
-
-        var pdf = new PdfDocumentBuilder();
-        var font = pdf.AddStandard14Font(Standard14Font.Helvetica);
-        pdf.AddPage(PageSize.A4).AddText("Invoice 42", 12, new PdfPoint(50, 700), font);
-        var path = Path.Combine(dir.Path, "b.pdf");
-        File.WriteAllBytes(path, pdf.Build());
-        Assert.Contains("Invoice 42", DocumentText.Extract(path));
     }
 }

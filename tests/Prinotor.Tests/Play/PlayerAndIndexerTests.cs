@@ -105,21 +105,22 @@ public sealed class PlayerAndIndexerTests
         await File.WriteAllBytesAsync(Path.Combine(dir.Path, "lib", "policy.pdf"), pdf.Build());
         dir.File("lib/notes.txt", "Remember the boathouse key.");
         dir.File("lib/plan.docx", "not read");
+        dir.File("lib/old.doc", "not read either");
         using (var docx = new System.IO.Compression.ZipArchive(File.Create(Path.Combine(dir.Path, "lib", "minutes.docx")), System.IO.Compression.ZipArchiveMode.Create))
         using (var xml = new StreamWriter(docx.CreateEntry("word/document.xml").Open()))
             xml.Write("""<w:document xmlns:w="w"><w:body><w:p><w:r><w:t>Paint the boat</w:t></w:r><w:r><w:t>house</w:t></w:r></w:p></w:body></w:document>""");
-        foreach (var name in new[] { "policy.pdf", "notes.txt", "plan.docx", "minutes.docx" })
+        foreach (var name in new[] { "policy.pdf", "notes.txt", "plan.docx", "old.doc", "minutes.docx" })
             db.AddMedia(root.Id, name, MediaKind.Document, new FileInfo(Path.Combine(dir.Path, "lib", name)).Length, DateTime.UtcNow);
 
         var indexer = new DocumentIndexer(db, roots, new FileLog(dir.Path));
         var done = new TaskCompletionSource();
-        indexer.Changed += () => { if (indexer.Status() is { Read: 3, Failed: 1 }) done.TrySetResult(); };
+        indexer.Changed += () => { if (indexer.Status() is { Read: 3, Failed: 2 }) done.TrySetResult(); };
         await indexer.StartAsync(CancellationToken.None);
         await done.Task.WaitAsync(TimeSpan.FromSeconds(60));
         await indexer.StopAsync(CancellationToken.None);
 
         Assert.Equal(["minutes.docx", "notes.txt", "policy.pdf"],
             db.SearchDocumentText("boathouse").Select(h => db.GetMediaByIds([h.MediaId])[0].FileName).Order());
-        Assert.Equal((4, 3, 1), (indexer.Status().Total, indexer.Status().Read, indexer.Status().Failed));
+        Assert.Equal((5, 3, 2), (indexer.Status().Total, indexer.Status().Read, indexer.Status().Failed));
     }
 }
