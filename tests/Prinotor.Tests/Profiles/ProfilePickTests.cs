@@ -22,8 +22,10 @@ public sealed class ProfilePickTests
         var profiles = app.Get<ProfileService>();
         var root = app.AddRoot(LibraryKind.PersonalMedia, "lib", "Photos", scan: true);
         var ids = catalog.QueryMedia(new CatalogDb.MediaQuery { RootId = root.Id }).ToDictionary(f => f.FileName, f => f.Id);
+        Assert.Throws<ArgumentException>(() => profiles.Add("Mia", ProfileRole.Kids, ProfileRules.Empty)); // the owner PIN comes first
         profiles.SetOwnerPin("1234");
-        var kid = profiles.Add("Mia", ProfileRole.Kids, new ProfileRules([root.Id], [new ProfileFolder(root.Id, "grown-ups")], []));
+        var kid = profiles.Add("Mia", ProfileRole.Kids, new ProfileRules([root.Id], [], []));
+        profiles.Update(kid, "Mia", ProfileRole.Kids, new ProfileRules([root.Id], [new ProfileFolder(root.Id, "grown-ups")], []));
 
         // The first page sets the session cookie; a wrong owner PIN is refused with the picker's message.
         await app.Client.GetStringAsync("/");
@@ -46,6 +48,8 @@ public sealed class ProfilePickTests
         request.Request.Headers.Cookie = cookie.Split(';')[0];
         var who = new ProfileSession(profiles, new HttpContextAccessor { HttpContext = request });
         Assert.True(who.IsKids);
+        using (ViewerScope.Use(profiles.ContextOf(who.Viewer)))
+            Assert.Throws<KidsProfileException>(() => profiles.SetOwnerPin("9999"));
         Assert.True(who.MayOpen("movies"));
         Assert.False(who.MayOpen("settings/profiles") || who.MayOpen("libraries") || who.MayOpen("backup"));
 
