@@ -4,57 +4,29 @@ using Prinotor.Core.Catalog;
 using Prinotor.Core.Downloads;
 using Prinotor.Core.Duplicates;
 using Prinotor.Core.Model;
-using Prinotor.Core.Scanning;
 using Prinotor.Web.Services;
 using SkiaSharp;
 
 namespace Prinotor.Tests.Tools;
 
-/// <summary>These put the yt-dlp stand-in on PATH and run ffmpeg, so they run on their own.</summary>
-[CollectionDefinition("Tools", DisableParallelization = true)]
-public sealed class ToolsCollection;
-
-[Collection("Tools")]
+/// <summary>These put the yt-dlp stand-in on PATH, run ffmpeg and start the program, so they run on their own.</summary>
+[Collection("Setup")]
 public sealed class ToolsTests
 {
-    /// <summary>A data folder, its catalog and the root registry, as the program wires them.</summary>
-    private sealed class Home : IDisposable
+    /// <summary>A photo library in the program's scratch folder, its files dated to their years, scanned.</summary>
+    private static LibraryRoot Library(TestProgram app, string name, params (string Rel, byte[] Bytes, int Year)[] files)
     {
-        public readonly TempFolder Dir = new();
-        public readonly AppDataPaths Paths;
-        public readonly FileLog Log;
-        public readonly CatalogDb Catalog;
-        public readonly RootRegistry Roots;
-
-        public Home()
+        foreach (var (rel, bytes, year) in files)
         {
-            Paths = new AppDataPaths { DataFolder = Sub("data"), SharedFolder = Sub("data") };
-            Log = new FileLog(Paths.LogFolder);
-            Catalog = new CatalogDb(Paths.CatalogPath);
-            Roots = new RootRegistry(Catalog, Log, new NoPrivatePolicy(), new PrivateMode(new PrinotorOptions(), Paths));
+            var path = Path.Combine(app.Dir.Path, name, rel);
+            Directory.CreateDirectory(Path.GetDirectoryName(path)!);
+            File.WriteAllBytes(path, bytes);
+            File.SetLastWriteTime(path, new DateTime(year, 6, 1));
         }
-
-        public string Sub(string name) => Directory.CreateDirectory(System.IO.Path.Combine(Dir.Path, name)).FullName;
-
-        public LibraryRoot Library(string name, params (string Rel, byte[] Bytes, int Year)[] files)
-        {
-            var root = Catalog.AddRoot(LibraryKind.PersonalMedia, Sub(name), name);
-            foreach (var (rel, bytes, year) in files)
-            {
-                var path = System.IO.Path.Combine(root.Path, rel);
-                Directory.CreateDirectory(System.IO.Path.GetDirectoryName(path)!);
-                File.WriteAllBytes(path, bytes);
-                File.SetLastWriteTime(path, new DateTime(year, 6, 1));
-            }
-            Roots.Reload();
-            new LibraryScanner(Catalog).Scan(root, excludedPaths: Roots.ReservedPaths());
-            return root;
-        }
-
-        public List<MediaFile> Files(LibraryRoot root) => Catalog.QueryMedia(new CatalogDb.MediaQuery { RootId = root.Id }).ToList();
-
-        public void Dispose() { Catalog.Dispose(); Dir.Dispose(); }
+        return app.AddRoot(LibraryKind.PersonalMedia, name, name, scan: true);
     }
+
+    private static List<MediaFile> Files(TestProgram app, LibraryRoot root) => app.Get<CatalogDb>().QueryMedia(new CatalogDb.MediaQuery { RootId = root.Id }).ToList();
 
     private static byte[] Jpeg(int size, Action<SKCanvas> draw)
     {
@@ -103,9 +75,10 @@ public sealed class ToolsTests
     [Fact]
     public async Task DownloadsLandInTheDownloadsLibraryAndLinksToThisPcAreRefused()
     {
-        using var home = new Home();
+        await using var app = new TestProgram();
+        var (catalog, roots, paths) = (app.Get<CatalogDb>(), app.Get<RootRegistry>(), app.Get<AppDataPaths>());
         // What the loopback server serves: a photo, an HLS stream made with ffmpeg, and a web page.
-        var site = home.Sub("site");
+        var site = Directory.CreateDirectory(Path.Combine(app.Dir.Path, "site")).FullName;
         File.WriteAllBytes(Path.Combine(site, "beach.jpg"), Checkers(SKColors.Teal));
         Directory.CreateDirectory(Path.Combine(site, "holiday"));
         using (var make = Process.Start("ffmpeg", ["-hide_banner", "-loglevel", "error", "-f", "lavfi", "-i", "testsrc=size=160x120:rate=10",
@@ -136,29 +109,25 @@ public sealed class ToolsTests
         Environment.SetEnvironmentVariable("PATH", Path.Combine(Stubs(), "yt-dlp") + Path.PathSeparator + path);
         try
         {
-            var jobs = new JobService(home.Log);
-            var streams = new StreamDownloader(new Ffmpeg(home.Log), new PrinotorOptions(), home.Log);
+            var streams = app.Get<StreamDownloader>();
             Assert.True(streams.CanSavePages);
 
             // The program's own handler refuses this PC, before anything connects.
-            using (var guarded = new DownloadService(home.Roots, home.Catalog, jobs, home.Log, streams, home.Paths))
-            {
-                var refused = guarded.Add([new Uri(url + "beach.jpg")], null, "")[0];
-                await Until(() => !refused.IsActive, "the refusal");
-                Assert.Equal(DownloadState.Failed, refused.State);
-                Assert.EndsWith("Links to this PC itself can't be downloaded.", refused.Error);
-            }
+            var refused = app.Get<DownloadService>().Add([new Uri(url + "beach.jpg")], null, "")[0];
+            await Until(() => !refused.IsActive, "the refusal");
+            Assert.Equal(DownloadState.Failed, refused.State);
+            Assert.EndsWith("Links to this PC itself can't be downloaded.", refused.Error);
 
-            using var downloads = new DownloadService(home.Roots, home.Catalog, jobs, home.Log, new HttpClientHandler(), streams,
-                Path.Combine(home.Paths.DataFolder, "downloads-temp")) { AllowLocalAddresses = true };
+            using var downloads = new DownloadService(roots, catalog, app.Get<JobService>(), app.Get<FileLog>(), new HttpClientHandler(), streams,
+                Path.Combine(paths.DataFolder, "downloads-temp")) { AllowLocalAddresses = true };
             var missing = downloads.Add([new Uri(url + "beach.jpg")], null, "")[0];
             await Until(() => !missing.IsActive, "no Downloads library yet");
             Assert.Contains("Choose a folder for your Downloads library first", missing.Error);
 
-            var folder = home.Sub("Downloads");
-            Assert.Null(downloads.CreateDownloadsLibrary(folder, home.Paths.DataFolder, home.Roots.Guarded()));
+            var folder = Directory.CreateDirectory(Path.Combine(app.Dir.Path, "Downloads")).FullName;
+            Assert.Null(downloads.CreateDownloadsLibrary(folder, paths.DataFolder, roots.Guarded()));
             var items = downloads.Add([new Uri(url + "beach.jpg"), new Uri(url + "holiday/index.m3u8")], null, "Trip").ToList();
-            var later = new DownloadLater(home.Catalog, downloads);
+            var later = new DownloadLater(catalog, downloads);
             later.Add([new Uri(url + "watch/sunset")], null);
             Assert.Equal(1, later.DownloadNow());
             Assert.Empty(later.Items);
@@ -173,8 +142,8 @@ public sealed class ToolsTests
             // Once they're all in, the Downloads library is scanned.
             var root = downloads.DownloadsLibrary()!;
             Assert.Equal(LibraryKind.Downloads, root.Kind);
-            await Until(() => home.Files(root).Count == 3, "the scan after the downloads");
-            Assert.Equal([MediaKind.Photo, MediaKind.Video, MediaKind.Video], home.Files(root).OrderBy(f => f.FileName).Select(f => f.Kind));
+            await Until(() => Files(app, root).Count == 3, "the scan after the downloads");
+            Assert.Equal([MediaKind.Photo, MediaKind.Video, MediaKind.Video], Files(app, root).OrderBy(f => f.FileName).Select(f => f.Kind));
         }
         finally
         {
@@ -184,46 +153,47 @@ public sealed class ToolsTests
     }
 
     [Fact]
-    public void OrganizeByYearsMovesTheFilesAndUndoPutsThemBack()
+    public async Task OrganizeByYearsMovesTheFilesAndUndoPutsThemBack()
     {
-        using var home = new Home();
-        var root = home.Library("Photos", ("Trip/a.jpg", Checkers(SKColors.Red), 2019), ("b.jpg", Checkers(SKColors.Blue), 2021));
-        var moves = new MoveService(home.Roots, home.Catalog, home.Log);
+        await using var app = new TestProgram();
+        var root = Library(app, "Photos", ("Trip/a.jpg", Checkers(SKColors.Red), 2019), ("b.jpg", Checkers(SKColors.Blue), 2021));
+        var moves = app.Get<MoveService>();
 
-        var plan = moves.PlanByYears(root.Id, "", home.Files(root), new Dictionary<long, DateTime>(), keepFoldersTogether: true);
+        var plan = moves.PlanByYears(root.Id, "", Files(app, root), new Dictionary<long, DateTime>(), keepFoldersTogether: true);
         Assert.Equal(["2019\\Trip", "2021"], plan.Select(p => p.Target));
         var outcome = moves.ApplyYears(root.Id, "", plan);
         Assert.Equal((2, 0), (outcome.Moved.Count, outcome.Problems.Count));
         Assert.True(File.Exists(Path.Combine(root.Path, "2019", "Trip", "a.jpg")));
         Assert.False(Directory.Exists(Path.Combine(root.Path, "Trip")));
-        Assert.Equal(["2019/Trip/a.jpg", "2021/b.jpg"], home.Files(root).Select(f => f.RelativePath.Replace('\\', '/')).Order());
+        Assert.Equal(["2019/Trip/a.jpg", "2021/b.jpg"], Files(app, root).Select(f => f.RelativePath.Replace('\\', '/')).Order());
 
         Assert.Equal("Put 2 file(s) back.", moves.Undo());
         Assert.True(File.Exists(Path.Combine(root.Path, "Trip", "a.jpg")));
-        Assert.Equal(["b.jpg", "Trip/a.jpg"], home.Files(root).Select(f => f.RelativePath.Replace('\\', '/')).Order(StringComparer.OrdinalIgnoreCase));
+        Assert.Equal(["b.jpg", "Trip/a.jpg"], Files(app, root).Select(f => f.RelativePath.Replace('\\', '/')).Order(StringComparer.OrdinalIgnoreCase));
         Assert.Equal("Nothing to undo.", moves.Undo());
 
         // By hand: into a new folder, which is renamed, and an empty one is deleted.
         var made = moves.CreateFolder(root.Id, "", "Keep");
-        Assert.Single(moves.Move(root.Id, home.Files(root).Where(f => f.FileName == "b.jpg"), made).Moved);
+        Assert.Single(moves.Move(root.Id, Files(app, root).Where(f => f.FileName == "b.jpg"), made).Moved);
         Assert.Equal("Best", moves.RenameFolder(root.Id, made, "Best"));
         Assert.True(File.Exists(Path.Combine(root.Path, "Best", "b.jpg")));
-        Assert.Contains(home.Files(root), f => f.RelativePath.Replace('\\', '/') == "Best/b.jpg");
+        Assert.Contains(Files(app, root), f => f.RelativePath.Replace('\\', '/') == "Best/b.jpg");
         moves.DeleteFolder(root.Id, moves.CreateFolder(root.Id, "", "Empty"));
         Assert.False(Directory.Exists(Path.Combine(root.Path, "Empty")));
     }
 
     [Fact]
-    public void DuplicatesAreFoundListedInAPdfAndOneDeleted()
+    public async Task DuplicatesAreFoundListedInAPdfAndOneDeleted()
     {
-        using var home = new Home();
+        await using var app = new TestProgram();
         var same = Checkers(SKColors.Green);
-        var root = home.Library("Photos", ("a.jpg", same, 2020), ("copies/a copy.jpg", same, 2021), ("other.jpg", Checkers(SKColors.Navy), 2020));
+        var root = Library(app, "Photos", ("a.jpg", same, 2020), ("copies/a copy.jpg", same, 2021), ("other.jpg", Checkers(SKColors.Navy), 2020));
+        var (catalog, roots) = (app.Get<CatalogDb>(), app.Get<RootRegistry>());
 
-        var report = new DuplicateFinder(home.Catalog).Find(home.Roots.Roots, r => home.Roots.IsOnline(r.Id));
+        var report = new DuplicateFinder(catalog).Find(roots.Roots, r => roots.IsOnline(r.Id));
         var group = Assert.Single(report.Groups);
         Assert.Equal(["a copy.jpg", "a.jpg"], group.Files.Select(f => f.FileName).Order());
-        var results = new DuplicateResults();
+        var results = app.Get<DuplicateResults>();
         results.Set(report.Groups, "1 group");
 
         var pdf = DuplicatePdf.Build("Duplicates", "1 copy", [("Group 1", group.Files.Select(f =>
@@ -236,33 +206,30 @@ public sealed class ToolsTests
         }
 
         var copy = group.Files.Single(f => f.FileName == "a copy.jpg");
-        var deleter = new DeleteService(home.Roots, home.Catalog, home.Log, new RecentlyDeleted(home.Catalog, home.Roots, home.Paths, home.Log));
-        var outcome = deleter.Delete([copy]);
+        var outcome = app.Get<DeleteService>().Delete([copy]);
         Assert.Equal((1, 0), (outcome.Deleted, outcome.Problems.Count));
         Assert.False(File.Exists(Path.Combine(root.Path, "copies", "a copy.jpg")));
         results.Forget([copy.Id]);
         Assert.Empty(results.Groups!);
-        Assert.Empty(new DuplicateFinder(home.Catalog).Find(home.Roots.Roots, r => home.Roots.IsOnline(r.Id)).Groups);
+        Assert.Empty(new DuplicateFinder(catalog).Find(roots.Roots, r => roots.IsOnline(r.Id)).Groups);
     }
 
     [Fact]
-    public void CleanupFindsEmptyFilesLeftoversAndBlurryPhotos()
+    public async Task CleanupFindsEmptyFilesLeftoversAndBlurryPhotos()
     {
-        using var home = new Home();
+        await using var app = new TestProgram();
         var blurry = Jpeg(256, c =>
         {
             using var paint = new SKPaint { Shader = SKShader.CreateLinearGradient(new(0, 0), new(256, 0), [SKColors.Black, SKColors.White], SKShaderTileMode.Clamp) };
             c.DrawRect(0, 0, 256, 256, paint);
         });
-        var root = home.Library("Photos", ("empty.jpg", [], 2020), ("soft.jpg", blurry, 2020), ("sharp.jpg", Checkers(SKColors.Black), 2020), (".DS_Store", [1, 2], 2020));
-        var images = new ImageService(new Ffmpeg(home.Log), home.Log, null);
-        var deleter = new DeleteService(home.Roots, home.Catalog, home.Log, new RecentlyDeleted(home.Catalog, home.Roots, home.Paths, home.Log));
-        var cleanup = new CleanupService(home.Catalog, home.Roots, deleter, home.Log, images);
+        var root = Library(app, "Photos", ("empty.jpg", [], 2020), ("soft.jpg", blurry, 2020), ("sharp.jpg", Checkers(SKColors.Black), 2020), (".DS_Store", [1, 2], 2020));
+        var cleanup = app.Get<CleanupService>();
 
         var found = cleanup.Find();
         Assert.Equal([(CleanupKind.Empty, "empty.jpg"), (CleanupKind.Leftover, ".DS_Store"), (CleanupKind.Blurry, "soft.jpg")],
             found.Select(i => (i.Kind, i.Name)));
-        Assert.Equal(2, home.Catalog.GetSharpness().Count);                  // measured once, kept for next time
+        Assert.Equal(2, app.Get<CatalogDb>().GetSharpness().Count);         // measured once, kept for next time
 
         var outcome = cleanup.Delete(found.Where(i => CleanupService.PickedByDefault(i.Kind)).ToList());
         Assert.Equal((2, 0), (outcome.Deleted, outcome.Problems.Count));
@@ -271,31 +238,31 @@ public sealed class ToolsTests
     }
 
     [Fact]
-    public void StorageListsTheBiggestFilesFirst()
+    public async Task StorageListsTheBiggestFilesFirst()
     {
-        using var home = new Home();
-        home.Library("Photos", ("small.jpg", new byte[10], 2020), ("big.mp4", new byte[5000], 2020), ("middle.png", new byte[700], 2020));
-        Assert.Equal(["big.mp4", "middle.png", "small.jpg"], Storage.Biggest(home.Catalog, home.Roots).Select(f => f.FileName));
+        await using var app = new TestProgram();
+        Library(app, "Photos", ("small.jpg", new byte[10], 2020), ("big.mp4", new byte[5000], 2020), ("middle.png", new byte[700], 2020));
+        Assert.Equal(["big.mp4", "middle.png", "small.jpg"], Storage.Biggest(app.Get<CatalogDb>(), app.Get<RootRegistry>()).Select(f => f.FileName));
     }
 
     [Fact]
-    public void TagsAreMadeRenamedHiddenAndDeleted()
+    public async Task TagsAreMadeRenamedHiddenAndDeleted()
     {
-        using var home = new Home();
-        var root = home.Library("Photos", ("a.jpg", Checkers(SKColors.Red), 2020));
-        var tags = new TagService(home.Catalog, new NoSmartSearch());
+        await using var app = new TestProgram();
+        var root = Library(app, "Photos", ("a.jpg", Checkers(SKColors.Red), 2020));
+        var tags = app.Get<TagService>();
         var id = tags.Create("Beach");
         tags.Rename(id, "Seaside");
-        var draft = TagDraft.For(tags, home.Files(root)[0].Id);
+        var draft = TagDraft.For(tags, Files(app, root)[0].Id);
         draft.NewTag = "Seaside";
         Assert.True(draft.Commit());
-        draft.Save(tags, home.Files(root)[0].Id);
-        Assert.Equal(["Seaside"], tags.Of(home.Files(root)[0].Id).Mine);
+        draft.Save(tags, Files(app, root)[0].Id);
+        Assert.Equal(["Seaside"], tags.Of(Files(app, root)[0].Id).Mine);
         tags.SetAiHidden("dog", true);
-        Assert.Contains("dog", home.Catalog.GetHiddenAiTags());
+        Assert.Contains("dog", app.Get<CatalogDb>().GetHiddenAiTags());
         Assert.DoesNotContain("dog", tags.Suggestions());
         tags.Delete(id);
         Assert.Empty(tags.Mine());
-        Assert.Empty(tags.Of(home.Files(root)[0].Id).Mine);
+        Assert.Empty(tags.Of(Files(app, root)[0].Id).Mine);
     }
 }
