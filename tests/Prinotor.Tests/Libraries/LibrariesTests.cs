@@ -9,28 +9,28 @@ using Prinotor.Web.Services;
 
 namespace Prinotor.Tests.Libraries;
 
-/// <summary>The Libraries page's, the watcher's and the finder's jobs, through the calls they make.</summary>
-public sealed class LibrariesTests : IDisposable
+/// <summary>The Libraries page's, the watcher's and the finder's jobs, through the calls they make on the program's services.</summary>
+[Collection("Setup")] // it sets environment variables, like the start-up test
+public sealed class LibrariesTests : IAsyncLifetime
 {
-    private readonly TempFolder _dir = new();
+    private readonly TestProgram _app = new();
+    private readonly TempFolder _dir;
     private readonly CatalogDb _catalog;
-    private readonly FileLog _log;
     private readonly AppDataPaths _paths;
     private readonly RootRegistry _roots;
     private readonly JobService _jobs;
 
     public LibrariesTests()
     {
-        _paths = new AppDataPaths { DataFolder = Path.Combine(_dir.Path, "data"), SharedFolder = Path.Combine(_dir.Path, "shared") };
-        Directory.CreateDirectory(_paths.DataFolder);
-        _catalog = new CatalogDb(_paths.CatalogPath);
-        _log = new FileLog(_paths.LogFolder);
-        _roots = new RootRegistry(_catalog, _log, new NoPrivatePolicy(), new PrivateMode(new PrinotorOptions(), _paths));
-        _roots.Reload();
-        _jobs = new JobService(_log);
+        _dir = _app.Dir;
+        _catalog = _app.Get<CatalogDb>();
+        _paths = _app.Get<AppDataPaths>();
+        _roots = _app.Get<RootRegistry>();
+        _jobs = _app.Get<JobService>();
     }
 
-    public void Dispose() => _dir.Dispose();
+    public Task InitializeAsync() => Task.CompletedTask;
+    public async Task DisposeAsync() => await _app.DisposeAsync();
 
     /// <summary>The page's add: the policy's check, AddRoot, the registry reloaded, then the scan job to its end.</summary>
     private async Task<LibraryRoot> AddAndScanAsync(LibraryKind kind, string path)
@@ -129,7 +129,7 @@ public sealed class LibrariesTests : IDisposable
         var root = await AddAndScanAsync(LibraryKind.PersonalMedia, Path.Combine(_dir.Path, "Lib"));
         var settle = LibraryWatcher.Settle;
         LibraryWatcher.Settle = TimeSpan.FromMilliseconds(200);
-        using var watcher = new LibraryWatcher(_roots, _catalog, _jobs, _log);
+        var watcher = _app.Get<LibraryWatcher>();
         try
         {
             await watcher.StartAsync(CancellationToken.None);
@@ -161,7 +161,7 @@ public sealed class LibrariesTests : IDisposable
         // The finder counts a photo from 30 KB up (smaller ones are thumbnails).
         for (var i = 0; i < 24; i++) _dir.File($"Stuff/Holiday/IMG_{i:000}.jpg", new string('x', 32 * 1024));
         _dir.File("Stuff/notes/todo.txt", "milk");
-        var finder = new MediaFinderService(_jobs, _roots, _catalog, _paths, _log);
+        var finder = _app.Get<MediaFinderService>();
         var finished = new TaskCompletionSource();
         _jobs.Finished += (_, _, _, _) => finished.TrySetResult();
 
