@@ -5,25 +5,23 @@ using Prinotor.Web.Services;
 
 namespace Prinotor.Tests.Editing;
 
+[Collection("Setup")] // it sets environment variables, like the start-up test
 public sealed class EditorTests
 {
     [Fact]
     public async Task EditAPhotoAndSaveItAsACopy()
     {
-        using var dir = new TempFolder();
-        var lib = Directory.CreateDirectory(Path.Combine(dir.Path, "lib", "Trip")).Parent!.FullName;
-        var log = new FileLog(Path.Combine(dir.Path, "logs"));
-        var images = new ImageService(new Ffmpeg(log), log, Path.Combine(dir.Path, "thumbs"));
+        await using var app = new TestProgram();
+        var lib = Directory.CreateDirectory(Path.Combine(app.Dir.Path, "lib", "Trip")).Parent!.FullName;
+        var images = app.Get<ImageService>();
         File.WriteAllBytes(Path.Combine(lib, "Trip", "beach.png"),
             await images.EncodeAsync(RgbaImage.Solid(40, 30, new Rgb(200, 100, 50)), true, 100));
-        using var catalog = new CatalogDb(Path.Combine(dir.Path, "catalog.db"));
-        var root = catalog.AddRoot(LibraryKind.PersonalMedia, lib, "Photos");
+        var catalog = app.Get<CatalogDb>();
+        var root = app.AddRoot(LibraryKind.PersonalMedia, "lib", "Photos");
         var info = new FileInfo(Path.Combine(lib, "Trip", "beach.png"));
         var photo = catalog.AddMedia(root.Id, Path.Combine("Trip", "beach.png"), MediaKind.Photo, info.Length, info.LastWriteTimeUtc);
-        var roots = new RootRegistry(catalog, log, new NoPrivatePolicy(),
-            new PrivateMode(new PrinotorOptions(), new AppDataPaths { DataFolder = dir.Path, SharedFolder = dir.Path }));
-        roots.Reload();
-        var editor = new PhotoEditor(images, roots, catalog, log);
+        var roots = app.Get<RootRegistry>();
+        var editor = app.Get<PhotoEditor>();
         MediaFile? announced = null;
         editor.Saved += f => announced = f;
         var redrawn = false;

@@ -51,6 +51,39 @@ public sealed class PhotosProgramTests
         Assert.Equal(System.Net.HttpStatusCode.NotFound, (await app.Client.GetAsync("/media/download/nope")).StatusCode);
     }
 
+    [Fact]
+    public async Task ADeletedFileWaitsInRecentlyDeletedAndComesBackWhereItWasWithItsTagsAndHeart()
+    {
+        await using var app = new TestProgram();
+        var path = app.Dir.File("lib/Trip/beach.jpg", "sand");
+        var other = app.Dir.File("lib/other.jpg", "x");
+        var db = app.Get<CatalogDb>();
+        var root = app.AddRoot(LibraryKind.PersonalMedia, "lib", "Photos");
+        var beach = db.AddMedia(root.Id, Path.Combine("Trip", "beach.jpg"), MediaKind.Photo, 4, DateTime.UtcNow);
+        var gone = db.AddMedia(root.Id, "other.jpg", MediaKind.Photo, 1, DateTime.UtcNow);
+        db.SetFavorite(beach.Id, true);
+        db.AddTagToMedia([beach.Id], "sea");
+        var bin = app.Get<RecentlyDeleted>();
+        var deleter = app.Get<DeleteService>();
+        var grid = () => db.QueryMedia(new CatalogDb.MediaQuery { Library = LibraryKind.PersonalMedia }).Select(f => f.FileName);
+
+        Assert.Equal(2, deleter.Delete([beach, gone]).Deleted);
+        Assert.False(File.Exists(path) || File.Exists(other));
+        Assert.Empty(grid());
+        Assert.Equal(2, bin.Totals().Items);
+
+        Assert.Equal(path, bin.Restore(bin.Items().Single(i => i.Name == "beach.jpg").Id));
+        Assert.Equal("sand", File.ReadAllText(path));
+        var back = db.GetMedia(db.FindMediaId(root.Id, Path.Combine("Trip", "beach.jpg"))!.Value)!;
+        Assert.Equal(["beach.jpg"], grid());
+        Assert.True(db.IsFavorite(back.Id));
+        Assert.Contains("sea", db.GetMediaTags(back.Id));
+
+        Assert.Equal(1, bin.Empty());
+        Assert.Empty(bin.Items());
+        Assert.Empty(Directory.GetFiles(Path.Combine(app.Get<AppDataPaths>().DataFolder, ".prinotor-deleted"), "*", SearchOption.AllDirectories));
+    }
+
     /// <summary>The photo with an APP1 EXIF segment holding only DateTimeOriginal, written by hand.</summary>
     private static byte[] WithExifDate(byte[] jpeg, DateTime taken)
     {

@@ -144,42 +144,6 @@ public sealed class PhotosTests
     }
 
     [Fact]
-    public void ADeletedFileWaitsInRecentlyDeletedAndComesBackWhereItWasWithItsTagsAndHeart()
-    {
-        using var dir = new TempFolder();
-        using var db = Open(dir, out var root);
-        var path = dir.File("lib/Trip/beach.jpg", "sand");
-        var other = dir.File("lib/other.jpg", "x");
-        var beach = db.AddMedia(root.Id, Path.Combine("Trip", "beach.jpg"), MediaKind.Photo, 4, DateTime.UtcNow);
-        var gone = db.AddMedia(root.Id, "other.jpg", MediaKind.Photo, 1, DateTime.UtcNow);
-        db.SetFavorite(beach.Id, true);
-        db.AddTagToMedia([beach.Id], "sea");
-        var paths = new AppDataPaths { DataFolder = Path.Combine(dir.Path, "data"), SharedFolder = dir.Path };
-        var log = new FileLog(Path.Combine(dir.Path, "logs"));
-        var roots = new RootRegistry(db, log, new NoPrivatePolicy(), new PrivateMode(new PrinotorOptions(), paths));
-        roots.Reload();
-        var bin = new RecentlyDeleted(db, roots, paths, log);
-        var deleter = new DeleteService(roots, db, log, bin);
-        var grid = () => db.QueryMedia(new CatalogDb.MediaQuery { Library = LibraryKind.PersonalMedia }).Select(f => f.FileName);
-
-        Assert.Equal(2, deleter.Delete([beach, gone]).Deleted);
-        Assert.False(File.Exists(path) || File.Exists(other));
-        Assert.Empty(grid());
-        Assert.Equal(2, bin.Totals().Items);
-
-        Assert.Equal(path, bin.Restore(bin.Items().Single(i => i.Name == "beach.jpg").Id));
-        Assert.Equal("sand", File.ReadAllText(path));
-        var back = db.GetMedia(db.FindMediaId(root.Id, Path.Combine("Trip", "beach.jpg"))!.Value)!;
-        Assert.Equal(["beach.jpg"], grid());
-        Assert.True(db.IsFavorite(back.Id));
-        Assert.Contains("sea", db.GetMediaTags(back.Id));
-
-        Assert.Equal(1, bin.Empty());
-        Assert.Empty(bin.Items());
-        Assert.Empty(Directory.GetFiles(Path.Combine(paths.DataFolder, ".prinotor-deleted"), "*", SearchOption.AllDirectories));
-    }
-
-    [Fact]
     public void TheSlideshowTimesPhotosAndLetsAVideoPlayToItsEnd()
     {
         using var dir = new TempFolder();
