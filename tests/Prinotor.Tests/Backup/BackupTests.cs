@@ -6,28 +6,23 @@ using Prinotor.Web.Services;
 
 namespace Prinotor.Tests.Backup;
 
-/// <summary>Backing a library up onto pretend disks (TestDisks), as the Backup page and its wizard do.
-/// TestDisks is process-wide, so these run one after another in this class.</summary>
-public sealed class BackupTests : IDisposable
+/// <summary>Backing a library up onto pretend disks (TestDisks), as the Backup page and its wizard do, through the program's services.
+/// TestDisks is process-wide, so these run one after another, like the other program tests.</summary>
+[Collection("Setup")] // it sets environment variables, like the start-up test
+public sealed class BackupTests : IAsyncLifetime
 {
-    private readonly TempFolder _dir = new();
+    private readonly TestProgram _app = new();
 
-    private sealed class PretendIdentity : IDiskIdentity
-    {
-        public string? PhysicalDiskId(string path) => TestDisks.PhysicalId(path);
-    }
-
-    /// <summary>A catalog with one scanned photo library on pretend disk "home", and a backup set with
+    /// <summary>The program's catalog with one scanned photo library on pretend disk "home", and a backup set with
     /// its one disk on pretend disk "usb" of the given size.</summary>
     private (CatalogDb Db, MultiDiskBackup Sets, LibraryRoot Root, BackupSet Set, string Disk) Setup(string usbSize, params (string Rel, string Text)[] files)
     {
-        foreach (var (rel, text) in files) _dir.File(Path.Combine("home", "lib", rel), text);
-        var disk = Directory.CreateDirectory(Path.Combine(_dir.Path, "usb", "Backup")).FullName;
-        TestDisks.Configure(TestDisks.Parse($"{Path.Combine(_dir.Path, "home")}=1GB;{Path.Combine(_dir.Path, "usb")}={usbSize}"));
-        var db = new CatalogDb(Path.Combine(_dir.Path, "data", "catalog.db"));
-        var root = db.AddRoot(LibraryKind.PersonalMedia, Path.Combine(_dir.Path, "home", "lib"), "Photos");
-        new LibraryScanner(db).Scan(root);
-        var sets = new MultiDiskBackup(db, new PretendIdentity(), new BackupEngine(db));
+        foreach (var (rel, text) in files) _app.Dir.File(Path.Combine("home", "lib", rel), text);
+        var disk = Directory.CreateDirectory(Path.Combine(_app.Dir.Path, "usb", "Backup")).FullName;
+        TestDisks.Configure(TestDisks.Parse($"{Path.Combine(_app.Dir.Path, "home")}=1GB;{Path.Combine(_app.Dir.Path, "usb")}={usbSize}"));
+        var db = _app.Get<CatalogDb>();
+        var root = _app.AddRoot(LibraryKind.PersonalMedia, Path.Combine("home", "lib"), "Photos", scan: true);
+        var sets = _app.Get<MultiDiskBackup>();
         var set = db.GetBackupSet(db.AddBackupSet("Backup 1"))!;
         sets.AddDisk(set, disk, MultiDiskBackup.SuggestLabel(disk));
         return (db, sets, root, db.GetBackupSet(set.Id)!, disk);
@@ -37,7 +32,6 @@ public sealed class BackupTests : IDisposable
     public void SecondRunCopiesOnlyWhatChanged()
     {
         var (db, sets, root, set, disk) = Setup("1GB", ("a.jpg", "first"), ("trip/b.jpg", "second"), ("c.jpg", "third"));
-        using var _ = db;
         List<BackupSource> sources = [MultiDiskBackup.FromRoot(root, true)];
         Assert.Equal(3, sets.Drift(set, [root]).Changed);
 
@@ -66,27 +60,25 @@ public sealed class BackupTests : IDisposable
     public void ValidateDiskRefusesALibraryAndTheDataFolderAndWarnsWhenTooSmall()
     {
         var (db, sets, root, set, disk) = Setup("1KB", ("a.jpg", new string('a', 2000)));
-        using var _ = db;
         var data = Path.GetDirectoryName(db.DatabasePath)!;
         var inLibrary = Directory.CreateDirectory(Path.Combine(root.Path, "backup")).FullName;
-        var other = Directory.CreateDirectory(Path.Combine(_dir.Path, "usb", "Other")).FullName;
+        var other = Directory.CreateDirectory(Path.Combine(_app.Dir.Path, "usb", "Other")).FullName;
         string? Refused(string path) => sets.ValidateDisk(path, set, [root], data, false).FirstOrDefault(c => c.Blocking && !c.Ok)?.Name;
 
         Assert.Equal("Not a library", Refused(inLibrary));
         Assert.Equal("Not Prinotor's data", Refused(data));
         Assert.Equal("Not used yet", Refused(disk));
-        Assert.Equal("Folder", Refused(Path.Combine(_dir.Path, "usb", "missing")));
+        Assert.Equal("Folder", Refused(Path.Combine(_app.Dir.Path, "usb", "missing")));
         Assert.Null(Refused(other));
         // Too small for everything: a warning (another disk can take the rest), not a refusal.
         Assert.Contains(sets.ValidateDisk(other, set, [root], data, false), c => c is { Name: "Room", Ok: false, Blocking: false });
-        Assert.Equal("Separate disk", Refused(Directory.CreateDirectory(Path.Combine(_dir.Path, "elsewhere")).FullName));
+        Assert.Equal("Separate disk", Refused(Directory.CreateDirectory(Path.Combine(_app.Dir.Path, "elsewhere")).FullName));
     }
 
     [Fact]
     public void AFullDiskStopsWithNoRoom()
     {
         var (db, sets, root, set, _) = Setup("1KB", ("a.jpg", new string('a', 600)), ("b.jpg", new string('b', 600)));
-        using var _db = db;
 
         var report = sets.Run(set.Id, [MultiDiskBackup.FromRoot(root, true)], null, default, []);
 
@@ -94,8 +86,8 @@ public sealed class BackupTests : IDisposable
         Assert.Contains("didn't fit", db.GetSetting(MultiDiskBackup.IncompleteKey(set.Id)));
 
         // A second disk takes the rest: the set spreads over both.
-        var second = Directory.CreateDirectory(Path.Combine(_dir.Path, "usb2")).FullName;
-        TestDisks.Configure(TestDisks.Parse($"{Path.Combine(_dir.Path, "home")}=1GB;{Path.Combine(_dir.Path, "usb")}=1KB;{second}=1GB"));
+        var second = Directory.CreateDirectory(Path.Combine(_app.Dir.Path, "usb2")).FullName;
+        TestDisks.Configure(TestDisks.Parse($"{Path.Combine(_app.Dir.Path, "home")}=1GB;{Path.Combine(_app.Dir.Path, "usb")}=1KB;{second}=1GB"));
         sets.AddDisk(set, second, "Second");
         var again = sets.Run(set.Id, [MultiDiskBackup.FromRoot(root, true)], null, default, []);
         Assert.Equal((1, 0, RunState.Succeeded), (again.Copied, again.NoRoom, again.State));
@@ -107,7 +99,6 @@ public sealed class BackupTests : IDisposable
     public void ACorruptedCopyFailsTheChecks()
     {
         var (db, sets, root, set, disk) = Setup("1GB", ("a.jpg", "photo one"), ("b.jpg", "photo two"));
-        using var _ = db;
         List<BackupSource> sources = [MultiDiskBackup.FromRoot(root, true)];
         sets.Run(set.Id, sources, null, default, []);
         var data = Path.GetDirectoryName(db.DatabasePath)!;
@@ -127,7 +118,6 @@ public sealed class BackupTests : IDisposable
     public void AnUnpluggedDiskIsCleanedWhenItComesBackAndADeletedSetTakesItsFiles()
     {
         var (db, sets, root, set, disk) = Setup("1GB", ("a.jpg", "one"), ("trip/b.jpg", "two"));
-        using var _ = db;
         List<BackupSource> sources = [MultiDiskBackup.FromRoot(root, true)];
         sets.Run(set.Id, sources, null, default, []);
         db.RenameBackupDisk(set.Disks.Single().Id, "Blue Seagate");
@@ -168,11 +158,9 @@ public sealed class BackupTests : IDisposable
     public void ALibraryWhoseFolderIsGoneIsShownFromItsBackupAndSwitchedBack()
     {
         var (db, sets, root, set, disk) = Setup("1GB", ("a.jpg", "one"), ("trip/b.jpg", "two"));
-        using var _ = db;
         sets.Run(set.Id, [MultiDiskBackup.FromRoot(root, true)], null, default, []);
-        var data = new AppDataPaths { DataFolder = Path.GetDirectoryName(db.DatabasePath)!, SharedFolder = Path.GetDirectoryName(db.DatabasePath)! };
-        var roots = new RootRegistry(db, new FileLog(data.LogFolder), new NoPrivatePolicy(), new PrivateMode(new PrinotorOptions(), data));
-        var standIn = new BackupStandIn(db, sets, roots);
+        var roots = _app.Get<RootRegistry>();
+        var standIn = _app.Get<BackupStandIn>();
         Directory.Move(root.Path, root.Path + "-away");
         Directory.Move(disk, disk + "-unplugged");
         roots.Reload();
@@ -195,8 +183,7 @@ public sealed class BackupTests : IDisposable
     public void MemorySafetyTellsOnlyCopyOutdatedSameDiskAndSafe()
     {
         var (db, sets, root, set, _) = Setup("1GB", ("a.jpg", "one"), ("b.jpg", "two"));
-        using var _db = db;
-        var safety = new MemorySafety(db, new PretendIdentity());
+        var safety = _app.Get<MemorySafety>();
         string Levels()
         {
             var report = safety.Check([root]);
@@ -210,13 +197,13 @@ public sealed class BackupTests : IDisposable
         var b = Path.Combine(root.Path, "b.jpg");
         File.WriteAllText(b, "two, edited");
         File.SetLastWriteTimeUtc(b, DateTime.UtcNow.AddMinutes(1));
-        _dir.File(Path.Combine("home", "lib", "c.jpg"), "three");
+        _app.Dir.File(Path.Combine("home", "lib", "c.jpg"), "three");
         new LibraryScanner(db).Scan(root);
         Assert.Equal("Safe BackupOutdated OnlyCopy", Levels());
 
         // A second backup on the library's own (pretend) disk is a copy, but not a safe one.
         var near = db.GetBackupSet(db.AddBackupSet("Backup 2"))!;
-        sets.AddDisk(near, Directory.CreateDirectory(Path.Combine(_dir.Path, "home", "Backup")).FullName, "Same disk");
+        sets.AddDisk(near, Directory.CreateDirectory(Path.Combine(_app.Dir.Path, "home", "Backup")).FullName, "Same disk");
         sets.Run(near.Id, [MultiDiskBackup.FromRoot(root, true)], null, default, []);
         Assert.Equal("Safe BackupOutdated SameDisk", Levels());
     }
@@ -225,21 +212,22 @@ public sealed class BackupTests : IDisposable
     public void TheVaultContainerIsBackedUpFromItsOwnFolder()
     {
         var (db, sets, _, set, disk) = Setup("1GB", ("a.jpg", "photo"));
-        using var _db = db;
-        var container = _dir.File(Path.Combine("home", "vault", "private.hc"), "encrypted");
+        var container = _app.Dir.File(Path.Combine("home", "vault", "private.hc"), "encrypted");
         var data = Path.GetDirectoryName(db.DatabasePath)!;
 
         var source = VaultBackup.Snapshot(container, data);
         Assert.Equal(1, sets.Run(set.Id, [source], null, default, []).Copied);
         Assert.Equal("encrypted", File.ReadAllText(Path.Combine(disk, db.GetBackupSet(set.Id)!.Roots[VaultBackup.SourceKey], "private.hc")));
 
-        _dir.File(Path.Combine("home", "vault", "notes.txt"), "not alone any more");
+        _app.Dir.File(Path.Combine("home", "vault", "notes.txt"), "not alone any more");
         Assert.Throws<IOException>(() => VaultBackup.Snapshot(container, data));
     }
 
-    public void Dispose()
+    public Task InitializeAsync() => Task.CompletedTask;
+
+    public async Task DisposeAsync()
     {
         TestDisks.Configure([]);
-        _dir.Dispose();
+        await _app.DisposeAsync();
     }
 }
