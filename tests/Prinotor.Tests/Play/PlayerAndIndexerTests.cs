@@ -1,33 +1,22 @@
+using Microsoft.Extensions.DependencyInjection;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Model;
-using Prinotor.Core.Privacy;
 using Prinotor.Web.Services;
 
 namespace Prinotor.Tests.Play;
 
 /// <summary>The player's queue and the document index, through the program's own services over a real catalog and
 /// library folder.</summary>
+[Collection("Setup")] // it sets environment variables, like the start-up test
 public sealed class PlayerAndIndexerTests
 {
-    private static CatalogDb Open(TempFolder dir, LibraryKind kind, out LibraryRoot root, out RootRegistry roots)
-    {
-        Directory.CreateDirectory(Path.Combine(dir.Path, "lib"));
-        var db = new CatalogDb(Path.Combine(dir.Path, "catalog.db"));
-        root = db.AddRoot(kind, Path.Combine(dir.Path, "lib"), "Lib");
-        var paths = new AppDataPaths { DataFolder = dir.Path, SharedFolder = dir.Path };
-        roots = new RootRegistry(db, new FileLog(dir.Path), new NoPrivatePolicy(), new PrivateMode(new PrinotorOptions(), paths));
-        roots.Reload();
-        return db;
-    }
-
     [Fact]
-    public void TheQueuePlaysInOrderTakesNextAndQueuedSongsAndSkipsMissingOnes()
+    public async Task TheQueuePlaysInOrderTakesNextAndQueuedSongsAndSkipsMissingOnes()
     {
-        using var dir = new TempFolder();
-        using var db = Open(dir, LibraryKind.Music, out var root, out var roots);
-        var log = new FileLog(dir.Path);
-        var player = new PlayerState(roots, new Ffmpeg(log), new ProgressService(db), new UiPrefs(db, log), db,
-            new WatchLaterService(db), new HistoryService(db));
+        await using var app = new TestProgram();
+        var (db, root) = (app.Get<CatalogDb>(), app.AddRoot(LibraryKind.Music, "lib", "Lib"));
+        using var tab = app.Services.CreateScope();
+        var player = tab.ServiceProvider.GetRequiredService<PlayerState>();
         MediaFile Song(string name) => db.AddMedia(root.Id, name, MediaKind.Audio, 1, DateTime.UtcNow);
         var (a, b, c, d, e) = (Song("a.mp3"), Song("b.mp3"), Song("c.mp3"), Song("d.mp3"), Song("e.mp3"));
         string Queue() => string.Join("", player.Queue.Select(q => q.FileName[0]));
@@ -55,13 +44,13 @@ public sealed class PlayerAndIndexerTests
     }
 
     [Fact]
-    public void AVideoTheBrowserCantPlayIsConvertedRecordedAndResumedWhereItStopped()
+    public async Task AVideoTheBrowserCantPlayIsConvertedRecordedAndResumedWhereItStopped()
     {
-        using var dir = new TempFolder();
-        using var db = Open(dir, LibraryKind.Movies, out var root, out var roots);
-        var log = new FileLog(dir.Path);
-        var (progress, later, history) = (new ProgressService(db), new WatchLaterService(db), new HistoryService(db));
-        var player = new PlayerState(roots, new Ffmpeg(log), progress, new UiPrefs(db, log), db, later, history);
+        await using var app = new TestProgram();
+        var (db, root) = (app.Get<CatalogDb>(), app.AddRoot(LibraryKind.Movies, "lib", "Lib"));
+        var (progress, later, history) = (app.Get<ProgressService>(), app.Get<WatchLaterService>(), app.Get<HistoryService>());
+        using var tab = app.Services.CreateScope();
+        var player = tab.ServiceProvider.GetRequiredService<PlayerState>();
         var film = db.AddMedia(root.Id, "Old film.avi", MediaKind.Video, 1, DateTime.UtcNow);
         Assert.True(later.Toggle(film));                                // the clock button
 
@@ -84,11 +73,11 @@ public sealed class PlayerAndIndexerTests
     [Fact]
     public async Task MusicLookupDoesNothingWithoutSongFinders()
     {
-        using var dir = new TempFolder();
-        using var db = Open(dir, LibraryKind.Music, out var root, out var roots);
+        await using var app = new TestProgram();
+        var (db, root) = (app.Get<CatalogDb>(), app.AddRoot(LibraryKind.Music, "lib", "Lib"));
         var song = db.AddMedia(root.Id, "a.mp3", MediaKind.Audio, 1, DateTime.UtcNow);
         db.SaveFileInfo(song.Id, song.Size, song.ModifiedUtc, "A", "Someone", null, null, null, null); // no album: to look up
-        var lookup = new MusicLookup(db, roots, []);
+        var lookup = new MusicLookup(db, app.Get<RootRegistry>(), []); // the free program's: Premium brings the finders
         Assert.Equal(1, lookup.Pending());
         Assert.Equal(0, await lookup.LookUpPendingAsync(null, CancellationToken.None));
         Assert.Empty(lookup.All());
@@ -97,8 +86,8 @@ public sealed class PlayerAndIndexerTests
     [Fact]
     public async Task DocumentsAreFoundByAWordInside()
     {
-        using var dir = new TempFolder();
-        using var db = Open(dir, LibraryKind.Documents, out var root, out var roots);
+        await using var app = new TestProgram();
+        var (dir, db, root) = (app.Dir, app.Get<CatalogDb>(), app.AddRoot(LibraryKind.Documents, "lib", "Lib"));
         var pdf = new UglyToad.PdfPig.Writer.PdfDocumentBuilder();
         var font = pdf.AddStandard14Font(UglyToad.PdfPig.Fonts.Standard14Fonts.Standard14Font.Helvetica);
         pdf.AddPage(UglyToad.PdfPig.Content.PageSize.A4).AddText("Insurance policy for the boathouse", 12, new(50, 700), font);
@@ -112,12 +101,8 @@ public sealed class PlayerAndIndexerTests
         foreach (var name in new[] { "policy.pdf", "notes.txt", "plan.docx", "old.doc", "minutes.docx" })
             db.AddMedia(root.Id, name, MediaKind.Document, new FileInfo(Path.Combine(dir.Path, "lib", name)).Length, DateTime.UtcNow);
 
-        var indexer = new DocumentIndexer(db, roots, new FileLog(dir.Path));
-        var done = new TaskCompletionSource();
-        indexer.Changed += () => { if (indexer.Status() is { Read: 3, Failed: 2 }) done.TrySetResult(); };
-        await indexer.StartAsync(CancellationToken.None);
-        await done.Task.WaitAsync(TimeSpan.FromSeconds(60));
-        await indexer.StopAsync(CancellationToken.None);
+        var indexer = app.Get<DocumentIndexer>(); // the program runs it, five seconds after it starts
+        for (var i = 0; i < 600 && indexer.Status() is not { Read: 3, Failed: 2 }; i++) await Task.Delay(100);
 
         Assert.Equal(["minutes.docx", "notes.txt", "policy.pdf"],
             db.SearchDocumentText("boathouse").Select(h => db.GetMediaByIds([h.MediaId])[0].FileName).Order());
