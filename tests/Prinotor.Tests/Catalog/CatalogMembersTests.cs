@@ -8,14 +8,6 @@ namespace Prinotor.Tests.Catalog;
 
 public sealed class CatalogMembersTests
 {
-    private static CatalogDb Open(TempFolder dir, out LibraryRoot root)
-    {
-        Directory.CreateDirectory(Path.Combine(dir.Path, "lib"));
-        var db = new CatalogDb(Path.Combine(dir.Path, "catalog.db"));
-        root = db.AddRoot(LibraryKind.PersonalMedia, Path.Combine(dir.Path, "lib"), "Photos");
-        return db;
-    }
-
     [Fact]
     public void ProfileStoreChecksPinsAndDeleteDropsTheProfilesRows()
     {
@@ -23,7 +15,7 @@ public sealed class CatalogMembersTests
         Assert.All(["123", "123456789", "12a4", null], p => Assert.False(CatalogDb.IsValidPin(p)));
 
         using var dir = new TempFolder();
-        using var db = Open(dir, out var root);
+        using var db = dir.Catalog(LibraryKind.PersonalMedia, out var root);
         db.SetOwnerPin("4321");
         Assert.True(db.HasOwnerPin && db.CheckOwnerPin("4321"));
         Assert.False(db.CheckOwnerPin("1234"));
@@ -60,7 +52,7 @@ public sealed class CatalogMembersTests
     public void ProgressIsKeptOnlyWhenWorthKeepingAndPerProfile()
     {
         using var dir = new TempFolder();
-        using var db = Open(dir, out var root);
+        using var db = dir.Catalog(LibraryKind.PersonalMedia, out var root);
         var clip = db.AddMedia(root.Id, "clip.mp4", MediaKind.Video, 10, DateTime.UtcNow);
 
         Assert.False(db.SaveProgress(clip.Id, 5, 600));
@@ -95,7 +87,7 @@ public sealed class CatalogMembersTests
         dir.File("lib/a.jpg", "a");
         dir.File("lib/a.xmp", "sidecar");
         dir.File("lib/Trip/a.jpg", "another a");
-        using var db = Open(dir, out var root);
+        using var db = dir.Catalog(LibraryKind.PersonalMedia, out var root);
         new LibraryScanner(db).Scan(root);
         var files = db.QueryMedia(new CatalogDb.MediaQuery { RootId = root.Id });
 

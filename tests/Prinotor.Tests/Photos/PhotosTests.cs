@@ -13,21 +13,13 @@ namespace Prinotor.Tests.Photos;
 
 public sealed class PhotosTests
 {
-    private static CatalogDb Open(TempFolder dir, out LibraryRoot root)
-    {
-        Directory.CreateDirectory(Path.Combine(dir.Path, "lib"));
-        var db = new CatalogDb(Path.Combine(dir.Path, "catalog.db"));
-        root = db.AddRoot(LibraryKind.PersonalMedia, Path.Combine(dir.Path, "lib"), "Photos");
-        return db;
-    }
-
     private static readonly ViewerContext Kid = new(7, ProfileRole.Kids, new ViewerFilter([], [], []));
 
     [Fact]
     public void AFavoriteBelongsToTheProfileThatMadeIt()
     {
         using var dir = new TempFolder();
-        using var db = Open(dir, out var root);
+        using var db = dir.Catalog(LibraryKind.PersonalMedia, out var root);
         var photo = db.AddMedia(root.Id, "a.jpg", MediaKind.Photo, 10, DateTime.UtcNow);
         var favs = new FavoriteService(db);
         var seen = new List<(long, bool)>();
@@ -45,7 +37,7 @@ public sealed class PhotosTests
     public void AHiddenFileLeavesTheGridUntilUnhiddenAndOnlyTheOwnerHides()
     {
         using var dir = new TempFolder();
-        using var db = Open(dir, out var root);
+        using var db = dir.Catalog(LibraryKind.PersonalMedia, out var root);
         var keep = db.AddMedia(root.Id, "keep.jpg", MediaKind.Photo, 10, DateTime.UtcNow);
         var hide = db.AddMedia(root.Id, "hide.jpg", MediaKind.Photo, 10, DateTime.UtcNow);
         var hidden = new HiddenService(db);
@@ -84,7 +76,7 @@ public sealed class PhotosTests
     public async Task UploadedFilesGoIntoTheLibraryOnceAndNothingIsOverwritten()
     {
         using var dir = new TempFolder();
-        using var db = Open(dir, out var root);
+        using var db = dir.Catalog(LibraryKind.PersonalMedia, out var root);
         ImportItem Item(string name, string text) => new(name, text.Length, null,
             _ => Task.FromResult<Stream>(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(text))));
         var dest = ContentImporter.Destination(root, "Trips/2024");
@@ -124,7 +116,7 @@ public sealed class PhotosTests
     public void AlbumsAreMadeFilledRenamedAndDeletedWithoutTouchingTheFiles()
     {
         using var dir = new TempFolder();
-        using var db = Open(dir, out var root);
+        using var db = dir.Catalog(LibraryKind.PersonalMedia, out var root);
         var a = db.AddMedia(root.Id, "a.jpg", MediaKind.Photo, 10, DateTime.UtcNow);
         var b = db.AddMedia(root.Id, "b.mp4", MediaKind.Video, 10, DateTime.UtcNow);
         var albums = new CollectionService(db);

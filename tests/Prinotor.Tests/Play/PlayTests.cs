@@ -8,14 +8,6 @@ namespace Prinotor.Tests.Play;
 
 public sealed class PlayTests
 {
-    private static CatalogDb Open(TempFolder dir, LibraryKind kind, out LibraryRoot root)
-    {
-        Directory.CreateDirectory(Path.Combine(dir.Path, "lib"));
-        var db = new CatalogDb(Path.Combine(dir.Path, "catalog.db"));
-        root = db.AddRoot(kind, Path.Combine(dir.Path, "lib"), "Lib");
-        return db;
-    }
-
     /// <summary>Makes a one-second song with ffmpeg, with the given tags.</summary>
     internal static string Song(string path, params string[] tags)
     {
@@ -33,7 +25,7 @@ public sealed class PlayTests
     public void ASongsTagsAreReadIntoAlbumAndArtist()
     {
         using var dir = new TempFolder();
-        using var db = Open(dir, LibraryKind.Music, out var root);
+        using var db = dir.Catalog(LibraryKind.Music, out var root);
         var path = Song(Path.Combine(dir.Path, "lib", "03.mp3"),
             "title=Blue Hour", "artist=The Quiet", "album=Night Songs", "genre=Jazz", "date=2019-05-01", "track=3/12");
         var song = db.AddMedia(root.Id, "03.mp3", MediaKind.Audio, new FileInfo(path).Length, DateTime.UtcNow);
@@ -56,7 +48,7 @@ public sealed class PlayTests
     public void PlaysAreRecordedAndListedPerProfile()
     {
         using var dir = new TempFolder();
-        using var db = Open(dir, LibraryKind.Music, out var root);
+        using var db = dir.Catalog(LibraryKind.Music, out var root);
         var a = db.AddMedia(root.Id, "a.mp3", MediaKind.Audio, 1, DateTime.UtcNow);
         var b = db.AddMedia(root.Id, "b.mp3", MediaKind.Audio, 1, DateTime.UtcNow);
         var history = new HistoryService(db);
@@ -90,7 +82,7 @@ public sealed class PlayTests
     public void APlaylistIsMadeFilledRenamedReorderedAndTrimmed()
     {
         using var dir = new TempFolder();
-        using var db = Open(dir, LibraryKind.Music, out var root);
+        using var db = dir.Catalog(LibraryKind.Music, out var root);
         var songs = new[] { "a.mp3", "b.mp3", "c.mp3" }.Select(n => db.AddMedia(root.Id, n, MediaKind.Audio, 1, DateTime.UtcNow)).ToList();
 
         var list = db.CreatePlaylist("Road trip");
@@ -108,7 +100,7 @@ public sealed class PlayTests
     public void ATvShowKeepsItsEpisodesInOrderAndKidsCantChangeIt()
     {
         using var dir = new TempFolder();
-        using var db = Open(dir, LibraryKind.Movies, out var root);
+        using var db = dir.Catalog(LibraryKind.Movies, out var root);
         MediaFile Video(string name) => db.AddMedia(root.Id, name, MediaKind.Video, 1, DateTime.UtcNow);
         var episodes = new[] { Video("Show S01E02.mp4"), Video("Show 1x01.mkv"), Video("Show S02E01.mp4") };
         var collections = new CollectionService(db);
@@ -127,7 +119,7 @@ public sealed class PlayTests
     public void ACustomLibraryShowsItsOwnFoldersKindsAndGoesWithThem()
     {
         using var dir = new TempFolder();
-        using var db = Open(dir, LibraryKind.Movies, out _);
+        using var db = dir.Catalog(LibraryKind.Movies, out _);
         var id = db.CreateCustomLibrary("Concerts", LibraryContent.Videos);
         Assert.Throws<ArgumentException>(() => db.CreateCustomLibrary("concerts", LibraryContent.Music));
         Assert.Throws<ArgumentException>(() => db.CreateCustomLibrary("Movies", LibraryContent.Music));
@@ -144,7 +136,7 @@ public sealed class PlayTests
     public void YourGenreWinsOverTheFilesAndTheAssistants()
     {
         using var dir = new TempFolder();
-        using var db = Open(dir, LibraryKind.Movies, out var root);
+        using var db = dir.Catalog(LibraryKind.Movies, out var root);
         var film = db.AddMedia(root.Id, "film.mp4", MediaKind.Video, 1, DateTime.UtcNow);
         var other = db.AddMedia(root.Id, "other.mp4", MediaKind.Video, 1, DateTime.UtcNow);
         db.SaveFileInfo(film.Id, 1, film.ModifiedUtc, null, null, null, "Drama", null, null);
