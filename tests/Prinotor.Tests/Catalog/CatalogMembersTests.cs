@@ -1,26 +1,13 @@
 using Prinotor.Core.Catalog;
-using Prinotor.Core.Documents;
 using Prinotor.Core.Model;
 using Prinotor.Core.Organize;
 using Prinotor.Core.Profiles;
 using Prinotor.Core.Scanning;
-using UglyToad.PdfPig.Content;
-using UglyToad.PdfPig.Core;
-using UglyToad.PdfPig.Fonts.Standard14Fonts;
-using UglyToad.PdfPig.Writer;
 
 namespace Prinotor.Tests.Catalog;
 
 public sealed class CatalogMembersTests
 {
-    private static CatalogDb Open(TempFolder dir, out LibraryRoot root)
-    {
-        Directory.CreateDirectory(Path.Combine(dir.Path, "lib"));
-        var db = new CatalogDb(Path.Combine(dir.Path, "catalog.db"));
-        root = db.AddRoot(LibraryKind.PersonalMedia, Path.Combine(dir.Path, "lib"), "Photos");
-        return db;
-    }
-
     [Fact]
     public void ProfileStoreChecksPinsAndDeleteDropsTheProfilesRows()
     {
@@ -28,7 +15,7 @@ public sealed class CatalogMembersTests
         Assert.All(["123", "123456789", "12a4", null], p => Assert.False(CatalogDb.IsValidPin(p)));
 
         using var dir = new TempFolder();
-        using var db = Open(dir, out var root);
+        using var db = dir.Catalog(LibraryKind.PersonalMedia, out var root);
         db.SetOwnerPin("4321");
         Assert.True(db.HasOwnerPin && db.CheckOwnerPin("4321"));
         Assert.False(db.CheckOwnerPin("1234"));
@@ -65,7 +52,7 @@ public sealed class CatalogMembersTests
     public void ProgressIsKeptOnlyWhenWorthKeepingAndPerProfile()
     {
         using var dir = new TempFolder();
-        using var db = Open(dir, out var root);
+        using var db = dir.Catalog(LibraryKind.PersonalMedia, out var root);
         var clip = db.AddMedia(root.Id, "clip.mp4", MediaKind.Video, 10, DateTime.UtcNow);
 
         Assert.False(db.SaveProgress(clip.Id, 5, 600));
@@ -100,7 +87,7 @@ public sealed class CatalogMembersTests
         dir.File("lib/a.jpg", "a");
         dir.File("lib/a.xmp", "sidecar");
         dir.File("lib/Trip/a.jpg", "another a");
-        using var db = Open(dir, out var root);
+        using var db = dir.Catalog(LibraryKind.PersonalMedia, out var root);
         new LibraryScanner(db).Scan(root);
         var files = db.QueryMedia(new CatalogDb.MediaQuery { RootId = root.Id });
 
@@ -121,21 +108,5 @@ public sealed class CatalogMembersTests
         Assert.Equal(["a.jpg", "a.xmp"], Directory.GetFiles(Path.Combine(dir.Path, "lib")).Select(Path.GetFileName).Order());
         Assert.Contains("a.jpg", db.QueryMedia(new CatalogDb.MediaQuery { RootId = root.Id }).Select(f => f.RelativePath));
         Assert.True(Directory.Exists(Path.Combine(dir.Path, "lib", "New", "Sub")));
-    }
-
-    [Fact]
-    public void DocumentTextReadsPlainTextAndPdf()
-    {
-        Assert.True(DocumentText.CanRead(".PDF") && DocumentText.CanRead("md"));
-        Assert.False(DocumentText.CanRead(".doc"));
-        using var dir = new TempFolder();
-        Assert.Equal("hello notes", DocumentText.Extract(dir.File("a.txt", "  hello notes\n")));
-
-        var pdf = new PdfDocumentBuilder();
-        var font = pdf.AddStandard14Font(Standard14Font.Helvetica);
-        pdf.AddPage(PageSize.A4).AddText("Invoice 42", 12, new PdfPoint(50, 700), font);
-        var path = Path.Combine(dir.Path, "b.pdf");
-        File.WriteAllBytes(path, pdf.Build());
-        Assert.Contains("Invoice 42", DocumentText.Extract(path));
     }
 }

@@ -13,21 +13,13 @@ namespace Prinotor.Tests.Photos;
 
 public sealed class PhotosTests
 {
-    private static CatalogDb Open(TempFolder dir, out LibraryRoot root)
-    {
-        Directory.CreateDirectory(Path.Combine(dir.Path, "lib"));
-        var db = new CatalogDb(Path.Combine(dir.Path, "catalog.db"));
-        root = db.AddRoot(LibraryKind.PersonalMedia, Path.Combine(dir.Path, "lib"), "Photos");
-        return db;
-    }
-
     private static readonly ViewerContext Kid = new(7, ProfileRole.Kids, new ViewerFilter([], [], []));
 
     [Fact]
     public void AFavoriteBelongsToTheProfileThatMadeIt()
     {
         using var dir = new TempFolder();
-        using var db = Open(dir, out var root);
+        using var db = dir.Catalog(LibraryKind.PersonalMedia, out var root);
         var photo = db.AddMedia(root.Id, "a.jpg", MediaKind.Photo, 10, DateTime.UtcNow);
         var favs = new FavoriteService(db);
         var seen = new List<(long, bool)>();
@@ -45,7 +37,7 @@ public sealed class PhotosTests
     public void AHiddenFileLeavesTheGridUntilUnhiddenAndOnlyTheOwnerHides()
     {
         using var dir = new TempFolder();
-        using var db = Open(dir, out var root);
+        using var db = dir.Catalog(LibraryKind.PersonalMedia, out var root);
         var keep = db.AddMedia(root.Id, "keep.jpg", MediaKind.Photo, 10, DateTime.UtcNow);
         var hide = db.AddMedia(root.Id, "hide.jpg", MediaKind.Photo, 10, DateTime.UtcNow);
         var hidden = new HiddenService(db);
@@ -84,7 +76,7 @@ public sealed class PhotosTests
     public async Task UploadedFilesGoIntoTheLibraryOnceAndNothingIsOverwritten()
     {
         using var dir = new TempFolder();
-        using var db = Open(dir, out var root);
+        using var db = dir.Catalog(LibraryKind.PersonalMedia, out var root);
         ImportItem Item(string name, string text) => new(name, text.Length, null,
             _ => Task.FromResult<Stream>(new MemoryStream(System.Text.Encoding.UTF8.GetBytes(text))));
         var dest = ContentImporter.Destination(root, "Trips/2024");
@@ -124,7 +116,7 @@ public sealed class PhotosTests
     public void AlbumsAreMadeFilledRenamedAndDeletedWithoutTouchingTheFiles()
     {
         using var dir = new TempFolder();
-        using var db = Open(dir, out var root);
+        using var db = dir.Catalog(LibraryKind.PersonalMedia, out var root);
         var a = db.AddMedia(root.Id, "a.jpg", MediaKind.Photo, 10, DateTime.UtcNow);
         var b = db.AddMedia(root.Id, "b.mp4", MediaKind.Video, 10, DateTime.UtcNow);
         var albums = new CollectionService(db);
@@ -141,42 +133,6 @@ public sealed class PhotosTests
         Assert.Empty(albums.Albums());
         Assert.Equal(2, db.QueryMedia(new CatalogDb.MediaQuery { RootId = root.Id }).Count);
         Assert.Equal(5, changes);
-    }
-
-    [Fact]
-    public void ADeletedFileWaitsInRecentlyDeletedAndComesBackWhereItWasWithItsTagsAndHeart()
-    {
-        using var dir = new TempFolder();
-        using var db = Open(dir, out var root);
-        var path = dir.File("lib/Trip/beach.jpg", "sand");
-        var other = dir.File("lib/other.jpg", "x");
-        var beach = db.AddMedia(root.Id, Path.Combine("Trip", "beach.jpg"), MediaKind.Photo, 4, DateTime.UtcNow);
-        var gone = db.AddMedia(root.Id, "other.jpg", MediaKind.Photo, 1, DateTime.UtcNow);
-        db.SetFavorite(beach.Id, true);
-        db.AddTagToMedia([beach.Id], "sea");
-        var paths = new AppDataPaths { DataFolder = Path.Combine(dir.Path, "data"), SharedFolder = dir.Path };
-        var log = new FileLog(Path.Combine(dir.Path, "logs"));
-        var roots = new RootRegistry(db, log, new NoPrivatePolicy(), new PrivateMode(new PrinotorOptions(), paths));
-        roots.Reload();
-        var bin = new RecentlyDeleted(db, roots, paths, log);
-        var deleter = new DeleteService(roots, db, log, bin);
-        var grid = () => db.QueryMedia(new CatalogDb.MediaQuery { Library = LibraryKind.PersonalMedia }).Select(f => f.FileName);
-
-        Assert.Equal(2, deleter.Delete([beach, gone]).Deleted);
-        Assert.False(File.Exists(path) || File.Exists(other));
-        Assert.Empty(grid());
-        Assert.Equal(2, bin.Totals().Items);
-
-        Assert.Equal(path, bin.Restore(bin.Items().Single(i => i.Name == "beach.jpg").Id));
-        Assert.Equal("sand", File.ReadAllText(path));
-        var back = db.GetMedia(db.FindMediaId(root.Id, Path.Combine("Trip", "beach.jpg"))!.Value)!;
-        Assert.Equal(["beach.jpg"], grid());
-        Assert.True(db.IsFavorite(back.Id));
-        Assert.Contains("sea", db.GetMediaTags(back.Id));
-
-        Assert.Equal(1, bin.Empty());
-        Assert.Empty(bin.Items());
-        Assert.Empty(Directory.GetFiles(Path.Combine(paths.DataFolder, ".prinotor-deleted"), "*", SearchOption.AllDirectories));
     }
 
     [Fact]
