@@ -80,7 +80,8 @@ public abstract class LoopbackServer : IDisposable
 /// <summary>What the stand-in models say, worked out from the conversation they are sent.</summary>
 public static partial class StandInModel
 {
-    /// <summary>The find_files call a question asks for ("show me beach photos" → words "beach", kind "photo"), or null.</summary>
+    /// <summary>The find_files call a question asks for ("show me beach photos from last summer" → words "beach", kind "photo",
+    /// when "last summer"), or null.</summary>
     public static JsonObject? FindCall(string question, bool hasTools)
     {
         var asked = Asking().Match(question.Trim());
@@ -88,7 +89,7 @@ public static partial class StandInModel
         var words = asked.Groups["what"].Value.Split(' ', StringSplitOptions.RemoveEmptyEntries).Where(w => w is not ("my" or "all" or "the")).ToList();
         var kind = words.Count > 1 ? Kinds.GetValueOrDefault(words[^1].ToLowerInvariant(), "") : "";
         if (kind != "") words.RemoveAt(words.Count - 1);
-        return new JsonObject { ["words"] = string.Join(' ', words), ["kind"] = kind };
+        return new JsonObject { ["words"] = string.Join(' ', words), ["kind"] = kind, ["when"] = asked.Groups["when"].Value };
     }
 
     /// <summary>The answer: a tool's result said back, else the question.</summary>
@@ -105,7 +106,7 @@ public static partial class StandInModel
         ["photos"] = "photo", ["pictures"] = "photo", ["videos"] = "video", ["songs"] = "song", ["documents"] = "document",
     };
 
-    [GeneratedRegex(@"^(show me|find|look for)\s+(?<what>.+?)[?.!]*$", RegexOptions.IgnoreCase)]
+    [GeneratedRegex(@"^(show me|find|look for)\s+(?<what>.+?)(?:\s+(?:from|taken)\s+(?<when>.+?))?[?.!]*$", RegexOptions.IgnoreCase)]
     private static partial Regex Asking();
 }
 

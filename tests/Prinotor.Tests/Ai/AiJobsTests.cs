@@ -209,7 +209,6 @@ public sealed class AiJobsTests
         {
             var ai = app.Get<AiService>();
             Assert.False(ai.IsInstalledCurrent);
-            app.Get<AssistantService>().UseModel("gpt-5-mini"); // a cloud chat: the view asks no Ollama
             using var ctx = new BunitContext();
             ctx.Services.AddFallbackServiceProvider(app.Services.CreateScope().ServiceProvider);
             var view = ctx.Render<AiModelsView>();

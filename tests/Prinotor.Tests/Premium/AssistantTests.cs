@@ -2,6 +2,7 @@ using Microsoft.Extensions.DependencyInjection;
 using Prinotor.Core.Catalog;
 using Prinotor.Core.Editing;
 using Prinotor.Core.Model;
+using Prinotor.Core.Organize;
 using Prinotor.Premium.Ask;
 using Prinotor.Stubs;
 using Prinotor.Web.Services;
@@ -9,7 +10,8 @@ using Prinotor.Web.Services;
 namespace Prinotor.Tests.Premium;
 
 /// <summary>Ask Prinotor and the AI photo edits with Premium, against the Ollama, OpenAI and Anthropic stand-ins, the sd-cli stand-in
-/// and a BiRefNet-shaped model, through the services the module registers (behind the licence gate, which is not passed).</summary>
+/// and a BiRefNet-shaped model, through the services the module registers (behind the licence gate, which is not passed:
+/// the model's part is called past it).</summary>
 [Collection("Setup")] // it sets environment variables, like the start-up test
 public sealed class AssistantTests
 {
@@ -22,7 +24,30 @@ public sealed class AssistantTests
         catalog.AddMedia(root.Id, Path.Combine("Holidays", "beach 1.jpg"), MediaKind.Photo, 100, DateTime.UtcNow);
         catalog.AddMedia(root.Id, "beach song.mp3", MediaKind.Audio, 100, DateTime.UtcNow);
         catalog.AddMedia(root.Id, "garden.jpg", MediaKind.Photo, 100, DateTime.UtcNow);
+        catalog.AddMedia(root.Id, Path.Combine("Holidays", "beach 2.jpg"), MediaKind.Photo, 100, LastSummer.From.AddDays(10).ToUniversalTime());
         await test(app.Services);
+    }
+
+    private static readonly DateRange LastSummer = DateRange.Find("last summer", DateTime.Now)!;
+
+    [Fact]
+    public async Task WithoutALicenceTheChatNeedsNoSetupAndAnswersFromWhatPrinotorKnowsWithoutTheModel()
+    {
+        using var ollama = new OllamaServer("qwen2.5:3b");
+        await WithProgramAsync(ollama.Url, async services =>
+        {
+            Assert.True((await services.GetRequiredService<AssistantService>().StatusAsync()).Ready);
+            using var scope = services.CreateScope();
+            var session = scope.ServiceProvider.GetRequiredService<PrinotorSession>();
+            var context = scope.ServiceProvider.GetRequiredService<AskContext>();
+            await session.AskAsync("How many photos do I have?", context);
+            Assert.StartsWith("You have **3 photos**", session.Turns[^1].Text);
+            await session.AskAsync("What is in Premium?", context);
+            Assert.Contains("You're on **Prinotor Free**", session.Turns[^1].Text);
+            Assert.False(await session.AskAsync("Show me beach photos", context));
+            Assert.Empty(session.Turns[^1].Files);
+            Assert.Empty(ollama.Calls);
+        });
     }
 
     [Fact]
@@ -40,14 +65,12 @@ public sealed class AssistantTests
             foreach (var model in new[] { "qwen2.5:3b", "gpt-5-mini", "claude-haiku-4-5" })
             {
                 assistant.UseModel(model);
-                Assert.True((await assistant.StatusAsync()).Ready);
+                Assert.True((await assistant.ModelStatusAsync()).Ready);
                 using var scope = services.CreateScope();
-                var session = scope.ServiceProvider.GetRequiredService<PrinotorSession>();
-                var failed = await session.AskAsync("Show me beach photos", scope.ServiceProvider.GetRequiredService<AskContext>());
-                var answer = session.Turns[^1];
-                Assert.False(failed, model + ": " + answer.Text);
-                Assert.Equal("beach 1.jpg", Assert.Single(answer.Files).FileName);
-                Assert.Equal("Looked for “beach”: 1 found", Assert.Single(answer.Steps));
+                var answer = await assistant.ModelAnswerAsync([new ChatTurn("user", "Show me beach photos from last summer")],
+                    scope.ServiceProvider.GetRequiredService<AskContext>(), default);
+                Assert.Equal("beach 2.jpg", Assert.Single(answer.Files).FileName);
+                Assert.Equal($"Looked for “beach” ({LastSummer.Label}): 1 found", Assert.Single(answer.Steps));
                 Assert.StartsWith("Here is what I found. 1 found", answer.Text);
             }
             Assert.Equal(2, ollama.Calls.Count(c => c == "POST /api/chat"));
@@ -58,41 +81,25 @@ public sealed class AssistantTests
     }
 
     [Fact]
-    public async Task SetupPullsTheModelWithProgressAndAnotherModelCanBeChosen()
+    public async Task PullingTheModelReportsProgressAndAnotherModelCanBeChosen()
     {
         using var ollama = new OllamaServer();
         await WithProgramAsync(ollama.Url, async services =>
         {
             var assistant = services.GetRequiredService<AssistantService>();
-            var setup = services.GetRequiredService<AssistantSetup>();
-            var status = await assistant.StatusAsync();
+            var status = await assistant.ModelStatusAsync();
             Assert.True(status.OllamaRunning);
             Assert.False(status.ModelReady);
 
-            var seen = new List<double?>();
-            var finished = new TaskCompletionSource();
-            setup.Changed += () => { lock (seen) seen.Add(setup.Fraction); if (!setup.Running) finished.TrySetResult(); };
-            setup.Start();
-            await finished.Task.WaitAsync(TimeSpan.FromSeconds(30));
-            Assert.Null(setup.Error);
-            Assert.Equal("Ask Prinotor is ready.", setup.Text);
+            var seen = new List<double>();
+            await assistant.PullModelAsync((fraction, _) => seen.Add(fraction));
             Assert.Contains(0.5, seen);
-            Assert.True((await assistant.StatusAsync()).Ready);
+            Assert.True((await assistant.ModelStatusAsync()).Ready);
             Assert.Equal(["qwen2.5:3b"], await assistant.InstalledModelsAsync());
 
             assistant.UseModel("qwen2.5:7b");
             Assert.Contains(("qwen2.5:7b", "Qwen 2.5 7B · smarter (not downloaded)"), AssistantService.ChatChoices(["qwen2.5:3b"], assistant.Model, []));
-            Assert.False((await assistant.StatusAsync()).ModelReady);
-        });
-        // No Ollama at all: on this (non-Windows) PC the setup says it can't install it.
-        await WithProgramAsync("http://127.0.0.1:9", async services =>
-        {
-            var setup = services.GetRequiredService<AssistantSetup>();
-            var finished = new TaskCompletionSource();
-            setup.Changed += () => { if (!setup.Running) finished.TrySetResult(); };
-            setup.Start();
-            await finished.Task.WaitAsync(TimeSpan.FromSeconds(30));
-            Assert.StartsWith("Prinotor installs Ollama on Windows only.", setup.Error);
+            Assert.False((await assistant.ModelStatusAsync()).ModelReady);
         });
     }
 

@@ -4,7 +4,9 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using Microsoft.Extensions.Configuration;
 using Prinotor.Core.Catalog;
+using Prinotor.Core.Licensing;
 using Prinotor.Core.Model;
+using Prinotor.Core.Organize;
 using Prinotor.Core.Profiles;
 using Prinotor.Web.Services;
 using Prinotor.Web.Setup;
@@ -15,26 +17,27 @@ namespace Prinotor.Premium.Ask;
 /// Ask Prinotor with Premium: a model on this PC through Ollama (its local HTTP server), or a cloud
 /// model (OpenAI, Claude) with the user's key. The model answers in turns and may call Prinotor's
 /// tools (find files, read the help and this PC's facts) before it answers; the files it found go
-/// under its answer. Replaces GuideHelp when the module loads.
+/// under its answer. Replaces GuideHelp when the module loads; without Premium it answers as GuideHelp does.
 /// </summary>
 public sealed class AssistantService(CatalogDb catalog, CloudAiService cloud, LicenseService license,
-    DirectAnswers direct, IConfiguration config, AskFacts? facts = null) : IAskPrinotor
+    DirectAnswers direct, IConfiguration config, BestShots best, AskFacts? facts = null) : IAskPrinotor
 {
-    const string ModelSetting = "assistant.model", DefaultModel = Addons.AssistantModel; // the model the installer downloads
-    const int MaxRounds = 6;
+    private const string ModelSetting = "assistant.model";
+    private const string DefaultModel = Addons.AssistantModel; // the model the installer downloads
+    private const int MaxRounds = 6;
 
     /// <summary>The local models offered, with their name and download size.</summary>
-    static readonly (string Id, string Name, string Size)[] Local =
+    private static readonly (string Id, string Name, string Size)[] Local =
     [
         ("qwen2.5:3b", "Qwen 2.5 3B · fast", "1.9 GB"),
         ("qwen2.5:7b", "Qwen 2.5 7B · smarter", "4.7 GB"),
     ];
 
-    readonly HttpClient _http = new() { Timeout = TimeSpan.FromMinutes(10) };
-    readonly GuideHelp _guide = new(license, direct, facts);
+    private readonly HttpClient _http = new() { Timeout = TimeSpan.FromMinutes(10) };
+    private readonly GuideHelp _guide = new(license, direct, facts);
 
     /// <summary>Ollama's address: Prinotor:OllamaEndpoint, else where Ollama listens by default.</summary>
-    Uri Ollama => new((config["Prinotor:OllamaEndpoint"] is { Length: > 0 } url ? url : "http://127.0.0.1:11434").TrimEnd('/') + "/");
+    private Uri Ollama => new((config["Prinotor:OllamaEndpoint"] is { Length: > 0 } url ? url : "http://127.0.0.1:11434").TrimEnd('/') + "/");
 
     /// <summary>The chat model picked: an Ollama model's name or a cloud model's id.</summary>
     public string Model => catalog.GetSetting(ModelSetting) is { Length: > 0 } m ? m : DefaultModel;
@@ -66,8 +69,14 @@ public sealed class AssistantService(CatalogDb catalog, CloudAiService cloud, Li
         return choices;
     }
 
-    /// <summary>What stands between the user and a chat.</summary>
-    public async Task<AssistantStatus> StatusAsync(CancellationToken ct = default)
+    /// <summary>Whether the model answers: Ask Prinotor for your files is Premium.</summary>
+    private bool Licensed => license.Has(Feature.AskPrinotor);
+
+    /// <summary>What stands between the user and a chat; without Premium nothing, as the chat answers from what Prinotor knows.</summary>
+    public Task<AssistantStatus> StatusAsync(CancellationToken ct = default) =>
+        Licensed ? ModelStatusAsync(ct) : Task.FromResult(new AssistantStatus(false, true, true, Model, ""));
+
+    internal async Task<AssistantStatus> ModelStatusAsync(CancellationToken ct = default)
     {
         if (CloudChat is { } model)
         {
@@ -146,19 +155,25 @@ public sealed class AssistantService(CatalogDb catalog, CloudAiService cloud, Li
 
     public async Task<(bool Ready, string? Why)> LocalModelAsync()
     {
+        if (!Licensed) return await _guide.LocalModelAsync();
         var status = await StatusAsync();
         return (status.Ready, status.Ready ? null : status.Problem);
     }
 
     public async Task<string?> CompleteJsonAsync(string system, string prompt, CancellationToken ct)
     {
+        if (!Licensed) return null;
         var messages = new JsonArray { Say("system", system), Say("user", prompt) };
         var reply = await StepAsync(OpenCloud(), messages, [], json: true, ct);
         return Ask.CloudChat.Text(reply) is { Length: > 0 } text ? text : null;
     }
 
-    /// <summary>Prinotor's answer: the model's turns, with the tools it calls run in between, until it answers in words.</summary>
-    public async Task<ChatTurn> AnswerAsync(IReadOnlyList<ChatTurn> turns, AskContext context, CancellationToken ct)
+    /// <summary>Prinotor's answer: the model's with Premium, else GuideHelp's.</summary>
+    public Task<ChatTurn> AnswerAsync(IReadOnlyList<ChatTurn> turns, AskContext context, CancellationToken ct) =>
+        Licensed ? ModelAnswerAsync(turns, context, ct) : _guide.AnswerAsync(turns, context, ct);
+
+    /// <summary>The model's turns, with the tools it calls run in between, until it answers in words.</summary>
+    internal async Task<ChatTurn> ModelAnswerAsync(IReadOnlyList<ChatTurn> turns, AskContext context, CancellationToken ct)
     {
         var messages = new JsonArray { Say("system", Instructions(context)) };
         foreach (var turn in turns.Where(t => !t.Failed && t.Text.Length > 0)) messages.Add(Say(turn.Role, turn.Text));
@@ -223,8 +238,14 @@ public sealed class AssistantService(CatalogDb catalog, CloudAiService cloud, Li
                     "photo" => MediaKind.Photo, "video" => MediaKind.Video, "song" => MediaKind.Audio, "document" => MediaKind.Document, _ => null,
                 };
                 var files = catalog.QueryMedia(new CatalogDb.MediaQuery { Search = words, Kind = kind, IncludeMissing = false, NewestFirst = true });
+                var when = DateRange.Find(Arg("when"), DateTime.Now);
+                if (when is not null)
+                {
+                    var taken = best.TakenDates();
+                    files = [.. files.Where(f => when.Contains(best.Taken(f, taken)))];
+                }
                 found.AddRange(files.Where(f => found.All(x => x.Id != f.Id)).Take(200));
-                steps.Add($"Looked for “{words}”: {files.Count} found");
+                steps.Add($"Looked for “{words}”{(when is null ? "" : $" ({when.Label})")}: {files.Count} found");
                 return files.Count == 0 ? "No file's name or folder has those words."
                     : $"{files.Count} found (shown to the user under your answer), e.g. " + string.Join(", ", files.Take(20).Select(f => f.RelativePath));
             case "help":
@@ -242,10 +263,14 @@ public sealed class AssistantService(CatalogDb catalog, CloudAiService cloud, Li
         "Answer briefly, in Markdown.";
 
     /// <summary>The tools the model may call, in OpenAI's chat shape (Ollama's too).</summary>
-    static readonly JsonArray Tools =
+    private static readonly JsonArray Tools =
     [
-        Tool("find_files", "Finds the user's files whose name or folder contains the words.",
-            new JsonObject { ["words"] = Text("Words of the file or folder name, e.g. beach"), ["kind"] = Text("photo, video, song or document; empty for any") }, "words"),
+        Tool("find_files", "Finds the user's files whose name or folder contains the words, taken when the user said.",
+            new JsonObject
+            {
+                ["words"] = Text("Words of the file or folder name, e.g. beach"), ["kind"] = Text("photo, video, song or document; empty for any"),
+                ["when"] = Text("When they were taken in the user's words, e.g. last summer; empty for any time"),
+            }, "words"),
         Tool("help", "Prinotor's help and this PC's facts (libraries, backups, counts) on a question.",
             new JsonObject { ["question"] = Text("The question, in the user's words") }, "question"),
     ];
