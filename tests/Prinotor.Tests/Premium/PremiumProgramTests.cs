@@ -18,6 +18,7 @@ using Prinotor.Premium.Places;
 using Prinotor.Premium.Subtitles;
 using Prinotor.Premium.Watch;
 using Prinotor.Premium.WatchLater;
+using Prinotor.Web.Components.Shared;
 using Prinotor.Web.Services;
 
 namespace Prinotor.Tests.Premium;
@@ -188,16 +189,30 @@ public sealed class PremiumProgramTests
         var sameMoment = Photo("candles.jpg", "Lisbon", 38.7224, -9.1394);
         foreach (var name in new[] { "home1.jpg", "home2.jpg", "home3.jpg" }) Photo(name, "Porto", 41.1496, -8.6110); // home
 
+        // The note is typed and saved in the info panel's slot; the offer card beside it reads it and its picks are taken.
+        using var scope = app.Services.CreateScope();
+        using var ctx = new BunitContext();
+        ctx.JSInterop.Mode = JSRuntimeMode.Loose;
+        ctx.Services.AddFallbackServiceProvider(scope.ServiceProvider);
+        IRenderedComponent<ModuleSlot> Slot(string name) => ctx.Render<ModuleSlot>(p => p.Add(x => x.Name, name)
+            .Add(x => x.Parameters, new Dictionary<string, object> { ["File"] = source }));
+        var editor = Slot("info.notes");
+        editor.Find("textarea#prinotor-note").Input("Sam's birthday in Lisbon #family_time");
+        editor.Find("button.btn.primary").Click();
+        Assert.Equal("Sam's birthday in Lisbon #family_time", app.Get<AnnotationService>().Get(source.Id).Note);
+        var card = Slot("info.similar");
+        Assert.Contains("Prinotor read your note", card.Markup);
+        card.Find("button.btn.small.primary").Click();
+        var offer = scope.ServiceProvider.GetRequiredService<SimilarOfferState>().Offer!;
+
         var moments = app.Get<SimilarMomentsService>();
-        var (tags, fields) = moments.ReadNote("Sam's birthday in Lisbon #family_time", [], []);
-        var offer = new SimilarOffer(source, tags, fields, "Sam's birthday");
         var match = Assert.Single(moments.Find(offer));
         Assert.Equal((sameMoment.Id, "same place"), (match.File.Id, match.Match.Why[0]));
 
         Assert.Equal(1, moments.Apply(offer, [match.File], withNote: true));
         Assert.True(app.Get<TagService>().All()[sameMoment.Id].Has("Birthday"));
         var written = app.Get<AnnotationService>().Get(sameMoment.Id);
-        Assert.Equal(("Sam's birthday", "Lisbon"), (written.Note, Assert.Single(written.Fields).Value));
+        Assert.Equal(("Sam's birthday in Lisbon #family_time", "Lisbon"), (written.Note, Assert.Single(written.Fields).Value));
         Assert.Empty(moments.Find(offer)); // it wears every pick now
     }
 
