@@ -195,14 +195,14 @@ public sealed class AiJobsTests
     }
 
     [Fact]
-    public async Task TheSearchModelIsDownloadedIntoTheModelsFolderAndUsed()
+    public async Task TheSearchAndFaceModelsAreDownloadedIntoTheModelsFolderAndUsed()
     {
         await using var app = App(models: false);
         var builder = WebApplication.CreateSlimBuilder();
         builder.WebHost.UseUrls("http://127.0.0.1:0");
         await using var server = builder.Build();
-        var served = Path.Combine(AppContext.BaseDirectory, "Ai", "Models", "clip");
-        server.MapGet("/{**path}", (string path) => Results.File(Path.Combine(served, Path.GetFileName(path))));
+        var served = Path.Combine(AppContext.BaseDirectory, "Ai", "Models");
+        server.MapGet("/{**path}", (string path) => Results.File(Directory.GetFiles(served, Path.GetFileName(path), SearchOption.AllDirectories)[0]));
         await server.StartAsync();
         Environment.SetEnvironmentVariable("PRINOTOR_SETUP_MODELS_URL", server.Urls.First());
         try
@@ -220,6 +220,10 @@ public sealed class AiJobsTests
             Assert.Equal(ClipModel.RequiredFiles.Order(), Directory.GetFiles(ai.FolderFor(ClipModels.Fast)).Select(Path.GetFileName).Order());
             Assert.True(ai.IsInstalledCurrent);
             Assert.Equal("Fast", ((ISmartSearch)ai).ModelName);
+
+            await view.InvokeAsync(() => view.Find("#faces button").Click());
+            view.WaitForAssertion(() => Assert.Equal("Face models installed.", app.Get<JobService>().Status), TimeSpan.FromSeconds(30));
+            Assert.True(app.Get<FaceService>().IsInstalled);
         }
         finally { Environment.SetEnvironmentVariable("PRINOTOR_SETUP_MODELS_URL", null); }
     }

@@ -61,7 +61,9 @@ public sealed class FaceService : IPeople, IDisposable
             var target = Path.Combine(Folder, name);
             if (File.Exists(target)) { done += size; continue; }
             var part = target + ".download";
-            using var response = await http.GetAsync(url, HttpCompletionOption.ResponseHeadersRead, ct);
+            // As for the smart-search model, PRINOTOR_SETUP_MODELS_URL stands in for huggingface.co (tests serve the files themselves).
+            var from = Environment.GetEnvironmentVariable("PRINOTOR_SETUP_MODELS_URL") is { Length: > 0 } mirror ? mirror.TrimEnd('/') + new Uri(url).AbsolutePath : url;
+            using var response = await http.GetAsync(from, HttpCompletionOption.ResponseHeadersRead, ct);
             response.EnsureSuccessStatusCode();
             await using var input = await response.Content.ReadAsStreamAsync(ct);
             await using (var output = File.Create(part))
