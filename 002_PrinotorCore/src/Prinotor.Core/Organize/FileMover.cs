@@ -203,9 +203,16 @@ public static partial class FileMover
     /// <summary>When a photo was taken, from its EXIF; null where it has no such date or can't be read.</summary>
     public static DateTime? ExifTaken(string path)
     {
+        try { using var stream = File.OpenRead(path); return ExifTaken(stream); }
+        catch (Exception e) when (e is IOException or UnauthorizedAccessException) { return null; }
+    }
+
+    /// <summary>The same, read from the EXIF at the start of <paramref name="stream"/>.</summary>
+    public static DateTime? ExifTaken(Stream stream)
+    {
         try
         {
-            var exif = MetadataExtractor.ImageMetadataReader.ReadMetadata(path).OfType<ExifSubIfdDirectory>().FirstOrDefault();
+            var exif = MetadataExtractor.ImageMetadataReader.ReadMetadata(stream).OfType<ExifSubIfdDirectory>().FirstOrDefault();
             if (exif is not null && MetadataExtractor.DirectoryExtensions.TryGetDateTime(exif, ExifDirectoryBase.TagDateTimeOriginal, out var taken))
                 return taken;
         }
