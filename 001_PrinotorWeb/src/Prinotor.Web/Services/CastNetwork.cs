@@ -8,17 +8,18 @@ namespace Prinotor.Web.Services;
 public static class CastNetwork
 {
     /// <summary>The IPv4 addresses of the network cards that are up, loopback and tunnels left out.</summary>
-    public static IReadOnlyList<IPAddress> LanAddresses() => Unicast().Select(u => u.Address).ToList();
+    public static IReadOnlyList<IPAddress> LanAddresses() => Unicast().Select(c => c.Unicast.Address).ToList();
 
     /// <summary>This PC's address on the same network as the device at <paramref name="host"/>, or null when none is.</summary>
     public static IPAddress? LocalAddressFor(string host)
     {
         if (!IPAddress.TryParse(host, out var device) || device.AddressFamily != AddressFamily.InterNetwork) return null;
         if (IPAddress.IsLoopback(device)) return IPAddress.Loopback;
-        return Unicast().FirstOrDefault(u => SameSubnet(u.Address, device, u.IPv4Mask))?.Address;
+        return Unicast().Select(c => c.Unicast).FirstOrDefault(u => SameSubnet(u.Address, device, u.IPv4Mask))?.Address;
     }
 
-    private static IEnumerable<UnicastIPAddressInformation> Unicast()
+    /// <summary>Those addresses, each with its network card.</summary>
+    public static IEnumerable<(NetworkInterface Card, UnicastIPAddressInformation Unicast)> Unicast()
     {
         NetworkInterface[] cards;
         try { cards = NetworkInterface.GetAllNetworkInterfaces(); }
@@ -26,8 +27,8 @@ public static class CastNetwork
         return cards
             .Where(n => n.OperationalStatus == OperationalStatus.Up
                 && n.NetworkInterfaceType is not (NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel))
-            .SelectMany(n => n.GetIPProperties().UnicastAddresses)
-            .Where(u => u.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(u.Address));
+            .SelectMany(n => n.GetIPProperties().UnicastAddresses, (n, u) => (n, u))
+            .Where(c => c.u.Address.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(c.u.Address));
     }
 
     private static bool SameSubnet(IPAddress a, IPAddress b, IPAddress mask)

@@ -1,8 +1,6 @@
 using System.Collections.Concurrent;
 using System.Diagnostics;
-using System.Net;
 using System.Net.NetworkInformation;
-using System.Net.Sockets;
 using System.Security.Cryptography;
 using System.Text;
 using Microsoft.AspNetCore.DataProtection;
@@ -97,36 +95,17 @@ public sealed class HomeWifiService
 
     /// <summary>This PC's home-network addresses (IPv4), Wi-Fi first: Return is the address a phone
     /// reaches Prinotor at, Label the kind of network ("Wi-Fi", "Ethernet").</summary>
-    public IReadOnlyList<(string Return, string Label)> Addresses()
-    {
-        var found = new List<(string Return, string Label)>();
-        try
+    public IReadOnlyList<(string Return, string Label)> Addresses() => CastNetwork.Unicast()
+        // 169.254.x.x means no network handed out an address.
+        .Where(c => !c.Unicast.Address.ToString().StartsWith("169.254.", StringComparison.Ordinal))
+        .Select(c => (Return: c.Unicast.Address.ToString(), Label: c.Card.NetworkInterfaceType switch
         {
-            foreach (var nic in NetworkInterface.GetAllNetworkInterfaces())
-            {
-                if (nic.OperationalStatus != OperationalStatus.Up
-                    || nic.NetworkInterfaceType is NetworkInterfaceType.Loopback or NetworkInterfaceType.Tunnel)
-                    continue;
-                var label = nic.NetworkInterfaceType switch
-                {
-                    NetworkInterfaceType.Wireless80211 => "Wi-Fi",
-                    NetworkInterfaceType.Ethernet or NetworkInterfaceType.GigabitEthernet
-                        or NetworkInterfaceType.FastEthernetT or NetworkInterfaceType.FastEthernetFx => "Ethernet",
-                    _ => nic.Name,
-                };
-                foreach (var unicast in nic.GetIPProperties().UnicastAddresses)
-                {
-                    var ip = unicast.Address;
-                    // 169.254.x.x means no network handed out an address.
-                    if (ip.AddressFamily == AddressFamily.InterNetwork && !IPAddress.IsLoopback(ip)
-                        && !ip.ToString().StartsWith("169.254.", StringComparison.Ordinal))
-                        found.Add((ip.ToString(), label));
-                }
-            }
-        }
-        catch (NetworkInformationException e) { _log.Info("Home Wi-Fi: couldn't list addresses: " + e.Message); }
-        return found.OrderBy(a => a.Label != "Wi-Fi").ToList();
-    }
+            NetworkInterfaceType.Wireless80211 => "Wi-Fi",
+            NetworkInterfaceType.Ethernet or NetworkInterfaceType.GigabitEthernet
+                or NetworkInterfaceType.FastEthernetT or NetworkInterfaceType.FastEthernetFx => "Ethernet",
+            _ => c.Card.Name,
+        }))
+        .OrderBy(a => a.Label != "Wi-Fi").ToList();
 
     /// <summary>A new one-use code, good for <see cref="CodeLifetime"/>.</summary>
     public string NewPairCode()
