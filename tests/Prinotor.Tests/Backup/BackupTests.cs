@@ -69,6 +69,7 @@ public sealed class BackupTests : IAsyncLifetime
         Assert.Equal("Not Prinotor's data", Refused(data));
         Assert.Equal("Not used yet", Refused(disk));
         Assert.Equal("Folder", Refused(Path.Combine(_app.Dir.Path, "usb", "missing")));
+        Assert.StartsWith("Folder not found", sets.ValidateDisk(Path.Combine(_app.Dir.Path, "usb", "missing"), set, [root], data, false)[0].Message); // the wizard offers "Create folder" on it
         Assert.Null(Refused(other));
         // Too small for everything: a warning (another disk can take the rest), not a refusal.
         Assert.Contains(sets.ValidateDisk(other, set, [root], data, false), c => c is { Name: "Room", Ok: false, Blocking: false });
@@ -190,6 +191,7 @@ public sealed class BackupTests : IAsyncLifetime
             return string.Join(" ", db.GetSafetyRows().OrderBy(r => r.RelPath).Select(r => report.AtRisk.GetValueOrDefault(r.Id, SafetyLevel.Safe)));
         }
         Assert.Equal("OnlyCopy OnlyCopy", Levels());
+        Assert.Equal(2, safety.Check([root]).PhotosOf(SafetyLevel.OnlyCopy).Files); // the card's "n of your photos and videos"
 
         sets.Run(set.Id, [MultiDiskBackup.FromRoot(root, true)], null, default, []);
         Assert.Equal("Safe Safe", Levels());

@@ -96,7 +96,7 @@ public sealed class MemorySafety(CatalogDb catalog, IDiskIdentity disks)
 
             // The tally behind "n of your videos would be lost".
             var personal = roots[row.RootId].Kind == LibraryKind.PersonalMedia;
-            if (personal && row.Kind is MediaKind.Video or MediaKind.Audio)
+            if (personal && row.Kind is MediaKind.Photo or MediaKind.Video)
                 mediaByLevel[level] = mediaByLevel.GetValueOrDefault(level, SafetyTally.Zero).Add(row.Size);
 
             var tally = perRoot[row.RootId];
