@@ -143,6 +143,7 @@ public sealed partial class BackgroundHelper(IServiceProvider services, CatalogD
             {
                 lock (_gate) _run = null;
                 Busy = false;
+                Changed?.Invoke();
             }
             if (run.IsCancellationRequested) break;
         }

@@ -318,7 +318,8 @@ public class NoticesPanel : ComponentBase, IDisposable
     private void OnLive()
     {
         if (!Panel.IsOpen) return;
-        if (DateTime.UtcNow - _liveShown < TimeSpan.FromMilliseconds(500)) return;
+        // While work runs, at most twice a second; the change that ends it always shows.
+        if (DateTime.UtcNow - _liveShown < TimeSpan.FromMilliseconds(500) && (Jobs.IsBusy || Helper.Busy)) return;
         _liveShown = DateTime.UtcNow;
         InvokeAsync(StateHasChanged);
     }
