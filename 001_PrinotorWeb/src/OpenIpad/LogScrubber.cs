@@ -272,7 +272,7 @@ public sealed partial class LogScrubber
     // written - "+53.4808-002.2426", "-122.3321,  47.6062" - rather than a bare degrees
     // figure (11.5, 2005), which means nothing to a stranger and is the everyday content
     // of a log line ("110.9 GB free").
-    [GeneratedRegex(@"[+\-]\d{1,2}\.\d{3,}[+\-]\d{1,3}\.\d{3,}|-?\b\d{1,2}\.\d{4,},\s*-?\d{1,3}\.\d{4,}\b")]
+    [GeneratedRegex(@"[+\-]\d{1,2}\.\d{3,}[+\-]\d{1,3}\.\d{3,}|-?\b\d{1,3}\.\d{4,},\s*-?\d{1,3}\.\d{4,}\b")]
     private static partial Regex Coordinates();
 
     // A casting room's address.
@@ -284,7 +284,7 @@ public sealed partial class LogScrubber
     private static partial Regex LibraryTail();
 
     // A path under the user's profile, once the profile itself has been replaced.
-    [GeneratedRegex(@"%USERPROFILE%(?<rest>[\\/][^\r\n]*)")]
+    [GeneratedRegex(@"%USERPROFILE%(?<rest>[\\/](?:(?!%USERPROFILE%)[^\r\n])*)")]
     private static partial Regex ProfileTail();
 
     private static readonly HashSet<string> Plain = new(StringComparer.OrdinalIgnoreCase)
@@ -300,8 +300,9 @@ public sealed partial class LogScrubber
         "my music", "camera", "screenshots",
     };
 
-    // Any absolute path, on a drive letter or a UNC share, up to the end of the line.
-    [GeneratedRegex(@"(?<![\w%\]])(?:[A-Za-z]:\\|\\\\[^\\\s""']+\\)[^\r\n]*")]
+    // Any absolute path, on a drive letter or a UNC share, up to the end of the line or
+    // the start of the next such path.
+    [GeneratedRegex(@"(?<![\w%\]])(?:[A-Za-z]:\\|\\\\[^\\\s""']+\\)(?:(?!(?<![\w%\]])(?:[A-Za-z]:\\|\\\\[^\\\s""']+\\))[^\r\n])*")]
     private static partial Regex AnyPath();
 
     // A dot followed by a short run of letters or digits - a file's extension - is kept,

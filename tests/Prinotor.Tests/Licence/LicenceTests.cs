@@ -145,9 +145,12 @@ public sealed class LicenceTests
             "Couldn't read " + Path.Combine(home, "Documents", "taxes 2025.pdf"),
             @"Copy failed: D:\Backups\Smith family\holiday.mp4",
             "Licence: key PRINOTOR1.abcDEF.ghiJKL from grandma@example.com, sent by Grandma Rose",
+            @"Copied %USERPROFILE%\AppData\Local\Prinotor\logs\today.log to %USERPROFILE%\Documents\letters.txt",
+            @"Opened C:\Windows\Temp\x.log beside E:\Diaries\june.docx",
+            "Place: -122.3321,  47.6062",
         ], 10_000);
 
-        foreach (var secret in new[] { home + Path.DirectorySeparatorChar, "cake", "taxes", "Smith", "holiday", "PRINOTOR1.", "grandma@", "Rose" })
+        foreach (var secret in new[] { home + Path.DirectorySeparatorChar, "cake", "taxes", "Smith", "holiday", "PRINOTOR1.", "grandma@", "Rose", "letters", "Diaries", "122.3321" })
             Assert.DoesNotContain(secret, log);
         Assert.Contains("[Library 1]", log);
         Assert.Contains(".jpg", log);
