@@ -733,6 +733,12 @@ public class AddContentDialog : ComponentBase, IDisposable
                     done = await JS.InvokeAsync<SendResult>("prinotor.upload.send", TimeSpan.FromHours(24),
                         _fileInput, ticket, pc.Select(f => f.Index).ToArray(), _self);
                 }
+                catch (Exception ex) when (ex is JSException or JSDisconnectedException or OperationCanceledException)
+                {
+                    _busy = false;
+                    _error = ex.Message;
+                    return;
+                }
                 finally
                 {
                     _sending = false;
