@@ -442,12 +442,17 @@ public class EditorView : ComponentBase, IDisposable
         var s = _s;
         if (s is null || _busy is not null) return;        // one edit at a time
         _flash = null; _saved = null; _flashBad = false; _busy = busy ?? "Working…"; _progress = progress ? 0 : null;
-        _cts = new CancellationTokenSource();
+        var cts = _cts = new CancellationTokenSource();
         StateHasChanged();
         try { await edit(s); }
         catch (OperationCanceledException) { _flash = "Stopped."; }
         catch (InvalidOperationException ex) { _flash = ex.Message; _flashBad = true; }
-        finally { _busy = null; _progress = null; _cts.Dispose(); _cts = null; StateHasChanged(); }
+        finally
+        {
+            cts.Dispose();
+            if (_cts == cts) { _busy = null; _progress = null; _cts = null; }
+            StateHasChanged();
+        }
     }
 
     /// <summary>The progress reporter handed to an edit: each step repaints the bar.</summary>
