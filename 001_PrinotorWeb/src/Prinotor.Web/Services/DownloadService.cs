@@ -216,6 +216,7 @@ public sealed class DownloadService : IDisposable
                 // SaveStreamAsync).
                 item.State = DownloadState.Cancelled;
                 Notify(force: true);
+                ScanWhenIdle();
                 return;
             }
             catch (Exception ex)
@@ -224,6 +225,7 @@ public sealed class DownloadService : IDisposable
                 item.State = DownloadState.Failed;
                 Notify(force: true);
                 _log.ServerError("download", $"{item.Url}: {ex}");
+                ScanWhenIdle();
                 return;
             }
             item.State = DownloadState.Done;
