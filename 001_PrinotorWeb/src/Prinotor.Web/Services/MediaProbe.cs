@@ -79,6 +79,7 @@ public sealed partial class MediaProbe
             // containers with awkward headers can stall ffprobe. Finishing the scan is worth more
             // than that file's languages, which simply come back unknown.
             timeout.CancelAfter(TimeSpan.FromSeconds(20));
+            using CancellationTokenRegistration kill = timeout.Token.Register(() => Ffmpeg.TryKill(process));
 
             string output = await process.StandardOutput.ReadToEndAsync(timeout.Token);
             await process.WaitForExitAsync(timeout.Token);
