@@ -90,6 +90,7 @@ public sealed class PrivateVaultService : Microsoft.Extensions.Hosting.Backgroun
         if (!status.CanUnlock) return (null, status.Message);
 
         lock (_failGate)
+        {
             if (DateTime.UtcNow < _lockedOutUntil)
             {
                 var left = _lockedOutUntil - DateTime.UtcNow;
@@ -97,21 +98,20 @@ public sealed class PrivateVaultService : Microsoft.Extensions.Hosting.Backgroun
                     ? $"Too many wrong attempts. Try again in {(int)Math.Ceiling(left.TotalSeconds)} s."
                     : $"Too many wrong attempts. Try again in {(int)Math.Ceiling(left.TotalMinutes)} min.");
             }
+            // Each attempt counts before the passcode is checked; a correct one clears the count.
+            _failures++;
+            if (_failures >= 5)
+            {
+                _lockouts++;
+                _lockedOutUntil = DateTime.UtcNow + LockoutFor(_lockouts);
+                _failures = 0;
+            }
+        }
 
         var policy = _policySource.Read();
         if (!PassphraseHasher.Verify(passphrase, policy.PassphraseHash, policy.PassphraseSalt,
                 policy.Iterations))
         {
-            lock (_failGate)
-            {
-                _failures++;
-                if (_failures >= 5)
-                {
-                    _lockouts++;
-                    _lockedOutUntil = DateTime.UtcNow + LockoutFor(_lockouts);
-                    _failures = 0;
-                }
-            }
             _log.Info("Private vault: wrong passcode.");
             return (null, "Wrong passcode.");
         }
@@ -120,6 +120,7 @@ public sealed class PrivateVaultService : Microsoft.Extensions.Hosting.Backgroun
         {
             _failures = 0;
             _lockouts = 0;
+            _lockedOutUntil = DateTime.MinValue;
         }
 
         var session = new PrivateSession(
