@@ -197,11 +197,14 @@ public sealed class ProfileService
 	string? CheckPin(Func<bool> check)
 	{
 		lock (_gate)
-			if (DateTime.UtcNow < _lockedUntilUtc)
+		{
+			if (DateTime.UtcNow < _lockedUntilUtc || _failed >= MaxTries)
 				return "Too many wrong PINs. Wait a minute and try again.";
-		if (check()) { lock (_gate) _failed = 0; return null; }
+			_failed++;
+		}
+		if (check()) { lock (_gate) if (_failed > 0) _failed--; return null; }
 		lock (_gate)
-			if (++_failed >= MaxTries) { _failed = 0; _lockedUntilUtc = DateTime.UtcNow + Lockout; }
+			if (_failed >= MaxTries) { _failed = 0; _lockedUntilUtc = DateTime.UtcNow + Lockout; }
 		return "That PIN isn't right.";
 	}
 
