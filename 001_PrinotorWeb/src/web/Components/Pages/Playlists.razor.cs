@@ -717,7 +717,7 @@ public class Playlists : RootAwarePage
     {
         // Songs from the Music library only.
         var q = new CatalogDb.MediaQuery { Library = LibraryKind.Music, Search = _songSearch, IncludeMissing = false };
-        var items = await ViewerScope.Run(() => Db.Catalog.QueryMedia(q));
+        var items = await ViewerScope.Run(() => Db.Catalog.QueryMedia(q).Where(f => f.Kind == MediaKind.Audio).ToList());
         _songResults = items.Take(100).ToList();
     }
 
