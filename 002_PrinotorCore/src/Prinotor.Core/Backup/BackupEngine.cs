@@ -64,12 +64,18 @@ public sealed class BackupEngine(CatalogDb catalog)
                 continue;
             }
             var seen = new HashSet<string>(StringComparer.OrdinalIgnoreCase);
-            foreach (var (rel, file) in Files(source.Path, reserved))
+            var unread = false;
+            foreach (var (rel, file) in Files(source.Path, reserved, () => unread = true))
             {
                 seen.Add(rel);
                 var old = held.GetValueOrDefault(Key(folder, rel));
                 if (old is not null && Same(old, file.Length, file.LastWriteTimeUtc)) unchanged++;
                 else todo.Add(new Item(folder, rel, file.FullName, file.Length, file.LastWriteTimeUtc, old));
+            }
+            if (unread)
+            {
+                warnings.Add($"Part of {source.Label} couldn't be read ({source.Path}), so copies of files not found there were left as they were.");
+                continue;
             }
             todo.AddRange(held.Values.Where(f => f.Folder.Equals(folder, StringComparison.OrdinalIgnoreCase) && !seen.Contains(f.RelPath))
                 .Select(f => new Item(folder, f.RelPath, null, f.Size, f.ModifiedUtc, f)));
@@ -165,18 +171,22 @@ public sealed class BackupEngine(CatalogDb catalog)
 
     /// <summary>The files of a source to back up, each with its path relative to the source: links aren't
     /// followed, and reserved folders, our own holding folder and the system's are left out.</summary>
-    public static IEnumerable<(string RelPath, FileInfo File)> Files(string folder, IReadOnlyCollection<string> reserved)
+    public static IEnumerable<(string RelPath, FileInfo File)> Files(string folder, IReadOnlyCollection<string> reserved) =>
+        Files(folder, reserved, null);
+
+    /// <summary>As above; <paramref name="unreadable"/> is told whenever a folder couldn't be listed.</summary>
+    private static IEnumerable<(string RelPath, FileInfo File)> Files(string folder, IReadOnlyCollection<string> reserved, Action? unreadable)
     {
         var top = RootPolicy.Normalize(folder);
         var skip = reserved.Where(p => !string.IsNullOrWhiteSpace(p)).Select(RootPolicy.Normalize).ToList();
         if (skip.Any(r => RootPolicy.IsWithin(r, top))) yield break;
-        var options = new EnumerationOptions { IgnoreInaccessible = true, AttributesToSkip = FileAttributes.ReparsePoint | FileAttributes.System };
+        var options = new EnumerationOptions { IgnoreInaccessible = false, AttributesToSkip = FileAttributes.ReparsePoint | FileAttributes.System };
         var pending = new Stack<DirectoryInfo>([new DirectoryInfo(top)]);
         while (pending.Count > 0)
         {
             List<FileSystemInfo> entries;
             try { entries = pending.Pop().EnumerateFileSystemInfos("*", options).ToList(); }
-            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { continue; }
+            catch (Exception ex) when (ex is IOException or UnauthorizedAccessException) { unreadable?.Invoke(); continue; }
             foreach (var entry in entries)
             {
                 if (entry is DirectoryInfo sub)
