@@ -306,7 +306,7 @@ public sealed partial class CatalogDb : IDisposable
             while (rd.Read())
             {
                 var media = ReadMediaRow(rd, 3);
-                if (media.IsHidden) continue;
+                if (media.IsHidden || (Profiles.ViewerScope.Filter is { } viewer && !viewer.Allows(media))) continue;
                 list.Add(new PlaylistEntry(rd.GetInt64(0), rd.GetInt64(1), rd.GetInt32(2), media));
             }
             return list;
