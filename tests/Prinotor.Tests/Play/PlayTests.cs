@@ -110,6 +110,7 @@ public sealed class PlayTests
         var show = collections.Create("Show", CollectionService.Guess(episodes));
         Assert.Equal(3, collections.Add(show, episodes.Append(db.AddMedia(root.Id, "poster.jpg", MediaKind.Photo, 1, DateTime.UtcNow))));
         Assert.Equal(["S01E01", "S01E02", "S02E01"], collections.Items(show).Select(i => i.Label));
+        Assert.True(string.CompareOrdinal(CollectionRules.SortKey("Show E99.mp4"), CollectionRules.SortKey("Show E100.mp4")) < 0);
         Assert.Equal((CollectionKind.Season, 3), collections.Movies().Select(c => (c.Kind, c.ItemCount)).Single());
         using (ViewerScope.Use(new ViewerContext(3, ProfileRole.Kids, new ViewerFilter([root.Id], [], []))))
             Assert.ThrowsAny<Exception>(() => collections.Remove(show, [episodes[0].Id]));

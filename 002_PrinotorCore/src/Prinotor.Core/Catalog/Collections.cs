@@ -74,11 +74,11 @@ public static partial class CollectionRules
 
         if (label.StartsWith('S'))
         {
-            head = label;
+            head = Digits().Replace(label, m => m.Value.PadLeft(3, '0'));
         }
         else if (label.StartsWith('E'))
         {
-            head = "S00" + label;
+            head = "S000" + Digits().Replace(label, m => m.Value.PadLeft(3, '0'));
         }
         else if (label.StartsWith("Part ", StringComparison.Ordinal)
                  && int.TryParse(label[5..], out var partNumber))
