@@ -90,6 +90,12 @@ public sealed class PhotosTests
         Assert.Equal((1, 0, 1), (first.Added, first.AlreadyThere, first.Problems.Count));
         Assert.Equal((1, 1), (again.Added, again.AlreadyThere));
         Assert.Equal(["a (2).jpg", "a.jpg"], Directory.GetFiles(dest).Select(Path.GetFileName).Order());
+
+        // Stopped while it copies, the same file comes in on the next try.
+        using var stop = new CancellationTokenSource();
+        var stopped = new ImportItem("b.jpg", 4, null, _ => { stop.Cancel(); return Task.FromResult<Stream>(new MemoryStream([1, 2, 3, 4])); });
+        await Assert.ThrowsAnyAsync<OperationCanceledException>(() => ContentImporter.ImportAsync([stopped], dest, LibraryKind.PersonalMedia, null, stop.Token));
+        Assert.Equal(1, (await ContentImporter.ImportAsync([Item("b.jpg", "5678")], dest, LibraryKind.PersonalMedia, null, default)).Added);
     }
 
     [Fact]

@@ -95,11 +95,19 @@ public static class ContentImporter
                 if (target is null) { already++; continue; }
 
                 var part = target + ".part";
-                await using (var source = await item.Open(ct))
-                await using (var copy = new FileStream(part, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 20))
-                    await source.CopyToAsync(copy, ct);
-                if (item.ModifiedUtc is { } time) File.SetLastWriteTimeUtc(part, time);
-                File.Move(part, target);
+                try
+                {
+                    await using (var source = await item.Open(ct))
+                    await using (var copy = new FileStream(part, FileMode.CreateNew, FileAccess.Write, FileShare.None, 1 << 20))
+                        await source.CopyToAsync(copy, ct);
+                    if (item.ModifiedUtc is { } time) File.SetLastWriteTimeUtc(part, time);
+                    File.Move(part, target);
+                }
+                catch
+                {
+                    try { File.Delete(part); } catch (Exception cleanup) when (cleanup is IOException or UnauthorizedAccessException) { }
+                    throw;
+                }
                 added++;
             }
             catch (Exception ex) when (ex is IOException or UnauthorizedAccessException)
