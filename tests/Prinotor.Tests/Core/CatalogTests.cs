@@ -74,6 +74,7 @@ public sealed class CatalogTests
         Assert.True(q.Fields[0].Matches(note));
         Assert.True(q.Fields[1].Matches(note));
         Assert.False(new FieldTerm("Dimension", FieldOp.Greater, "50").Matches(note));
+        Assert.True(AnnotationSearch.Parse("Dimension:>30").Fields.Single().Matches(note));
         Assert.False(q.Fields[2].Matches(note));
         Assert.True(new FieldTerm("Subject", FieldOp.Contains, "").Matches(note));
         Assert.True(AnnotationSearch.Parse("").IsEmpty);

@@ -106,8 +106,11 @@ public static class AnnotationSearch
             if (token.Quoted[i]) continue;
             char c = s[i];
             if (c != ':' && c != '<' && c != '=' && c != '>') continue;
-            var op = c switch { ':' => FieldOp.Contains, '=' => FieldOp.Equals, '<' => FieldOp.Less, _ => FieldOp.Greater };
             int valueStart = i + 1;
+            if (c == ':' && valueStart < s.Length && !token.Quoted[valueStart]
+                && (s[valueStart] == '<' || s[valueStart] == '=' || s[valueStart] == '>'))
+                c = s[valueStart++];
+            var op = c switch { ':' => FieldOp.Contains, '=' => FieldOp.Equals, '<' => FieldOp.Less, _ => FieldOp.Greater };
             if ((c == '<' || c == '>') && valueStart < s.Length
                 && s[valueStart] == '=' && !token.Quoted[valueStart])
             {
