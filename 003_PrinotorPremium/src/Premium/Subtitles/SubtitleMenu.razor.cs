@@ -169,6 +169,7 @@ public class SubtitleMenu : ComponentBase, IDisposable
         _current = pref is { On: true } p
             ? _tracks.FirstOrDefault(t => SameLanguage(t.Language, p.Language)) ?? _tracks.FirstOrDefault()
             : null;
+        StateHasChanged();
         await ShowAsync();
     }
 
