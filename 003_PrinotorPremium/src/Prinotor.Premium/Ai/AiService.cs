@@ -24,6 +24,7 @@ public sealed class AiService(AppDataPaths paths, CatalogDb catalog, ImageServic
 
     private readonly object _gate = new();
     private (string Id, ClipModel Model)? _model;
+    private readonly List<ClipModel> _retired = new();
     private (string Id, ContentTagger Tagger)? _tagger;
     private (string Model, long Rows, IReadOnlyDictionary<long, MediaAnalysis> Analyses)? _analyses;
     private DateTime _analysesUsedUtc;
@@ -140,7 +141,7 @@ public sealed class AiService(AppDataPaths paths, CatalogDb catalog, ImageServic
         lock (_gate)
         {
             if (_model is { } have && have.Id == spec.Id) return have.Model;
-            _model?.Model.Dispose();
+            if (_model is { } old) _retired.Add(old.Model);
             var loaded = new ClipModel(FolderFor(spec), spec.Id);
             _model = (spec.Id, loaded);
             _tagger = null;
@@ -481,6 +482,10 @@ public sealed class AiService(AppDataPaths paths, CatalogDb catalog, ImageServic
     public void Dispose()
     {
         _analysesTimer?.Dispose();
-        lock (_gate) _model?.Model.Dispose();
+        lock (_gate)
+        {
+            _model?.Model.Dispose();
+            foreach (var old in _retired) old.Dispose();
+        }
     }
 }
