@@ -325,8 +325,10 @@ public class AiTagFinder : ComponentBase
 			return;
 		// The tag follows the search until the person types their own name.
 		if (string.IsNullOrWhiteSpace(_tag) || _tag.Trim() == _autoTag)
+		{
 			_tag = _query.Trim();
-		_autoTag = _tag.Trim();
+			_autoTag = _tag;
+		}
 
 		_busy = true;
 		_error = null;
