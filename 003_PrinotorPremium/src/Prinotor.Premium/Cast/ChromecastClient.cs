@@ -78,7 +78,7 @@ public sealed class ChromecastClient : ICastPlayer
             tcp.Dispose();
             throw new CastException("The Chromecast didn't answer.", ex);
         }
-        catch (CastException)
+        catch (Exception ex) when (ex is CastException or OperationCanceledException)
         {
             tcp.Dispose();
             throw;
