@@ -446,7 +446,7 @@ public sealed class ShrinkService
                 catch (IOException e)
                 {
                     Note($"{f.FileName}: the smaller copy is at {tmp} ({e.Message}); the original is in Recently deleted");
-                    skipped++; continue;
+                    skipped++; tmp = null; continue;
                 }
 
                 // A file that now lives under another name or in another
