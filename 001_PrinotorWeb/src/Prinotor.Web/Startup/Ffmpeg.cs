@@ -136,6 +136,7 @@ public sealed class Ffmpeg(FileLog log)
         }
         using (process)
         {
+            using var kill = timeout.Token.Register(() => TryKill(process));
             try
             {
                 using var output = new MemoryStream();

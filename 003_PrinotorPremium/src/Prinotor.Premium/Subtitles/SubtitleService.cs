@@ -224,6 +224,7 @@ public sealed partial class SubtitleService(CatalogDb catalog, RootRegistry root
             using var p = ChildProcesses.Start(info);
             using var timeout = CancellationTokenSource.CreateLinkedTokenSource(ct);
             timeout.CancelAfter(TimeSpan.FromMinutes(2));
+            using var kill = timeout.Token.Register(() => Ffmpeg.TryKill(p));
             var text = await p.StandardOutput.ReadToEndAsync(timeout.Token);
             await p.WaitForExitAsync(timeout.Token);
             return text.Length > 0 ? text : null;
