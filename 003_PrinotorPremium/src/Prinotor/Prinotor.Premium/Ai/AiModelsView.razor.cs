@@ -610,7 +610,7 @@ public class AiModelsView : ComponentBase, IDisposable
     DateTime _helperShown;
     void OnHelperChanged()
     {
-        if (DateTime.UtcNow - _helperShown < TimeSpan.FromMilliseconds(500)) return;
+        if (DateTime.UtcNow - _helperShown < TimeSpan.FromMilliseconds(500) && Helper.Busy) return;
         _helperShown = DateTime.UtcNow;
         InvokeAsync(StateHasChanged);
     }
