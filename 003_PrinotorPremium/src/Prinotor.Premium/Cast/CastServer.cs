@@ -135,6 +135,8 @@ public sealed class CastServer : IAsyncDisposable
     public async ValueTask DisposeAsync()
     {
         if (_idleCheck != null) await _idleCheck.DisposeAsync();
-        await StopCoreAsync();
+        await _gate.WaitAsync();
+        try { await StopCoreAsync(); }
+        finally { _gate.Release(); }
     }
 }
