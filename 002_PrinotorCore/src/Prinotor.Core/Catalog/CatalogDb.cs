@@ -1,412 +1,433 @@
-using System.Data.Common;
+using System.Collections.Concurrent;
 using System.Globalization;
-using System.Text;
-using Prinotor.Core.Model;
 using Microsoft.Data.Sqlite;
+using SQLitePCL;
+using Prinotor.Core.Model;
+using Prinotor.Core.Profiles;
 
 namespace Prinotor.Core.Catalog;
 
-/// <summary>SQLite-backed catalog: roots, scanned media, playlists.</summary>
+/// <summary>The local media catalog: one SQLite file holds media, roots and playlists.</summary>
 public sealed partial class CatalogDb : IDisposable
 {
-    /// <summary>Move a library within the same drive — SQL-level re-root, no indexed rows touched. Only the owner relocates
-    /// libraries.</summary>
-    public void UpdateRootPath(long rootId, string newPath)
+    private readonly object _gate = new();
+    // Per-table write counters. The update hook fires on every INSERT/UPDATE/DELETE,
+    // so a table's counter advances whenever any statement actually changes it.
+    private readonly ConcurrentDictionary<string, long> _tableVersions = new(StringComparer.OrdinalIgnoreCase);
+
+    /// <summary>Opens (or creates) the catalog at <paramref name="databasePath"/> and runs migrations.</summary>
+    public CatalogDb(string databasePath)
     {
-        Profiles.ViewerScope.OwnerOnly("change libraries");
-        lock (_gate) Exec("UPDATE roots SET path=$p WHERE id=$id", null, ("$p", newPath), ("$id", rootId));
+        DatabasePath = databasePath;
+        Directory.CreateDirectory(Path.GetDirectoryName(Path.GetFullPath(databasePath))!);
+        _conn = new SqliteConnection(new SqliteConnectionStringBuilder
+        {
+            DataSource = databasePath,
+            Mode = SqliteOpenMode.ReadWriteCreate,
+            // Each CatalogDb is one long-lived connection always closed by Dispose,
+            // so pooling is off.
+            Pooling = false
+        }.ToString());
+        _conn.Open();
+        _onRowChanged = (_, _, _, table, _) =>
+            // Invoked on the connection's own thread mid-statement — no gate needed.
+            _tableVersions.AddOrUpdate(table.utf8_to_string(), 1L, (_, v) => v + 1);
+        raw.sqlite3_update_hook(_conn.Handle, _onRowChanged, null);
+        Exec("PRAGMA journal_mode=WAL; PRAGMA foreign_keys=ON; PRAGMA synchronous=NORMAL;");
+        Migrate();
     }
 
-    public void RenameRoot(long rootId, string label) { Profiles.ViewerScope.OwnerOnly("change libraries"); lock (_gate) Exec("UPDATE roots SET label=$l WHERE id=$id", null, ("$l", label), ("$id", rootId)); }
-    public void RemoveRoot(long rootId) { Profiles.ViewerScope.OwnerOnly("change libraries"); lock (_gate) Exec("DELETE FROM roots WHERE id=$id", null, ("$id", rootId)); }
+    /// <summary>Path of the catalog database file.</summary>
+    public string DatabasePath { get; }
 
-    public void RemoveMedia(IEnumerable<long> mediaIds)
+    /// <summary>Sum of the write counters of the given tables.</summary>
+    public long TableVersion(params string[] tables)
+    {
+        long total = 0;
+        foreach (string table in tables)
+            total += _tableVersions.GetValueOrDefault(table);
+        return total;
+    }
+
+    /// <inheritdoc />
+    public void Dispose()
+    {
+        lock (_gate) _conn.Dispose();
+    }
+
+    // ------------------------------------------------------------------ schema
+
+    /// <summary>Brings the schema up to version 30, one step per version, in one transaction.</summary>
+    private void Migrate()
+    {
+        Exec("CREATE TABLE IF NOT EXISTS meta(key TEXT PRIMARY KEY, value TEXT NOT NULL);");
+        long version = Scalar<long?>("SELECT CAST(value AS INTEGER) FROM meta WHERE key='schema_version'", null) ?? 0;
+        if (version >= 30) return;
+
+        var steps = new Action<SqliteTransaction>[]
+        {
+            CreateV1, MigrateToV2, MigrateToV3, MigrateToV4, MigrateToV5, MigrateToV6, MigrateToV7, MigrateToV8,
+            MigrateToV9, MigrateToV10, MigrateToV11, MigrateToV12, MigrateToV13, MigrateToV14, MigrateToV15,
+            MigrateToV16, MigrateToV17, MigrateToV18, MigrateToV19, MigrateToV20, MigrateToV21, MigrateToV22,
+            MigrateToV23, MigrateToV24, MigrateToV25, MigrateToV26, MigrateToV27, MigrateToV28, MigrateToV29,
+            MigrateToV30,
+        };
+
+        using var tx = _conn.BeginTransaction();
+        // Step i brings the schema from version i to version i + 1.
+        for (long i = Math.Max(0, version); i < steps.Length; i++)
+            steps[i](tx);
+        Exec("INSERT INTO meta(key, value) VALUES('schema_version', $v) ON CONFLICT(key) DO UPDATE SET value=$v;", tx,
+            ("$v", 30.ToString(CultureInfo.InvariantCulture)));
+        tx.Commit();
+    }
+
+    /// <summary>The first schema: roots, media and playlists.</summary>
+    private void CreateV1(SqliteTransaction tx) => Exec(@"CREATE TABLE IF NOT EXISTS roots(
+    id            INTEGER PRIMARY KEY,
+    kind          TEXT NOT NULL,
+    path          TEXT NOT NULL,
+    label         TEXT NOT NULL,
+    created_utc   TEXT NOT NULL,
+    last_scan_utc TEXT NULL);
+
+CREATE TABLE IF NOT EXISTS media(
+    id             INTEGER PRIMARY KEY,
+    root_id        INTEGER NOT NULL REFERENCES roots(id) ON DELETE CASCADE,
+    rel_path       TEXT NOT NULL COLLATE NOCASE,
+    file_name      TEXT NOT NULL,
+    ext            TEXT NOT NULL,
+    kind           TEXT NOT NULL,
+    size           INTEGER NOT NULL,
+    mtime_ticks    INTEGER NOT NULL,
+    sha256         TEXT NULL,
+    hash_size      INTEGER NULL,
+    hash_mtime     INTEGER NULL,
+    missing        INTEGER NOT NULL DEFAULT 0,
+    last_seen_scan INTEGER NOT NULL,
+    UNIQUE(root_id, rel_path));
+CREATE INDEX IF NOT EXISTS ix_media_root_kind ON media(root_id, kind);
+CREATE INDEX IF NOT EXISTS ix_media_size ON media(size);
+CREATE INDEX IF NOT EXISTS ix_media_sha ON media(sha256);
+
+CREATE TABLE IF NOT EXISTS playlists(
+    id          INTEGER PRIMARY KEY,
+    name        TEXT NOT NULL,
+    created_utc TEXT NOT NULL);
+
+CREATE TABLE IF NOT EXISTS playlist_items(
+    id          INTEGER PRIMARY KEY,
+    playlist_id INTEGER NOT NULL REFERENCES playlists(id) ON DELETE CASCADE,
+    media_id    INTEGER NOT NULL REFERENCES media(id) ON DELETE CASCADE,
+    position    INTEGER NOT NULL);
+CREATE INDEX IF NOT EXISTS ix_pli_playlist ON playlist_items(playlist_id, position);", tx);
+
+    // ------------------------------------------------------------------ roots
+
+    /// <summary>Every library root, ordered by kind and then label.</summary>
+    public IReadOnlyList<LibraryRoot> GetRoots()
     {
         lock (_gate)
+        using (var cmd = Cmd("SELECT id, kind, path, label, created_utc, last_scan_utc, library_id FROM roots ORDER BY kind, label"))
+        using (var r = cmd.ExecuteReader())
         {
-            using var tx = _conn.BeginTransaction();
-            foreach (var id in mediaIds) Exec("DELETE FROM media WHERE id=$id", tx, ("$id", id));
-            tx.Commit();
-        }
-    }
-
-    /// <summary>Stamp a root's scan time.</summary>
-    public void MarkRootScanned(long rootId, DateTime utc)
-    {
-        lock (_gate) Exec("UPDATE roots SET last_scan_utc=$t WHERE id=$id", null, ("$t", FormatUtc(utc)), ("$id", rootId));
-    }
-
-    /// <summary>Per-root (count, size-bytes, missing-count) for the sidebar breakdown.</summary>
-    public IReadOnlyDictionary<long, (int Count, long Bytes, int Missing)> GetRootStats()
-    {
-        lock (_gate)
-        {
-            using var cmd = Cmd("SELECT root_id, COUNT(*), COALESCE(SUM(size),0), SUM(missing) FROM media GROUP BY root_id", []);
-            using var rd = cmd.ExecuteReader();
-            var d = new Dictionary<long, (int, long, int)>();
-            while (rd.Read()) d[rd.GetInt64(0)] = (rd.GetInt32(1), rd.GetInt64(2), rd.GetInt32(3));
-            return d;
-        }
-    }
-
-    /// <summary>Photo/Video counts per root, shaping its sidebar meta line.</summary>
-    public IReadOnlyDictionary<long, IReadOnlyDictionary<MediaKind, int>> GetRootKindCounts()
-    {
-        lock (_gate)
-        {
-            using var cmd = Cmd("SELECT root_id, kind, COUNT(*) FROM media WHERE missing=0 GROUP BY root_id, kind", []);
-            using var rd = cmd.ExecuteReader();
-            var d = new Dictionary<long, Dictionary<MediaKind, int>>();
-            while (rd.Read())
-            {
-                if (Enum.TryParse<MediaKind>(rd.GetString(1), out var kind))
-                    (d.TryGetValue(rd.GetInt64(0), out var c) ? c : d[rd.GetInt64(0)] = new())[kind] = rd.GetInt32(2);
-            }
-            return d.ToDictionary(kv => kv.Key, kv => (IReadOnlyDictionary<MediaKind, int>)kv.Value);
-        }
-    }
-
-    public void UpsertScanned(long rootId, long scanId, IReadOnlyCollection<ScannedFile> files)
-    {
-        if (files.Count == 0) return;
-        lock (_gate)
-        {
-            using var tx = _conn.BeginTransaction();
-            using var cmd = Cmd("""
-                INSERT INTO media(root_id, rel_path, file_name, ext, kind, size, mtime_ticks, missing, last_seen_scan)
-                VALUES($root, $rel, $name, $ext, $kind, $size, $mtime, 0, $scan)
-                ON CONFLICT(root_id, rel_path) DO UPDATE SET
-                    rel_path = excluded.rel_path,
-                    file_name = excluded.file_name,
-                    ext = excluded.ext,
-                    kind = excluded.kind,
-                    size = excluded.size,
-                    mtime_ticks = excluded.mtime_ticks,
-                    missing = 0,
-                    last_seen_scan = excluded.last_seen_scan
-                """, []);
-            cmd.Transaction = tx;
-            var pRoot = cmd.Parameters.Add("$root", SqliteType.Integer);
-            var pRel = cmd.Parameters.Add("$rel", SqliteType.Text);
-            var pName = cmd.Parameters.Add("$name", SqliteType.Text);
-            var pExt = cmd.Parameters.Add("$ext", SqliteType.Text);
-            var pKind = cmd.Parameters.Add("$kind", SqliteType.Text);
-            var pSize = cmd.Parameters.Add("$size", SqliteType.Integer);
-            var pMtime = cmd.Parameters.Add("$mtime", SqliteType.Integer);
-            var pScan = cmd.Parameters.Add("$scan", SqliteType.Integer);
-            pRoot.Value = rootId;
-            pScan.Value = scanId;
-            foreach (var f in files)
-            {
-                pRel.Value = f.RelativePath;
-                pName.Value = f.FileName;
-                pExt.Value = f.Extension.ToLowerInvariant();
-                pKind.Value = f.Kind.ToString();
-                pSize.Value = f.Size;
-                pMtime.Value = f.ModifiedUtc.Ticks;
-                cmd.ExecuteNonQuery();
-            }
-            tx.Commit();
-        }
-    }
-
-    /// <summary>Live (non-missing) media count under a root — the "how many were indexed" grade and a sanity stamp.</summary>
-    public long CountMedia(long rootId)
-    {
-        lock (_gate) return Scalar<long?>("SELECT COUNT(*) FROM media WHERE root_id=$r AND missing=0", null, ("$r", rootId)) ?? 0;
-    }
-
-    /// <summary>Reset "last seen" for every row under <paramref name="folder"/> to <paramref name="scanId"/> — the whole
-    /// subtree is accounted for (indexed, or completing the final sweep). Done <i>before</i> <see cref="MarkUnseenMissing"/>
-    /// so the folder subject in a deep rescan can never look half-missing. Empty <paramref name="folder"/> = the whole root.</summary>
-    public void KeepUnder(long rootId, long scanId, string folder)
-    {
-        lock (_gate)
-        {
-            if (folder.Length == 0)
-            {
-                Exec("UPDATE media SET last_seen_scan=$s WHERE root_id=$r", null, ("$r", rootId), ("$s", scanId));
-                return;
-            }
-            Exec("UPDATE media SET last_seen_scan=$s WHERE root_id=$r AND substr(rel_path, 1, length($p)) = $p COLLATE NOCASE",
-                null, ("$r", rootId), ("$s", scanId), ("$p", folder.TrimEnd(Path.DirectorySeparatorChar) + Sep));
-        }
-    }
-
-    /// <summary>How much of a root the just-finished scan didn't touch, plus its live total — so a scan that would flag
-    /// most of the library missing (e.g. a mis-typed path) can be recognised before it does.</summary>
-    public (long Unseen, long Total) CountUnseen(long rootId, long scanId)
-    {
-        lock (_gate) return (
-            Scalar<long?>("SELECT COUNT(*) FROM media WHERE root_id=$r AND last_seen_scan<>$s AND missing=0", null, ("$r", rootId), ("$s", scanId)) ?? 0,
-            Scalar<long?>("SELECT COUNT(*) FROM media WHERE root_id=$r AND missing=0", null, ("$r", rootId)) ?? 0);
-    }
-
-    /// <summary>After a scan completes: flag rows not seen in this scan as missing (keep them — no thumbnails lost).</summary>
-    public int MarkUnseenMissing(long rootId, long scanId)
-    {
-        lock (_gate) return Exec("UPDATE media SET missing=1 WHERE root_id=$r AND last_seen_scan<>$s AND missing=0", null, ("$r", rootId), ("$s", scanId));
-    }
-
-    public IReadOnlyList<MediaFile> QueryMedia(MediaQuery q)
-    {
-        var sql = new StringBuilder(
-            "SELECT m.id, m.root_id, m.rel_path, m.file_name, m.ext, m.kind, m.size, m.mtime_ticks, " +
-            "CASE WHEN m.hash_size = m.size AND m.hash_mtime = m.mtime_ticks THEN m.sha256 END, m.missing, m.hidden " +
-            "FROM media m JOIN roots r ON r.id = m.root_id WHERE 1=1");
-        var ps = new List<(string, object)>();
-        if (q.Library is { } lib) { sql.Append(" AND r.kind=$lib"); ps.Add(("$lib", lib.ToString())); }
-        if (q.RootId is { } rid) { sql.Append(" AND m.root_id=$rid"); ps.Add(("$rid", rid)); }
-        if (q.Kind is { } k) { sql.Append(" AND m.kind=$kind"); ps.Add(("$kind", k.ToString())); }
-        if (!q.IncludeMissing) sql.Append(" AND m.missing=0");
-        if (!string.IsNullOrWhiteSpace(q.Search))
-        {
-            sql.Append(" AND m.rel_path LIKE $q ESCAPE '\\'");
-            ps.Add(("$q", "%" + EscapeLike(q.Search.Trim()) + "%"));
-        }
-        if (q.Year is { } yr)
-        {
-            sql.Append(" AND m.mtime_ticks >= $y0 AND m.mtime_ticks < $y1");
-            ps.Add(("$y0", new DateTime(yr, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks));
-            ps.Add(("$y1", new DateTime(yr + 1, 1, 1, 0, 0, 0, DateTimeKind.Utc).Ticks));
-        }
-        sql.Append(q.NewestFirst ? " ORDER BY m.mtime_ticks DESC, m.id" : " ORDER BY m.rel_path, m.id");
-
-        lock (_gate)
-        {
-            using var cmd = Cmd(sql.ToString(), [.. ps]);
-            return ReadMedia(cmd); // the ONE viewer choke point: kid filter + hidden, applied in the reader everything uses
-        }
-    }
-
-    public IReadOnlyList<int> GetYears(LibraryKind library)
-    {
-        lock (_gate)
-        {
-            using var cmd = Cmd(
-                "SELECT DISTINCT m.mtime_ticks FROM media m JOIN roots r ON r.id=m.root_id WHERE r.kind=$k",
-                [("$k", library.ToString())]);
-            using var rd = cmd.ExecuteReader();
-            var years = new SortedSet<int>(Comparer<int>.Create((a, b) => b.CompareTo(a)));
-            while (rd.Read()) years.Add(new DateTime(rd.GetInt64(0), DateTimeKind.Utc).Year);
-            return years.ToList();
-        }
-    }
-
-    public MediaFile? GetMedia(long id)
-    {
-        lock (_gate)
-        {
-            using var cmd = Cmd(
-                "SELECT m.id, m.root_id, m.rel_path, m.file_name, m.ext, m.kind, m.size, m.mtime_ticks, " +
-                "CASE WHEN m.hash_size = m.size AND m.hash_mtime = m.mtime_ticks THEN m.sha256 END, m.missing, m.hidden " +
-                "FROM media m WHERE m.id=$id", [("$id", id)]);
-            return ReadMedia(cmd).FirstOrDefault();
-        }
-    }
-
-    /// <summary>Many rows in one query — duplicate-group expansion and the detail strip's multi-selection review.</summary>
-    public IReadOnlyList<MediaFile> GetMediaByIds(IReadOnlyCollection<long> ids)
-    {
-        if (ids.Count == 0) return [];
-        var result = new List<MediaFile>();
-        lock (_gate)
-        {
-            foreach (var chunk in ids.Distinct().Chunk(500)) // SQLITE_MAX_VARIABLE_NUMBER headroom
-            {
-                using var cmd = Cmd($"SELECT {MediaColumns} FROM media m WHERE m.id IN ({string.Join(',', chunk)})", []);
-                result.AddRange(ReadMedia(cmd));
-            }
-        }
-        return result;
-    }
-
-    /// <summary>Exact-duplicate candidates: live rows of the library sharing a byte size with at least one other live
-    /// row. Never cached — it's a <b>current</b> view by construction: a deletion on disk re-prunes the root and this
-    /// shrinks to the keepers (a kept group of one is not a dupe), so the groups section and its "N perso" badge can
-    /// never show a phantom group for files that no longer exist.</summary>
-    public IReadOnlyList<MediaFile> GetSizeCollisionCandidates(LibraryKind library)
-    {
-        lock (_gate)
-        {
-            using var cmd = Cmd(
-                "SELECT m.id, m.root_id, m.rel_path, m.file_name, m.ext, m.kind, m.size, m.mtime_ticks, " +
-                "CASE WHEN m.hash_size = m.size AND m.hash_mtime = m.mtime_ticks THEN m.sha256 END, m.missing, m.hidden " +
-                "FROM media m JOIN roots r ON r.id = m.root_id " +
-                "WHERE r.kind = $k AND m.missing = 0 AND m.size > 0 AND m.size IN (" +
-                "    SELECT m2.size FROM media m2 JOIN roots r2 ON r2.id = m2.root_id " +
-                "    WHERE r2.kind = $k AND m2.missing = 0 AND m2.size > 0 " +
-                "    GROUP BY m2.size HAVING COUNT(*) > 1) " +
-                "ORDER BY m.size DESC, m.id", [("$k", library.ToString())]);
-            return ReadMedia(cmd);
-        }
-    }
-
-    /// <summary>Persist a file's content hash, stamped with the DISK's size+mtime — reads use it only while those
-    /// still match, so the next scan's mtime change silently invalidates it.</summary>
-    public void SetHash(long mediaId, string sha256, long size, DateTime modifiedUtc)
-    {
-        lock (_gate) Exec("UPDATE media SET sha256=$h, hash_size=$s, hash_mtime=$m WHERE id=$id", null,
-            ("$h", sha256), ("$s", size), ("$m", modifiedUtc.Ticks), ("$id", mediaId));
-    }
-
-    // ---------- playlists ----------
-
-    public IReadOnlyList<Playlist> GetPlaylists()
-    {
-        lock (_gate)
-        {
-            using var cmd = Cmd(
-                "SELECT p.id, p.name, p.created_utc, (SELECT COUNT(*) FROM playlist_items i WHERE i.playlist_id = p.id) " +
-                "FROM playlists p ORDER BY p.name COLLATE NOCASE", []);
-            using var rd = cmd.ExecuteReader();
-            var list = new List<Playlist>();
-            while (rd.Read())
-                list.Add(new Playlist(rd.GetInt64(0), rd.GetString(1), ParseUtc(rd.GetString(2)), rd.GetInt32(3)));
+            var list = new List<LibraryRoot>();
+            while (r.Read())
+                list.Add(new LibraryRoot(
+                    r.GetInt64(0), Enum.Parse<LibraryKind>(r.GetString(1)), r.GetString(2), r.GetString(3),
+                    ParseUtc(r.GetString(4)),
+                    r.IsDBNull(5) ? null : ParseUtc(r.GetString(5)),
+                    r.IsDBNull(6) ? null : r.GetInt64(6)));
             return list;
         }
     }
 
-    public Playlist CreatePlaylist(string name)
+    /// <summary>Adds a library root. Only the owner may do this; a folder of a custom library
+    /// must name its library, and other kinds never store one.</summary>
+    public LibraryRoot AddRoot(LibraryKind kind, string path, string label, long? libraryId = null)
     {
-        Profiles.ViewerScope.DenyKids("change playlists");
-        name = RequireName(name);
+        ViewerScope.OwnerOnly("change libraries");
+        if (kind == LibraryKind.Custom && libraryId is null)
+            throw new ArgumentException("A folder of your own library needs the library's id.");
         lock (_gate)
         {
-            var now = DateTime.UtcNow;
-            using var cmd = Cmd("INSERT INTO playlists(name, created_utc) VALUES($n, $c) RETURNING id", [("$n", name), ("$c", FormatUtc(now))]);
-            return new Playlist((long)cmd.ExecuteScalar()!, name, now, 0);
+            DateTime created = DateTime.UtcNow;
+            long? library = kind == LibraryKind.Custom ? libraryId : null;
+            using var cmd = Cmd("INSERT INTO roots(kind, path, label, created_utc, library_id) VALUES($k, $p, $l, $c, $lib) RETURNING id",
+                ("$k", kind.ToString()), ("$p", path), ("$l", label), ("$c", FormatUtc(created)), ("$lib", library));
+            long id = (long)cmd.ExecuteScalar()!;
+            return new LibraryRoot(id, kind, path, label, created, null, library);
         }
     }
 
-    public void RenamePlaylist(long playlistId, string name)
-    {
-        Profiles.ViewerScope.DenyKids("change playlists");
-        name = RequireName(name);
-        lock (_gate) Exec("UPDATE playlists SET name=$n WHERE id=$id", null, ("$n", name), ("$id", playlistId));
-    }
+    // ------------------------------------------------------------ What does Prinotor think this is?
 
-    public void DeletePlaylist(long playlistId)
-    {
-        Profiles.ViewerScope.DenyKids("change playlists");
-        lock (_gate) Exec("DELETE FROM playlists WHERE id=$id", null, ("$id", playlistId));
-    }
-
-    public IReadOnlyList<PlaylistEntry> GetPlaylistEntries(long playlistId)
+    /// <summary>Stores a vision model's description for a media, tagged with the size and
+    /// modified time it was made of. A failure is stored too, with its cause in
+    /// <paramref name="error"/>. An existing row for the media is replaced; nothing is stored
+    /// for a media that no longer exists.</summary>
+    public void SaveCloudDescription(
+        long mediaId, string? model, long size, DateTime modifiedUtc,
+        string? caption, IEnumerable<string> tags, string? text, string? error)
     {
         lock (_gate)
         {
-            using var cmd = Cmd(
-                "SELECT i.id, i.playlist_id, i.position, m.id, m.root_id, m.rel_path, m.file_name, m.ext, m.kind, m.size, m.mtime_ticks, " +
-                "CASE WHEN m.hash_size = m.size AND m.hash_mtime = m.mtime_ticks THEN m.sha256 END, m.missing, m.hidden " +
-                "FROM playlist_items i JOIN media m ON m.id = i.media_id " +
-                "WHERE i.playlist_id = $p ORDER BY i.position, i.id", [("$p", playlistId)]);
-            using var rd = cmd.ExecuteReader();
-            var list = new List<PlaylistEntry>();
-            while (rd.Read())
+            if (!MediaExists(mediaId)) return;
+            Exec(@"INSERT INTO media_cloud(media_id, model, size, mtime_ticks, caption, tags, text, error, created_utc)
+VALUES($id, $m, $s, $t, $c, $g, $x, $e, $u)
+ON CONFLICT(media_id) DO UPDATE SET model=$m, size=$s, mtime_ticks=$t, caption=$c, tags=$g, text=$x, error=$e, created_utc=$u",
+                (SqliteTransaction?)null,
+                ("$id", mediaId), ("$m", model), ("$s", size), ("$t", modifiedUtc.Ticks),
+                ("$c", Clip(caption, 600)),
+                ("$g", string.Join('|', tags.Select(t => t.Trim()).Where(t => t.Length > 0))),
+                ("$x", Clip(text, 2000)),
+                ("$e", error),
+                ("$u", FormatUtc(DateTime.UtcNow)));
+        }
+    }
+
+    /// <summary>Loads every successful stored description, keyed by media id.</summary>
+    public Dictionary<long, CloudDescription> GetCloudDescriptions()
+    {
+        lock (_gate)
+        using (var cmd = Cmd("SELECT media_id, model, caption, tags, text, created_utc FROM media_cloud WHERE error IS NULL"))
+        using (var r = cmd.ExecuteReader())
+        {
+            // Failed rows are excluded.
+            var result = new Dictionary<long, CloudDescription>();
+            while (r.Read())
             {
-                var media = ReadMediaRow(rd, 3);
-                if (media.IsHidden || (Profiles.ViewerScope.Filter is { } viewer && !viewer.Allows(media))) continue;
-                list.Add(new PlaylistEntry(rd.GetInt64(0), rd.GetInt64(1), rd.GetInt32(2), media));
+                string[] splitTags = r.GetString(3).Split('|', StringSplitOptions.RemoveEmptyEntries);
+                result[r.GetInt64(0)] = new CloudDescription(
+                    r.GetInt64(0), r.GetString(1), r.GetString(2), splitTags, r.GetString(4), ParseUtc(r.GetString(5)));
             }
+            return result;
+        }
+    }
+
+    /// <summary>How many files have a successful description.</summary>
+    public int CountCloudDescriptions()
+    {
+        lock (_gate)
+            return (int)(Scalar<long?>("SELECT COUNT(*) FROM media_cloud WHERE error IS NULL", null) ?? 0);
+    }
+
+    /// <summary>Forgets every stored description.</summary>
+    public void ClearCloudDescriptions()
+    {
+        lock (_gate) Exec("DELETE FROM media_cloud");
+    }
+
+    private static string? Clip(string? s, int max)
+    {
+        string t = (s ?? "").Trim();
+        return t.Length <= max ? t : t[..max];
+    }
+
+    // ------------------------------------------------------------------ collections
+
+    /// <summary>Schema v9: named, ordered collections and their items. Each item keeps a
+    /// position and a label. A collection is a set of pointers, so removing one never
+    /// touches a file.</summary>
+    private void MigrateToV9(SqliteTransaction tx) => Exec(@"CREATE TABLE IF NOT EXISTS collections(
+    id          INTEGER PRIMARY KEY,
+    name        TEXT NOT NULL COLLATE NOCASE UNIQUE,
+    kind        TEXT NOT NULL,
+    created_utc TEXT NOT NULL);
+CREATE TABLE IF NOT EXISTS collection_items(
+    collection_id INTEGER NOT NULL REFERENCES collections(id) ON DELETE CASCADE,
+    media_id      INTEGER NOT NULL REFERENCES media(id) ON DELETE CASCADE,
+    position      INTEGER NOT NULL,
+    label         TEXT NOT NULL DEFAULT '',
+    PRIMARY KEY(collection_id, media_id));
+CREATE INDEX IF NOT EXISTS ix_collection_items_media ON collection_items(media_id);", tx);
+
+    /// <summary>A collection's name: trimmed, with runs of whitespace collapsed, never empty
+    /// and never longer than <see cref="MaxChatTitleLength"/>.</summary>
+    private static string CleanCollectionName(string name)
+    {
+        string clean = System.Text.RegularExpressions.Regex.Replace(name ?? "", @"\s+", " ").Trim();
+        if (clean.Length == 0) throw new ArgumentException("Give the collection a name.");
+        if (clean.Length > MaxChatTitleLength)
+            throw new ArgumentException($"Collection names can be at most {MaxChatTitleLength} characters.");
+        return clean;
+    }
+
+    /// <summary>Every collection with its file count and, when there is one, the id of its
+    /// first file. Only files that are neither missing nor hidden are counted.</summary>
+    public IReadOnlyList<MediaCollection> GetCollections()
+    {
+        lock (_gate)
+        using (var cmd = Cmd(@"SELECT c.id, c.name, c.kind,
+       (SELECT COUNT(*) FROM collection_items i JOIN media m ON m.id = i.media_id WHERE i.collection_id = c.id AND m.missing = 0 AND m.hidden = 0),
+       (SELECT i.media_id FROM collection_items i JOIN media m ON m.id = i.media_id
+         WHERE i.collection_id = c.id AND m.missing = 0 AND m.hidden = 0 ORDER BY i.position LIMIT 1)
+FROM collections c ORDER BY c.name COLLATE NOCASE"))
+        using (var r = cmd.ExecuteReader())
+        {
+            var list = new List<MediaCollection>();
+            while (r.Read())
+                list.Add(new MediaCollection(
+                    r.GetInt64(0), r.GetString(1),
+                    Enum.TryParse(r.GetString(2), out CollectionKind k) ? k : CollectionKind.Album,
+                    r.GetInt32(3), r.IsDBNull(4) ? null : r.GetInt64(4)));
             return list;
         }
     }
 
-    public void AddToPlaylist(long playlistId, IEnumerable<long> mediaIds)
+    /// <summary>A collection's items with their stored labels, in position order.</summary>
+    public IReadOnlyList<CollectionItem> GetCollectionItems(long collectionId)
     {
-        Profiles.ViewerScope.DenyKids("change playlists");
+        lock (_gate)
+        using (var cmd = Cmd(@"SELECT m.id, m.root_id, m.rel_path, m.file_name, m.ext, m.kind, m.size, m.mtime_ticks,
+       CASE WHEN m.hash_size = m.size AND m.hash_mtime = m.mtime_ticks THEN m.sha256 END, m.missing, m.hidden,
+       i.position, i.label FROM collection_items i
+JOIN media m ON m.id = i.media_id
+WHERE i.collection_id = $c ORDER BY i.position", ("$c", collectionId)))
+        {
+            var files = ReadMedia(cmd, false);
+            using var posCmd = Cmd("SELECT media_id, position, label FROM collection_items WHERE collection_id=$c", ("$c", collectionId));
+            using var pr = posCmd.ExecuteReader();
+            var info = new Dictionary<long, (int Position, string Label)>();
+            while (pr.Read()) info[pr.GetInt64(0)] = (pr.GetInt32(1), pr.GetString(2));
+            return files.Select(m => new CollectionItem(info[m.Id].Position, m, info[m.Id].Label))
+                .OrderBy(i => i.Position).ToList();
+        }
+    }
+
+    /// <summary>Which collections each media id appears in, ordered by collection name.</summary>
+    public Dictionary<long, List<string>> GetCollectionNamesByMedia()
+    {
+        lock (_gate)
+        using (var cmd = Cmd(@"SELECT i.media_id, c.name FROM collection_items i JOIN collections c ON c.id = i.collection_id
+ORDER BY c.name COLLATE NOCASE"))
+        using (var r = cmd.ExecuteReader())
+        {
+            var map = new Dictionary<long, List<string>>();
+            while (r.Read())
+            {
+                if (!map.TryGetValue(r.GetInt64(0), out var names)) map[r.GetInt64(0)] = names = new();
+                names.Add(r.GetString(1));
+            }
+            return map;
+        }
+    }
+
+    /// <summary>Creates a collection and returns its id. Throws if the name is taken.</summary>
+    public long CreateCollection(string name, CollectionKind kind)
+    {
+        string clean = CleanCollectionName(name);
+        lock (_gate)
+        {
+            if (Scalar<long?>("SELECT id FROM collections WHERE name=$n", null, ("$n", clean)) is not null)
+                throw new ArgumentException($"There's already a collection called “{clean}”.");
+            Exec("INSERT INTO collections(name, kind, created_utc) VALUES($n, $k, $t)", null,
+                ("$n", clean), ("$k", kind.ToString()), ("$t", FormatUtc(DateTime.UtcNow)));
+            return Scalar<long>("SELECT last_insert_rowid()", null)!;
+        }
+    }
+
+    /// <summary>Renames and/or switches a collection's kind. Throws if another collection
+    /// already has the name.</summary>
+    public void UpdateCollection(long id, string name, CollectionKind kind)
+    {
+        string clean = CleanCollectionName(name);
+        lock (_gate)
+        {
+            if (Scalar<long?>("SELECT id FROM collections WHERE name=$n AND id<>$i", null, ("$n", clean), ("$i", id)) is not null)
+                throw new ArgumentException($"There's already a collection called “{clean}”.");
+            Exec("UPDATE collections SET name=$n, kind=$k WHERE id=$i", null,
+                ("$n", clean), ("$k", kind.ToString()), ("$i", id));
+        }
+    }
+
+    /// <summary>Deletes a collection; its items go with it (cascade). The files stay — a
+    /// collection is just a list of pointers, so removing one never touches a file.</summary>
+    public void DeleteCollection(long id)
+    {
+        lock (_gate) Exec("DELETE FROM collections WHERE id=$i", null, ("$i", id));
+    }
+
+    /// <summary>Adds files to a collection, skipping files already in it and kinds the
+    /// collection doesn't take, and returns how many were added. Albums keep the caller's
+    /// order and an empty label; other collections get a derived label and are re-sorted
+    /// whole by the campaign rules.</summary>
+    public int AddToCollection(long collectionId, IEnumerable<MediaFile> files)
+    {
         lock (_gate)
         {
             using var tx = _conn.BeginTransaction();
-            // Appended in order; the next free position continues after the current max (gaps vanish on next reorder).
-            var next = Scalar<long?>("SELECT MAX(position) FROM playlist_items WHERE playlist_id=$p", tx, ("$p", playlistId)) ?? -1L;
-            foreach (var id in mediaIds)
+            string kindText = Scalar<string>("SELECT kind FROM collections WHERE id=$c", tx, ("$c", collectionId))!;
+            // A document folder is ordered like an Album but only takes documents.
+            bool isAlbum = kindText is "Album" or "DocFolder";
+            bool isDocs = kindText == "DocFolder";
+            int added = 0;
+            long pos = (Scalar<long?>("SELECT MAX(position) FROM collection_items WHERE collection_id=$c", tx, ("$c", collectionId)) ?? -1) + 1;
+            foreach (MediaFile f in files.Where(f => isDocs ? f.Kind == MediaKind.Document : isAlbum ? f.Kind is MediaKind.Photo or MediaKind.Video : f.Kind == MediaKind.Video))
             {
-                // Playlists are music-only and the Music section only lists Audio: a photo/video is valid on any
-                // folder, so without this gate dragging one into a playlist created an entry the section can't show.
-                if (Scalar<long?>(
-                        "SELECT 1 FROM media m JOIN roots r ON r.id = m.root_id " +
-                        "WHERE m.id=$m AND r.kind='Music' AND m.kind='Audio'", tx, ("$m", id)) is null)
-                    throw new InvalidOperationException("Only music tracks can be added to playlists.");
-                Exec("INSERT INTO playlist_items(playlist_id, media_id, position) VALUES($p, $m, $pos)",
-                    tx, ("$p", playlistId), ("$m", id), ("$pos", ++next));
+                if (Scalar<long?>("SELECT 1 FROM collection_items WHERE collection_id=$c AND media_id=$m", tx, ("$c", collectionId), ("$m", f.Id)) is not null) continue;
+                Exec("INSERT INTO collection_items(collection_id, media_id, position, label) VALUES($c, $m, $p, $l)", tx,
+                    ("$c", collectionId), ("$m", f.Id), ("$p", pos++), ("$l", isAlbum ? "" : CollectionRules.Label(f.FileName)));
+                added++;
+            }
+            if (!isAlbum)
+            {
+                // Re-number the whole collection under the campaign rules: new files may
+                // belong in the middle of the numbered run. Close the reader before
+                // issuing the UPDATEs.
+                using (var reSort = Cmd("SELECT i.media_id, m.file_name FROM collection_items i JOIN media m ON m.id = i.media_id WHERE i.collection_id=$c", ("$c", collectionId)))
+                {
+                    reSort.Transaction = tx;
+                    using var rr = reSort.ExecuteReader();
+                    var all = new List<(long Id, string FileName)>();
+                    while (rr.Read()) all.Add((rr.GetInt64(0), rr.GetString(1)));
+                    rr.Close();
+                    int p = 0;
+                    foreach ((long id, string _) in all.OrderBy(x => CollectionRules.SortKey(x.FileName), StringComparer.Ordinal))
+                        Exec("UPDATE collection_items SET position=$p WHERE collection_id=$c AND media_id=$m", tx,
+                            ("$p", p++), ("$c", collectionId), ("$m", id));
+                }
             }
             tx.Commit();
+            return added;
         }
     }
 
-    public void RemoveFromPlaylist(long playlistId, IEnumerable<long> entryIds)
+    /// <summary>Removes files from a collection. The backing files are untouched —
+    /// a collection is a set of pointers (raw files stay in place), so removing one
+    /// never touches a file.</summary>
+    public void RemoveFromCollection(long collectionId, IEnumerable<long> mediaIds)
     {
-        Profiles.ViewerScope.DenyKids("change playlists");
         lock (_gate)
         {
             using var tx = _conn.BeginTransaction();
-            foreach (var id in entryIds) Exec("DELETE FROM playlist_items WHERE id=$e AND playlist_id=$p", tx, ("$e", id), ("$p", playlistId));
-            Renumber(playlistId, tx, null);
+            foreach (long m in mediaIds)
+                Exec("DELETE FROM collection_items WHERE collection_id=$c AND media_id=$m", tx, ("$c", collectionId), ("$m", m));
             tx.Commit();
         }
     }
 
-    /// <summary>Rewrite the playlist's post-drag order as contiguous positions. <paramref name="orderedEntryIds"/> is the
-    /// view's current item order.</summary>
-    public void ReorderPlaylist(long playlistId, IReadOnlyList<long> orderedEntryIds)
+    /// <summary>Persists a full new order for a collection: each media id gets its index
+    /// in <paramref name="orderedMediaIds"/> as its position.</summary>
+    public void ReorderCollection(long collectionId, IReadOnlyList<long> orderedMediaIds)
     {
-        Profiles.ViewerScope.DenyKids("change playlists");
         lock (_gate)
         {
             using var tx = _conn.BeginTransaction();
-            Renumber(playlistId, tx, preferredOrder: orderedEntryIds);
+            for (int i = 0; i < orderedMediaIds.Count; i++)
+                Exec("UPDATE collection_items SET position=$p WHERE collection_id=$c AND media_id=$m", tx,
+                    ("$p", i), ("$c", collectionId), ("$m", orderedMediaIds[i]));
             tx.Commit();
         }
     }
 
-    private void Renumber(long playlistId, SqliteTransaction tx, IReadOnlyList<long>? preferredOrder)
+    /// <summary>Sets one item's label, trimmed; labels can be at most 30 characters.</summary>
+    public void SetCollectionLabel(long collectionId, long mediaId, string label)
     {
-        var ids = new List<long>();
-        using (var cmd = Cmd("SELECT id FROM playlist_items WHERE playlist_id=$p ORDER BY position, id", [("$p", playlistId)]))
-        {
-            cmd.Transaction = tx;
-            using var rd = cmd.ExecuteReader();
-            while (rd.Read()) ids.Add(rd.GetInt64(0));
-        }
-        if (preferredOrder is not null)
-        {
-            var existing = ids.ToHashSet();
-            var head = preferredOrder.Where(existing.Contains).Distinct().ToList();
-            var headSet = head.ToHashSet();
-            ids = [.. head, .. ids.Where(i => !headSet.Contains(i))]; // resilient to a stale view
-        }
-        for (var i = 0; i < ids.Count; i++)
-            Exec("UPDATE playlist_items SET position=$pos WHERE id=$e", tx, ("$pos", i), ("$e", ids[i]));
-    }
-
-    // ---------- helpers ----------
-
-    private static string RequireName(string name)
-    {
-        name = (name ?? "").Trim();
-        if (name.Length == 0) throw new ArgumentException("Playlist name is required.");
-        return name;
-    }
-    private static string EscapeLike(string s) => s.Replace("\\", "\\\\").Replace("%", "\\%").Replace("_", "\\_");
-
-    private static string FormatUtc(DateTime utc) => utc.ToUniversalTime().ToString("O", CultureInfo.InvariantCulture);
-    private static DateTime ParseUtc(string s) => DateTime.Parse(s, CultureInfo.InvariantCulture, DateTimeStyles.RoundtripKind).ToUniversalTime();
-
-    /// <summary>The viewer choke point: every media row the UI can see passes here. Hidden rows are dropped unless
-    /// <paramref name="includeHidden"/> is set, and when a viewer filter is active only rows it allows are kept.</summary>
-    private static List<MediaFile> ReadMedia(SqliteCommand cmd, bool includeHidden = false)
-    {
-        var viewer = Profiles.ViewerScope.Filter;
-        using var rd = cmd.ExecuteReader();
-        var list = new List<MediaFile>();
-        while (rd.Read())
-        {
-            var m = ReadMediaRow(rd, 0);
-            if ((includeHidden || !m.IsHidden) && (viewer is null || viewer.Allows(m)))
-                list.Add(m);
-        }
-        return list;
+        string clean = (label ?? "").Trim();
+        if (clean.Length > 30) throw new ArgumentException("Labels can be at most 30 characters (e.g. S01E03 or Part 2).");
+        lock (_gate)
+            Exec("UPDATE collection_items SET label=$l WHERE collection_id=$c AND media_id=$m", null,
+                ("$l", clean), ("$c", collectionId), ("$m", mediaId));
     }
 }
