@@ -220,6 +220,8 @@ public sealed class AiJobsTests
             Assert.True(ai.IsInstalledCurrent);
             Assert.Equal("Fast", ((ISmartSearch)ai).ModelName);
 
+            // One job at a time: the face models' download waits for the first one to end.
+            view.WaitForAssertion(() => Assert.False(app.Get<JobService>().IsBusy), TimeSpan.FromSeconds(30));
             await view.InvokeAsync(() => view.Find("#faces button").Click());
             view.WaitForAssertion(() => Assert.Equal("Face models installed.", app.Get<JobService>().Status), TimeSpan.FromSeconds(30));
             Assert.True(app.Get<FaceService>().IsInstalled);
