@@ -223,7 +223,7 @@ public sealed class Diagnostics : BackgroundService
         Add(() => _catalog.GetCollections().Select(c => c.Name));
         Add(() => _catalog.GetPlaylists().Select(p => p.Name));
         Add(() => _catalog.GetUserTags().Select(t => t.Name));
-        Add(() => _catalog.GetFieldNames().Select(f => f.Item1));
+        Add(() => _catalog.GetFieldNames().Select(f => f.Name));
         return new LogScrubber(
             _roots.Roots.Values.OrderBy(r => r.Id).Select((r, i) => (r.Path, i + 1)),
             names,

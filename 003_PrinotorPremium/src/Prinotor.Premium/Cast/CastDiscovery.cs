@@ -129,14 +129,13 @@ public sealed class CastDiscovery(PrinotorOptions options, FileLog log) : ICastD
         List<IPAddress> suspects;
         lock (maybeTvs)
             suspects = [.. maybeTvs.Where(ip => !tvs.Any(t => t.Host == ip.ToString()))]; // Not one the SSDP search already found.
-        tvs.AddRange(await Task.WhenAll(suspects.Select(ip => DescribeByAddressAsync(ip, ct))) is var described2
-            ? described2.OfType<CastDevice>() : []);
+        tvs.AddRange((await Task.WhenAll(suspects.Select(ip => DescribeByAddressAsync(ip, ct)))).OfType<CastDevice>());
 
-        var casts2 = new List<CastDevice>();
-        lock (casts) casts2.AddRange(casts.Values);
+        var found = new List<CastDevice>();
+        lock (casts) found.AddRange(casts.Values);
         foreach (var tv in tvs)
-            if (!casts2.Any(d => d.Id == tv.Id)) casts2.Add(tv);
-        return [.. casts2.OrderBy(d => d.Name, StringComparer.CurrentCultureIgnoreCase)];
+            if (!found.Any(d => d.Id == tv.Id)) found.Add(tv);
+        return [.. found.OrderBy(d => d.Name, StringComparer.CurrentCultureIgnoreCase)];
     }
 
     /// <summary>Fetches one TV's description, for a TV that has only been seen by mDNS.</summary>

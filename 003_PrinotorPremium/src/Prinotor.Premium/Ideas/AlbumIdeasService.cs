@@ -121,7 +121,7 @@ public sealed class AlbumIdeasService(CatalogDb catalog, RootRegistry roots, AiS
         // result is published, by ForViewer.
         using (ViewerScope.AsOwner())
         {
-            var all = catalog.QueryMedia(new CatalogDb.MediaQuery { IncludeMissing = false }).Where(Ideable).ToList();
+            var all = catalog.QueryMedia(new CatalogDb.MediaQuery { IncludeMissing = false }).Where(CountsForIdeas).ToList();
             var taken = best.TakenDates();
             var where = places.All();
             var people = faces.IsInstalled
@@ -144,13 +144,13 @@ public sealed class AlbumIdeasService(CatalogDb catalog, RootRegistry roots, AiS
             var dismissed = Dismissed();
             var relations = catalog.GetPeople().Where(x => x.Relation is not null)
                 .GroupBy(x => x.Name, StringComparer.OrdinalIgnoreCase).ToDictionary(g => g.Key, g => g.First().Relation!, StringComparer.OrdinalIgnoreCase);
-            var people2 = AlbumIdeas.Find(portraits, id => albumsOf.GetValueOrDefault(id) ?? ([]),
-                dismissed, 24, relations);
+            var peopleIdeas = AlbumIdeas.Find(portraits, id => albumsOf.GetValueOrDefault(id) ?? ([]),
+                dismissed, AlbumIdeas.MaxIdeas, relations);
             var family = AlbumIdeas.FamilyIdeas(portraits, relations, id => albumsOf.GetValueOrDefault(id) ?? ([]), dismissed);
             var themes = Themes(portraits.Select(i => i.Id).ToHashSet());
             var photosById = portraits.ToDictionary(i => i.Id);
-            var occasions = AlbumIdeas.Themes(themes, photosById, id => albumsOf.GetValueOrDefault(id) ?? [], dismissed, [.. people2, .. family]);
-            ideas = people2.Concat(family).Concat(occasions).Take(24).ToList();
+            var occasions = AlbumIdeas.Themes(themes, photosById, id => albumsOf.GetValueOrDefault(id) ?? [], dismissed, [.. peopleIdeas, .. family]);
+            ideas = peopleIdeas.Concat(family).Concat(occasions).Take(AlbumIdeas.MaxIdeas).ToList();
             // The library, for turning the ids an idea holds back into the files behind them, so the
             // distinct covers can be picked.
             var byId = all.ToDictionary(f => f.Id);
@@ -197,7 +197,7 @@ public sealed class AlbumIdeasService(CatalogDb catalog, RootRegistry roots, AiS
     }
 
     // Only visible photos on device libraries count, leaving out screenshots and the app's own output.
-    private bool Ideable(MediaFile f) => f.Kind is MediaKind.Photo && !f.IsHidden &&
+    private bool CountsForIdeas(MediaFile f) => f.Kind is MediaKind.Photo && !f.IsHidden &&
         roots.Get(f.RootId)?.Kind == LibraryKind.PersonalMedia && !CleanupService.IsScreenshot(f) &&
         !f.RelativePath.StartsWith("Made with Prinotor" + Path.DirectorySeparatorChar, StringComparison.OrdinalIgnoreCase);
 

@@ -91,15 +91,13 @@ public sealed class SimilarMomentsService(
             .Concat(notes.Values("Location"))
             .Distinct(StringComparer.OrdinalIgnoreCase).ToList();
 
-        var read = NoteReader.Read(note, existingTags, knownPlaces, catalog.GetPeople().Select(p => p.Name));
-        var tags2 = read.Item1;
-        var fields = read.Item2;
+        var (noteTags, fields) = NoteReader.Read(note, existingTags, knownPlaces, catalog.GetPeople().Select(p => p.Name));
 
         // The source photo already carries what the reader was told about,
         // so reading it back is an echo, not a suggestion.
         return (
 
-        [.. tags2.Where(t => !hasTags.Contains(t, StringComparer.OrdinalIgnoreCase))],
+        [.. noteTags.Where(t => !hasTags.Contains(t, StringComparer.OrdinalIgnoreCase))],
         [.. fields.Where(f => !hasFields.Any(h =>
                 h.Name.Equals(f.Name, StringComparison.OrdinalIgnoreCase)
                 && h.Value.Equals(f.Value, StringComparison.OrdinalIgnoreCase)))]);

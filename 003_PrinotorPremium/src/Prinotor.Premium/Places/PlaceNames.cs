@@ -53,7 +53,7 @@ public sealed class PlaceNames
         var (cy, cx) = Cell(lat, lon);
         Town? best = null;
         double bestKm = double.MaxValue;
-        double best2 = double.MaxValue;
+        double bestScore = double.MaxValue;
         var cosLat = Math.Max(0.2, Math.Cos(lat * Math.PI / 180));
         for (var ring = 0; ring <= 4; ring++)
         {
@@ -75,7 +75,7 @@ public sealed class PlaceNames
                         // Bigger places reach further: a city a little
                         // further off still beats a village beside it.
                         var score = km / t.Weight;
-                        if (score < best2) { best2 = score; bestKm = km; best = t; }
+                        if (score < bestScore) { bestScore = score; bestKm = km; best = t; }
                     }
                 }
             }

@@ -151,18 +151,17 @@ public static class Collage
             var score = MathF.Abs(MathF.Log(cellAspect / aspect)) + 0.25f * (rows * cols - n);
             if (score < bestScore) { bestScore = score; best = cols; }
         }
-        var cols2 = best;
-        var rows2 = (n + cols2 - 1) / cols2;
-        var cellH = (area.H - (rows2 - 1) * g) / rows2;
-        var outr = new List<Rect>();
-        for (var r = 0; r < rows2; r++)
+        var rowCount = (n + best - 1) / best;
+        var cellH = (area.H - (rowCount - 1) * g) / rowCount;
+        var cells = new List<Rect>();
+        for (var r = 0; r < rowCount; r++)
         {
-            var inRow = Math.Min(cols2, n - r * cols2);
+            var inRow = Math.Min(best, n - r * best);
             var cellW = (area.W - (inRow - 1) * g) / inRow;
             for (var c = 0; c < inRow; c++)
-                outr.Add(new Rect(area.X + c * (cellW + g), area.Y + r * (cellH + g), cellW, cellH));
+                cells.Add(new Rect(area.X + c * (cellW + g), area.Y + r * (cellH + g), cellW, cellH));
         }
-        return outr;
+        return cells;
     }
 
     private static List<Rect> Rows(IReadOnlyList<float> aspects, Rect area, float g)
@@ -239,12 +238,12 @@ public static class Collage
         if (area.W >= area.H)
         {
             var hero = (area.W - g) * 0.6f;
-            var rest0 = new Rect(area.X + hero + g, area.Y, area.W - hero - g, area.H);
-            return [.. new[] { new Rect(area.X, area.Y, hero, area.H) }, .. Grid(rest.Count, rest0, g, rest.Average())];
+            var rightOfHero = new Rect(area.X + hero + g, area.Y, area.W - hero - g, area.H);
+            return [.. new[] { new Rect(area.X, area.Y, hero, area.H) }, .. Grid(rest.Count, rightOfHero, g, rest.Average())];
         }
         var heroH = (area.H - g) * 0.6f;
-        var rest1 = new Rect(area.X, area.Y + heroH + g, area.W, area.H - heroH - g);
-        return [.. new[] { new Rect(area.X, area.Y, area.W, heroH) }, .. Grid(rest.Count, rest1, g, rest.Average())];
+        var belowHero = new Rect(area.X, area.Y + heroH + g, area.W, area.H - heroH - g);
+        return [.. new[] { new Rect(area.X, area.Y, area.W, heroH) }, .. Grid(rest.Count, belowHero, g, rest.Average())];
     }
 
     /// <summary>

@@ -604,7 +604,7 @@ public sealed class ShrinkService
         // Only an actual failure of the hardware path gets a retry on the
         // processor. The cancel the caller made never reaches this, because
         // cancel means it.
-        var useGpu2 = useGpu && await GpuWorksAsync();
+        var gpuUsable = useGpu && await GpuWorksAsync();
 
         // First video stream, every audio stream, and the original's
         // metadata.
@@ -640,9 +640,9 @@ public sealed class ShrinkService
                 progress?.Invoke(Math.Clamp(us / 1_000_000.0 / duration, 0, 1));
         };
 
-        var (code, _, err) = await RunAsync(_ffmpeg.FfmpegPath, Args(useGpu2), onLine, ct);
+        var (code, _, err) = await RunAsync(_ffmpeg.FfmpegPath, Args(gpuUsable), onLine, ct);
 
-        if (code != 0 && useGpu2)
+        if (code != 0 && gpuUsable)
         {
             _log.Info($"Shrink: graphics card failed on {src}, retrying on the "
                 + $"processor. FFmpeg said: {err}");

@@ -28,7 +28,7 @@ public partial class Photos : RootAwarePage
                 foreach (var year in pool.GroupBy(f => DateOf(f).Year).OrderBy(g => g.Key))
                 {
                     slides.Add(new Slide(null, year.Key.ToString(), $"{year.Count():N0} photo(s)"));
-                    slides.AddRange(year.OrderBy(DateOf).Select(f => new Slide(f, null, null, bnd(f))));
+                    slides.AddRange(year.OrderBy(DateOf).Select(f => new Slide(f, null, null, SlideCaption(f))));
                 }
 
                 break;
@@ -47,7 +47,7 @@ public partial class Photos : RootAwarePage
                         : from.Year == until.Year ? $"{from:d MMM} – {until:d MMM yyyy}"
                         : $"{from:MMM yyyy} – {until:MMM yyyy}";
                     slides.Add(new Slide(null, name, $"{range} · {occ.Count():N0} photo(s)"));
-                    slides.AddRange(occ.OrderBy(DateOf).Select(f => new Slide(f, null, null, bnd(f))));
+                    slides.AddRange(occ.OrderBy(DateOf).Select(f => new Slide(f, null, null, SlideCaption(f))));
                 }
 
                 break;
@@ -61,7 +61,7 @@ public partial class Photos : RootAwarePage
                     SlideOrder.OldestAdded => pool.OrderBy(f => f.Id),
                     _ => pool.OrderBy(_ => Random.Shared.Next())
                 };
-                slides.AddRange(seq.Select(f => new Slide(f, null, null, bnd(f))));
+                slides.AddRange(seq.Select(f => new Slide(f, null, null, SlideCaption(f))));
                 break;
         }
 

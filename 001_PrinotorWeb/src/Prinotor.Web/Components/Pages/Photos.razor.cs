@@ -359,7 +359,7 @@ public partial class Photos : RootAwarePage
     internal static MediaFile CoverOf(IEnumerable<MediaFile> group) =>
         group.FirstOrDefault(x => x.Kind == MediaKind.Photo) ?? group.First();
 
-    string bnd(MediaFile f) =>
+    string SlideCaption(MediaFile f) =>
         DateOf(f).ToString("d MMM yyyy") + (f.RelativeFolder.Length > 0 ? " · " + System.IO.Path.GetFileName(f.RelativeFolder) : "");
 
     private sealed partial record Folder(

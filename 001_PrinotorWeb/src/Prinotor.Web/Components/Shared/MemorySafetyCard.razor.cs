@@ -91,9 +91,9 @@ public class MemorySafetyCard : ComponentBase
         builder.OpenElement(3, "div");
         builder.AddAttribute(4, "class", "safety-head");
         builder.OpenElement(5, "span");
-        builder.AddAttribute(6, "class", "safety-icon " + Mood);
+        builder.AddAttribute(6, "class", "safety-icon " + StatusClass);
         builder.OpenComponent<Icon>(7);
-        builder.AddComponentParameter(8, "Name", Mood == "good" ? "check" : "heart");
+        builder.AddComponentParameter(8, "Name", StatusClass == "good" ? "check" : "heart");
         builder.AddComponentParameter(9, "Size", 20);
         builder.CloseComponent();
         builder.CloseElement();
@@ -690,7 +690,7 @@ public class MemorySafetyCard : ComponentBase
         _editKey = null;
     }
 
-    private string Mood => _report is null || _report.TotalFiles == 0 ? ""
+    private string StatusClass => _report is null || _report.TotalFiles == 0 ? ""
         : _report.Of(SafetyLevel.OnlyCopy).Files > 0 ? "bad"
         : _report.AtRiskFiles > 0 ? "warn"
         : "good";

@@ -117,7 +117,7 @@ public class VaultDisks : ComponentBase
     protected override void OnParametersSet()
     {
         var inUse = new[] { Status.VaultPath }
-            .Concat(Status.ExtraVaults?.Select(e => e.Item1) ?? Array.Empty<string>())
+            .Concat(Status.ExtraVaults?.Select(e => e.Name) ?? Array.Empty<string>())
             .Where(p => p is { Length: >= 2 })
             .Select(p => char.ToUpperInvariant(p[0]))
             .ToHashSet();
