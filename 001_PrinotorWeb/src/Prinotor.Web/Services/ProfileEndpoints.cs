@@ -21,7 +21,7 @@ public static class ProfileEndpoints
 	/// persistent profiles, session for the others); POST /profile/leave clears it.</summary>
 	public static void MapProfileEndpoints(this IEndpointRouteBuilder app)
 	{
-		// #443: the server is stateless about PINs — the picker sends what the user typed
+		// The server is stateless about PINs — the picker sends what the user typed
 		// and we either bind the cookie (PIN ok / none needed) or refuse loudly
 		app.MapPost("/profile/pick", (PickRequest req, ProfileService profiles, HttpContext ctx) =>
 		{

@@ -16,13 +16,13 @@ public sealed class ProgressService(CatalogDb catalog)
 		PlaybackProgress? before = catalog.GetProgress(mediaId);
 		bool stored = catalog.SaveProgress(mediaId, position, duration);
 		// Beacon when the stored state flipped or the position jumped by more than 30 s,
-		// never on ordinary heartbeats. #445.
+		// never on ordinary heartbeats.
 		if (stored != (before is not null) || (before is not null && Math.Abs(before.Position - position) > 30))
 			Changed?.Invoke(mediaId);
 	}
 
-	/// <summary>Bulk clear (SELECTION #448): ids already unwatched are SKIPPED and never
-	/// counted; one Changed per ACTUALLY-cleared id. Returns the cleared count for the bulk
+	/// <summary>Bulk clear: ids already unwatched are skipped and never
+	/// counted; one Changed per actually cleared id. Returns the cleared count for the bulk
 	/// bar's toast.</summary>
 	public int Clear(IEnumerable<long> mediaIds)
 	{

@@ -5,8 +5,8 @@ using Prinotor.Core.Profiles;
 namespace Prinotor.Web.Services;
 
 /// <summary>Everything tags, in one place.
-/// WHAT YOU SAID PLUS WHAT THE MACHINE SEES. AND THEY ARE NOT THE SAME SET.
-/// YOUR WORD ALWAYS WINS. THE MACHINE MAY ADD NAMES, IT MAY NOT REMOVE YOURS.</summary>
+/// What you said plus what the machine sees, and they are not the same set.
+/// Your word always wins: the machine may add names, it may not remove yours.</summary>
 public sealed class TagService
 {
     private readonly CatalogDb _catalog;
