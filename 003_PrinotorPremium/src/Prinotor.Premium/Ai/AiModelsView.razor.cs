@@ -303,29 +303,29 @@ public class AiModelsView : ComponentBase, IDisposable
         builder.AddMarkupContent(184, "<label for=\"picture-model\">Picture model</label>\n            ");
         builder.OpenElement(185, "select");
         builder.AddAttribute(186, "id", "picture-model");
-        builder.AddAttribute(187, "value", (object)Pictures.Preferred);
+        builder.AddAttribute(187, "value", Pictures.Preferred);
         builder.AddAttribute(188, "onchange", EventCallback.Factory.Create<ChangeEventArgs>(this, PickPictures));
         builder.OpenElement(189, "option");
-        builder.AddAttribute(190, "value", (object)ImageModel.Klein);
+        builder.AddAttribute(190, "value", ImageModel.Klein);
         builder.AddMarkupContent(191, "FLUX.2 klein · better");
         builder.AddContent(192, status.Klein ? "" : " (not downloaded)");
         builder.CloseElement();
         builder.AddMarkupContent(193, "\n                ");
         builder.OpenElement(194, "option");
-        builder.AddAttribute(195, "value", (object)ImageModel.Sd15);
+        builder.AddAttribute(195, "value", ImageModel.Sd15);
         builder.AddMarkupContent(196, "SD 1.5 · faster");
         builder.AddContent(197, status.Generator ? "" : " (not downloaded)");
         builder.CloseElement();
         builder.AddMarkupContent(198, "\n                ");
         builder.OpenElement(199, "option");
-        builder.AddAttribute(200, "value", (object)ImageModel.DreamShaper8);
+        builder.AddAttribute(200, "value", ImageModel.DreamShaper8);
         builder.AddMarkupContent(201, "DreamShaper 8 · new images, restyles");
         builder.AddContent(202, Pictures.DreamShaperReady ? "" : " (setup required)");
         builder.CloseElement();
         if (openAiKey || Pictures.Preferred == ImageModel.OpenAI)
         {
             builder.OpenElement(203, "option");
-            builder.AddAttribute(204, "value", (object)ImageModel.OpenAI);
+            builder.AddAttribute(204, "value", ImageModel.OpenAI);
             builder.AddMarkupContent(205, "OpenAI GPT-Image 2.6 · cloud");
             builder.AddContent(206, openAiKey ? "" : " (add its key in Cloud AI)");
             builder.CloseElement();

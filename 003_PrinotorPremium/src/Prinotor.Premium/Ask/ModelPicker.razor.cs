@@ -77,7 +77,7 @@ public class ModelPicker : ComponentBase, IDisposable
             builder.AddAttribute(23, "disabled", !Who.IsOwner);
 
             builder.OpenElement(24, "option");
-            builder.AddAttribute(25, "value", (object)ImageModel.Klein);
+            builder.AddAttribute(25, "value", ImageModel.Klein);
             builder.AddAttribute(26, "selected", Pictures.Preferred == ImageModel.Klein);
             builder.AddMarkupContent(27, "FLUX.2 klein · better");
             builder.AddContent(28, status.Klein ? "" : " (not downloaded)");
@@ -85,7 +85,7 @@ public class ModelPicker : ComponentBase, IDisposable
             builder.AddMarkupContent(29, "\n                ");
 
             builder.OpenElement(30, "option");
-            builder.AddAttribute(31, "value", (object)ImageModel.Sd15);
+            builder.AddAttribute(31, "value", ImageModel.Sd15);
             builder.AddAttribute(32, "selected", Pictures.Preferred == ImageModel.Sd15);
             builder.AddMarkupContent(33, "SD 1.5 · faster");
             builder.AddContent(34, status.Generator ? "" : " (not downloaded)");
@@ -93,7 +93,7 @@ public class ModelPicker : ComponentBase, IDisposable
             builder.AddMarkupContent(35, "\n                ");
 
             builder.OpenElement(36, "option");
-            builder.AddAttribute(37, "value", (object)ImageModel.DreamShaper8);
+            builder.AddAttribute(37, "value", ImageModel.DreamShaper8);
             builder.AddAttribute(38, "selected", Pictures.Preferred == ImageModel.DreamShaper8);
             builder.AddMarkupContent(39, "DreamShaper 8 · restyles");
             builder.AddContent(40, Pictures.DreamShaperReady ? "" : " (setup required)");
@@ -102,7 +102,7 @@ public class ModelPicker : ComponentBase, IDisposable
             if (hasOpenAiKey || Pictures.Preferred == ImageModel.OpenAI)
             {
                 builder.OpenElement(41, "option");
-                builder.AddAttribute(42, "value", (object)ImageModel.OpenAI);
+                builder.AddAttribute(42, "value", ImageModel.OpenAI);
                 builder.AddAttribute(43, "selected", Pictures.Preferred == ImageModel.OpenAI);
                 builder.AddMarkupContent(44, "OpenAI GPT-Image 2.6 · cloud");
                 builder.AddContent(45, hasOpenAiKey ? "" : " (add its key)");

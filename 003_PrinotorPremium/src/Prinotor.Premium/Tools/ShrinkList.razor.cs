@@ -35,7 +35,7 @@ public class ShrinkList : ComponentBase
     {
         builder.OpenComponent<FileFilterBar>(0);
         builder.AddComponentParameter(1, "Filter", Filter);
-        builder.AddComponentParameter(2, "Items", (IReadOnlyList<FilterItem>)_items);
+        builder.AddComponentParameter(2, "Items", _items);
         builder.AddComponentParameter(3, "Changed", EventCallback.Factory.Create(this, Changed));
         builder.CloseComponent();
         builder.AddMarkupContent(4, "\n\n");

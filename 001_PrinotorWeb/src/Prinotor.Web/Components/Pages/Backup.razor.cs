@@ -104,7 +104,7 @@ public class Backup : RootAwarePage
         if (!_wizarding)
         {
         __builder.OpenComponent<Prinotor.Web.Components.Shared.MemorySafetyCard>(29);
-        __builder.AddComponentParameter(30, "Sets", (IReadOnlyList<(BackupSet, IReadOnlyList<BackupDiskStatus>)>)_sets);
+        __builder.AddComponentParameter(30, "Sets", _sets);
         __builder.AddComponentParameter(31, "Version", _safetyVersion);
         __builder.AddComponentParameter(32, "Busy", Jobs.IsBusy);
         __builder.AddComponentParameter(33, "OnNewBackup", Microsoft.AspNetCore.Components.EventCallback.Factory.Create(this, 

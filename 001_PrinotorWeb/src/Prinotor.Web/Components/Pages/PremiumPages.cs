@@ -1,7 +1,6 @@
 using Prinotor.Core.Licensing;
 using Prinotor.Web.Components.Shared;
 using Microsoft.AspNetCore.Components;
-using Microsoft.AspNetCore.Components.CompilerServices;
 using Microsoft.AspNetCore.Components.Web;
 
 namespace Prinotor.Web.Components.Pages;
@@ -20,7 +19,7 @@ public class People : ComponentBase
         __builder.CloseComponent();
         __builder.AddMarkupContent(3, "\n\n");
         __builder.OpenComponent<PremiumGate>(4);
-        __builder.AddComponentParameter(5, "Feature", (object)RuntimeHelpers.TypeCheck<Feature>(Feature.People));
+        __builder.AddComponentParameter(5, "Feature", Feature.People);
         __builder.CloseComponent();
     }
 }
@@ -40,7 +39,7 @@ public class PhoneImportPage : ComponentBase
         __builder.CloseComponent();
         __builder.AddMarkupContent(3, "\n\n");
         __builder.OpenComponent<PremiumGate>(4);
-        __builder.AddComponentParameter(5, "Feature", (object)RuntimeHelpers.TypeCheck<Feature>(Feature.PhoneImport));
+        __builder.AddComponentParameter(5, "Feature", Feature.PhoneImport);
         __builder.CloseComponent();
     }
 }

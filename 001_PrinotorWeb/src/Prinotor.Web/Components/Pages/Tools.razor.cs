@@ -192,7 +192,7 @@ public class Tools : RootAwarePage
             {
                 __builder.OpenComponent<FileFilterBar>(77);
                 __builder.AddComponentParameter(78, "Filter", S.BiggestFilter);
-                __builder.AddComponentParameter(79, "Items", (IReadOnlyList<FilterItem>)_biggestItems);
+                __builder.AddComponentParameter(79, "Items", _biggestItems);
                 __builder.AddComponentParameter(80, "Changed", EventCallback.Factory.Create(this, StateHasChanged));
                 __builder.CloseComponent();
 

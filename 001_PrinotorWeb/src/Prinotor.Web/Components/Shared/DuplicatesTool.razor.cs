@@ -265,7 +265,7 @@ public partial class DuplicatesTool : RootAwarePage
         {
             builder.OpenComponent<FileFilterBar>(134);
             builder.AddComponentParameter(135, "Filter", S.DuplicateFilter);
-            builder.AddComponentParameter(136, "Items", (IReadOnlyList<FilterItem>)AllItems);
+            builder.AddComponentParameter(136, "Items", AllItems);
             builder.AddComponentParameter(137, "Changed", EventCallback.Factory.Create(this, StateHasChanged));
             builder.CloseComponent();
         }

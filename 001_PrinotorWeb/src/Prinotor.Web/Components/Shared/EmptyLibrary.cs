@@ -24,8 +24,8 @@ public class EmptyLibrary : ComponentBase
         __builder.AddAttribute(4, "class", "empty-library-icon");
 #pragma warning disable 1591
         __builder.OpenComponent<Icon>(5);
-        __builder.AddComponentParameter(6, "Name", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<string>(IconName));
-        __builder.AddComponentParameter(7, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(34));
+        __builder.AddComponentParameter(6, "Name", IconName);
+        __builder.AddComponentParameter(7, "Size", 34);
 #pragma warning restore 1591
         __builder.CloseComponent();
         __builder.CloseElement();
@@ -44,8 +44,8 @@ public class EmptyLibrary : ComponentBase
             __builder.AddAttribute(17, "class", "btn primary");
             __builder.AddAttribute(18, "href", "welcome");
             __builder.OpenComponent<Icon>(19);
-            __builder.AddComponentParameter(20, "Name", (object)"sparkles");
-            __builder.AddComponentParameter(21, "Size", (object)Microsoft.AspNetCore.Components.CompilerServices.RuntimeHelpers.TypeCheck<int>(15));
+            __builder.AddComponentParameter(20, "Name", "sparkles");
+            __builder.AddComponentParameter(21, "Size", 15);
             __builder.CloseComponent();
             __builder.AddContent(22, " Bring in my ");
             __builder.AddContent(23, What);
