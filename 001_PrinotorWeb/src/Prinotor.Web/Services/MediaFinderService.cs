@@ -107,7 +107,7 @@ public sealed class MediaFinderService(JobService jobs, RootRegistry roots, Cata
             {
                 // Downloads is passed on its own, when Windows supplies the known folder.
                 string[] alwaysWatched = KnownFolders.Downloads is { } dl ? [dl] : [];
-                var found = MediaFinder.Find(places, skip, progress, ct, 400_000, 300L * 1024 * 1024,
+                var found = MediaFinder.Find(places, skip, progress, ct, 400_000, MediaFinder.MovieBytes,
                     alwaysWatched,
                     [.. KnownFolders.All().Select(k => k.Item2)]);
                 Found = found;

@@ -56,7 +56,7 @@ public static class PrivateEndpoints {
             NoStore(ctx);
             var session = vault.Get(token);
             if (session is null || PrivateVaultService.KindOf(session, id) != MediaKind.Photo
-                || await images.DecodeUncachedAsync(() => vault.Open(session, id) ?? throw new FileNotFoundException(), 2560, true) is not { } data) {
+                || await images.DecodeUncachedAsync(() => vault.Open(session, id) ?? throw new FileNotFoundException(), ImageService.PreviewSide, true) is not { } data) {
                 return Results.NotFound();
             }
             return Results.Bytes(data, "image/jpeg");

@@ -72,7 +72,7 @@ public sealed class ProfileService
 	{
 		ViewerScope.OwnerOnly("change the owner's name");
 		name = (name ?? "").Trim();
-		if (name.Length > 30) name = name[..30];
+		if (name.Length > CatalogDb.MaxProfileNameLength) name = name[..CatalogDb.MaxProfileNameLength];
 		_catalog.SetSetting(OwnerNameKey, name.Length == 0 || name == "Owner" ? null : name);
 		Changed?.Invoke();
 	}

@@ -19,7 +19,7 @@ public static class RecentlyDeletedEndpoints
                 return Results.NotFound();
             byte[]? bytes = await images.DecodeUncachedAsync(() =>
                     new FileStream(item.HeldPath, FileMode.Open, FileAccess.Read,
-                        FileShare.ReadWrite | FileShare.Delete), 320).ConfigureAwait(false);
+                        FileShare.ReadWrite | FileShare.Delete), ImageService.ThumbSide).ConfigureAwait(false);
             if (bytes is null) return Results.NotFound();
             ctx.Response.Headers.CacheControl = "private, max-age=3600";
             return Results.Bytes(bytes, "image/jpeg");

@@ -62,7 +62,7 @@ public sealed partial class CatalogDb : IDisposable
     {
         Exec("CREATE TABLE IF NOT EXISTS meta(key TEXT PRIMARY KEY, value TEXT NOT NULL);");
         long version = Scalar<long?>("SELECT CAST(value AS INTEGER) FROM meta WHERE key='schema_version'", null) ?? 0;
-        if (version >= 30) return;
+        if (version >= SchemaVersion) return;
 
         var steps = new Action<SqliteTransaction>[]
         {
@@ -78,7 +78,7 @@ public sealed partial class CatalogDb : IDisposable
         for (long i = Math.Max(0, version); i < steps.Length; i++)
             steps[i](tx);
         Exec("INSERT INTO meta(key, value) VALUES('schema_version', $v) ON CONFLICT(key) DO UPDATE SET value=$v;", tx,
-            ("$v", 30.ToString(CultureInfo.InvariantCulture)));
+            ("$v", SchemaVersion.ToString(CultureInfo.InvariantCulture)));
         tx.Commit();
     }
 

@@ -50,7 +50,7 @@ public static class SimilarGroups
         SimilarLevel level,
         CancellationToken ct = default,
         Action<double>? progress = null,
-        int exhaustiveUpTo = 3000)
+        int exhaustiveUpTo = ExhaustiveUpTo)
     {
         var (closeness, consider) = Thresholds(level);
         if (items.Count < 2) return Array.Empty<SimilarGroup>();

@@ -362,10 +362,8 @@ public class CollageTool : ComponentBase, IDisposable
         __builder.AddMarkupContent(220, "<h3>Shape</h3>\n                    ");
         __builder.OpenElement(221, "div");
         __builder.AddAttribute(222, "class", "filter-chips");
-        var array2 = CollageService.Shapes;
-        for (int i = 0; i < array2.Length; i++)
+        foreach (var (key, label, _) in CollageService.Shapes)
         {
-            (string key, string label, _) = array2[i];
             __builder.OpenElement(223, "button");
             __builder.AddAttribute(224, "type", "button");
             __builder.AddAttribute(225, "class", "pick-chip " + (C.Shape == key ? "on" : ""));
@@ -562,7 +560,7 @@ public class CollageTool : ComponentBase, IDisposable
         __builder.AddMarkupContent(364, "\n            ");
         __builder.OpenComponent<FileFilterBar>(365);
         __builder.AddComponentParameter(366, "Filter", C.PickerFilter);
-        __builder.AddComponentParameter(367, "Items", (IReadOnlyList<FilterItem>)_pickerItems);
+        __builder.AddComponentParameter(367, "Items", _pickerItems);
         __builder.AddComponentParameter(368, "Changed", EventCallback.Factory.Create(this, StateHasChanged));
         __builder.AddComponentParameter(369, "AllowThumbs", false);
         __builder.CloseComponent();
@@ -682,7 +680,7 @@ public class CollageTool : ComponentBase, IDisposable
     {
         var existing = C.Items.FindIndex(i => i.File.Id == f.Id);
         if (existing >= 0) { Remove(existing); return; }
-        if (C.Items.Count >= 30) { Flash($"A collage takes up to {30} photos.", bad: true); return; }
+        if (C.Items.Count >= CollageService.MaxPhotos) { Flash($"A collage takes up to {CollageService.MaxPhotos} photos.", bad: true); return; }
         C.Items.AddRange(await Collages.PrepareAsync([f]));
         _flash = null;
     }
