@@ -15,7 +15,6 @@ public class AiSettings : ComponentBase, IDisposable
     [Inject] private MovieLookup Movies { get; set; } = default!;
     [Inject] private BackgroundHelper Helper { get; set; } = default!;
     DateTime _helperShown;
-    int _redrawPending;
     protected override void OnInitialized() => Helper.Changed += OnHelperChanged;
 
     protected override void BuildRenderTree(RenderTreeBuilder builder)
@@ -124,13 +123,7 @@ public class AiSettings : ComponentBase, IDisposable
     /// <summary>The helper changes a lot while it runs (every file, every pause); show it at most twice a second.</summary>
     void OnHelperChanged()
     {
-        var wait = TimeSpan.FromMilliseconds(500) - (DateTime.UtcNow - _helperShown);
-        if (wait > TimeSpan.Zero)
-        {
-            if (Interlocked.Exchange(ref _redrawPending, 1) == 1) return;
-            _ = Task.Delay(wait).ContinueWith(_ => { Interlocked.Exchange(ref _redrawPending, 0); OnHelperChanged(); });
-            return;
-        }
+        if (DateTime.UtcNow - _helperShown < TimeSpan.FromMilliseconds(500) && Helper.Busy) return;
         _helperShown = DateTime.UtcNow;
         InvokeAsync(StateHasChanged);
     }
