@@ -4,6 +4,7 @@ using Prinotor.Core.Duplicates;
 using Prinotor.Core.Model;
 using Prinotor.Core.Moving;
 using Prinotor.Core.Scanning;
+using Prinotor.Web.Services;
 
 namespace Prinotor.Tests.Core;
 
@@ -62,6 +63,14 @@ public sealed class CatalogTests
         var manifest = PrinotorMove.Read(file, CatalogDb.SchemaVersion);
         Assert.Equal(4, manifest.Counts.Files);
         Assert.Equal(["Music", "Photos"], manifest.Libraries.Select(l => l.Name).Order());
+
+        // A disk unplugged partway through a check is no full pass for a later Verify to trust.
+        dir.File("disk/old.mp3", "la");
+        var disk = db.AddRoot(LibraryKind.Music, Path.Combine(dir.Path, "disk"), "Disk");
+        var unplug = new LibraryScanJob.Reporter(_ => { if (Directory.Exists(disk.Path)) Directory.Move(disk.Path, disk.Path + "-away"); });
+        Assert.False(scanner.Scan(disk, unplug).Completed);
+        Directory.Move(disk.Path + "-away", disk.Path);
+        Assert.False(scanner.Scan(disk, mode: ScanMode.Verify).Quick);
     }
 
     [Fact]

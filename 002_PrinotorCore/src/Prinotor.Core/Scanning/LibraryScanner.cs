@@ -185,7 +185,6 @@ public sealed partial class LibraryScanner(CatalogDb catalog)
         foreach (string bubble in unreadable.Distinct(StringComparer.OrdinalIgnoreCase))
         { catalog.KeepFolderTree(root.Id, scanId, bubble); }
         catalog.DropUnseenFolders(root.Id, scanId);
-        catalog.SetSetting(LastFullKey(root), DateTime.UtcNow.ToString("O"));
 
         if (!Directory.Exists(rootPath))
         {
@@ -193,6 +192,7 @@ public sealed partial class LibraryScanner(CatalogDb catalog)
             return new ScanResult(root, RootOnline: true, Completed: false, FilesIndexed: indexed,
                 MarkedMissing: 0, SkippedReparsePoints: reparse, InaccessibleFolders: inaccessible);
         }
+        catalog.SetSetting(LastFullKey(root), DateTime.UtcNow.ToString("O"));
         // Even on a completed scan, don't flag what never had evidence — an unreadable folder
         // under a live root is ABSENCE OF EVIDENCE, so every one of them stays out of the unseen set.
         foreach (string bubble in unreadable.Distinct(StringComparer.OrdinalIgnoreCase))
