@@ -56,8 +56,9 @@ public sealed class HelpTests : IDisposable
 
         var session = new PrinotorSession(_guide, _history);
         await session.AskAsync("How many photos do I have?", new AskContext());
-        Assert.StartsWith("You have **2 photos** (in 1 library,", session.Turns[^1].Text);
-        Assert.Contains("- **Family photos**: 2 photos · ", session.Turns[^1].Text);
+        Assert.StartsWith("You have **2 photos** (in 1 library, 2 bytes in all)", session.Turns[^1].Text);
+        Assert.Contains("- **Family photos**: 2 photos · 2 bytes", session.Turns[^1].Text);
+        Assert.EndsWith("1 video · 7 bytes", new DirectAnswers(_db).Answer("how much space do my videos take?"));
         Assert.Contains("**1 video**", new DirectAnswers(_db).Answer("what's in my library?"));
 
         // A profile may not see every library: it gets the help instead.

@@ -30,9 +30,9 @@ public sealed partial class DirectAnswers(CatalogDb catalog)
         };
 
         var counts = catalog.GetRootKindCounts();
-        var stats = catalog.GetRootStats();
+        var sizes = catalog.GetRootKindBytes();
         var libraries = catalog.GetRoots()
-            .Select(r => (Root: r, Counts: counts.GetValueOrDefault(r.Id), Bytes: stats.GetValueOrDefault(r.Id).Bytes))
+            .Select(r => (Root: r, Counts: counts.GetValueOrDefault(r.Id), Bytes: kinds.Sum(k => sizes.GetValueOrDefault((r.Id, k)))))
             .Where(l => l.Counts is not null && kinds.Any(k => l.Counts.GetValueOrDefault(k) > 0))
             .ToList();
         if (libraries.Count == 0)

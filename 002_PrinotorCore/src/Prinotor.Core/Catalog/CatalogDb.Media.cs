@@ -66,6 +66,23 @@ public sealed partial class CatalogDb : IDisposable
         }
     }
 
+    /// <summary>Bytes per root and kind, of the files still there.</summary>
+    public IReadOnlyDictionary<(long RootId, MediaKind Kind), long> GetRootKindBytes()
+    {
+        lock (_gate)
+        {
+            using var cmd = Cmd("SELECT root_id, kind, COALESCE(SUM(size),0) FROM media WHERE missing=0 GROUP BY root_id, kind", []);
+            using var rd = cmd.ExecuteReader();
+            var d = new Dictionary<(long, MediaKind), long>();
+            while (rd.Read())
+            {
+                if (Enum.TryParse<MediaKind>(rd.GetString(1), out var kind))
+                    d[(rd.GetInt64(0), kind)] = rd.GetInt64(2);
+            }
+            return d;
+        }
+    }
+
     public void UpsertScanned(long rootId, long scanId, IReadOnlyCollection<ScannedFile> files)
     {
         if (files.Count == 0) return;
